@@ -1,0 +1,10 @@
+/*
+ * Choice between fast and full monitor detection.
+ */
+namespace PrideRen.Core.Models;
+
+public enum MonitorDetectionMode
+{
+    Fast,
+    Full
+}

@@ -1,0 +1,14 @@
+namespace PrideRen.Core.Models;
+
+/// <summary>
+/// Outcome of a single monitor operation.
+/// </summary>
+public enum MonitorOperationStatus
+{
+    Success,
+    Skipped,
+    Unavailable,
+    Unsupported,
+    TimedOut,
+    Failed,
+}

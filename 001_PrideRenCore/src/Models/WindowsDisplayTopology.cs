@@ -1,0 +1,3 @@
+using PrideRen.Core.Services;
+
+namespace PrideRen.Core.Models;

@@ -1,0 +1,11 @@
+/*
+ * Who made a write: the user, automation, or a layer.
+ */
+namespace PrideRen.Core.Models;
+
+public enum WriteOrigin
+{
+    User,
+    Automation,
+    Layer
+}

@@ -1,0 +1,20 @@
+/*
+ * Status values for a window placement result and for the native placement step behind it.
+ */
+using PrideRen.Core.Models;
+
+namespace PrideRen.Core.Services;
+
+public enum WindowPlacementResultStatus
+{
+    Success,
+    Skipped,
+    Partial
+}
+
+public enum WindowPlacementNativeStatus
+{
+    Success,
+    AccessDenied,
+    Failed
+}

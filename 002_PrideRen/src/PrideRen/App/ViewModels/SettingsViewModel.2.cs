@@ -1,0 +1,10 @@
+namespace PrideRen.App.ViewModels;
+
+/// <summary>
+/// Each choice pairs an optional value with its label, and null is itself selectable.
+/// </summary>
+public sealed record PrimaryDisplayChoice(string? MonitorId, string Name);
+public sealed record InputChoice(byte? Code, string Name);
+public sealed record PresetScaleChoice(uint? Percentage, string Name);
+public sealed record PresetRefreshRateChoice(double? Hertz, string Name);
+public sealed record PresetResolutionChoice(int? Width, int? Height, string Name);

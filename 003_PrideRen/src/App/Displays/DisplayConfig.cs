@@ -1,0 +1,56 @@
+using App.Strings;
+
+namespace App.Displays;
+
+internal static class DisplayConfig
+{
+    internal static uint BuildApplyFlags(bool apply)
+    {
+        return (uint)(32800 | (apply ? 640 : 64));
+    }
+
+    internal static uint BuildApplyFlagsWithOptions(bool apply, bool allowChanges, bool refreshRateAware)
+    {
+        return (uint)((int)BuildApplyFlags(apply) | (allowChanges ? 1024 : 0) | (refreshRateAware ? 131072 : 0));
+    }
+
+    internal static uint BuildTopologyFlags(bool apply, bool refreshRateAware)
+    {
+        return (uint)(40976 | (refreshRateAware ? 131072 : 0) | (apply ? 128 : 64));
+    }
+
+    /// <summary>
+    /// Moves every mode tagged 1 by the target's offset so the target lands at the origin. Example:
+    /// target at (1920, 0) and another at (0, 0) become (0, 0) and (-1920, 0).
+    /// </summary>
+    internal static bool TrySetPrimarySource(OverlayBlock[] modes, UintIntPair adapterId, uint sourceId, out string failureReason)
+    {
+        int sourceIndex = Array.FindIndex(modes, mode =>
+            mode.Tag == 1 && mode.Length == sourceId && AdapterMatches(mode.Primary, adapterId));
+        if (sourceIndex < 0)
+        {
+            failureReason = StringDecoder.DecodedString159();
+            return false;
+        }
+
+        // Offsets are read before the loop, because the loop also zeroes the target's own entry.
+        int offsetX = modes[sourceIndex].Secondary.aew.A;
+        int offsetY = modes[sourceIndex].Secondary.aew.a;
+        for (int i = 0; i < modes.Length; i++)
+        {
+            if (modes[i].Tag == 1)
+            {
+                modes[i].Secondary.aew.A -= offsetX;
+                modes[i].Secondary.aew.a -= offsetY;
+            }
+        }
+
+        failureReason = string.Empty;
+        return true;
+    }
+
+    private static bool AdapterMatches(UintIntPair left, UintIntPair right)
+    {
+        return left.Flags == right.Flags && left.Count == right.Count;
+    }
+}

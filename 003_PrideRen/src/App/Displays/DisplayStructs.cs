@@ -1,0 +1,247 @@
+using System.Runtime.InteropServices;
+
+namespace App.Displays
+{
+    internal struct IntQuad
+    {
+        public int FirstValue;
+        public int SecondValue;
+        public int ThirdValue;
+        public int FourthValue;
+    }
+
+    internal struct UintIntPair
+    {
+        public uint Flags;
+        public int Count;
+    }
+
+    internal struct TripleRecord
+    {
+        public uint Kind;
+        public uint Size;
+        public uint Offset;
+        public IntPair Payload;
+    }
+
+    internal struct UintPair
+    {
+        public uint Low;
+        public uint High;
+    }
+
+    internal struct RecordHolder
+    {
+        public LargeInfoBlock Info;
+    }
+
+    /// <summary>
+    /// LowWord and HighWord alias the two halves of Value, so the word order follows the machine's
+    /// byte order.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit)]
+    internal struct UintWordUnion
+    {
+        [FieldOffset(0)]
+        public uint Value;
+        [FieldOffset(0)]
+        public ushort LowWord;
+        [FieldOffset(2)]
+        public ushort HighWord;
+    }
+
+    internal struct ValuePair
+    {
+        public uint First;
+        public uint Second;
+    }
+
+    /// <summary>
+    /// Secondary and Alternate share offset 16, so writing one overwrites the other, and only the
+    /// field that Tag selects is meaningful.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 64)]
+    internal struct OverlayBlock
+    {
+        [FieldOffset(0)]
+        public uint Tag;
+        [FieldOffset(4)]
+        public uint Length;
+        [FieldOffset(8)]
+        public UintIntPair Primary;
+        [FieldOffset(16)]
+        public TripleRecord Secondary;
+        [FieldOffset(16)]
+        public RecordHolder Alternate;
+    }
+
+    internal struct EntryHeader
+    {
+        public ResultCode Status;
+        public uint Reserved;
+        public UintIntPair Detail;
+        public uint Size;
+    }
+
+    /// <summary>
+    /// Unicode marshalling makes Name take 128 bytes and Description 256 bytes; longer managed
+    /// strings are truncated when marshalled.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    internal struct WideNameRecord
+    {
+        public EntryHeader Header;
+        public uint Id;
+        public uint Index;
+        public ushort Type;
+        public ushort Category;
+        public uint Reserved;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+        public string Name;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        public string Description;
+    }
+
+    internal struct EntryIndexed
+    {
+        public EntryHeader Header;
+        public int Offset;
+    }
+
+    internal struct EntryTagged
+    {
+        public EntryHeader Header;
+        public uint Tag;
+    }
+
+    internal enum ToggleState : int
+    {
+        Disabled = 0,
+        Enabled = 1,
+    }
+
+    internal struct IntPair
+    {
+        public int X;
+        public int Y;
+    }
+
+    /// <summary>
+    /// This has the same layout as UintWordUnion; both overlay a 32-bit value with its two 16-bit
+    /// halves.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit)]
+    internal struct DwordWordUnion
+    {
+        [FieldOffset(0)]
+        public uint Value;
+        [FieldOffset(0)]
+        public ushort LowWord;
+        [FieldOffset(2)]
+        public ushort HighWord;
+    }
+
+    internal struct LargeInfoBlock
+    {
+        public ulong Identifier;
+        public ValuePair Primary;
+        public ValuePair Secondary;
+        public UintPair Range;
+        public UintPair Extent;
+        public uint Flags;
+        public uint Count;
+    }
+
+    internal struct RecordWithUnion
+    {
+        public UintIntPair Header;
+        public uint Status;
+        public DwordWordUnion Union;
+        public uint Size;
+    }
+
+    internal struct ExtendedBlock
+    {
+        public UintIntPair Header;
+        public uint Code;
+        public UintWordUnion Overlay;
+        public uint Length;
+        public uint Offset;
+        public uint Capacity;
+        public ValuePair Pair;
+        public uint Counter;
+        /// <summary>
+        /// This is marshalled as a 4-byte Win32 BOOL, so the struct size matches the native layout
+        /// rather than a 1-byte managed bool.
+        /// </summary>
+        [MarshalAs(UnmanagedType.Bool)]
+        public bool IsEnabled;
+        public uint Extra;
+    }
+
+    /// <summary>
+    /// DenyAccess and RevokeAccess equal -3 and -4 when read as a signed 32-bit value, since the
+    /// enum is uint-backed.
+    /// </summary>
+    internal enum ResultCode : uint
+    {
+        ReadAccess = 1u,
+        WriteAccess = 2u,
+        ExecuteAccess = 9u,
+        AdminAccess = 10u,
+        DenyAccess = 4294967293u,
+        RevokeAccess = 4294967292u,
+    }
+
+    internal struct ExtendedEntry
+    {
+        public EntryHeader Header;
+        public int Width;
+        public int Height;
+        public int Depth;
+    }
+
+    /// <summary>
+    /// Unicode makes each ByValTStr take 64 bytes. The layout is sequential, so a short field
+    /// placed before an int leaves padding that the native layout must share.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    internal struct DisplayInfoRecord
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string DeviceName;
+        public short Major;
+        public short Minor;
+        public short Build;
+        public short Revision;
+        public int Reserved1;
+        public int Reserved2;
+        public int Reserved3;
+        public int Reserved4;
+        public int Flags;
+        public short Kind;
+        public short Subkind;
+        public short Level;
+        public short Sublevel;
+        public short Mode;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string Description;
+        /// <summary>
+        /// Priority is a short followed by int fields, so two padding bytes come before Capacity.
+        /// </summary>
+        public short Priority;
+        public int Capacity;
+        public int Usage;
+        public int Offset;
+        public int Length;
+        public int Stride;
+        public int Width;
+        public int Height;
+        public int Depth;
+        public int Pitch;
+        public int Rows;
+        public int Columns;
+        public int Count;
+        public int Total;
+    }
+}

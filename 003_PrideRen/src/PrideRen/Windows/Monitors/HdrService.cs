@@ -1,0 +1,195 @@
+using System.Runtime.InteropServices;
+
+namespace PrideRen.Windows.Monitors;
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Brightness.Backends;
+using DisplayInfo.Query;
+using Messages;
+using PrideRen.Core.Abstractions;
+using PrideRen.Core.Models;
+
+public sealed class HdrService : IHdrService
+{
+    public Task<HdrState> ProbeAsync(MonitorSnapshot target, CancellationToken cancellationToken = default) =>
+        Task.Run(
+            () =>
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                // With no matching monitor or no stored state, the result is all false instead of
+                // an error.
+                return FindMatchingMonitor(target, MonitorCatalog.GetMonitorsByName().Values)?.InitialHdrState
+                    ?? new HdrState(IsSupported: false, IsEnabled: false, IsForceDisabled: false);
+            },
+            cancellationToken);
+
+    public Task<MonitorOperationResult> SetHdrEnabledAsync(
+        MonitorSnapshot target,
+        bool enabled,
+        CancellationToken cancellationToken = default) =>
+        Task.Run(
+            () =>
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                DisplayConfigPathSnapshot? path = FindMatchingMonitor(target, MonitorCatalog.GetMonitorsByName().Values);
+                if (path is null)
+                {
+                    return new MonitorOperationResult(
+                        target.Identity.StableId,
+                        MonitorOperationStatus.Unavailable,
+                        StringTable.GetString372());
+                }
+
+                // Supported and not force-disabled are checked against the catalog entry's
+                // InitialHdrState.
+                HdrState? state = path.InitialHdrState;
+                if (state is null || !state.IsSupported || state.IsForceDisabled)
+                {
+                    return new MonitorOperationResult(
+                        target.Identity.StableId,
+                        MonitorOperationStatus.Unsupported,
+                        StringTable.GetString379());
+                }
+
+                int result;
+                // The same query that QueryHdrState tries first decides which set request is used.
+                // When it succeeds, ProbeEntry is sent; otherwise ScanEntry is sent.
+                if (CreateHdrState(path.TargetAdapter, path.TargetId) is not null)
+                {
+                    ProbeEntry request = new()
+                    {
+                        Record = CreateConfigHeader(
+                            WindowFlags.Toolwindow,
+                            path.TargetAdapter,
+                            path.TargetId,
+                            Marshal.SizeOf<ProbeEntry>()),
+                        Flags = enabled ? 1u : 0u
+                    };
+                    result = DisplayNative.DisplayConfigSetDeviceInfo(ref request);
+                }
+                else
+                {
+                    ScanEntry request = new()
+                    {
+                        Record = CreateConfigHeader(
+                            WindowFlags.Maximized,
+                            path.TargetAdapter,
+                            path.TargetId,
+                            Marshal.SizeOf<ScanEntry>()),
+                        Flags = enabled ? 1u : 0u
+                    };
+                    result = DisplayNative.DisplayConfigSetDeviceInfo(ref request);
+                }
+
+                if (result != 0)
+                {
+                    return new MonitorOperationResult(
+                        target.Identity.StableId,
+                        MonitorOperationStatus.Failed,
+                        $"{StringTable.GetString380()}{result}{StringTable.GetString6()}");
+                }
+
+                // The message reflects the requested value; the HDR state is not read back.
+                return new MonitorOperationResult(
+                    target.Identity.StableId,
+                    MonitorOperationStatus.Succeeded,
+                    enabled
+                        ? string.Concat(StringTable.GetString382(), target.Identity.FriendlyName, StringTable.GetString167())
+                        : string.Concat(StringTable.GetString381(), target.Identity.FriendlyName, StringTable.GetString167()));
+            },
+            cancellationToken);
+
+    internal static HdrState? QueryHdrState(
+        CoordinatePair adapter,
+        uint sourceId,
+        out bool isHdrOutput)
+    {
+        // The GammaSlot query is tried first and sets isHdrOutput. Only if it fails does the
+        // advanced-color query run, and that query's failure returns null.
+        HdrState? state = CreateHdrState(adapter, sourceId);
+        if (state is not null)
+        {
+            isHdrOutput = true;
+            return state;
+        }
+
+        isHdrOutput = false;
+        DISPLAYCONFIG_GET_ADVANCED_COLOR_STATE request = new()
+        {
+            Header = CreateConfigHeader(
+                WindowFlags.Minimized,
+                adapter,
+                sourceId,
+                Marshal.SizeOf<DISPLAYCONFIG_GET_ADVANCED_COLOR_STATE>())
+        };
+        if (DisplayNative.DisplayConfigGetDeviceInfo(ref request) != 0)
+        {
+            return null;
+        }
+
+        return new HdrState(
+            request.AdvancedColorSupported,
+            request.AdvancedColorEnabled,
+            request.AdvancedColorForceDisabled);
+    }
+
+    /// <summary>
+    /// For example, flags 48 give supported and enabled but not force-disabled; 8 alone gives only
+    /// force-disabled.
+    /// </summary>
+    internal static HdrState DecodeHdrState(uint flags) =>
+        new(
+            IsSupported: (flags & 16u) != 0,
+            IsEnabled: (flags & 32u) != 0,
+            IsForceDisabled: (flags & 8u) != 0);
+
+    private static HdrState? CreateHdrState(CoordinatePair adapter, uint sourceId)
+    {
+        var request = new GammaSlot
+        {
+            Record = CreateConfigHeader(
+                WindowFlags.Topmost,
+                adapter,
+                sourceId,
+                Marshal.SizeOf<GammaSlot>())
+        };
+        return DisplayNative.DisplayConfigGetDeviceInfo(ref request) == 0
+            ? DecodeHdrState(request.Flags)
+            : null;
+    }
+
+    internal static DisplayConfigPathSnapshot? FindMatchingMonitor(
+        MonitorSnapshot target,
+        IEnumerable<DisplayConfigPathSnapshot> displays)
+    {
+        IReadOnlyCollection<DisplayConfigPathSnapshot> items = displays as IReadOnlyCollection<DisplayConfigPathSnapshot>
+            ?? displays.ToArray();
+        // When the target has a DisplayPath, only that path is matched, with no fallback to
+        // RouteKey, so a mismatch returns null.
+        if (!string.IsNullOrWhiteSpace(target.Identity.DisplayPath))
+        {
+            return items.FirstOrDefault(display =>
+                string.Equals(display.DisplayPath, target.Identity.DisplayPath, StringComparison.OrdinalIgnoreCase));
+        }
+
+        return items.FirstOrDefault(display =>
+            string.Equals(display.RouteKey, target.RouteKey, StringComparison.OrdinalIgnoreCase));
+    }
+
+    private static HeaderRecord CreateConfigHeader(
+        WindowFlags type,
+        CoordinatePair adapter,
+        uint sourceId,
+        int size) =>
+        new()
+        {
+            Name = type,
+            Kind = (uint)size,
+            Size = adapter,
+            Timestamp = sourceId
+        };
+}
