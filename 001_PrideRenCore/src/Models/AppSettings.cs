@@ -21,13 +21,6 @@ public sealed record ApplicationCandidate(
     ApplicationIdentity Identity,
     string DisplayName);
 
-public enum ForegroundApplicationResolutionKind
-{
-    Resolved,
-    IncompleteProcessInformation,
-    Unavailable
-}
-
 public sealed record ForegroundApplicationResolution(
     ForegroundApplicationResolutionKind Kind,
     ApplicationIdentity? Application);

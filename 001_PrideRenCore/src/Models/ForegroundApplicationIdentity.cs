@@ -5,13 +5,6 @@
  */
 namespace PrideRen.Core.Models;
 
-public enum ForegroundApplicationResolutionKind
-{
-    Unresolved,
-    ResolvedUnidentified,
-    Identified
-}
-
 public interface IWindowPlacementIdentityFileSystem
 {
     Boolean FileExists(String path);

@@ -8,4 +8,5 @@ public enum ForegroundApplicationResolutionKind
     Unresolved,
     ResolvedUnidentified,
     Identified,
+    Unavailable,
 }

@@ -16,7 +16,7 @@ public sealed record InputState(byte? Value, InputStateSource Source, DateTimeOf
     /// Counts a command-assumed input as confirmed alongside a DDC/CI read; every other source,
     /// including Unknown, is not.
     /// </summary>
-    public bool IsConfirmed => Source is InputStateSource.DdcCiRead or InputStateSource.OptimisticCommand;
+    public bool IsConfirmed => Source is InputStateSource.ConfirmedDdcRead or InputStateSource.ConfirmedWrite;
 }
 
 public sealed record DisplayScaleState(

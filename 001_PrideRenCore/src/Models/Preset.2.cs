@@ -128,7 +128,7 @@ public sealed class WindowPlacement
     /// </summary>
     [JsonIgnore]
     public bool HasTypedIdentityFields
-        => IdentityKind != WindowPlacementIdentityKind.Unknown ||
+        => IdentityKind != WindowPlacementIdentityKind.ExactPath ||
            !string.IsNullOrWhiteSpace(ApplicationUserModelId) ||
            !string.IsNullOrWhiteSpace(VersionedInstallRoot) ||
            !string.IsNullOrWhiteSpace(ExecutableName);

@@ -47,8 +47,8 @@ public sealed class PresetResolutionResult
 }
 
 internal sealed record PresetResolutionEntry(
-    PresetAssignment Assignment,
+    PresetAssignment? Assignment,
     int VisualIndex,
     ResolvedPresetWrite? Write,
     PresetResolutionIssue? Issue,
-    bool RequiresCancellationCheckpoint = false);
+    bool IsSuppressed = false);

@@ -468,7 +468,7 @@ public sealed class ApplicationLayerRuntime
                 // held by another owner is left alone.
                 if (current is not null && controller.ActiveLayerId == current.AutomationId)
                 {
-                    if (mode == ApplicationLayerSuspendMode.Deactivate)
+                    if (mode == ApplicationLayerSuspendMode.Restore)
                     {
                         // CancellationToken.None is used so suspension is not cut short by the
                         // cancellation just signalled.

@@ -4,7 +4,7 @@ using PrideRen.Core.Models;
 namespace PrideRen.Core.Services;
 
 /// <summary>Runs a callback once after a delay on a timer and releases the timer afterwards.</summary>
-internal sealed class Delay : IDelay
+internal sealed class Delay : Abstractions.IDelayScheduler
 {
     /// <summary>
     /// Disposing the returned handle before the delay elapses disposes the timer, so a callback

@@ -7,7 +7,7 @@ namespace PrideRen.Core.Services;
 /// 지정한 지연 뒤에 동작을 한 번 실행하는 타이머 기반 디바운스 공급자.
 /// 반환된 핸들을 해제하면 아직 실행되지 않은 동작은 취소된다.
 /// </summary>
-internal sealed class DebounceProvider : IBrightnessInputDebounceProvider
+internal sealed class DebounceProvider : Abstractions.IDelayScheduler
 {
     /// <summary>
     /// Each call creates an independent timer, so a caller that wants only the latest action to run

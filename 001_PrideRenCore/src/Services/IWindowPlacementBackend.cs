@@ -23,7 +23,7 @@ public sealed record WindowPlacementWindow(
         new(
             WindowPlacementApplicationIdentity.NormalizeAumid(ApplicationUserModelId).Length > 0
                 ? WindowPlacementIdentityKind.PackagedAumid
-                : WindowPlacementIdentityKind.DesktopExecutablePath,
+                : WindowPlacementIdentityKind.ExactPath,
             WindowPlacementIdentity.NormalizePath(ExecutablePath),
             WindowPlacementApplicationIdentity.NormalizeAumid(ApplicationUserModelId),
             string.Empty,

@@ -133,7 +133,7 @@ public static class MonitorInputSourceResolver
         => snapshot.CurrentInput is { } currentInput
             ? new InputState(
                 currentInput,
-                InputStateSource.Ddc,
+                InputStateSource.ConfirmedDdcRead,
                 observedAt ?? DateTimeOffset.UtcNow)
             : current;
 

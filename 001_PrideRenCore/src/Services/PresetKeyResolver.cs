@@ -2,6 +2,9 @@ using PrideRen.Core.Models;
 namespace PrideRen.Core.Services;
 public sealed class PresetKeyResolver
 {
+    /// <summary>Reference of the preset-level issue raised when several displays are made primary.</summary>
+    internal const string EmptyPrimaryDisplayMonitorId = "Macro / PrimaryDisplay";
+
     private sealed record DecomposedAssignment(PresetAssignment Assignment, int VisualIndex);
     private sealed record ResolvedMachineKeys(IReadOnlyList<string> MachineKeys, PresetIssueValue? Issue = null);
     private sealed record PresetIssueValue(string Reference, MonitorOperationStatus ActualMonitorState, string Reason);

@@ -290,7 +290,7 @@ public sealed partial class PresetService
                 // Only a real mode change marks the refresh as needing a write. After a resolution
                 // change, the refresh rate the snapshot reported earlier can no longer be trusted
                 // to still hold.
-                if (result.Status == MonitorOperationStatus.Succeeded)
+                if (result.Status == MonitorOperationStatus.Success)
                     refreshMonitorIds.Add(assignment.MonitorId);
             }
             else if (refreshTargetsByMonitor.ContainsKey(assignment.MonitorId))
@@ -450,9 +450,9 @@ public sealed partial class PresetService
         // An empty result list counts as success. Skipped results count as success as far as
         // IsSuccess reports them.
         var status = operationResults.Count == 0 || operationResults.All(static result => result.IsSuccess)
-            ? PresetApplicationStatus.Succeeded
+            ? PresetApplicationStatus.Success
             : operationResults.Any(static result => result.IsSuccess)
-                ? PresetApplicationStatus.Partial
+                ? PresetApplicationStatus.PartialSuccess
                 : PresetApplicationStatus.Failed;
         return new PresetApplicationResult(preset.Id, status, operationResults)
         {
@@ -766,7 +766,7 @@ public sealed partial class PresetService
             // Only a Succeeded step queues the next one. A Skipped, Unsupported or failed step
             // becomes the channel's final result, and the rest of that channel's steps are
             // dropped.
-            if (result.Status == MonitorOperationStatus.Succeeded && step.StepIndex + 1 < step.Values.Count)
+            if (result.Status == MonitorOperationStatus.Success && step.StepIndex + 1 < step.Values.Count)
             {
                 pending.Add(new TransitionStep(
                     stepGroup,
@@ -787,7 +787,7 @@ public sealed partial class PresetService
             stepGroup.NextIndex++;
             stepGroup.HasPrevious = true;
             stepGroup.PreviousCompletedSeconds = nowSeconds;
-            stepGroup.PreviousFailed = result.Status != MonitorOperationStatus.Succeeded;
+            stepGroup.PreviousFailed = result.Status != MonitorOperationStatus.Success;
             stepGroup.PreviousSucceeded = !stepGroup.PreviousFailed;
             stepGroup.PreviousValue = stepGroup.PreviousSucceeded ? step.Channel.Target : null;
             await ScheduleNextAsync(stepGroup, pending, nowSeconds, cancellationToken);
@@ -898,7 +898,7 @@ public sealed partial class PresetService
                 MonitorOperationStatus.Unsupported,
                 $"VCP 0x{vcpCode:X2} is not exposed by this monitor."));
 
-        if (feature.Kind != MonitorFeatureKind.Continuous)
+        if (feature.Kind != FeatureKind.Continuous)
             return ProbeFailed(new MonitorOperationResult(
                 monitorId,
                 MonitorOperationStatus.Unsupported,
@@ -1018,7 +1018,7 @@ public sealed partial class PresetService
                 MonitorOperationStatus.Unsupported,
                 $"VCP 0x{vcpCode:X2} is not exposed by this monitor.");
 
-        if (requireContinuous && feature.Kind != MonitorFeatureKind.Continuous)
+        if (requireContinuous && feature.Kind != FeatureKind.Continuous)
             return new MonitorOperationResult(
                 monitorId,
                 MonitorOperationStatus.Unsupported,
@@ -1059,7 +1059,7 @@ public sealed partial class PresetService
                 MonitorOperationStatus.Unsupported,
                 $"VCP 0x{vcpCode:X2} is not exposed by this monitor."));
 
-        if (feature.Kind != MonitorFeatureKind.Continuous)
+        if (feature.Kind != FeatureKind.Continuous)
             return Task.FromResult(new MonitorOperationResult(
                 monitorId,
                 MonitorOperationStatus.Unsupported,
@@ -1151,9 +1151,9 @@ public sealed partial class PresetService
 
             if (entry.Issue is not null)
             {
-                // Only entries marked as needing a checkpoint observe cancellation here. Most
-                // callers pass default, so for them this check never throws.
-                if (entry.RequiresCancellationCheckpoint)
+                // Only suppressed entries observe cancellation here. Most callers pass default,
+                // so for them this check never throws.
+                if (entry.IsSuppressed)
                     cancellationToken.ThrowIfCancellationRequested();
                 operationResults.Add(CreateOperationResult(entry.Issue));
                 continue;

@@ -295,7 +295,7 @@ public sealed class ProfileAwareMonitorService : IMonitorDiscoveryService, IMoni
         return WithCanonicalId(result, monitorId);
     }
 
-    public async Task<(MonitorOperationResult Result, uint? Brightness)> GetBrightnessAsync(
+    public async Task<(MonitorOperationResult Result, uint? Value)> GetBrightnessAsync(
         string monitorId,
         CancellationToken cancellationToken = default)
     {
@@ -305,7 +305,7 @@ public sealed class ProfileAwareMonitorService : IMonitorDiscoveryService, IMoni
         return (WithCanonicalId(result, monitorId), brightness);
     }
 
-    public async Task<(MonitorOperationResult Result, byte? Input)> GetInputAsync(
+    public async Task<(MonitorOperationResult Result, byte? Value)> GetInputAsync(
         string monitorId,
         CancellationToken cancellationToken = default)
     {
@@ -314,7 +314,7 @@ public sealed class ProfileAwareMonitorService : IMonitorDiscoveryService, IMoni
         return (WithCanonicalId(result, monitorId), input);
     }
 
-    public async Task<(MonitorOperationResult Result, uint? PowerState)> GetFeatureAsync(
+    public async Task<(MonitorOperationResult Result, uint? Value)> GetFeatureAsync(
         string monitorId,
         byte code,
         CancellationToken cancellationToken = default)
@@ -323,8 +323,6 @@ public sealed class ProfileAwareMonitorService : IMonitorDiscoveryService, IMoni
         var (result, value) = await _innerControl
             .GetFeatureAsync(liveId, code, cancellationToken)
             .ConfigureAwait(false);
-        // The tuple element is named PowerState, but it carries the value of whichever feature
-        // code was requested.
         return (WithCanonicalId(result, monitorId), value);
     }
 }

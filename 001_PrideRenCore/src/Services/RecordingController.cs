@@ -38,7 +38,7 @@ public sealed class RecordingHdrService : IHdrService
         MonitorOperationResult result = await inner.SetHdrEnabledAsync(target, enabled, cancellationToken);
         // Any other status records nothing, and an exception from the inner service propagates
         // with no journal entry.
-        if (result.Status == RestoreStatus.Applied)
+        if (result.Status == MonitorOperationStatus.Success)
         {
             journal.Record(
                 new WriteKey(target.Identity.StableId, SettingKind.Hdr), enabled, origin);
@@ -72,7 +72,7 @@ public sealed class RecordingGpuColorProvider : IGpuColorProvider
         // percentage, not a value read back from the device.
         var origin = WriteOriginContext.Current;
         MonitorOperationResult result = await inner.SetSaturationAsync(target, percentage, cancellationToken);
-        if (result.Status == RestoreStatus.Applied)
+        if (result.Status == MonitorOperationStatus.Success)
         {
             journal.Record(
                 new WriteKey(target.Identity.StableId, SettingKind.Saturation), percentage, origin);

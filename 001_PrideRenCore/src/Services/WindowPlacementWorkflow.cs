@@ -9,7 +9,8 @@ public enum WindowPlacementResultStatus
 {
     Success,
     Skipped,
-    Partial
+    Partial,
+    CorrectedAfterScaleChange
 }
 
 public enum WindowPlacementNativeStatus
