@@ -21,6 +21,7 @@ public sealed class ApplicationLayerConfigurationSnapshot
                 {
                     Id = automation.Id,
                     PresetId = automation.PresetId,
+                    IsEnabled = automation.IsEnabled,
                     Trigger = new ApplicationAutomationTrigger
                     {
                         MatchMode = trigger.MatchMode,
