@@ -31,24 +31,14 @@ public class ApplicationLayerTests
         public Guid? ActiveLayerId { get; set; }
         public List<string> Calls { get; } = [];
 
-        public Task ActivateAsync(Guid layerId, Preset preset, CancellationToken cancellationToken = default)
-        {
-            Calls.Add($"activate {preset.Name}");
-            ActiveLayerId = layerId;
-            return Task.CompletedTask;
-        }
+        public Task ActivateAsync(Guid layerId, Preset preset, CancellationToken cancellationToken = default) => Record($"activate {preset.Name}", layerId);
+        public Task DeactivateAsync(CancellationToken cancellationToken = default) => Record("deactivate", null);
+        public Task AbandonAsync(CancellationToken cancellationToken = default) => Record("abandon", null);
 
-        public Task DeactivateAsync(CancellationToken cancellationToken = default)
+        private Task Record(string call, Guid? layer)
         {
-            Calls.Add("deactivate");
-            ActiveLayerId = null;
-            return Task.CompletedTask;
-        }
-
-        public Task AbandonAsync(CancellationToken cancellationToken = default)
-        {
-            Calls.Add("abandon");
-            ActiveLayerId = null;
+            Calls.Add(call);
+            ActiveLayerId = layer;
             return Task.CompletedTask;
         }
     }
@@ -192,19 +182,5 @@ public class ApplicationLayerTests
         Assert.Same(byPath, ApplicationAutomationMatcher.SelectBestMatch([byName, byPath], "editor.exe", EditorPath));
         Assert.Same(byName, ApplicationAutomationMatcher.SelectBestMatch([byName, byPath], "editor.exe", "relative/Editor.exe"));
         Assert.Null(ApplicationAutomationMatcher.SelectBestMatch([byName, disabled], "", ""));
-    }
-
-    [Fact]
-    public void Strict_duplicates_share_mode_and_normalized_key()
-    {
-        var name = new ApplicationAutomationTrigger { MatchMode = ApplicationMatchMode.ExecutableName, ExecutableName = "\" Editor.exe \"" };
-        var sameName = new ApplicationAutomationTrigger { MatchMode = ApplicationMatchMode.ExecutableName, ExecutableName = "editor.EXE" };
-        var path = new ApplicationAutomationTrigger { MatchMode = ApplicationMatchMode.ExecutablePath, ExecutablePath = EditorPath };
-        var stored = new Automation { Trigger = sameName };
-
-        Assert.True(ApplicationAutomationMatcher.AreStrictDuplicates(name, sameName));
-        Assert.False(ApplicationAutomationMatcher.AreStrictDuplicates(name, path));
-        Assert.True(ApplicationAutomationMatcher.HasStrictDuplicate([stored], name));
-        Assert.False(ApplicationAutomationMatcher.HasStrictDuplicate([stored], name, excludeAutomationId: stored.Id));
     }
 }

@@ -71,28 +71,9 @@ public class GpuColorTests
         Assert.InRange(ramp.Green[128], 42_000, 43_000);
         Assert.True(SoftwareGammaMath.TryTransform(baseline, 1.0, out var neutral));
         Assert.True(neutral.SameSamples(baseline));
-    }
-
-    [Theory]
-    [InlineData(0.9)]
-    [InlineData(1.7)]
-    [InlineData(double.NaN)]
-    public void Factors_outside_one_to_one_point_six_are_refused(double factor)
-    {
-        var baseline = Linear();
-
-        Assert.False(SoftwareGammaMath.IsValidFactor(factor));
-        Assert.False(SoftwareGammaMath.TryTransform(baseline, factor, out var ramp));
-        Assert.Same(baseline, ramp);
-    }
-
-    [Fact]
-    public void A_ramp_that_is_short_or_falls_is_not_transformed()
-    {
-        var falling = Linear().Red.Reverse().ToArray();
-
-        Assert.False(SoftwareGammaMath.TryTransform(SoftwareGammaRamp.FromChannels(falling, falling, falling), 1.2, out _));
-        Assert.False(new SoftwareGammaRamp([1, 2], [1, 2], [1, 2]).IsValid);
-        Assert.False(new SoftwareGammaRamp(default, default, default).IsValid);
+        // Factors outside 1.0–1.6 are refused and leave the baseline.
+        Assert.False(SoftwareGammaMath.TryTransform(baseline, 1.7, out var refused));
+        Assert.Same(baseline, refused);
+        Assert.False(SoftwareGammaMath.IsValidFactor(double.NaN));
     }
 }

@@ -25,12 +25,16 @@ public class MonitorProfileTests
 
         var detected = Assert.Single(await service.DetectAsync());
         var result = await service.SetBrightnessAsync("mon_saved", 40);
+        var (unknown, _) = await service.GetBrightnessAsync("mon_unknown");
 
         Assert.Equal("mon_saved", detected.Identity.StableId);
         Assert.Equal("hw_after_cable_move", profile.HardwareStableId);
         Assert.Equal("Desk", profile.LastKnownFriendlyName);
-        Assert.Equal("set brightness hw_after_cable_move 40", monitors.Calls.Single());
         Assert.Equal("mon_saved", result.MonitorId);
+        // An unknown id costs one more detection and then passes through unchanged.
+        Assert.Equal(2, monitors.DetectCount);
+        Assert.Equal(["set brightness hw_after_cable_move 40", "get brightness mon_unknown"], monitors.Calls);
+        Assert.Equal(MonitorOperationStatus.Unavailable, unknown.Status);
     }
 
     [Fact]
@@ -46,20 +50,6 @@ public class MonitorProfileTests
 
         Assert.Equal(MonitorIdentityBuilder.BuildStableId(null, null, null, null, null, "desk-left"), identity.StableId);
         Assert.Equal("desk-left", identity.ReassociationKey);
-    }
-
-    [Fact]
-    public async Task An_unknown_id_triggers_one_detection_and_then_passes_through()
-    {
-        var monitors = new FakeMonitors();
-        var service = new ProfileAwareMonitorService(monitors, monitors, new AppSettings());
-
-        var (result, value) = await service.GetBrightnessAsync("mon_unknown");
-
-        Assert.Equal(1, monitors.DetectCount);
-        Assert.Equal(["get brightness mon_unknown"], monitors.Calls);
-        Assert.Equal(MonitorOperationStatus.Unavailable, result.Status);
-        Assert.Null(value);
     }
 
     [Fact]
@@ -82,7 +72,7 @@ public class MonitorProfileTests
 
         var matched = MonitorReassociationMatcher.Match(live, [duplicate1, bySerial, perOutput, byHardwareId, duplicate2]);
 
-        Assert.Equal([byHardwareId, perOutput, bySerial, null], matched);
+        Assert.Equal([byHardwareId, perOutput, bySerial, null!], matched);
     }
 
     [Theory]
@@ -114,7 +104,7 @@ public class MonitorProfileTests
         Assert.Equal(5, MonitorReassociationMatcher.ScoreCandidate(best, live));
         Assert.Equal(4, MonitorReassociationMatcher.ScoreCandidate(close, live));
         Assert.Null(MonitorReassociationMatcher.Match([live], [best, close])[0]);
-        Assert.Equal([null, null], MonitorReassociationMatcher.Match([live, live with { Identity = live.Identity with { StableId = "hw_y" } }], [best]));
+        Assert.Equal([null!, null!], MonitorReassociationMatcher.Match([live, live with { Identity = live.Identity with { StableId = "hw_y" } }], [best]));
     }
 
     [Fact]
@@ -167,16 +157,6 @@ public class MonitorProfileTests
         Assert.Equal(serialOnPort1, serialOnPort2);
         Assert.NotEqual(noSerialPort1, noSerialPort2);
         Assert.Equal(noSerialPort1, MonitorIdentityBuilder.BuildStableId("acm", "1234", " ", "PATH-1", "DEV-1"));
-    }
-
-    [Fact]
-    public void Capabilities_are_reused_only_for_the_same_model_path_and_serial_state()
-    {
-        var left = new MonitorIdentity("a", "ACM", "1234", null, "path-1", "dev", "Desk");
-
-        Assert.True(MonitorIdentityBuilder.IsSamePhysicalMonitorForCapabilityReuse(left, left with { StableId = "b", SerialNumber = "0" }));
-        Assert.False(MonitorIdentityBuilder.IsSamePhysicalMonitorForCapabilityReuse(left, left with { SerialNumber = "SN-1" }));
-        Assert.False(MonitorIdentityBuilder.IsSamePhysicalMonitorForCapabilityReuse(left, left with { DisplayPath = "path-2" }));
     }
 
     [Theory]

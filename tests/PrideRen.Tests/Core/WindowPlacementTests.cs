@@ -20,8 +20,15 @@ public class WindowPlacementTests
 
         public List<WindowPlacementWindow> Windows { get; } = [];
         public List<(IntPtr Handle, WindowPlacementRect Bounds)> Moves { get; } = [];
+        public bool Shifting { get; set; }
+        public int Reads { get; private set; }
 
-        public IReadOnlyList<WindowPlacementGeometry> ReadGeometry() => Geometry.ToArray();
+        // A shifting backend reports a different work area on every read.
+        public IReadOnlyList<WindowPlacementGeometry> ReadGeometry()
+        {
+            var read = ++Reads;
+            return Geometry.Select(item => Shifting ? item with { WorkArea = item.WorkArea with { Top = read } } : item).ToArray();
+        }
         public IReadOnlyList<WindowPlacementWindow> EnumerateAllEligibleWindows() => Windows.ToArray();
         public IReadOnlyList<WindowPlacementWindow> FindEligibleWindows(string normalizedExecutablePath) => Windows.ToArray();
         public WindowPlacementWindow? RevalidateWindow(WindowPlacementWindow window, string normalizedExecutablePath) => window;
@@ -103,33 +110,22 @@ public class WindowPlacementTests
         Assert.Equal([((IntPtr)1, RightScreen)], backend.Moves);
     }
 
-    [Fact]
-    public async Task A_missing_application_is_launched_and_placed_once_its_window_is_stable()
+    [Theory]
+    [InlineData(true, WindowPlacementResultStatus.Success, "moved")]
+    [InlineData(false, WindowPlacementResultStatus.Partial, "launch refused")]
+    public async Task A_missing_application_is_launched_and_placed_once_its_window_is_stable(
+        bool starts, WindowPlacementResultStatus status, string message)
     {
         var backend = new FakeBackend();
-        var launcher = new FakeLauncher(backend, starts: true);
+        var launcher = new FakeLauncher(backend, starts);
         var service = Service(backend, launcher);
 
         var result = await service.ApplyAsync(With(Placement("editor", Editor, zone: WindowPlacementZones.RightHalf, launch: true)), Monitors);
 
-        Assert.Equal(WindowPlacementResultStatus.Success, Assert.Single(result.Results).Status);
-        Assert.Equal([Editor], launcher.Launched);
-        Assert.Equal([((IntPtr)9, new WindowPlacementRect(2880, 0, 3840, 1040))], backend.Moves);
-        Assert.Equal(0, service.ActiveLaunchAttemptCount);
-    }
-
-    [Fact]
-    public async Task A_refused_launch_is_a_partial_result_with_the_launcher_message()
-    {
-        var backend = new FakeBackend();
-        var service = Service(backend, new FakeLauncher(backend, starts: false));
-
-        var result = await service.ApplyAsync(With(Placement("editor", Editor, launch: true)), Monitors);
-
         var entry = Assert.Single(result.Results);
-        Assert.Equal(WindowPlacementResultStatus.Partial, entry.Status);
-        Assert.Equal("launch refused", entry.Message);
-        Assert.Empty(backend.Moves);
+        Assert.Equal((status, message), (entry.Status, entry.Message));
+        Assert.Equal([Editor], launcher.Launched);
+        Assert.Equal(starts, backend.Moves.SequenceEqual([((IntPtr)9, new WindowPlacementRect(2880, 0, 3840, 1040))]));
         Assert.Equal(0, service.ActiveLaunchAttemptCount);
     }
 
@@ -141,24 +137,14 @@ public class WindowPlacementTests
         var preset = With(Placement("editor", Editor));
 
         var stale = await Service(backend).ApplyAsync(preset, Monitors, isCurrent: () => false);
-        var reads = 0;
-        var unsettled = await new WindowPlacementService(
-            new ShiftingBackend(() => reads++), delayAsync: static (_, _) => Task.CompletedTask).ApplyAsync(preset, Monitors);
+        backend.Shifting = true;
+        var unsettled = await Service(backend).ApplyAsync(preset, Monitors);
 
         Assert.True(stale.WasSuperseded);
         Assert.Equal(WindowPlacementResultStatus.Skipped, Assert.Single(stale.Results).Status);
         Assert.Equal(WindowPlacementResultStatus.Skipped, Assert.Single(unsettled.Results).Status);
-        Assert.Equal(6, reads);
+        Assert.Equal(6, backend.Reads);
         Assert.Empty(backend.Moves);
-    }
-
-    private sealed class ShiftingBackend(Func<int> next) : IWindowPlacementBackend
-    {
-        public IReadOnlyList<WindowPlacementGeometry> ReadGeometry() => [new("mon_b", "path-b", RightScreen with { Top = next() })];
-        public IReadOnlyList<WindowPlacementWindow> FindEligibleWindows(string normalizedExecutablePath) => throw new NotSupportedException();
-        public WindowPlacementWindow? RevalidateWindow(WindowPlacementWindow window, string normalizedExecutablePath) => throw new NotSupportedException();
-        public WindowPlacementNativeResult RestoreToNormal(WindowPlacementWindow window, string normalizedExecutablePath) => throw new NotSupportedException();
-        public WindowPlacementNativeResult Move(WindowPlacementWindow window, string normalizedExecutablePath, WindowPlacementRect bounds) => throw new NotSupportedException();
     }
 
     [Fact]

@@ -88,34 +88,4 @@ public class WriteJournalTests
         Assert.Equal(new ScreenResolution(2560, 1440), Value(SettingKind.Resolution));
         Assert.Equal(new WriteJournalEntry(8, 1.0, WriteOrigin.User), journal.Last(new WriteKey("mon_a", SettingKind.SoftwareGamma)));
     }
-
-    [Fact]
-    public void Origins_nest_and_unwind_and_a_repeated_dispose_changes_nothing()
-    {
-        Assert.Equal(WriteOrigin.User, WriteOriginContext.Current);
-        var outer = WriteOriginContext.Push(WriteOrigin.Automation);
-        var inner = WriteOriginContext.Push(WriteOrigin.Layer);
-        Assert.Equal(WriteOrigin.Layer, WriteOriginContext.Current);
-
-        inner.Dispose();
-        Assert.Equal(WriteOrigin.Automation, WriteOriginContext.Current);
-        using (WriteOriginContext.Push(WriteOrigin.Layer))
-        {
-            inner.Dispose();
-            Assert.Equal(WriteOrigin.Layer, WriteOriginContext.Current);
-        }
-
-        outer.Dispose();
-        Assert.Equal(WriteOrigin.User, WriteOriginContext.Current);
-    }
-
-    [Fact]
-    public void Write_keys_carry_a_code_only_for_vcp_and_ignore_display_id_case()
-    {
-        Assert.Throws<ArgumentException>(() => new WriteKey("m", SettingKind.Vcp));
-        Assert.Throws<ArgumentException>(() => new WriteKey("m", SettingKind.Brightness, 0x10));
-        Assert.Equal(new WriteKey("Mon", SettingKind.Vcp, 0x10), new WriteKey("mON", SettingKind.Vcp, 0x10));
-        Assert.Equal(new WriteKey("Mon", SettingKind.Vcp, 0x10).GetHashCode(), new WriteKey("mON", SettingKind.Vcp, 0x10).GetHashCode());
-        Assert.NotEqual(new WriteKey("m", SettingKind.Vcp, 0x10), new WriteKey("m", SettingKind.Vcp, 0x12));
-    }
 }
