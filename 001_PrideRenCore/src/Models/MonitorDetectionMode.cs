@@ -6,5 +6,7 @@ namespace PrideRen.Core.Models;
 public enum MonitorDetectionMode
 {
     Fast,
-    Full
+    Full,
+    MatchingSinglePass = Fast,
+    FullRefresh = Full
 }

@@ -11,10 +11,10 @@ internal static class DisplayModeQueries
     /// </summary>
     internal static DisplayModeState? ReadDisplayModeState(string routeKey)
     {
-        if (!TryReadCurrentMode(routeKey, out DisplayInfoRecord current)
-            || current.Usage <= 0
-            || current.Offset <= 0
-            || current.Stride <= 1)
+        if (!TryReadCurrentMode(routeKey, out DeviceModeInfo current)
+            || current.PelsWidth <= 0
+            || current.PelsHeight <= 0
+            || current.DisplayFrequency <= 1)
         {
             return null;
         }
@@ -24,18 +24,18 @@ internal static class DisplayModeQueries
         // skipped, not terminating.
         for (uint index = 0; ; index++)
         {
-            DisplayInfoRecord mode = new() { Build = (short)Marshal.SizeOf<DisplayInfoRecord>() };
+            DeviceModeInfo mode = new() { Size = (short)Marshal.SizeOf<DeviceModeInfo>() };
             if (!NativeDisplayApi.EnumDisplaySettingsEx(routeKey, index, ref mode, 0))
                 break;
-            if (mode.Usage <= 0 || mode.Offset <= 0 || mode.Stride <= 1)
+            if (mode.PelsWidth <= 0 || mode.PelsHeight <= 0 || mode.DisplayFrequency <= 1)
                 continue;
             enumerated.Add(new ScreenDisplayMode(
-                new ScreenResolution(mode.Usage, mode.Offset),
-                mode.Stride));
+                new ScreenResolution(mode.PelsWidth, mode.PelsHeight),
+                mode.DisplayFrequency));
         }
 
         return CreateDisplayModeState(
-            new ScreenDisplayMode(new ScreenResolution(current.Usage, current.Offset), current.Stride),
+            new ScreenDisplayMode(new ScreenResolution(current.PelsWidth, current.PelsHeight), current.DisplayFrequency),
             enumerated);
     }
 
@@ -80,9 +80,9 @@ internal static class DisplayModeQueries
             state.Current.RefreshRateHertz,
             state.RefreshRatesFor(state.Current.Resolution));
 
-    internal static bool TryReadCurrentMode(string routeKey, out DisplayInfoRecord mode)
+    internal static bool TryReadCurrentMode(string routeKey, out DeviceModeInfo mode)
     {
-        mode = new DisplayInfoRecord { Build = (short)Marshal.SizeOf<DisplayInfoRecord>() };
+        mode = new DeviceModeInfo { Size = (short)Marshal.SizeOf<DeviceModeInfo>() };
         return NativeDisplayApi.EnumDisplaySettingsEx(routeKey, NativeDisplayApi.ENUM_CURRENT_SETTINGS, ref mode, 0);
     }
 }

@@ -7,21 +7,41 @@ namespace App.Displays;
 /// when all settings, including the optional mode state, agree.
 /// </summary>
 internal sealed record DisplaySnapshot(
-    string Name,
-    string Id,
-    string Path,
-    string Vendor,
-    string Model,
-    string Description,
-    double? DiagonalInches,
+    string DeviceName,
+    string DevicePath,
+    string FriendlyName,
+    string Manufacturer,
+    string ProductCode,
+    string SerialNumber,
+    double? RefreshRateHertz,
     ConnectorTechnology Connector,
-    UintIntPair Current,
-    uint CurrentIndex,
-    UintIntPair Preferred,
-    uint PreferredIndex,
-    DisplayScaleState DisplayScale,
-    RefreshRateState RefreshRates,
-    ResolutionState Resolution,
-    HdrState Hdr,
-    bool IsPrimary = false,
-    DisplayModeState? DisplayModes = null);
+    UintIntPair SourceAdapter,
+    uint SourceId,
+    UintIntPair TargetAdapter,
+    uint TargetId,
+    DisplayScaleState? DisplayScale,
+    RefreshRateState? RefreshRates,
+    ResolutionState? Resolution,
+    HdrState? InitialHdrState,
+    bool IsInternalPanel = false,
+    DisplayModeState? DisplayModes = null)
+{
+    public string RouteKey => DeviceName;
+    public string DisplayPath => DevicePath;
+
+    public string GetName() => DeviceName;
+    public string GetId() => DevicePath;
+    public string GetPath() => FriendlyName;
+    public string GetVendor() => Manufacturer;
+    public string GetModel() => ProductCode;
+    public string GetDescription() => SerialNumber;
+    /// <summary>The catalog reads no physical size, so there is no diagonal to report.</summary>
+    public double? GetDiagonalInches() => null;
+    public ConnectorTechnology GetConnector() => Connector;
+    /// <summary>True for a built-in panel, which discovery reads through firmware, not DDC/CI.</summary>
+    public bool GetIsPrimary() => IsInternalPanel;
+    public UintIntPair GetCurrent() => SourceAdapter;
+    public uint GetCurrentIndex() => SourceId;
+    public UintIntPair GetPreferred() => TargetAdapter;
+    public uint GetPreferredIndex() => TargetId;
+}

@@ -21,7 +21,7 @@ namespace App.Displays
         public uint Kind;
         public uint Size;
         public uint Offset;
-        public IntPair Payload;
+        public IntPair Position;
     }
 
     internal struct UintPair
@@ -52,8 +52,8 @@ namespace App.Displays
 
     internal struct ValuePair
     {
-        public uint First;
-        public uint Second;
+        public uint Numerator;
+        public uint Denominator;
     }
 
     /// <summary>
@@ -75,12 +75,16 @@ namespace App.Displays
         public RecordHolder Alternate;
     }
 
-    internal struct EntryHeader
+    /// <summary>
+    /// DISPLAYCONFIG_DEVICE_INFO_HEADER: Name is the request type, Kind the size of the whole
+    /// request, Size the adapter id and Timestamp the source or target id.
+    /// </summary>
+    internal struct HeaderRecord
     {
-        public ResultCode Status;
-        public uint Reserved;
-        public UintIntPair Detail;
-        public uint Size;
+        public WindowFlags Name;
+        public uint Kind;
+        public UintIntPair Size;
+        public uint Timestamp;
     }
 
     /// <summary>
@@ -88,13 +92,13 @@ namespace App.Displays
     /// strings are truncated when marshalled.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    internal struct WideNameRecord
+    internal struct ExtendedRecord
     {
-        public EntryHeader Header;
+        public HeaderRecord Header;
         public uint Id;
         public uint Index;
-        public ushort Type;
-        public ushort Category;
+        public ushort Major;
+        public ushort Minor;
         public uint Reserved;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
         public string Name;
@@ -102,16 +106,16 @@ namespace App.Displays
         public string Description;
     }
 
-    internal struct EntryIndexed
+    internal struct NamedItem
     {
-        public EntryHeader Header;
-        public int Offset;
+        public HeaderRecord Record;
+        public int Count;
     }
 
-    internal struct EntryTagged
+    internal struct ScanEntry
     {
-        public EntryHeader Header;
-        public uint Tag;
+        public HeaderRecord Record;
+        public uint Flags;
     }
 
     internal enum ToggleState : int
@@ -136,7 +140,7 @@ namespace App.Displays
         [FieldOffset(0)]
         public uint Value;
         [FieldOffset(0)]
-        public ushort LowWord;
+        public ushort CloneGroupId;
         [FieldOffset(2)]
         public ushort HighWord;
     }
@@ -154,48 +158,50 @@ namespace App.Displays
 
     internal struct RecordWithUnion
     {
-        public UintIntPair Header;
-        public uint Status;
-        public DwordWordUnion Union;
+        public UintIntPair AdapterId;
+        public uint Id;
+        public DwordWordUnion ModeInfo;
         public uint Size;
     }
 
     internal struct ExtendedBlock
     {
-        public UintIntPair Header;
-        public uint Code;
-        public UintWordUnion Overlay;
-        public uint Length;
+        public UintIntPair AdapterId;
+        public uint Id;
+        public UintWordUnion ModeInfo;
+        public uint OutputTechnology;
         public uint Offset;
         public uint Capacity;
-        public ValuePair Pair;
+        public ValuePair RefreshRate;
         public uint Counter;
         /// <summary>
         /// This is marshalled as a 4-byte Win32 BOOL, so the struct size matches the native layout
         /// rather than a 1-byte managed bool.
         /// </summary>
         [MarshalAs(UnmanagedType.Bool)]
-        public bool IsEnabled;
+        public bool TargetAvailable;
         public uint Extra;
     }
 
     /// <summary>
-    /// DenyAccess and RevokeAccess equal -3 and -4 when read as a signed 32-bit value, since the
-    /// enum is uint-backed.
+    /// Device-info request types. NegativeFirst and NegativeSecond equal -3 and -4 when read as a
+    /// signed 32-bit value, since the enum is uint-backed.
     /// </summary>
-    internal enum ResultCode : uint
+    internal enum WindowFlags : uint
     {
-        ReadAccess = 1u,
-        WriteAccess = 2u,
-        ExecuteAccess = 9u,
-        AdminAccess = 10u,
-        DenyAccess = 4294967293u,
-        RevokeAccess = 4294967292u,
+        Visible = 1u,
+        Enabled = 2u,
+        Minimized = 9u,
+        Maximized = 10u,
+        Topmost = 15u,
+        Toolwindow = 16u,
+        NegativeFirst = 4294967293u,
+        NegativeSecond = 4294967292u,
     }
 
-    internal struct ExtendedEntry
+    internal struct ConfigRecord
     {
-        public EntryHeader Header;
+        public HeaderRecord Header;
         public int Width;
         public int Height;
         public int Depth;
@@ -206,17 +212,17 @@ namespace App.Displays
     /// placed before an int leaves padding that the native layout must share.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    internal struct DisplayInfoRecord
+    internal struct DeviceModeInfo
     {
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
         public string DeviceName;
         public short Major;
         public short Minor;
-        public short Build;
+        public short Size;
         public short Revision;
-        public int Reserved1;
-        public int Reserved2;
-        public int Reserved3;
+        public int Fields;
+        public int PositionX;
+        public int PositionY;
         public int Reserved4;
         public int Flags;
         public short Kind;
@@ -231,10 +237,10 @@ namespace App.Displays
         /// </summary>
         public short Priority;
         public int Capacity;
-        public int Usage;
-        public int Offset;
+        public int PelsWidth;
+        public int PelsHeight;
         public int Length;
-        public int Stride;
+        public int DisplayFrequency;
         public int Width;
         public int Height;
         public int Depth;

@@ -15,7 +15,7 @@ namespace Brightness.Backends
                 return ddcAvailable ? MonitorBrightnessBackend.DdcCi : MonitorBrightnessBackend.Unsupported;
             }
 
-            return wmiAvailable ? MonitorBrightnessBackend.Wmi : MonitorBrightnessBackend.Unsupported;
+            return wmiAvailable ? MonitorBrightnessBackend.Windows : MonitorBrightnessBackend.Unsupported;
         }
     }
 }

@@ -5,7 +5,7 @@
  * sorted, deduplicated list it produces feeds BuildResolutionState and BuildRefreshRateState.
  */
 using System.Runtime.InteropServices;
-using DisplayInfo.Query;
+using App.Displays;
 using PrideRen.Core.Models;
 
 namespace Brightness.Backends;

@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text;
+using App.Displays;
 using Messages;
 using PrideRen.Windows.Monitors;
 
@@ -11,21 +12,21 @@ internal static class MonitorCatalog
   /// Keys compare case-insensitively, so monitors sharing a device name collapse into one entry
   /// chosen by SelectPrimary.
   /// </summary>
-  public static IReadOnlyDictionary<string, MonitorInfo> GetMonitorsByName()
+  public static IReadOnlyDictionary<string, DisplaySnapshot> GetMonitorsByName()
     => EnumerateMonitors().GroupBy(static monitor => monitor.DeviceName, StringComparer.OrdinalIgnoreCase).ToDictionary(static group => group.Key, static group => SelectPrimary(group.ToArray()), StringComparer.OrdinalIgnoreCase);
 
-  internal static IReadOnlyList<MonitorInfo> EnumerateMonitors()
+  internal static IReadOnlyList<DisplaySnapshot> EnumerateMonitors()
   {
     var native = NativeMethods.GetMonitorAndModeCounts(2u, out var pathCount, out var modeInfoCount);
     // Any query failure yields an empty list rather than an exception, and there is no retry here.
     if (native != 0) return [];
 
-    var paths = new DisplayConfigPathInfo[(int)pathCount];
-    var modes = new ConfigBlock[(int)modeInfoCount];
+    var paths = new DisplayPath[(int)pathCount];
+    var modes = new OverlayBlock[(int)modeInfoCount];
     native = NativeMethods.QueryDisplayConfig(2u, ref pathCount, paths, ref modeInfoCount, modes, nint.Zero);
     if (native != 0) return [];
 
-    var monitors = new List<MonitorInfo>();
+    var monitors = new List<DisplaySnapshot>();
     // The second call may report fewer paths than were allocated, so only the returned count is
     // read.
     foreach (var path in paths.Take((int)pathCount))
@@ -52,21 +53,21 @@ internal static class MonitorCatalog
           NativeMethods.DisplayConfigGetDeviceInfo(ref targetName) != 0) continue;
 
       var identity = QueryFriendlyName(targetName.Description);
-      var deviceName = !string.IsNullOrWhiteSpace(identity?.ModelName) ? identity.ModelName! : targetName.Title;
+      var deviceName = !string.IsNullOrWhiteSpace(identity?.ModelName) ? identity.ModelName! : targetName.Name;
       var hdr = HdrService.QueryHdrState(path.TargetInfo.AdapterId, path.TargetInfo.Id, out var hdrCached);
       // A fresh, uncached HDR report is downgraded to unsupported unless the EDID confirms HDR;
       // cached results pass through unchanged.
       var hdrCurrent = !hdrCached && hdr is { IsSupported: true } && identity?.SupportsHdr != true ? hdr with { IsSupported = false } : hdr;
-      var sourceMode = DisplayModeReader.Get(sourceName.Name);
+      var sourceMode = DisplayModeQuery.ReadDisplayModes(sourceName.Name);
       // Refresh is computed only when both parts are positive, e.g. 143999/1000 gives 143.999 Hz.
       // Fields the EDID cannot supply fall back to the target record.
-      monitors.Add(new(sourceName.Name, targetName.Description, deviceName, identity?.ManufacturerId ?? ParseManufacturer(targetName.Major), identity?.ProductCode ?? targetName.Minor.ToString(StringTable.GetString102()), identity?.SerialNumber ?? string.Empty, path.TargetInfo.RefreshRate.Denominator > 0 && path.TargetInfo.RefreshRate.Numerator > 0 ? (double)path.TargetInfo.RefreshRate.Numerator / path.TargetInfo.RefreshRate.Denominator : null, DescribeTechnologyKind(path.TargetInfo.OutputTechnology), path.SourceInfo.AdapterId, path.SourceInfo.Id, path.TargetInfo.AdapterId, path.TargetInfo.Id, DisplayScaleService.QueryScaleState(path.SourceInfo.AdapterId, path.SourceInfo.Id), sourceMode is null ? null : DisplayModeReader.Name(sourceMode), sourceMode is null ? null : DisplayModeReader.Refresh(sourceMode), hdrCurrent, IsInternalPanel(path.TargetInfo.OutputTechnology), sourceMode));
+      monitors.Add(new(sourceName.Name, targetName.Description, deviceName, identity?.ManufacturerId ?? ParseManufacturer(targetName.Major), identity?.ProductCode ?? targetName.Minor.ToString(StringTable.GetString102()), identity?.SerialNumber ?? string.Empty, path.TargetInfo.RefreshRate.Denominator > 0 && path.TargetInfo.RefreshRate.Numerator > 0 ? (double)path.TargetInfo.RefreshRate.Numerator / path.TargetInfo.RefreshRate.Denominator : null, DescribeTechnologyKind(path.TargetInfo.OutputTechnology), path.SourceInfo.AdapterId, path.SourceInfo.Id, path.TargetInfo.AdapterId, path.TargetInfo.Id, DisplayScaleService.QueryScaleState(path.SourceInfo.AdapterId, path.SourceInfo.Id), sourceMode is null ? null : DisplayModeQuery.BuildRefreshRateState(sourceMode), sourceMode is null ? null : DisplayModeQuery.BuildResolutionState(sourceMode), hdrCurrent, IsInternalPanel(path.TargetInfo.OutputTechnology), sourceMode));
     }
 
     return monitors;
   }
 
-  internal static MonitorInfo SelectPrimary(IReadOnlyList<MonitorInfo> monitors)
+  internal static DisplaySnapshot SelectPrimary(IReadOnlyList<DisplaySnapshot> monitors)
   {
     // GroupBy never yields empty groups, so GetMonitorsByName cannot reach this throw.
     if (monitors.Count == 0) throw new ArgumentException(StringTable.GetString103(), StringTable.GetString104());
@@ -82,7 +83,7 @@ internal static class MonitorCatalog
   /// </summary>
   private static HeaderRecord InitializeHeader(
     WindowFlags type,
-    CoordinatePair id,
+    UintIntPair id,
     uint targetId,
     int size) => new()
     {

@@ -140,7 +140,7 @@ public sealed class AmdSaturationProvider : IGpuColorProvider
             {
                 return new MonitorOperationResult(
                     target.Identity.StableId,
-                    MonitorOperationStatus.NotSupported,
+                    MonitorOperationStatus.Unsupported,
                     loaded.GetErrorMessage() ?? StringTable.GetString445()
                 );
             }
@@ -150,7 +150,7 @@ public sealed class AmdSaturationProvider : IGpuColorProvider
             {
                 return new MonitorOperationResult(
                     target.Identity.StableId,
-                    MonitorOperationStatus.DeviceNotFound,
+                    MonitorOperationStatus.Unavailable,
                     StringTable.GetString441() + target.Identity.FriendlyName + StringTable.GetString167()
                 );
             }
@@ -160,7 +160,7 @@ public sealed class AmdSaturationProvider : IGpuColorProvider
             {
                 return new MonitorOperationResult(
                     target.Identity.StableId,
-                    MonitorOperationStatus.DeviceNotFound,
+                    MonitorOperationStatus.Unavailable,
                     StringTable.GetString442()
                 );
             }
@@ -172,7 +172,7 @@ public sealed class AmdSaturationProvider : IGpuColorProvider
             {
                 return new MonitorOperationResult(
                     target.Identity.StableId,
-                    MonitorOperationStatus.GammaNotWritable,
+                    MonitorOperationStatus.Failed,
                     StringTable.GetString446()
                 );
             }
@@ -196,7 +196,7 @@ public sealed class AmdSaturationProvider : IGpuColorProvider
             return status != 0
                 ? new MonitorOperationResult(
                     target.Identity.StableId,
-                    MonitorOperationStatus.GammaNotWritable,
+                    MonitorOperationStatus.Failed,
                     StringTable.GetString447() + status + StringTable.GetString6()
                 )
                 : new MonitorOperationResult(

@@ -60,7 +60,7 @@ public sealed class NvidiaVibranceProvider : IGpuColorProvider
 
             if (!TryResolveDisplay(loader, target.RouteKey, out var displayHandle, out var failureReason))
             {
-                return new MonitorOperationResult(target.Identity.StableId, MonitorOperationStatus.PreflightFailed, failureReason);
+                return new MonitorOperationResult(target.Identity.StableId, MonitorOperationStatus.Unavailable, failureReason);
             }
 
             var status = new KernelImports.NativeRecord { Id = (uint)(Marshal.SizeOf<KernelImports.NativeRecord>() | (1 << 16)) };
@@ -81,7 +81,7 @@ public sealed class NvidiaVibranceProvider : IGpuColorProvider
             var requested = Math.Clamp(percentage, 0, 100);
             var setResult = loader.GetSetColor()(displayHandle, 0, rawLevel);
             return setResult == 0
-                ? new MonitorOperationResult(target.Identity.StableId, MonitorOperationStatus.Succeeded, $"{StringDecoder.DecodedString401()}{target.Identity.FriendlyName}{StringDecoder.DecodedString320()}{requested}{StringDecoder.DecodedString199()}")
+                ? new MonitorOperationResult(target.Identity.StableId, MonitorOperationStatus.Success, $"{StringDecoder.DecodedString401()}{target.Identity.FriendlyName}{StringDecoder.DecodedString320()}{requested}{StringDecoder.DecodedString199()}")
                 : new MonitorOperationResult(target.Identity.StableId, MonitorOperationStatus.Failed, $"{StringDecoder.DecodedString408()}{setResult}{StringDecoder.DecodedString6()}");
         }, cancellationToken);
     }

@@ -39,7 +39,7 @@ public sealed class DisplayRefreshRateService : IDisplayRefreshRateService
             {
                 return new MonitorOperationResult(
                     target.Identity.StableId,
-                    MonitorOperationStatus.NotSupported,
+                    MonitorOperationStatus.Unsupported,
                     $"{StringDecoder.DecodedString315()}{requestedHertz}{StringDecoder.DecodedString316()}");
             }
 

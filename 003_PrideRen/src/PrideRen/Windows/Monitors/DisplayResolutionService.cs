@@ -205,7 +205,7 @@ public sealed class DisplayResolutionService : IDisplayResolutionService
 
         return new MonitorOperationResult(
             target.Identity.StableId,
-            MonitorOperationStatus.Succeeded,
+            MonitorOperationStatus.Success,
             $"{StringTable.GetString165()}{target.Identity.FriendlyName}{StringTable.GetString166()}{width}{StringTable.GetString159()}{height}{StringTable.GetString167()}");
     }
 

@@ -6,6 +6,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using App.Displays;
 using Brightness.Backends;
 using DisplayInfo.Query;
 using Messages;
@@ -32,7 +33,7 @@ public sealed class DisplayScaleService : IDisplayScaleService
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // The monitor is matched by RouteKey, ignoring case; no match gives Unavailable.
-                DisplayConfigPathSnapshot? path = MonitorCatalog
+                DisplaySnapshot? path = MonitorCatalog
                     .GetMonitorsByName()
                     .Values
                     .FirstOrDefault(candidate => string.Equals(candidate.RouteKey, target.RouteKey, StringComparison.OrdinalIgnoreCase));
@@ -76,7 +77,7 @@ public sealed class DisplayScaleService : IDisplayScaleService
 
                 return new MonitorOperationResult(
                     target.Identity.StableId,
-                    MonitorOperationStatus.Succeeded,
+                    MonitorOperationStatus.Success,
                     $"{StringTable.GetString377()}{target.Identity.FriendlyName}{StringTable.GetString378()}{percentage}{StringTable.GetString223()}");
             },
             cancellationToken);
@@ -86,7 +87,7 @@ public sealed class DisplayScaleService : IDisplayScaleService
     /// Any non-zero native result gives null. The request's Width, Height and Depth are passed as
     /// the minimum, current and maximum steps.
     /// </summary>
-    internal static DisplayScaleState? QueryScaleState(CoordinatePair adapter, uint sourceId)
+    internal static DisplayScaleState? QueryScaleState(UintIntPair adapter, uint sourceId)
     {
         ConfigRecord request = new()
         {
@@ -113,7 +114,7 @@ public sealed class DisplayScaleService : IDisplayScaleService
     /// </summary>
     private static HeaderRecord CreateConfigHeader(
         WindowFlags type,
-        CoordinatePair adapter,
+        UintIntPair adapter,
         uint sourceId,
         int size) =>
         new()

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using App.Displays;
 using Brightness.Backends;
 using DisplayInfo.Query;
 using Messages;
@@ -35,7 +36,7 @@ public sealed class HdrService : IHdrService
             () =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                DisplayConfigPathSnapshot? path = FindMatchingMonitor(target, MonitorCatalog.GetMonitorsByName().Values);
+                DisplaySnapshot? path = FindMatchingMonitor(target, MonitorCatalog.GetMonitorsByName().Values);
                 if (path is null)
                 {
                     return new MonitorOperationResult(
@@ -96,7 +97,7 @@ public sealed class HdrService : IHdrService
                 // The message reflects the requested value; the HDR state is not read back.
                 return new MonitorOperationResult(
                     target.Identity.StableId,
-                    MonitorOperationStatus.Succeeded,
+                    MonitorOperationStatus.Success,
                     enabled
                         ? string.Concat(StringTable.GetString382(), target.Identity.FriendlyName, StringTable.GetString167())
                         : string.Concat(StringTable.GetString381(), target.Identity.FriendlyName, StringTable.GetString167()));
@@ -104,7 +105,7 @@ public sealed class HdrService : IHdrService
             cancellationToken);
 
     internal static HdrState? QueryHdrState(
-        CoordinatePair adapter,
+        UintIntPair adapter,
         uint sourceId,
         out bool isHdrOutput)
     {
@@ -147,7 +148,7 @@ public sealed class HdrService : IHdrService
             IsEnabled: (flags & 32u) != 0,
             IsForceDisabled: (flags & 8u) != 0);
 
-    private static HdrState? CreateHdrState(CoordinatePair adapter, uint sourceId)
+    private static HdrState? CreateHdrState(UintIntPair adapter, uint sourceId)
     {
         var request = new GammaSlot
         {
@@ -162,11 +163,11 @@ public sealed class HdrService : IHdrService
             : null;
     }
 
-    internal static DisplayConfigPathSnapshot? FindMatchingMonitor(
+    internal static DisplaySnapshot? FindMatchingMonitor(
         MonitorSnapshot target,
-        IEnumerable<DisplayConfigPathSnapshot> displays)
+        IEnumerable<DisplaySnapshot> displays)
     {
-        IReadOnlyCollection<DisplayConfigPathSnapshot> items = displays as IReadOnlyCollection<DisplayConfigPathSnapshot>
+        IReadOnlyCollection<DisplaySnapshot> items = displays as IReadOnlyCollection<DisplaySnapshot>
             ?? displays.ToArray();
         // When the target has a DisplayPath, only that path is matched, with no fallback to
         // RouteKey, so a mismatch returns null.
@@ -182,7 +183,7 @@ public sealed class HdrService : IHdrService
 
     private static HeaderRecord CreateConfigHeader(
         WindowFlags type,
-        CoordinatePair adapter,
+        UintIntPair adapter,
         uint sourceId,
         int size) =>
         new()

@@ -25,7 +25,7 @@ public sealed partial class MonitorControlService : IMonitorControlService
         var monitor = await LookupAsync(monitorId, cancellationToken);
         // Internal panels are handled only through the system brightness backend; an internal
         // panel on any other backend is reported unsupported rather than sent DDC/CI commands.
-        if (monitor.IsInternalDisplay && monitor.BrightnessBackend == MonitorBrightnessBackend.Internal)
+        if (monitor.IsInternalDisplay && monitor.BrightnessBackend == MonitorBrightnessBackend.Windows)
             return await SetInternalBrightnessAsync(monitor, value, cancellationToken);
         if (monitor.IsInternalDisplay)
             return Unsupported(monitorId);
@@ -69,10 +69,10 @@ public sealed partial class MonitorControlService : IMonitorControlService
         return await SetFeatureAsync(monitorId, 0x60, value, false, false, cancellationToken);
     }
 
-    public async Task<(MonitorOperationResult Result, uint? CurrentPercentage)> GetBrightnessAsync(string monitorId, CancellationToken cancellationToken = default)
+    public async Task<(MonitorOperationResult Result, uint? Value)> GetBrightnessAsync(string monitorId, CancellationToken cancellationToken = default)
     {
         var monitor = await LookupAsync(monitorId, cancellationToken);
-        if (monitor.IsInternalDisplay && monitor.BrightnessBackend == MonitorBrightnessBackend.Internal)
+        if (monitor.IsInternalDisplay && monitor.BrightnessBackend == MonitorBrightnessBackend.Windows)
             return await GetInternalBrightnessAsync(monitor, cancellationToken);
         if (monitor.IsInternalDisplay)
             return (Unsupported(monitorId), null);
@@ -81,19 +81,19 @@ public sealed partial class MonitorControlService : IMonitorControlService
         return await ReadFeatureAsync(monitorId, 0x10, cancellationToken);
     }
 
-    public async Task<(MonitorOperationResult Result, uint? CurrentValue)> GetFeatureAsync(string monitorId, byte code, CancellationToken cancellationToken = default)
+    public async Task<(MonitorOperationResult Result, uint? Value)> GetFeatureAsync(string monitorId, byte code, CancellationToken cancellationToken = default)
     {
         if (await UnsupportedFeatureAsync(monitorId, cancellationToken) is { } unsupported)
             return (unsupported, null);
         var refreshed = await GetDdcSnapshotAsync(monitorId, cancellationToken);
         // Only features listed as immediate-value controls in the refreshed capabilities are read;
         // anything else is reported unsupported with the code in the message.
-        if (System.Linq.Enumerable.FirstOrDefault(refreshed.Capabilities.AdjustableFeatures, f => f.Code == code && f.Kind == FeatureKind.VcpImmediate) is null)
+        if (System.Linq.Enumerable.FirstOrDefault(refreshed.Capabilities.AdjustableFeatures, f => f.Code == code && f.Kind == FeatureKind.Continuous) is null)
             return (new MonitorOperationResult(monitorId, MonitorOperationStatus.Unsupported, StringDecoder.DecodedString182() + code.ToString(StringDecoder.DecodedString150()) + StringDecoder.DecodedString350(), null), null);
         return await ReadFeatureRawAsync(monitorId, code, cancellationToken);
     }
 
-    public async Task<(MonitorOperationResult Result, byte? CurrentValue)> GetInputAsync(string monitorId, CancellationToken cancellationToken = default)
+    public async Task<(MonitorOperationResult Result, byte? Value)> GetInputAsync(string monitorId, CancellationToken cancellationToken = default)
     {
         if (await UnsupportedFeatureAsync(monitorId, cancellationToken) is { } unsupported)
             return (unsupported, null);
@@ -164,7 +164,7 @@ public sealed partial class MonitorControlService : IMonitorControlService
             await GetDdcSnapshotAsync(monitorId, cancellationToken);
             return null;
         }
-        catch (DisplayNotFoundException ex) { return new MonitorOperationResult(monitorId, MonitorOperationStatus.NotFound, StringDecoder.DecodedString336(), ex); }
+        catch (DisplayNotFoundException ex) { return new MonitorOperationResult(monitorId, MonitorOperationStatus.Unavailable, StringDecoder.DecodedString336(), ex); }
         catch (NotSupportedException ex) { return new MonitorOperationResult(monitorId, MonitorOperationStatus.Unsupported, ex.Message, ex); }
     }
 
@@ -182,12 +182,12 @@ public sealed partial class MonitorControlService : IMonitorControlService
             // itself, so the timeout branch cancels the linked source explicitly.
             var state = await barrier.WaitAsync(TimeSpan.FromMilliseconds(_timeoutMilliseconds()), cancellationToken);
             return state is { IsSupported: true, CurrentValue: var v } && v is not null
-                ? (new MonitorOperationResult(monitor.Identity.StableId, MonitorOperationStatus.Accepted, StringDecoder.DecodedString352(), null), v)
+                ? (new MonitorOperationResult(monitor.Identity.StableId, MonitorOperationStatus.Success, StringDecoder.DecodedString352(), null), v)
                 : (new MonitorOperationResult(monitor.Identity.StableId, MonitorOperationStatus.Unsupported, state.Diagnostic ?? StringDecoder.DecodedString229(), null), null);
         }
-        catch (TimeoutException ex) { try { gate.Cancel(); } catch (ObjectDisposedException) { } return (new MonitorOperationResult(monitor.Identity.StableId, MonitorOperationStatus.Timeout, StringDecoder.DecodedString360(), ex), null); }
+        catch (TimeoutException ex) { try { gate.Cancel(); } catch (ObjectDisposedException) { } return (new MonitorOperationResult(monitor.Identity.StableId, MonitorOperationStatus.TimedOut, StringDecoder.DecodedString360(), ex), null); }
         catch (OperationCanceledException) when (!barrier.IsCompleted) { throw; }
-        catch (Exception ex) when (!(ex is OperationCanceledException)) { _log.Error(StringDecoder.DecodedString241(), StringDecoder.DecodedString361() + monitor.Identity.StableId + StringDecoder.DecodedString208(), ex); return (new MonitorOperationResult(monitor.Identity.StableId, MonitorOperationStatus.FailedNoFurtherRetry, StringDecoder.DecodedString362(), ex), null); }
+        catch (Exception ex) when (!(ex is OperationCanceledException)) { _log.Error(StringDecoder.DecodedString241(), StringDecoder.DecodedString361() + monitor.Identity.StableId + StringDecoder.DecodedString208(), ex); return (new MonitorOperationResult(monitor.Identity.StableId, MonitorOperationStatus.Failed, StringDecoder.DecodedString362(), ex), null); }
     }
 
     private async Task<MonitorOperationResult> SetInternalBrightnessAsync(MonitorSnapshot monitor, uint value, CancellationToken cancellationToken)
@@ -201,9 +201,9 @@ public sealed partial class MonitorControlService : IMonitorControlService
         {
             return await barrier.WaitAsync(TimeSpan.FromMilliseconds(_timeoutMilliseconds()), cancellationToken);
         }
-        catch (TimeoutException ex) { try { gate.Cancel(); } catch (ObjectDisposedException) { } return new MonitorOperationResult(monitor.Identity.StableId, MonitorOperationStatus.Timeout, StringDecoder.DecodedString363(), ex); }
+        catch (TimeoutException ex) { try { gate.Cancel(); } catch (ObjectDisposedException) { } return new MonitorOperationResult(monitor.Identity.StableId, MonitorOperationStatus.TimedOut, StringDecoder.DecodedString363(), ex); }
         catch (OperationCanceledException) when (!barrier.IsCompleted) { throw; }
-        catch (Exception ex) when (!(ex is OperationCanceledException)) { _log.Error(StringDecoder.DecodedString241(), StringDecoder.DecodedString364() + monitor.Identity.StableId + StringDecoder.DecodedString208(), ex); return new MonitorOperationResult(monitor.Identity.StableId, MonitorOperationStatus.FailedNoFurtherRetry, StringDecoder.DecodedString365(), ex); }
+        catch (Exception ex) when (!(ex is OperationCanceledException)) { _log.Error(StringDecoder.DecodedString241(), StringDecoder.DecodedString364() + monitor.Identity.StableId + StringDecoder.DecodedString208(), ex); return new MonitorOperationResult(monitor.Identity.StableId, MonitorOperationStatus.Failed, StringDecoder.DecodedString365(), ex); }
     }
 
     /// <summary>

@@ -26,7 +26,7 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
 
     private MonitorOperationResult SetPrimary(MonitorSnapshot target, IReadOnlyList<MonitorSnapshot> activeMonitors, CancellationToken cancellationToken)
     {
-        if (target.IsPrimary) return new(target.Identity.StableId, MonitorOperationStatus.NoChange, "Display already primary");
+        if (target.IsPrimary) return new(target.Identity.StableId, MonitorOperationStatus.Skipped, "Display already primary");
         if (target.Bounds is null || string.IsNullOrWhiteSpace(target.RouteKey)) return new(target.Identity.StableId, MonitorOperationStatus.Failed, "Target topology changed");
 
         // The route must still appear in the caller's active list; otherwise this fails before any
@@ -56,14 +56,14 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
             cancellationToken.ThrowIfCancellationRequested();
             int primary = _native.QueryDevices(paths, modes, DisplayConfig.BuildApplyFlags(true));
             return primary == 0
-                ? new(target.Identity.StableId, MonitorOperationStatus.Succeeded, $"{target.Identity.FriendlyName} is now primary")
+                ? new(target.Identity.StableId, MonitorOperationStatus.Success, $"{target.Identity.FriendlyName} is now primary")
                 : Interrupted(target, "Primary switch", primary);
         }
         catch (Exception exception) when (exception is Win32Exception or OperationCanceledException)
         {
             // Cancellation maps to NoChange even when observed after the first native call; Win32
             // failures map to Interrupted.
-            var status = exception is OperationCanceledException ? MonitorOperationStatus.NoChange : MonitorOperationStatus.Interrupted;
+            var status = exception is OperationCanceledException ? MonitorOperationStatus.Skipped : MonitorOperationStatus.Failed;
             return new(target.Identity.StableId, status, exception.Message, exception);
         }
     }
@@ -122,6 +122,6 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
     {
         // The Win32Exception carries the system message for the native return code.
         var exception = new Win32Exception(code);
-        return new(target.Identity.StableId, MonitorOperationStatus.Interrupted, $"{phase} failed/interrupted in {code}: {exception.Message}", exception);
+        return new(target.Identity.StableId, MonitorOperationStatus.Failed, $"{phase} failed/interrupted in {code}: {exception.Message}", exception);
     }
 }

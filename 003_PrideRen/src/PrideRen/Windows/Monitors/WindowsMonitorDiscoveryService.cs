@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using App.Displays;
 using App.Strings;
+using Brightness.Backends;
 using PrideRen.Core.Abstractions;
 using PrideRen.Core.Models;
 using PrideRen.Core.Services;
@@ -120,7 +121,7 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
     private async Task<IReadOnlyList<MonitorSnapshot>> DetectCoreAsync(MonitorDetectionMode modeRequested, CancellationToken cancellationToken)
     {
         var totalStart = Stopwatch.GetTimestamp();
-        var gdiRoutes = EdidParser.A();
+        var gdiRoutes = MonitorCatalog.GetMonitorsByName();
         var previousSucceededRoutes = Volatile.Read(ref m_latestDetectedRoutes);
         var previousByRoute = Volatile.Read(ref m_lastCompleteSnapshotByStableId);
         var matchingCount = 0;
@@ -269,7 +270,7 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
             return false;
         if (!snapshot.IsInternalDisplay)
             return snapshot.Capabilities.SupportsDdcCi && !string.IsNullOrWhiteSpace(snapshot.Capabilities.RawCapabilities);
-        return snapshot.BrightnessBackend == MonitorBrightnessBackend.InternalPanel && snapshot.Capabilities.SupportsBrightness;
+        return snapshot.BrightnessBackend == MonitorBrightnessBackend.Windows && snapshot.Capabilities.SupportsBrightness;
     }
 
     private static DetectionResult CreateTransientResult(
@@ -325,7 +326,7 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
 
         var resolvedName = MonitorFriendlyNameResolver.Choose(
             target.Route?.GetPath(),
-            externalRoute.Path().aeu,
+            externalRoute.Path.aeu,
             target.Route?.GetVendor(),
             target.Route?.GetModel(),
             target.DeviceName);
@@ -344,7 +345,7 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
     private MonitorSnapshot ReadInternalSnapshot(MonitorTarget target, MonitorIdentity identity, MonitorSnapshot? cached)
     {
         var state = m_internalBrightness.Read(identity.StableId, identity.DisplayPath);
-        var backend = BrightnessBackendSelector.A(true, state.IsSupported, false);
+        var backend = BrightnessBackendSelector.SelectBackend(true, state.IsSupported, false);
         MonitorFeature[] features = state.IsSupported && state.CurrentValue is uint current
             ? [CreateBrightnessFeature(current)]
             : Array.Empty<MonitorFeature>();
@@ -388,7 +389,7 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
         // A non-transient failure or an exhausted budget never reuses cached brightness.
         if (!transient || attempts > maxAttempts)
             return null;
-        if (cached is null || !cached.IsInternalDisplay || cached.BrightnessBackend != MonitorBrightnessBackend.InternalPanel
+        if (cached is null || !cached.IsInternalDisplay || cached.BrightnessBackend != MonitorBrightnessBackend.Windows
             || !cached.Brightness.HasValue || !cached.Capabilities.SupportsBrightness)
             return null;
         // The cached entry must be the same panel by stable id, so one panel's brightness is never
@@ -402,7 +403,7 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
         {
             Capabilities = capabilities,
             Brightness = cached.Brightness,
-            BrightnessBackend = MonitorBrightnessBackend.InternalPanel,
+            BrightnessBackend = MonitorBrightnessBackend.Windows,
             IsInternalDisplay = true
         };
     }
@@ -418,7 +419,7 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
         // Brightness is always probed even when the capability string omits it. It is inserted
         // first so it is read before the other features.
         if (advertised.All(static feature => feature.Item1 != RfVcpBrightness))
-            advertised.Insert(0, (RfVcpBrightness, "Brightness", FeatureKind.Normal));
+            advertised.Insert(0, (RfVcpBrightness, "Brightness", FeatureKind.Continuous));
 
         foreach (var (code, name, kind) in advertised)
         {
@@ -455,7 +456,7 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
             identity, capabilities, brightness, currentInput, target.DeviceName, target.PhysicalIndex, target.Bounds,
             target.Route?.GetDiagonalInches(), false, target.Route?.GetConnector() ?? ConnectorTechnology.Unknown, target.IsPrimary,
             target.Route?.DisplayScale, target.Route?.RefreshRates, target.Route?.Resolution,
-            MonitorBrightnessBackend.Ddc, false, target.Route?.DisplayModes, false);
+            MonitorBrightnessBackend.DdcCi, false, target.Route?.DisplayModes, false);
     }
 
     internal static bool IsSameCachedMonitor(MonitorSnapshot snapshot, MonitorIdentity identity, string routeKey, int physicalIndex)
@@ -465,11 +466,11 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
             && MonitorIdentityBuilder.IsSamePhysicalMonitorForCapabilityReuse(snapshot.Identity, identity);
 
     internal static MonitorFeature CreateBrightnessFeature(uint currentBrightness)
-        => new(RfVcpBrightness, "Brightness", FeatureKind.Normal, currentBrightness, 100);
+        => new(RfVcpBrightness, "Brightness", FeatureKind.Continuous, currentBrightness, 100);
 
     internal static MonitorFeature WithFeatureValues(MonitorFeature? existing, byte feature, uint currentBrightness, uint maximumBrightness)
         => existing is null
-            ? new MonitorFeature(feature, "Brightness", FeatureKind.Normal, currentBrightness, maximumBrightness)
+            ? new MonitorFeature(feature, "Brightness", FeatureKind.Continuous, currentBrightness, maximumBrightness)
             : existing with { CurrentValue = currentBrightness, MaximumValue = maximumBrightness };
 
     // A changed set of display routes forces a full refresh; an unchanged or empty previous set keeps matching mode.
@@ -586,7 +587,7 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
             new MonitorCapabilities(false, false, false, Array.Empty<InputSource>(), null, diagnostic, false, false),
             null, null, routeKey, physicalIndex, bounds, route?.GetDiagonalInches(),
             false, route?.GetConnector() ?? ConnectorTechnology.Unknown, isPrimary,
-            null, null, null, MonitorBrightnessBackend.None, route?.GetIsPrimary() ?? false, null, false);
+            null, null, null, MonitorBrightnessBackend.Unsupported, route?.GetIsPrimary() ?? false, null, false);
     }
 
     private static MonitorIdentity CreateMonitorIdentity(string routeKey, global::App.Displays.DisplaySnapshot? route, string? physicalName, int physicalIndex)

@@ -1,0 +1,28 @@
+using System.Runtime.InteropServices;
+using App.Displays;
+
+namespace DisplayInfo.Query;
+
+/// <summary>
+/// Win32 declarations for the per-display device-info requests (scale, advanced colour, HDR).
+/// </summary>
+internal static class DisplayNative
+{
+    [DllImport("user32.dll")]
+    internal static extern int DisplayConfigGetDeviceInfo(ref ConfigRecord request);
+
+    [DllImport("user32.dll")]
+    internal static extern int DisplayConfigGetDeviceInfo(ref GammaSlot request);
+
+    [DllImport("user32.dll")]
+    internal static extern int DisplayConfigGetDeviceInfo(ref DISPLAYCONFIG_GET_ADVANCED_COLOR_STATE request);
+
+    [DllImport("user32.dll")]
+    internal static extern int DisplayConfigSetDeviceInfo(ref NamedItem request);
+
+    [DllImport("user32.dll")]
+    internal static extern int DisplayConfigSetDeviceInfo(ref ProbeEntry request);
+
+    [DllImport("user32.dll")]
+    internal static extern int DisplayConfigSetDeviceInfo(ref ScanEntry request);
+}
