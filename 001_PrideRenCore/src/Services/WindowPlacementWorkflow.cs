@@ -17,5 +17,6 @@ public enum WindowPlacementNativeStatus
 {
     Success,
     AccessDenied,
-    Failed
+    Failed,
+    Skipped
 }

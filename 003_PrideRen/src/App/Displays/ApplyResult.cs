@@ -6,13 +6,13 @@ namespace App.Displays;
 /// <summary>
 /// Record equality compares these arrays and lists by reference, not contents.
 /// </summary>
-internal sealed record ApplyResult(
-    bool IsEnabled,
-    DisplayPath[] Targets,
-    OverlayBlock[] Adjustments,
-    IReadOnlyList<string> Warnings,
-    IReadOnlyList<MonitorOperationResult> Results,
-    IReadOnlyList<string> Errors,
-    string ExpectedPrimaryMonitorId,
-    bool IsRollbackEnabled,
-    bool IsVerified);
+internal sealed record TopologyOutcome(
+    bool Success,
+    DisplayPath[] Paths,
+    OverlayBlock[] Modes,
+    IReadOnlyList<string> AppliedMonitorIds,
+    IReadOnlyList<MonitorOperationResult> OperationResults,
+    IReadOnlyList<string> ExpectedActiveMonitorIds,
+    string? ExpectedPrimaryMonitorId,
+    bool AllowChanges,
+    bool UsesVirtualTopology);

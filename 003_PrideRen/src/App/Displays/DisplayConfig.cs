@@ -34,14 +34,14 @@ internal static class DisplayConfig
         }
 
         // Offsets are read before the loop, because the loop also zeroes the target's own entry.
-        int offsetX = modes[sourceIndex].Secondary.aew.A;
-        int offsetY = modes[sourceIndex].Secondary.aew.a;
+        int offsetX = modes[sourceIndex].Secondary.Position.X;
+        int offsetY = modes[sourceIndex].Secondary.Position.Y;
         for (int i = 0; i < modes.Length; i++)
         {
             if (modes[i].Tag == 1)
             {
-                modes[i].Secondary.aew.A -= offsetX;
-                modes[i].Secondary.aew.a -= offsetY;
+                modes[i].Secondary.Position.X -= offsetX;
+                modes[i].Secondary.Position.Y -= offsetY;
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Brightness.Backends;
 using Microsoft.Win32.SafeHandles;
 
 namespace App.Displays
@@ -17,6 +18,15 @@ namespace App.Displays
         bool TryGetHandleByName(string name, out NamedHandle handle);
     }
 
+    /// <summary>Handle details; nothing reads their contents yet.</summary>
+    internal readonly struct HandleInfo
+    {
+    }
+
+    internal readonly struct NamedHandle
+    {
+    }
+
     internal interface IFileHandleOpener
     {
         int HandleCount { get; }
@@ -27,9 +37,9 @@ namespace App.Displays
 
     internal interface IDeviceEnumerator
     {
-        global::DisplaySnapshot FindDevice(uint deviceId);
-        DeviceInfo? FindDeviceInfo(DisplayPath path);
-        WideNameRecord? FindDeviceRecord(DisplayPath path);
+        DisplayConfiguration FindDevice(uint deviceId);
+        NamedRecord? FindDeviceInfo(DisplayPath path);
+        ExtendedRecord? FindDeviceRecord(DisplayPath path);
         /// <summary>
         /// The paths and modes arrays are allocated by the caller and filled by the callee, and the
         /// int result is a status code rather than a count.

@@ -1,14 +1,16 @@
 using System.Collections.Generic;
+using Brightness.Backends;
 
 namespace App.Displays;
 
 /// <summary>
-/// Record equality compares Indices by reference, not by its elements.
+/// One connected display (a target) with the indices of every path that reaches it. Record
+/// equality compares PathIndices by reference, not by its elements.
 /// </summary>
-internal sealed record MonitorProfile(
-    DisplayKey Layout,
-    string Name,
-    string Description,
-    IReadOnlyList<int> Indices,
+internal sealed record DisplayGroup(
+    DisplayKey Key,
+    string DeviceInterfacePath,
+    string FriendlyName,
+    IReadOnlyList<int> PathIndices,
     bool IsActive,
-    bool IsHidden);
+    bool IsAvailable);

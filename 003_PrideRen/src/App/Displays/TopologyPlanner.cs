@@ -1,11 +1,12 @@
 using App.Strings;
+using Brightness.Backends;
 using PrideRen.Core.Models;
 
 namespace App.Displays;
 
 internal static class TopologyPlanner
 {
-    internal static IReadOnlyList<DisplayGroup> BuildDisplayGroups(DisplaySnapshot snapshot, IDeviceEnumerator devices)
+    internal static IReadOnlyList<DisplayGroup> BuildDisplayGroups(DisplayConfiguration snapshot, IDeviceEnumerator devices)
     {
         // Paths with no device record or a blank description are dropped before grouping, so such
         // displays never appear as groups.
@@ -31,7 +32,7 @@ internal static class TopologyPlanner
             .ToArray();
     }
 
-    internal static WindowsDisplayTopologyInventory BuildTopologyInventory(DisplaySnapshot snapshot, IDeviceEnumerator devices, IReadOnlyList<MonitorProfile> profiles)
+    internal static WindowsDisplayTopologyInventory BuildTopologyInventory(DisplayConfiguration snapshot, IDeviceEnumerator devices, IReadOnlyList<MonitorProfile> profiles)
     {
         var groups = BuildDisplayGroups(snapshot, devices);
         // A normalized display path claimed by more than one profile makes every one of those
@@ -54,12 +55,12 @@ internal static class TopologyPlanner
             // Duplicate takes precedence over no match. An unavailable display is reported as
             // NoMatch, the same as a missing one.
             var availability = duplicatePath
-                ? WindowsDisplayTopologyAvailability.DuplicateCandidate
+                ? WindowsDisplayTopologyAvailability.Ambiguous
                 : targetState is null || !targetState.IsAvailable
-                    ? WindowsDisplayTopologyAvailability.NoMatch
+                    ? WindowsDisplayTopologyAvailability.Unavailable
                     : targetState.IsActive
                         ? WindowsDisplayTopologyAvailability.Active
-                        : WindowsDisplayTopologyAvailability.Available;
+                        : WindowsDisplayTopologyAvailability.InactiveAvailable;
             var isPrimary = targetState is not null && targetState.PathIndices.Any(index => snapshot.Paths[index].IsActive && IsPrimaryAtOrigin(snapshot.Paths[index], snapshot.Modes));
             targets.Add(new WindowsDisplayTopologyTarget(
                 profile.StableId,
@@ -72,7 +73,7 @@ internal static class TopologyPlanner
         return new WindowsDisplayTopologyInventory(targets);
     }
 
-    internal static TopologyOutcome ApplyMutation(DisplaySnapshot snapshot, IDeviceEnumerator devices, IReadOnlyList<MonitorProfile> profiles, WindowsDisplayTopologyMutation mutation)
+    internal static TopologyOutcome ApplyMutation(DisplayConfiguration snapshot, IDeviceEnumerator devices, IReadOnlyList<MonitorProfile> profiles, WindowsDisplayTopologyMutation mutation)
     {
         // Any non-blank enable ID sends the request to EnableMonitors, which also applies the
         // disable list. Otherwise only the disable path runs.
@@ -81,7 +82,7 @@ internal static class TopologyPlanner
             : EnableMonitors(snapshot, devices, profiles, mutation);
     }
 
-    private static TopologyOutcome DisableMonitors(DisplaySnapshot snapshot, IDeviceEnumerator devices, IReadOnlyList<MonitorProfile> profiles, WindowsDisplayTopologyMutation mutation)
+    private static TopologyOutcome DisableMonitors(DisplayConfiguration snapshot, IDeviceEnumerator devices, IReadOnlyList<MonitorProfile> profiles, WindowsDisplayTopologyMutation mutation)
     {
         var blockers = new List<MonitorOperationResult>();
         var warnings = new List<MonitorOperationResult>();
@@ -203,7 +204,7 @@ internal static class TopologyPlanner
         return new TopologyOutcome(true, retainedPaths, modes, disabledIds, warnings, retainedIds, primaryId, false, false);
     }
 
-    internal static TopologyOutcome EnableMonitors(DisplaySnapshot snapshot, IDeviceEnumerator devices, IReadOnlyList<MonitorProfile> profiles, WindowsDisplayTopologyMutation mutation)
+    internal static TopologyOutcome EnableMonitors(DisplayConfiguration snapshot, IDeviceEnumerator devices, IReadOnlyList<MonitorProfile> profiles, WindowsDisplayTopologyMutation mutation)
     {
         var blockers = new List<MonitorOperationResult>();
         var warnings = new List<MonitorOperationResult>();

@@ -1,6 +1,8 @@
+using App.Displays;
+
 namespace Brightness.Backends;
 
 /// <summary>
 /// Both arrays hold exactly the counts the query returned.
 /// </summary>
-internal sealed record DisplayConfiguration(DisplayConfigPathInfo[] Paths, ConfigBlock[] Modes);
+internal sealed record DisplayConfiguration(DisplayPath[] Paths, OverlayBlock[] Modes);

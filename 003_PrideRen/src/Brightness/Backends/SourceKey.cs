@@ -1,9 +1,12 @@
+using App.Displays;
+
 namespace Brightness.Backends;
 
 /// <summary>
-/// Equal for every path from the same source, so it works as a dictionary key.
+/// The source a path comes from, equal for every path from it (clones share it), so it works as
+/// a dictionary key.
 /// </summary>
-internal readonly record struct SourceKey(uint LowPart, int HighPart, uint SourceId)
+internal readonly record struct DisplayIdentity(uint LowPart, int HighPart, uint SourceId)
 {
-  public static SourceKey FromSource(DisplayConfigPathInfo path) => new(path.SourceInfo.AdapterId.X, path.SourceInfo.AdapterId.Y, path.SourceInfo.Id);
+  public static DisplayIdentity FromPath(DisplayPath path) => new(path.SourceInfo.AdapterId.Flags, path.SourceInfo.AdapterId.Count, path.SourceInfo.Id);
 }

@@ -1,9 +1,12 @@
+using App.Displays;
+
 namespace Brightness.Backends;
 
 /// <summary>
-/// Equal for every path to the same target, so it works as a dictionary key.
+/// The display (target) a path leads to, equal for every path to it, so it works as a dictionary
+/// key.
 /// </summary>
-internal readonly record struct TargetKey(uint LowPart, int HighPart, uint TargetId)
+internal readonly record struct DisplayKey(uint LowPart, int HighPart, uint TargetId)
 {
-  public static TargetKey FromTarget(DisplayConfigPathInfo path) => new(path.TargetInfo.AdapterId.X, path.TargetInfo.AdapterId.Y, path.TargetInfo.Id);
+  public static DisplayKey FromPath(DisplayPath path) => new(path.TargetInfo.AdapterId.Flags, path.TargetInfo.AdapterId.Count, path.TargetInfo.Id);
 }

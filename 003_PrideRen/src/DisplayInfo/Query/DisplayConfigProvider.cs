@@ -1,13 +1,14 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using App.Displays;
 using Brightness.Backends;
 using Messages;
 
 namespace DisplayInfo.Query;
 
-internal sealed class DisplayConfigProvider : IDisplayConfig
+internal sealed class DisplayConfigProvider : IDeviceEnumerator
 {
-  public DisplayConfiguration GetPathInfo(uint flags)
+  public DisplayConfiguration FindDevice(uint flags)
   {
     // Counts can change between the size query and the data query, so a fresh size query runs on
     // each attempt.
@@ -16,8 +17,8 @@ internal sealed class DisplayConfigProvider : IDisplayConfig
       var native = NativeMethods.GetMonitorAndModeCounts(flags, out var pathCount, out var modeCount);
       if (native != 0) throw new Win32Exception(native, StringTable.GetString352());
 
-      var paths = new DisplayConfigPathInfo[(int)pathCount];
-      var modes = new ConfigBlock[(int)modeCount];
+      var paths = new DisplayPath[(int)pathCount];
+      var modes = new OverlayBlock[(int)modeCount];
       var queryNative = NativeMethods.QueryDisplayConfig(flags, ref pathCount, paths, ref modeCount, modes, nint.Zero);
       // 122 is ERROR_INSUFFICIENT_BUFFER, meaning the buffers became too small, so the sizes are
       // queried again.
@@ -29,7 +30,7 @@ internal sealed class DisplayConfigProvider : IDisplayConfig
     throw new Win32Exception(122, StringTable.GetString354());
   }
 
-  public NamedRecord? GetSourceInfo(DisplayConfigPathInfo path)
+  public NamedRecord? FindDeviceInfo(DisplayPath path)
   {
     var info = new NamedRecord
     {
@@ -43,7 +44,7 @@ internal sealed class DisplayConfigProvider : IDisplayConfig
     };
     return NativeMethods.DisplayConfigGetDeviceInfo(ref info) == 0 ? info : null;
   }
-  public ExtendedRecord? GetTargetInfo(DisplayConfigPathInfo path)
+  public ExtendedRecord? FindDeviceRecord(DisplayPath path)
   {
     var info = new ExtendedRecord
     {
@@ -60,8 +61,8 @@ internal sealed class DisplayConfigProvider : IDisplayConfig
   /// <summary>
   /// A null mode array is passed with a count of zero.
   /// </summary>
-  public int QueryDisplayConfig(DisplayConfigPathInfo[] paths, ConfigBlock[]? modes, uint flags) => NativeMethods.SetDisplayConfig((uint)paths.Length, paths, (uint)(modes?.Length ?? 0), modes, flags);
-  public int GetDisplayConfigBufferSizes(DisplayConfigPathInfo[] paths, uint flags)
+  public int QueryDevices(DisplayPath[] paths, OverlayBlock[]? modes, uint flags) => NativeMethods.SetDisplayConfig((uint)paths.Length, paths, (uint)(modes?.Length ?? 0), modes, flags);
+  public int QueryDeviceList(DisplayPath[] paths, uint flags)
   {
     ValidateFlags(flags);
     // This applies the paths without modes, and only after the flag check.

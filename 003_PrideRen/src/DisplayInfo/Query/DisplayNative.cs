@@ -25,4 +25,11 @@ internal static class DisplayNative
 
     [DllImport("user32.dll")]
     internal static extern int DisplayConfigSetDeviceInfo(ref ScanEntry request);
+
+    [DllImport("user32.dll", EntryPoint = "ChangeDisplaySettingsExW", CharSet = CharSet.Unicode)]
+    internal static extern int ChangeDisplaySettingsEx(string? deviceName, ref DeviceModeInfo mode, nint window, uint flags, nint parameter);
+
+    /// <summary>With no mode and no device, applies the changes recorded with CDS_NORESET.</summary>
+    [DllImport("user32.dll", EntryPoint = "ChangeDisplaySettingsExW", CharSet = CharSet.Unicode)]
+    internal static extern int ChangeDisplaySettingsEx(string? deviceName, nint mode, nint window, uint flags, nint parameter);
 }

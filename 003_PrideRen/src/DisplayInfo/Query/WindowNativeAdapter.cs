@@ -1,4 +1,5 @@
 using Brightness.Backends;
+using PrideRen.Core.Models;
 using PrideRen.Core.Services;
 
 namespace DisplayInfo.Query
@@ -8,7 +9,7 @@ namespace DisplayInfo.Query
     {
         public IReadOnlyList<WindowRecord> GetMonitors()
         {
-            return MonitorCatalog.EnumerateMonitors().Select(display => new WindowRecord(display.GetName(), display.GetBounds())).ToArray();
+            return MonitorCatalog.EnumerateMonitors().Select(display => new WindowRecord(display.GetName(), display.GetId())).ToArray();
         }
 
         /// <summary>
@@ -44,11 +45,11 @@ namespace DisplayInfo.Query
             return found;
         }
 
-        public nint GetParent(nint window) => NativeMethods.GetParent(window);
+        public nint GetParent(nint window) => NativeMethods.SetThreadDpiAwarenessContext(window);
 
         public bool IsVisible(nint window) => NativeMethods.IsWindowVisible(window);
 
-        public nint GetWindowLong(nint window, uint command) => NativeMethods.GetWindow(window, command);
+        public nint GetWindowLong(nint window, uint command) => NativeMethods.GetAncestor(window, command);
 
         public nint GetClassName(nint window) => NativeMethods.GetWindow(window, 4);
 
@@ -56,7 +57,7 @@ namespace DisplayInfo.Query
 
         public long GetStyle(nint window) => NativeMethods.GetWindowLongPtr(window, -20).ToInt64();
 
-        public bool IsMinimized(nint window) => NativeMethods.IsIconic(window);
+        public bool IsMinimized(nint window) => NativeMethods.IsHungAppWindow(window);
 
         /// <summary>
         /// value is meaningful only when true is returned; any nonzero result from DWM counts as
@@ -69,9 +70,9 @@ namespace DisplayInfo.Query
             return result == 0;
         }
 
-        public bool IsMaximized(nint window) => NativeMethods.IsZoomed(window);
+        public bool IsMaximized(nint window) => NativeMethods.IsIconic(window);
 
-        public bool IsEnabled(nint window) => NativeMethods.IsWindowEnabled(window);
+        public bool IsEnabled(nint window) => NativeMethods.IsZoomed(window);
 
         public bool TryGetTitle(nint window, out string title)
         {

@@ -18,7 +18,7 @@ public sealed class DisplayRefreshRateService : IDisplayRefreshRateService
         {
             cancellationToken.ThrowIfCancellationRequested();
             // An unreadable current mode is reported as Skipped, not Failed.
-            if (!DisplayModeQueries.TryReadCurrentMode(target.RouteKey, out DisplayInfoRecord mode))
+            if (!DisplayModeQueries.TryReadCurrentMode(target.RouteKey, out DeviceModeInfo mode))
             {
                 return new MonitorOperationResult(
                     target.Identity.StableId,
@@ -31,7 +31,7 @@ public sealed class DisplayRefreshRateService : IDisplayRefreshRateService
             int requestedHertz = (int)Math.Round(hertz);
             // The check uses the current resolution, so only rates offered at that resolution are
             // accepted.
-            ScreenResolution requestedResolution = new(mode.Usage, mode.Offset);
+            ScreenResolution requestedResolution = new(mode.PelsWidth, mode.PelsHeight);
             // Cached modes on the snapshot are preferred; a fresh read happens only when none are
             // cached.
             DisplayModeState? modes = target.DisplayModes ?? DisplayModeQueries.ReadDisplayModeState(target.RouteKey);
@@ -43,10 +43,10 @@ public sealed class DisplayRefreshRateService : IDisplayRefreshRateService
                     $"{StringDecoder.DecodedString315()}{requestedHertz}{StringDecoder.DecodedString316()}");
             }
 
-            mode.Stride = requestedHertz;
+            mode.DisplayFrequency = requestedHertz;
             // Only the frequency field is marked, so the rest of the copied current mode is not
             // reapplied.
-            mode.Reserved1 = NativeDisplayApi.DM_DISPLAYFREQUENCY;
+            mode.Fields = NativeDisplayApi.DM_DISPLAYFREQUENCY;
 
             // CDS_UPDATEREGISTRY also persists the change; any code other than success becomes
             // Failed with the raw code in the message.

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
+using App.Displays;
 using Brightness.Backends;
 using DisplayInfo.Query;
 using Messages;
@@ -215,7 +216,7 @@ public sealed class DisplayResolutionService : IDisplayResolutionService
         // Only device names are used, and bounds are read again through the safety check. One
         // display without readable bounds abandons the whole layout, which sends the caller down
         // the single-display path.
-        foreach ((_, string deviceName, DisplayBounds _, bool _) in WindowsMonitorDiscoveryService.EnumerateActiveDisplayDevices())
+        foreach ((_, string deviceName, DisplayBounds _, bool _) in WindowsMonitorDiscoveryService.EnumerateDisplays())
         {
             DisplayBounds? bounds = DisplaySettingsSafety.TryGetSafeDisplayBounds(deviceName);
             if (bounds is null)

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using App.Displays;
+using DisplayInfo.Query;
 using PrideRen.Core.Abstractions;
 using PrideRen.Core.Models;
 
@@ -15,7 +16,7 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
     /// <summary>
     /// Initializes a new instance of the <see cref="PrimaryDisplayService"/> class.
     /// </summary>
-    public PrimaryDisplayService() : this(new global::Buffers.m()) { }
+    public PrimaryDisplayService() : this(new DisplayConfigProvider()) { }
     internal PrimaryDisplayService(IDeviceEnumerator native) => _native = native;
 
     /// <summary>
@@ -70,7 +71,7 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
 
     internal static int ApplyPrimaryRoute(string routeKey)
     {
-        IDeviceEnumerator native = new global::Buffers.m();
+        IDeviceEnumerator native = new DisplayConfigProvider();
         if (!TryCaptureVerifiedTopology(native, routeKey, out var paths, out var modes, out var reason))
             throw new InvalidOperationException(reason);
         return native.QueryDevices(paths, modes, DisplayConfig.BuildApplyFlags(false));
@@ -81,11 +82,11 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
     /// not applied.
     /// </summary>
     private static bool TryCaptureVerifiedTopology(IDeviceEnumerator native, string routeKey,
-        out u[] paths, out OverlayBlock[] modes, out string failureReason)
+        out DisplayPath[] paths, out OverlayBlock[] modes, out string failureReason)
     {
         var topology = native.FindDevice(18u);
-        paths = topology.a();
-        modes = topology.B();
+        paths = topology.Paths;
+        modes = topology.Modes;
         if (!TryFindRoute(native, paths, routeKey, out var adapterId, out var sourceId))
         {
             failureReason = "Target display route is unavailable or changed";
@@ -98,7 +99,7 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
     /// The first path whose name matches routeKey, ignoring case, wins; with no match the outs are
     /// zero.
     /// </summary>
-    private static bool TryFindRoute(IDeviceEnumerator native, IReadOnlyList<u> paths,
+    private static bool TryFindRoute(IDeviceEnumerator native, IReadOnlyList<DisplayPath> paths,
         string routeKey, out UintIntPair adapterId, out uint sourceId)
     {
         foreach (var candidate in paths)
@@ -106,10 +107,10 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
             var frozen = candidate;
             var targetName = native.FindDeviceInfo(frozen);
             if (targetName.HasValue &&
-                string.Equals(targetName.Value.afs, routeKey, StringComparison.OrdinalIgnoreCase))
+                string.Equals(targetName.Value.Name, routeKey, StringComparison.OrdinalIgnoreCase))
             {
-                adapterId = frozen.afk.A;
-                sourceId = frozen.afk.afd;
+                adapterId = frozen.SourceInfo.AdapterId;
+                sourceId = frozen.SourceInfo.Id;
                 return true;
             }
         }

@@ -1,7 +1,8 @@
 using System.ComponentModel;
 using App.Displays;
 using App.Strings;
-using Buffers;
+using Brightness.Backends;
+using DisplayInfo.Query;
 using PrideRen.Core.Abstractions;
 using PrideRen.Core.Models;
 
@@ -34,7 +35,7 @@ public sealed class WindowsDisplayTopologyService : IWindowsDisplayTopologyServi
     private volatile bool currentTopologyVirtualModeSupported = true;
 
     public WindowsDisplayTopologyService()
-        : this(new WindowsDisplayConfigApi())
+        : this(new DisplayConfigProvider())
     {
     }
 
@@ -48,7 +49,7 @@ public sealed class WindowsDisplayTopologyService : IWindowsDisplayTopologyServi
     /// Tries the refresh-aware query once; an invalid-parameter rejection disables it permanently
     /// and every later call goes straight to the fallback flags.
     /// </summary>
-    private DisplaySnapshot QueryCurrentTopology()
+    private DisplayConfiguration QueryCurrentTopology()
     {
         if (currentTopologyVirtualModeSupported)
         {
@@ -71,7 +72,7 @@ public sealed class WindowsDisplayTopologyService : IWindowsDisplayTopologyServi
         CancellationToken cancellationToken = default) => Task.Run(() =>
     {
         cancellationToken.ThrowIfCancellationRequested();
-        DisplaySnapshot snapshot = QueryCurrentTopology();
+        DisplayConfiguration snapshot = QueryCurrentTopology();
         cancellationToken.ThrowIfCancellationRequested();
         return TopologyPlanner.BuildTopologyInventory(snapshot, api, profiles);
     }, CancellationToken.None);
@@ -120,7 +121,7 @@ public sealed class WindowsDisplayTopologyService : IWindowsDisplayTopologyServi
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        WindowsDisplayTopologyEditResult edit = TopologyPlanner.ApplyMutation(
+        TopologyOutcome edit = TopologyPlanner.ApplyMutation(
             QueryCurrentTopology(),
             api,
             profiles,
@@ -136,8 +137,8 @@ public sealed class WindowsDisplayTopologyService : IWindowsDisplayTopologyServi
             return new WindowsDisplayTopologyMutationResult(
                 false,
                 edit.OperationResults,
-                edit.RebootRequiredMonitorIds,
-                edit.Notice);
+                edit.ExpectedActiveMonitorIds,
+                edit.ExpectedPrimaryMonitorId);
         }
 
         cancellationToken.ThrowIfCancellationRequested();
@@ -165,15 +166,15 @@ public sealed class WindowsDisplayTopologyService : IWindowsDisplayTopologyServi
         return new WindowsDisplayTopologyMutationResult(
             true,
             results,
-            edit.RebootRequiredMonitorIds,
-            edit.Notice);
+            edit.ExpectedActiveMonitorIds,
+            edit.ExpectedPrimaryMonitorId);
     }
 
     /// <summary>
     /// Virtual-topology edits and path/mode edits use different flag builders; both follow the
     /// current virtual-mode capability.
     /// </summary>
-    private uint BuildFlags(WindowsDisplayTopologyEditResult edit, bool apply)
+    private uint BuildFlags(TopologyOutcome edit, bool apply)
     {
         if (edit.UsesVirtualTopology)
             return DisplayConfig.BuildTopologyFlags(apply, currentTopologyVirtualModeSupported);
@@ -181,7 +182,7 @@ public sealed class WindowsDisplayTopologyService : IWindowsDisplayTopologyServi
         return DisplayConfig.BuildApplyFlagsWithOptions(apply, edit.AllowChanges, currentTopologyVirtualModeSupported);
     }
 
-    private int ExecuteMutation(WindowsDisplayTopologyEditResult edit, bool apply)
+    private int ExecuteMutation(TopologyOutcome edit, bool apply)
     {
         uint flags = BuildFlags(edit, apply);
         // Mode array is only sent for non-virtual edits.
@@ -196,7 +197,7 @@ public sealed class WindowsDisplayTopologyService : IWindowsDisplayTopologyServi
     /// results are kept ahead of them.
     /// </summary>
     private static WindowsDisplayTopologyMutationResult StatusResult(
-        WindowsDisplayTopologyEditResult edit,
+        TopologyOutcome edit,
         string reason,
         int nativeStatus)
     {

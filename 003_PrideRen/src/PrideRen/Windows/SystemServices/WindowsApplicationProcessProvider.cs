@@ -56,7 +56,7 @@ public sealed class WindowsApplicationProcessProvider : IApplicationProcessProvi
 
         return TryCreateIdentity(process, out var identity)
             ? new ForegroundApplicationResolution(
-                ForegroundApplicationResolutionKind.Application,
+                ForegroundApplicationResolutionKind.Identified,
                 identity)
             : ExcludedForeground();
     }
@@ -297,10 +297,10 @@ public sealed class WindowsApplicationProcessProvider : IApplicationProcessProvi
     }
 
     private static ForegroundApplicationResolution UnknownForeground() =>
-        new(ForegroundApplicationResolutionKind.Unknown, null);
+        new(ForegroundApplicationResolutionKind.Unresolved, null);
 
     private static ForegroundApplicationResolution ExcludedForeground() =>
-        new(ForegroundApplicationResolutionKind.Excluded, null);
+        new(ForegroundApplicationResolutionKind.ResolvedUnidentified, null);
 
     /// <summary>
     /// Only these exception types are skipped while gathering; any other exception propagates to

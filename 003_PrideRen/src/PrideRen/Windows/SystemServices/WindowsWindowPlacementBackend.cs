@@ -111,7 +111,7 @@ public sealed class WindowsWindowPlacementBackend : IWindowPlacementBackend
         // Wraps the path in a WindowsAssetEquivalence identity with both middle fields empty. The
         // path is normalized again as a full path and as an executable name.
         return FindEligibleWindows(new WindowPlacementApplicationIdentity(
-            WindowPlacementIdentityKind.WindowsAssetEquivalence,
+            WindowPlacementIdentityKind.ExactPath,
             ApplicationAutomationMatcher.NormalizeExecutablePath(normalizedExecutablePath),
             string.Empty,
             string.Empty,
@@ -211,7 +211,7 @@ public sealed class WindowsWindowPlacementBackend : IWindowPlacementBackend
     public WindowPlacementWindow? RevalidateWindow(WindowPlacementWindow window, string normalizedExecutablePath)
     {
         return RevalidateWindow(window, new WindowPlacementApplicationIdentity(
-            WindowPlacementIdentityKind.WindowsAssetEquivalence,
+            WindowPlacementIdentityKind.ExactPath,
             ApplicationAutomationMatcher.NormalizeExecutablePath(normalizedExecutablePath),
             string.Empty,
             string.Empty,
@@ -263,7 +263,7 @@ public sealed class WindowsWindowPlacementBackend : IWindowPlacementBackend
         string normalizedExecutablePath)
     {
         return RestoreToNormal(window, new WindowPlacementApplicationIdentity(
-            WindowPlacementIdentityKind.WindowsAssetEquivalence,
+            WindowPlacementIdentityKind.ExactPath,
             ApplicationAutomationMatcher.NormalizeExecutablePath(normalizedExecutablePath),
             string.Empty,
             string.Empty,
@@ -366,7 +366,7 @@ public sealed class WindowsWindowPlacementBackend : IWindowPlacementBackend
         WindowPlacementRect bounds)
     {
         return Move(window, new WindowPlacementApplicationIdentity(
-            WindowPlacementIdentityKind.WindowsAssetEquivalence,
+            WindowPlacementIdentityKind.ExactPath,
             ApplicationAutomationMatcher.NormalizeExecutablePath(normalizedExecutablePath),
             string.Empty,
             string.Empty,
