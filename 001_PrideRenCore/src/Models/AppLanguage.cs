@@ -10,5 +10,6 @@ public enum AppLanguage
     English,
     German,
     Spanish,
-    Italian
+    Italian,
+    Chinese
 }

@@ -18,6 +18,8 @@ public sealed class HotkeyBinding
 [JsonDerivedType(typeof(BrightnessDownHotkeyAction), "brightnessDown")]
 [JsonDerivedType(typeof(ToggleWindowHotkeyAction), "toggleWindow")]
 [JsonDerivedType(typeof(ApplyPresetHotkeyAction), "applyPreset")]
+[JsonDerivedType(typeof(ToggleFocusHotkeyAction), "toggleFocus")]
+[JsonDerivedType(typeof(ToggleKvmHotkeyAction), "toggleKvm")]
 public abstract class HotkeyAction
 {
 }
@@ -31,6 +33,16 @@ public sealed class BrightnessDownHotkeyAction : HotkeyAction
 }
 
 public sealed class ToggleWindowHotkeyAction : HotkeyAction
+{
+}
+
+/// <summary>Turns focus mode on or off.</summary>
+public sealed class ToggleFocusHotkeyAction : HotkeyAction
+{
+}
+
+/// <summary>Runs the KVM quick action.</summary>
+public sealed class ToggleKvmHotkeyAction : HotkeyAction
 {
 }
 

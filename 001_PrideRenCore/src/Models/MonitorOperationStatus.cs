@@ -10,5 +10,6 @@ public enum MonitorOperationStatus
     Unavailable,
     Unsupported,
     TimedOut,
-    Failed
+    Failed,
+    NotSupported = Unsupported,
 }

@@ -7,11 +7,11 @@ namespace Adapters;
 /// </summary>
 internal interface IDisplayEventSource : IDisposable
 {
-    DisplayEvent Current { get; }
+    PowerState2 Current { get; }
 
-    void AddChangedHandler(Action<DisplayEvent> handler);
+    void AddChangedHandler(Action<PowerState2> handler);
 
-    void RemoveChangedHandler(Action<DisplayEvent> handler);
+    void RemoveChangedHandler(Action<PowerState2> handler);
 
     void Refresh();
 }

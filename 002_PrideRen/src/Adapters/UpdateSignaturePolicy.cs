@@ -19,13 +19,13 @@ namespace Adapters
 		/// </summary>
 		public static SignatureVerifier LoadVerifier()
 		{
-			if (string.IsNullOrWhiteSpace(StringTable.PublicKeyText()))
+			if (string.IsNullOrWhiteSpace(EncodedPublicKey))
 			{
 				return null;
 			}
 			try
 			{
-				return new SignatureVerifier(Convert.FromBase64String(StringTable.PublicKeyText()));
+				return new SignatureVerifier(Convert.FromBase64String(EncodedPublicKey));
 			}
 			catch (Exception ex) when (ex is FormatException or CryptographicException or ArgumentException)
 			{
@@ -53,7 +53,7 @@ namespace Adapters
 			ecDsa.ImportSubjectPublicKeyInfo(subjectPublicKeyInfo, out int bytesRead);
 			// Trailing bytes after the key, a key size other than 256 bits or a different curve
 			// are all rejected, so only an exact P-256 key is kept.
-			if (bytesRead != subjectPublicKeyInfo.Length || ecDsa.KeySize != 256 || !string.Equals(ecDsa.ExportParameters(includePrivateParameters: false).Curve.Oid.Value, StringTable.CurveOidText(), StringComparison.Ordinal))
+			if (bytesRead != subjectPublicKeyInfo.Length || ecDsa.KeySize != 256 || !string.Equals(ecDsa.ExportParameters(includePrivateParameters: false).Curve.Oid.Value, P256CurveOid, StringComparison.Ordinal))
 			{
 				throw new CryptographicException(StringTable.InvalidPublicKeyMessage());
 			}
@@ -75,7 +75,7 @@ namespace Adapters
 				eCDsa.ImportSubjectPublicKeyInfo(publicKeyInfo, out var bytesRead);
 				// Repeats the constructor's checks, so an imported key that does not match never
 				// verifies.
-				if (bytesRead != publicKeyInfo.Length || eCDsa.KeySize != 256 || !string.Equals(eCDsa.ExportParameters(includePrivateParameters: false).Curve.Oid.Value, StringTable.CurveOidText(), StringComparison.Ordinal))
+				if (bytesRead != publicKeyInfo.Length || eCDsa.KeySize != 256 || !string.Equals(eCDsa.ExportParameters(includePrivateParameters: false).Curve.Oid.Value, P256CurveOid, StringComparison.Ordinal))
 				{
 					return false;
 				}

@@ -4,6 +4,12 @@ namespace StringTables;
 
 internal static class StringTable
 {
+    public static string @add() => nameof(@add);
+    public static string @do() => nameof(@do);
+    public static string @if() => nameof(@if);
+    public static string @in() => nameof(@in);
+    public static string @is() => nameof(@is);
+    public static string @or() => nameof(@or);
     public static string aA() => nameof(aA);
     public static string aa() => nameof(aa);
     public static string aAA() => nameof(aAA);
@@ -691,7 +697,6 @@ internal static class StringTable
     public static string Cu() => nameof(Cu);
     public static string cU() => nameof(cU);
     public static string cu() => nameof(cu);
-    public static string CurveOidText() => nameof(CurveOidText);
     public static string CV() => nameof(CV);
     public static string Cv() => nameof(Cv);
     public static string cV() => nameof(cV);
@@ -2220,7 +2225,6 @@ internal static class StringTable
     public static string Pu() => nameof(Pu);
     public static string pU() => nameof(pU);
     public static string pu() => nameof(pu);
-    public static string PublicKeyText() => nameof(PublicKeyText);
     public static string PV() => nameof(PV);
     public static string Pv() => nameof(Pv);
     public static string pV() => nameof(pV);

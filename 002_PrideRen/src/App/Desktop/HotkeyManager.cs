@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
+using Adapters;
 using PrideRen.Core.Models;
 
 namespace App.Desktop;
@@ -130,7 +131,7 @@ internal sealed class HotkeyManager : IDisposable
             // Only gestures that parse but were refused by RegisterHotKey end up here. Blank or
             // unparsable gestures are dropped.
             if (!string.IsNullOrWhiteSpace(binding.Gesture) &&
-                HotkeyGestureParser.TryParse(binding.Gesture, out _, out _))
+                HotkeyText.TryParseGesture(binding.Gesture, out _, out _))
             {
                 _registeredGestures.Add(binding.Gesture);
             }
@@ -229,7 +230,7 @@ internal sealed class HotkeyManager : IDisposable
     private bool TryRegister(int id, string gesture)
     {
         if (_hwndSource is null ||
-            !HotkeyGestureParser.TryParse(gesture, out var modifiers, out var key))
+            !HotkeyText.TryParseGesture(gesture, out var modifiers, out var key))
         {
             return false;
         }

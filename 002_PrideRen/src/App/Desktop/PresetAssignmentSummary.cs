@@ -72,15 +72,15 @@ internal static class PresetAssignmentSummary
         // nameof string that FormatList later passes to Localizer.Text.
         var stayAppliedFamilyKeys = new List<string>();
         if (hasResolution)
-            stayAppliedFamilyKeys.Add(nameof(PrideRen.Core.Models.PresetAssignment.CanResolution));
+            stayAppliedFamilyKeys.Add(nameof(PrideRen.Core.Resources.Strings.CanResolution));
         if (hasRefresh)
-            stayAppliedFamilyKeys.Add(nameof(PrideRen.Core.Models.PresetAssignment.CanRefresh));
+            stayAppliedFamilyKeys.Add(nameof(PrideRen.Core.Resources.Strings.CanRefresh));
         if (hasScale)
-            stayAppliedFamilyKeys.Add(nameof(PrideRen.Core.Models.PresetAssignment.CanScale));
+            stayAppliedFamilyKeys.Add(nameof(PrideRen.Core.Resources.Strings.CanScale));
         if (hasPrimaryDisplay)
-            stayAppliedFamilyKeys.Add(nameof(PrideRen.Core.Models.PresetAssignment.CanMakePrimary));
+            stayAppliedFamilyKeys.Add(nameof(PrideRen.Core.Resources.Strings.CanMakePrimary));
         if (hasMonitorPower)
-            stayAppliedFamilyKeys.Add(nameof(PrideRen.Core.Models.PresetAssignment.IsMonitorPowerAssignment));
+            stayAppliedFamilyKeys.Add(nameof(PrideRen.Core.Resources.Strings.IsMonitorPowerAssignment));
 
         // The local hasStayApplied is passed as HasIgnored. The record's own HasStayApplied is
         // derived from the family key list instead.

@@ -8,6 +8,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Adapters;
 using PrideRen.Core.Abstractions;
 using PrideRen.Core.Models;
 using Microsoft.Win32;
@@ -17,7 +18,7 @@ namespace App.Settings;
 internal sealed class ChillModeScheduler : IDisposable
 {
     private readonly AppSettings _settings;
-    private readonly IPowerMonitor _powerEvents;
+    private readonly IPowerModeNotifier _powerEvents;
     private readonly Func<Task> _refreshMonitors;
     private readonly Func<Preset, Task> _applyPreset;
     private readonly Func<Task>? _beforeResume;
@@ -33,7 +34,7 @@ internal sealed class ChillModeScheduler : IDisposable
 
     public ChillModeScheduler(
         AppSettings settings,
-        IPowerMonitor powerEvents,
+        IPowerModeNotifier powerEvents,
         Func<Task> refreshMonitors,
         Func<Preset, Task> applyPreset,
         ILocalLog log,
@@ -47,7 +48,7 @@ internal sealed class ChillModeScheduler : IDisposable
         _log = log;
         _beforeResume = beforeResume;
         _afterResume = afterResume;
-        _powerEvents.PowerModeChanged += OnPowerModeChanged;
+        _powerEvents.SubscribePowerMode(OnPowerModeChanged);
         _powerEvents.Start();
     }
 
@@ -169,7 +170,7 @@ internal sealed class ChillModeScheduler : IDisposable
         if (_disposed)
             return;
         _disposed = true;
-        _powerEvents.PowerModeChanged -= OnPowerModeChanged;
+        _powerEvents.UnsubscribePowerMode(OnPowerModeChanged);
         _powerEvents.Dispose();
     }
 }

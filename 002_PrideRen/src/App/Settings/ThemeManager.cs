@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using Microsoft.Win32;
+using Adapters;
 using App.Desktop;
 using PrideRen.Core.Models;
 
@@ -47,13 +48,13 @@ internal static class ThemeManager
 			current.Resources["DialInteractionMotionDuration"] = SystemParameters.ClientAreaAnimation ? new Duration(TimeSpan.FromMilliseconds(180.0)) : new Duration(TimeSpan.Zero);
 			foreach (Window window in current.Windows)
 			{
-				WindowFrameHelper.SetImmersiveDarkMode(window, flag);
+				DwmDarkModeHelper.SetDarkMode(window, flag);
 			}
 		}
 	}
 	public static void ApplyWindow(Window window)
 	{
-		WindowFrameHelper.SetImmersiveDarkMode(window, _effectiveDark);
+		DwmDarkModeHelper.SetDarkMode(window, _effectiveDark);
 	}
 	public static void ApplyWhenReady(Window window)
 	{

@@ -51,10 +51,12 @@ internal static class ManifestReader
         }
 
         // The version has already passed the strict x.y.z check, so it is safe to place in a file
-        // name and a URL path, for example "MellaRo-Setup-1.4.2.exe".
-        var expectedInstallerFileName = "MellaRo-Setup-" + version + ".exe";
+        // name and a URL path, for example "PrideRen-v1.4.2-Setup-win-x64.exe". The installer and
+        // checksum names are the ones UpdateInstallService downloads and verifies.
+        var expectedInstallerFileName = "PrideRen-v" + version + "-Setup-win-x64.exe";
         const string expectedPortableFileName = "MellaRo-portable.zip";
-        const string expectedChecksumFileName = "MellaRo-checksums.sha256";
+        const string expectedChecksumFileName = "SHA256SUMS.json";
+        const string expectedSignatureFileName = "SHA256SUMS.sig";
 
         var installer = GetFileInfo(root, "installer");
         var portable = GetFileInfo(root, "portable");
@@ -74,7 +76,7 @@ internal static class ManifestReader
 
         // A missing or invalid signature link does not reject the release; it yields an update
         // that offers only the download page and the portable package.
-        if (!IsValidReleaseUrl(checksumSignatureUrl, version!, expectedChecksumFileName + ".sig"))
+        if (!IsValidReleaseUrl(checksumSignatureUrl, version!, expectedSignatureFileName))
         {
             return new UpdateInfo(version!, pageUrl!, PortableDownloadUrl: portable.Value.Url, PortableFileName: portable.Value.FileName);
         }

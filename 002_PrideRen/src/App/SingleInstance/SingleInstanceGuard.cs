@@ -10,6 +10,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
+using App.Settings;
 
 #pragma warning disable CS0162, CS0649, CS8618, CS8625
 
@@ -110,16 +111,16 @@ namespace App.SingleInstance
                 return SessionState.Locked;
             }
             Stopwatch stopwatch = Stopwatch.StartNew();
-            ProbeResult result = await QueryRunningInstanceAsync(message, timeout, connectTimeoutMs);
+            AssignmentPair result = await QueryRunningInstanceAsync(message, timeout, connectTimeoutMs);
             // Only Unlocked comes with a parsed identity. Any other state is returned as it is.
-            if (result.A() != SessionState.Unlocked)
+            if (result.Primary != SessionState.Unlocked)
             {
-                return result.A();
+                return result.Primary;
             }
-            ProcessIdentity? identity = result.a();
+            ProcessIdentity? identity = result.Secondary;
             if (!identity.HasValue)
             {
-                return result.A();
+                return result.Primary;
             }
             ProcessIdentity value = identity.Value;
             // The probe spends part of the budget. For example, a 5 s timeout with a 1.2 s probe
@@ -133,7 +134,7 @@ namespace App.SingleInstance
             return await (processWaiter ?? WaitForProcessExitAsync)(value, remaining);
         }
 
-        private async Task<ProbeResult> QueryRunningInstanceAsync(string message, TimeSpan timeout, int connectTimeoutMs)
+        private async Task<AssignmentPair> QueryRunningInstanceAsync(string message, TimeSpan timeout, int connectTimeoutMs)
         {
             using CancellationTokenSource timeoutSource = new CancellationTokenSource(timeout);
             try
@@ -174,20 +175,20 @@ namespace App.SingleInstance
 
                 string text = await reader.ReadLineAsync(timeoutSource.Token);
                 // A reply that does not parse means something answered but gave no identity.
-                if (!Timeouts.A(text, out var result))
+                if (!Timeouts.TryParseIdentity(text, out var result))
                 {
-                    return new ProbeResult(SessionState.Connected, null);
+                    return new AssignmentPair(SessionState.Connected, null);
                 }
-                return new ProbeResult(SessionState.Unlocked, result);
+                return new AssignmentPair(SessionState.Unlocked, result);
             }
             catch (OperationCanceledException)
             {
                 // The overall timeout fired during connect, write or read.
-                return new ProbeResult(SessionState.Disconnected, null);
+                return new AssignmentPair(SessionState.Disconnected, null);
             }
             catch (Exception ex) when (ex is IOException || ex is TimeoutException || ex is UnauthorizedAccessException)
             {
-                return new ProbeResult(SessionState.Connected, null);
+                return new AssignmentPair(SessionState.Connected, null);
             }
         }
 
@@ -198,11 +199,11 @@ namespace App.SingleInstance
             {
                 // Waiting on itself would only ever time out, so its own PID is reported without
                 // waiting.
-                if (identity.A() == Environment.ProcessId)
+                if (identity.ProcessId == Environment.ProcessId)
                 {
                     return SessionState.Connected;
                 }
-                process = Process.GetProcessById(identity.A());
+                process = Process.GetProcessById(identity.ProcessId);
             }
             catch (ArgumentException)
             {
@@ -216,7 +217,7 @@ namespace App.SingleInstance
                     // PIDs can be reused. A start time that differs from the reported one means
                     // the original process is gone and this is another process.
                     if (new DateTime(process.StartTime.ToUniversalTime().Ticks,
-                            DateTimeKind.Utc).Ticks != identity.a())
+                            DateTimeKind.Utc).Ticks != identity.StartTimeUtcTicks)
                     {
                         return SessionState.Unlocked;
                     }
@@ -281,7 +282,7 @@ namespace App.SingleInstance
                         line = await reader.ReadLineAsync(cancellationToken);
                         // Identity queries get a one-line reply. The line is then replaced so
                         // subscribers never see the raw query.
-                        if (line != null && Timeouts.A(line))
+                        if (line != null && Timeouts.IsIdentityQuery(line))
                         {
                             using (Process currentProcess =
                                 Process.GetCurrentProcess())
@@ -301,7 +302,7 @@ namespace App.SingleInstance
                                     AutoFlush = true
                                 };
 
-                                await writer.WriteLineAsync(Timeouts.A(value).AsMemory(), cancellationToken);
+                                await writer.WriteLineAsync(Timeouts.FormatIdentity(value).AsMemory(), cancellationToken);
                                 line = StringTables.StringTable.d();
                             }
                         }

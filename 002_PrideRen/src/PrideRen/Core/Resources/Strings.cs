@@ -9,6 +9,11 @@ internal static class Strings
     public static string AutomationStatusPaused => nameof(AutomationStatusPaused);
     public static string AutomationTypeConditionHeader => nameof(AutomationTypeConditionHeader);
     public static string AutomationTypeEventHeader => nameof(AutomationTypeEventHeader);
+    public static string CanMakePrimary => nameof(CanMakePrimary);
+    public static string CanRefresh => nameof(CanRefresh);
+    public static string CanResolution => nameof(CanResolution);
+    public static string CanScale => nameof(CanScale);
+    public static string IsMonitorPowerAssignment => nameof(IsMonitorPowerAssignment);
     public static string ListAnd => nameof(ListAnd);
     public static string ListSeparator => nameof(ListSeparator);
     public static string TypePickerNeedsPreset => nameof(TypePickerNeedsPreset);
