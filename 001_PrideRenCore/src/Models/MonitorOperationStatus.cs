@@ -11,5 +11,6 @@ public enum MonitorOperationStatus
     Unsupported,
     TimedOut,
     Failed,
-    Blocked
+    Blocked,
+    NotSupported = Unsupported,
 }
