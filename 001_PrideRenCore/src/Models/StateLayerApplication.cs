@@ -17,11 +17,16 @@ public enum StateLayerApplyStatus
     NotAttempted,
     Succeeded,
     Skipped,
-    Failed
+    Failed,
+    /// <summary>The value was already in place, so nothing was written.</summary>
+    Confirmed,
+    Applied = Succeeded,
+    NotApplied = NotAttempted
 }
 
 public enum StateLayerTopologyRetention
 {
     None,
-    RetainPendingRestores
+    RetainPendingRestores,
+    Retain = RetainPendingRestores
 }

@@ -7,5 +7,6 @@ public enum StateLayerRestoreStatus
 {
     Succeeded,
     Skipped,
-    Failed
+    Failed,
+    Restored = Succeeded
 }
