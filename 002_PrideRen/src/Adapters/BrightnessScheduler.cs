@@ -1,3 +1,4 @@
+using App.Desktop;
 using PrideRen.Core.Abstractions;
 using PrideRen.Core.Models;
 using PrideRen.Core.Services;
@@ -14,12 +15,12 @@ internal sealed class BrightnessScheduler : IDisposable
     private readonly ILocalLog log;
     private readonly StateLayerCoordinator stateLayers;
     private readonly Func<IReadOnlyList<MonitorSnapshot>> getSnapshots;
-    private readonly Action<string, ReleaseVisibilityOption?>? onScheduleStateChanged;
+    private readonly Action<string, AutomationIndicator?>? onScheduleStateChanged;
     private readonly Func<TimeSpan>? idleTime;
     private readonly Func<bool>? fullScreenActive;
     private readonly Func<bool>? mediaActive;
     private readonly Func<TimeOnly>? currentTime;
-    private readonly Func<Guid, CancellationToken, Task<StateLayerSnapshot>>? abandonLayer;
+    private readonly Func<Guid, CancellationToken, Task<StateLayerSnapshot?>>? abandonLayer;
 
     private readonly CancellationTokenSource lifetime;
     private readonly SemaphoreSlim gate;
@@ -39,13 +40,13 @@ internal sealed class BrightnessScheduler : IDisposable
         ILocalLog log,
         StateLayerCoordinator stateLayers,
         Func<IReadOnlyList<MonitorSnapshot>> getSnapshots,
-        Action<string, ReleaseVisibilityOption?>? onScheduleStateChanged = null,
+        Action<string, AutomationIndicator?>? onScheduleStateChanged = null,
         Func<TimeSpan>? idleTime = null,
         Func<bool>? fullScreenActive = null,
         Func<bool>? mediaActive = null,
         Func<TimeOnly>? currentTime = null,
         bool starting = false,
-        Func<Guid, CancellationToken, Task<StateLayerSnapshot>>? abandonLayer = null)
+        Func<Guid, CancellationToken, Task<StateLayerSnapshot?>>? abandonLayer = null)
     {
         this.settings = settings;
         this.monitorControl = monitorControl;
@@ -102,7 +103,7 @@ internal sealed class BrightnessScheduler : IDisposable
                     brightness,
                     lifetime.Token);
 
-                if (result.Status == MonitorOperationStatus.Succeeded)
+                if (result.Status == MonitorOperationStatus.Success)
                 {
                     restoredAny = true;
                     continue;
@@ -437,7 +438,7 @@ internal sealed class BrightnessScheduler : IDisposable
                 foreach (var display in displays)
                 {
                     var keyResult = result.Keys.SingleOrDefault(key =>
-                        key.Key?.Kind == SettingKind.Monitor &&
+                        key.Key?.Kind == SettingKind.Brightness &&
                         string.Equals(key.Key.DisplayId, display.StableId(), StringComparison.OrdinalIgnoreCase));
 
                     if (keyResult is null || !keyResult.IsControlled)
@@ -472,7 +473,7 @@ internal sealed class BrightnessScheduler : IDisposable
             : [];
 
         var globalDisplayIds = globalKeys
-            .Where(key => key.Key.Kind == SettingKind.Monitor && IsEffective(key))
+            .Where(key => key.Key.Kind == SettingKind.Brightness && IsEffective(key))
             .Select(key => key.Key.DisplayId)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
@@ -522,9 +523,9 @@ internal sealed class BrightnessScheduler : IDisposable
             onScheduleStateChanged?.Invoke(
                 monitorId,
                 globalActive
-                    ? new ReleaseVisibilityOption(true, session!.GetEndTime())
+                    ? new AutomationIndicator(true, session!.GetEndTime())
                     : monitorActive
-                        ? new ReleaseVisibilityOption(false, monitorLayer!.GetDisplayId())
+                        ? new AutomationIndicator(false, monitorLayer!.GetDisplayId())
                         : null);
 
             changed = true;
@@ -543,7 +544,7 @@ internal sealed class BrightnessScheduler : IDisposable
         }
 
         return layer.Keys.SingleOrDefault(key =>
-            key.Key.Kind == SettingKind.Monitor &&
+            key.Key.Kind == SettingKind.Brightness &&
             string.Equals(key.Key.DisplayId, monitorId, StringComparison.OrdinalIgnoreCase));
     }
 
@@ -639,7 +640,7 @@ internal sealed class BrightnessScheduler : IDisposable
                         token);
 
                     var keyResult = result.Keys.SingleOrDefault(key =>
-                        key.Key?.Kind == SettingKind.Monitor &&
+                        key.Key?.Kind == SettingKind.Brightness &&
                         string.Equals(key.Key.DisplayId, monitorId, StringComparison.OrdinalIgnoreCase));
 
                     // Only an applied or confirmed key marks the layer applied; a controlled key
@@ -650,7 +651,7 @@ internal sealed class BrightnessScheduler : IDisposable
                         layer.SetApplied(true);
                         onScheduleStateChanged?.Invoke(
                             monitorId,
-                            new ReleaseVisibilityOption(false, layer.GetDisplayId()));
+                            new AutomationIndicator(false, layer.GetDisplayId()));
                     }
                     else if (keyResult is null || !keyResult.IsControlled)
                     {
@@ -698,7 +699,7 @@ internal sealed class BrightnessScheduler : IDisposable
             else if (shouldApply && monitorLayers.TryGetValue(monitorId, out var activeLayer))
             {
                 var actualKey = stateLayers.GetLayer(activeLayer.GetLayerId())?.Keys.SingleOrDefault(key =>
-                    key.Key.Kind == SettingKind.Monitor &&
+                    key.Key.Kind == SettingKind.Brightness &&
                     string.Equals(key.Key.DisplayId, monitorId, StringComparison.OrdinalIgnoreCase));
 
                 var isEffective = IsEffective(actualKey);
@@ -709,7 +710,7 @@ internal sealed class BrightnessScheduler : IDisposable
                     onScheduleStateChanged?.Invoke(
                         monitorId,
                         isEffective
-                            ? new ReleaseVisibilityOption(false, activeLayer.GetDisplayId())
+                            ? new AutomationIndicator(false, activeLayer.GetDisplayId())
                             : null);
 
                     await notifyChangedAsync();
@@ -801,7 +802,7 @@ internal sealed class BrightnessScheduler : IDisposable
                              displayIds.Contains(candidate.StableId(), StringComparer.OrdinalIgnoreCase)))
                 {
                     var keyResult = result.Keys.SingleOrDefault(key =>
-                        key.Key?.Kind == SettingKind.Monitor &&
+                        key.Key?.Kind == SettingKind.Brightness &&
                         string.Equals(key.Key.DisplayId, display.StableId(), StringComparison.OrdinalIgnoreCase));
 
                     if (keyResult is not null && keyResult.IsControlled)
@@ -903,7 +904,7 @@ internal sealed class BrightnessScheduler : IDisposable
     {
         return idleLayers
             .SelectMany(GetLayerKeys)
-            .Where(key => key.Key.Kind == SettingKind.Monitor)
+            .Where(key => key.Key.Kind == SettingKind.Brightness)
             .Select(key => key.Key.DisplayId)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
     }
@@ -919,9 +920,9 @@ internal sealed class BrightnessScheduler : IDisposable
         uint percentage,
         CancellationToken cancellationToken)
     {
-        // Tags the write with the idle-brightness origin for the duration of this call only;
+        // Tags the write with the automation origin for the duration of this call only;
         // disposing the scope restores the previous origin.
-        using var _ = WriteOriginContext.Push(WriteOrigin.IdleBrightness);
+        using var _ = WriteOriginContext.Push(WriteOrigin.Automation);
         return await monitorControl.SetBrightnessAsync(displayId, percentage, cancellationToken);
     }
 
