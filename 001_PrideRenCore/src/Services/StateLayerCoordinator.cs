@@ -77,10 +77,18 @@ public sealed class StateLayerCoordinator
             }
 
             var results = new List<StateLayerActivationKeyResult>();
-            foreach (var entry in resolver.Resolve(preset, snapshots).Entries)
+            var entries = resolver.Resolve(preset, snapshots).Entries;
+            // Where assignments of the preset set one key twice, the later one wins, as in an apply.
+            var lastWrites = entries.Where(entry => entry.Write is not null).GroupBy(entry => entry.Write!.Key).Select(group => group.Last()).ToHashSet();
+            foreach (var entry in entries)
             {
                 if (entry.Write is { } write)
                 {
+                    if (!lastWrites.Contains(entry))
+                    {
+                        continue;
+                    }
+
                     results.Add(await ApplyWriteAsync(layer, write, snapshots, cancellationToken).ConfigureAwait(false));
                 }
                 else if (entry is { IsSuppressed: true, Assignment: VcpDiscreteAssignment discrete, Issue: { } issue })
@@ -264,15 +272,18 @@ public sealed class StateLayerCoordinator
 
         if (Equals(after.Value, controller.Desired))
         {
+            controller.Slot.Fence = after.Sequence;
             return new(applied.Key, StateLayerObservationKeyStatus.AlreadyDesired);
         }
 
+        // The user's write stays newer than the layers' fence, so the key reads as overridden.
         if (origin == WriteOrigin.User)
         {
             return new(applied.Key, StateLayerObservationKeyStatus.UserOverride);
         }
 
         controller.Slot.Baseline = after.Value;
+        controller.Slot.Fence = after.Sequence;
         if (controller.ApplyStatus is not (StateLayerApplyStatus.Applied or StateLayerApplyStatus.Confirmed))
         {
             return new(applied.Key, StateLayerObservationKeyStatus.Adopted);
@@ -285,7 +296,7 @@ public sealed class StateLayerCoordinator
             return new(applied.Key, StateLayerObservationKeyStatus.Failed, write.Message);
         }
 
-        controller.Fence = journal?.Last(applied.Key)?.Sequence;
+        SetFence(controller);
         return new(applied.Key, StateLayerObservationKeyStatus.Reasserted);
     }
 
@@ -334,7 +345,7 @@ public sealed class StateLayerCoordinator
                 return Result(status, null, StateLayerApplyStatus.NotApplied, false, read.Result.Message);
             }
 
-            slot = new Slot(key, read.Value);
+            slot = new Slot(key, read.Value) { Fence = journal?.Last(key)?.Sequence };
             lock (sync)
             {
                 slots.Add(key, slot);
@@ -364,8 +375,7 @@ public sealed class StateLayerCoordinator
         if (current is not null && Equals(current, desired))
         {
             claim.ApplyStatus = StateLayerApplyStatus.Confirmed;
-            claim.Fence = journal?.Last(key)?.Sequence;
-            return Result(StateLayerBaselineStatus.Captured, slot.Baseline, claim.ApplyStatus, true, "value already in place", claim.Fence);
+            return Result(StateLayerBaselineStatus.Captured, slot.Baseline, claim.ApplyStatus, true, "value already in place", SetFence(claim));
         }
 
         var written = await io.WriteAsync(key, desired, transition, WriteOrigin.Layer, null, cancellationToken).ConfigureAwait(false);
@@ -380,8 +390,7 @@ public sealed class StateLayerCoordinator
         }
 
         claim.ApplyStatus = StateLayerApplyStatus.Applied;
-        claim.Fence = journal?.Last(key)?.Sequence;
-        return Result(StateLayerBaselineStatus.Captured, slot.Baseline, claim.ApplyStatus, true, written.Message, claim.Fence);
+        return Result(StateLayerBaselineStatus.Captured, slot.Baseline, claim.ApplyStatus, true, written.Message, SetFence(claim));
     }
 
     private async Task<StateLayerDeactivationResult> DeactivateCoreAsync(
@@ -467,9 +476,21 @@ public sealed class StateLayerCoordinator
                 .FirstOrDefault();
         }
 
-        if (next is null && IsOverridden(claim))
+        if (next is not null && claim.Releasing)
         {
-            return new(key, slot.Baseline, StateLayerRestoreStatus.Skipped, "changed by another writer since the layer wrote it");
+            // The layer above took the key over when it was claimed; nothing is left to restore.
+            return new(key, slot.Baseline, StateLayerRestoreStatus.Skipped, "controlled by another layer");
+        }
+
+        if (IsOverridden(slot))
+        {
+            // The other writer's value stays; a layer below takes over without its value written.
+            if (next is not null)
+            {
+                next.ApplyStatus = StateLayerApplyStatus.NotApplied;
+            }
+
+            return new(key, slot.Baseline, StateLayerRestoreStatus.Skipped, "changed by another writer since the layers wrote it");
         }
 
         if (next is null && snapshots is not null && FindMonitor(snapshots, key) is null)
@@ -477,27 +498,23 @@ public sealed class StateLayerCoordinator
             return new(key, slot.Baseline, StateLayerRestoreStatus.Skipped, "display is not connected");
         }
 
-        if (next is not null && claim.Releasing)
-        {
-            // The layer above took the key over when it was claimed; nothing is left to restore.
-            return new(key, slot.Baseline, StateLayerRestoreStatus.Skipped, "controlled by another layer");
-        }
-
         var value = next is null ? slot.Baseline : next.Desired;
         var written = await io.WriteAsync(key, value, claim.Transition, WriteOrigin.Layer, null, cancellationToken).ConfigureAwait(false);
         if (next is not null)
         {
             next.ApplyStatus = written.IsSuccess ? StateLayerApplyStatus.Applied : StateLayerApplyStatus.Failed;
-            next.Fence = journal?.Last(key)?.Sequence;
+            SetFence(next);
         }
 
         return new(key, value, written.IsSuccess ? StateLayerRestoreStatus.Restored : StateLayerRestoreStatus.Failed, written.Message);
     }
 
-    /// <summary>Someone other than a layer wrote the key after this claim's own write.</summary>
-    private bool IsOverridden(Claim claim)
-        => journal?.Last(claim.Key) is { } last && last.Origin != WriteOrigin.Layer && last.Sequence > (claim.Fence ?? long.MinValue)
-           && claim.ApplyStatus is StateLayerApplyStatus.Applied or StateLayerApplyStatus.Confirmed;
+    /// <summary>Someone other than a layer wrote the key after the layers last wrote or read it.</summary>
+    private bool IsOverridden(Slot slot)
+        => journal?.Last(slot.Key) is { } last && last.Origin != WriteOrigin.Layer && last.Sequence > (slot.Fence ?? 0);
+
+    /// <summary>Takes the journal's newest entry for the key as the layers' own.</summary>
+    private long? SetFence(Claim claim) => claim.Fence = claim.Slot.Fence = journal?.Last(claim.Key)?.Sequence;
 
     /// <summary>
     /// Brightness, continuous VCP codes, saturation and HDR can be read back and restored, so a
@@ -552,7 +569,7 @@ public sealed class StateLayerCoordinator
                 IsControlled: !claim.Releasing,
                 IsEffective: claim.Slot.Controller == claim
                              && claim.ApplyStatus is StateLayerApplyStatus.Applied or StateLayerApplyStatus.Confirmed
-                             && !IsOverridden(claim),
+                             && !IsOverridden(claim.Slot),
                 claim.Fence)).ToArray(),
             layer.Priority,
             layer.Retention);
@@ -585,6 +602,7 @@ public sealed class StateLayerCoordinator
     {
         public WriteKey Key { get; } = key;
         public object? Baseline { get; set; } = baseline;
+        public long? Fence { get; set; }
         public List<Claim> Claims { get; } = [];
 
         public Claim? Controller => Claims

@@ -105,6 +105,23 @@ public class StateLayerCoordinatorTests
     }
 
     [Fact]
+    public async Task A_value_written_by_the_user_stands_through_the_end_of_every_layer_on_the_key()
+    {
+        var lower = Guid.NewGuid();
+        var upper = Guid.NewGuid();
+        await stack.Activate(lower, StateLayerPriority.SystemBaseline, 45);
+        await stack.Activate(upper, StateLayerPriority.Idle, 10);
+        using (WriteOriginContext.Push(WriteOrigin.User))
+        {
+            await stack.Control.SetBrightnessAsync("mon_a", 60);
+        }
+
+        Assert.Equal(StateLayerRestoreStatus.Skipped, Assert.Single((await Coordinator.DeactivateAsync(upper)).Keys).Status);
+        Assert.Equal(StateLayerRestoreStatus.Skipped, Assert.Single((await Coordinator.DeactivateAsync(lower)).Keys).Status);
+        Assert.Equal(60u, stack.Brightness());
+    }
+
+    [Fact]
     public async Task A_newer_chill_layer_takes_over_from_the_older_one_and_the_older_one_ends_without_a_write()
     {
         var first = Guid.NewGuid();
@@ -284,6 +301,24 @@ public class StateLayerCoordinatorTests
             activation.Keys.Select(key => key.Eligibility));
         Assert.Equal(["set input mon_a 17"], stack.Monitors.Calls.Where(call => call.StartsWith("set")));
         Assert.False(activation.IsActive);
+    }
+
+    [Fact]
+    public async Task Where_a_preset_sets_a_key_twice_the_later_assignment_is_the_layer_value()
+    {
+        var preset = new Preset
+        {
+            Assignments =
+            [
+                new BrightnessAssignment { Target = new AllConnectedTarget(), Percentage = 50 },
+                new BrightnessAssignment { Target = new DisplaysTarget { DisplayIds = ["mon_a"] }, Percentage = 30 },
+            ],
+        };
+
+        var activation = await Coordinator.ActivateAsync(Guid.NewGuid(), StateLayerPriority.Application, preset, stack.Snapshots);
+
+        Assert.Equal(2, activation.Keys.Count);
+        Assert.Equal((30u, 50u), (stack.Brightness("mon_a"), stack.Brightness("mon_b")));
     }
 
     [Fact]
