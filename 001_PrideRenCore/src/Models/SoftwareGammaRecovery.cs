@@ -9,7 +9,10 @@ public enum SoftwareGammaUnavailableReason
     Unsupported,
     RecoveryRequired,
     ExternalChange,
-    DisplayContextChanged
+    DisplayContextChanged,
+    UnsupportedByDriver,
+    ConnectedToOtherAdapter,
+    DisplayDeviceNotFound
 }
 
 public enum WindowPlacementIdentityKind

@@ -93,7 +93,7 @@ public sealed class FeatureToggleViewModel : ObservableObject
         // Rejecting a feature without a percentage guarantees that every instance starts with a
         // real value.
         if (feature.Percentage is null)
-            throw new ArgumentException(MoniTweak.Strings.ErrorFeatureReadFailed, nameof(feature));
+            throw new ArgumentException(PrideRen.Core.Resources.Strings.ErrorFeatureReadFailed, nameof(feature));
         _currentPercentage = feature.Percentage.Value;
         // Forcing brightness on here keeps the stored flag consistent with what the getter
         // reports.

@@ -261,9 +261,11 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
         ? $"{Brightness:0} %"
         : $"{Brightness:0} % · {Localizer.Get("monitor.brightness.applying")}";
     public bool ShowScheduleIndicator => _scheduleRule is not null;
+    /// <summary>A brightness schedule's layer drives this monitor (the flyout's group pill).</summary>
+    public bool IsGrouped => ShowScheduleIndicator;
 
     public string ScheduleIndicatorTooltip => _scheduleRule is not null
-        ? Localizer.Get(_scheduleRule.IsCurrentlyPaused() ? "schedule.paused.tooltip" : "schedule.active.tooltip", _scheduleRule.GetInsufficientReason())
+        ? Localizer.Get(_scheduleRule.IsGlobal ? "schedule.paused.tooltip" : "schedule.active.tooltip", _scheduleRule.EndTime)
         : string.Empty;
 
     public string SupportMessage
@@ -274,7 +276,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
             // panel backend and is supported. Otherwise it shows the diagnostic, or a generic text
             // when there is none.
             if (Snapshot.IsInternalDisplay)
-                return Snapshot.BrightnessBackend == MonitorBrightnessBackend.WindowsPanel && Snapshot.Capabilities.SupportsBrightness
+                return Snapshot.BrightnessBackend == MonitorBrightnessBackend.Windows && Snapshot.Capabilities.SupportsBrightness
                     ? string.Empty
                     : Snapshot.Capabilities.Diagnostic ?? Localizer.Get("monitor.external.unsupported.detail");
 
@@ -307,7 +309,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
 
     public void RefreshLocalization()
     {
-        Set(ref _displayName, DisplayNameFormatter.GetDisplayNameOrCustom(Snapshot, _profile?.CustomName), nameof(Name));
+        Set(ref _displayName, Adapters.DisplayNameResolver.GetDisplayName(Snapshot, _profile?.CustomName), nameof(Name));
         Raise(nameof(PrimaryDisplayLabel));
         Raise(nameof(InternalDisplayHint));
         Raise(nameof(PowerButtonLabel));
@@ -416,7 +418,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
         TogglePowerCommand = new AsyncRelayCommand(TogglePowerAsync, CanTogglePower);
         // Tie CanExecute to `SupportsHdr` so the button follows the probed state.
         ToggleHdrCommand = new AsyncRelayCommand(ToggleHdrAsync, CanToggleHdr);
-        _displayName = DisplayNameFormatter.GetDisplayNameOrCustom(snapshot, profile?.CustomName);
+        _displayName = Adapters.DisplayNameResolver.GetDisplayName(snapshot, profile?.CustomName);
         // Without a profile only brightness (0x10) is enabled. Brightness has its own row, so no
         // feature sliders are built by default.
         _enabledFeatureCodes = (profile?.EnabledFeatureCodes ?? [0x10]).ToHashSet();
@@ -448,7 +450,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
     }
 
     public void SetWindowsTopologyAvailability(WindowsDisplayTopologyAvailability availability)
-        => CanDisableInWindows = availability == WindowsDisplayTopologyAvailability.Supported;
+        => CanDisableInWindows = availability == WindowsDisplayTopologyAvailability.Active;
 
     private void RefreshSupportMessage()
     {
@@ -650,7 +652,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
         if (_softwareGamma is null || !CanRestoreSoftwareGammaBaseline)
             return null;
 
-        using IDisposable _ = WriteOriginContext.Push(WriteOrigin.Unknown);
+        using IDisposable _ = WriteOriginContext.Push(WriteOrigin.User);
         MonitorOperationResult result = await _softwareGamma.RestoreBaselineAsync(Snapshot);
         _status(result.WasApplied
             ? Localizer.Get("status.virtual.restoredForMonitor", Name)
@@ -750,12 +752,24 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
         // Advances the generation so that ApplySnapshot treats snapshots read before this write as
         // stale.
         _inputGeneration++;
-        ApplyInputState(new InputState(inputCode, InputStateSource.Write, DateTimeOffset.UtcNow));
+        ApplyInputState(new InputState(inputCode, InputStateSource.ConfirmedWrite, DateTimeOffset.UtcNow));
         Raise(nameof(Snapshot));
         Raise(nameof(SupportsInput));
         Raise(nameof(InputSourceHint));
         RefreshInputButtons();
     }
+
+    /// <summary>
+    /// An input switched elsewhere (the input wizard's test and restore) is taken over as
+    /// confirmed, the same as one switched here.
+    /// </summary>
+    internal void OnInputChanged(byte inputCode) => ApplyConfirmedInput(inputCode);
+
+    /// <summary>
+    /// Reads the brightness back after a write made outside the slider (a preset), so the slider
+    /// shows the value the monitor settled on. A user write since then wins.
+    /// </summary>
+    internal Task RefreshCurrentStateAsync() => RestoreBrightnessAsync(_brightnessWriteGeneration);
 
     private void ApplyInputState(InputState state)
     {
@@ -775,7 +789,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
     {
         _profile = profile;
         Raise(nameof(SoftwareGamma));
-        Set(ref _displayName, DisplayNameFormatter.GetDisplayNameOrCustom(Snapshot, profile?.CustomName), nameof(Name));
+        Set(ref _displayName, Adapters.DisplayNameResolver.GetDisplayName(Snapshot, profile?.CustomName), nameof(Name));
         HashSet<byte> enabledFeatureCodes = (profile?.EnabledFeatureCodes ?? [0x10]).ToHashSet();
         // Sliders are rebuilt only when the enabled set differs, so an unrelated profile change
         // keeps the existing slider objects.
@@ -1262,7 +1276,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
 
     // Brightness (VCP 0x10) has its own row; only enabled range controls get a slider.
     private bool IncludeAdjustableFeature(MonitorFeature feature)
-        => feature.Kind == FeatureKind.Range
+        => feature.Kind == FeatureKind.Continuous
             && feature.Percentage is not null
             && feature.Code != 0x10
             && _enabledFeatureCodes.Contains(feature.Code);

@@ -13,6 +13,7 @@ internal static class Strings
     public static string CanRefresh => nameof(CanRefresh);
     public static string CanResolution => nameof(CanResolution);
     public static string CanScale => nameof(CanScale);
+    public static string ErrorFeatureReadFailed => nameof(ErrorFeatureReadFailed);
     public static string IsMonitorPowerAssignment => nameof(IsMonitorPowerAssignment);
     public static string ListAnd => nameof(ListAnd);
     public static string ListSeparator => nameof(ListSeparator);
