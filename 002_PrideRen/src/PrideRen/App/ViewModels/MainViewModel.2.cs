@@ -5,12 +5,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using PrideRen.App.Behaviors;
-using PrideRen.App.Input;
 using PrideRen.App.Mvvm;
-using PrideRen.App.Services;
 using PrideRen.App.Views;
-using PrideRen.Core.Enums;
-using PrideRen.Core.Logging;
 using PrideRen.Core.Models;
 using PrideRen.Core.Services;
 
@@ -30,7 +26,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
         internal void ReportError(System.Exception exception)
         {
-            Owner.A(exception.Message, true, false);
+            Owner.SetStatus(exception.Message, true, false);
         }
 
         internal void ClearBrightnessSync()
@@ -149,7 +145,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         /// </summary>
         internal bool IsMonitorKeyWrite(global::PrideRen.Core.Models.ResolvedPresetWrite write)
         {
-            return write.Key.Kind == global::PrideRen.Core.Models.SettingKind.FeatureValue && write.MonitorId != null;
+            return write.Key.Kind == global::PrideRen.Core.Models.SettingKind.Vcp && write.MonitorId != null;
         }
 
         internal string WriteMonitorId(global::PrideRen.Core.Models.ResolvedPresetWrite write)
@@ -165,7 +161,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         {
             global::PrideRen.Core.Models.SettingKind kind = write.Key.Kind;
             bool isBrightnessWrite;
-            if (kind != global::PrideRen.Core.Models.SettingKind.SoftwareBrightness && kind != global::PrideRen.Core.Models.SettingKind.SoftwareContrast)
+            if (kind != global::PrideRen.Core.Models.SettingKind.Brightness && kind != global::PrideRen.Core.Models.SettingKind.SoftwareGamma)
             {
                 isBrightnessWrite = false;
             }
@@ -198,7 +194,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
         internal bool IsPlacementBlocked(global::PrideRen.Core.Services.WindowPlacementResult result)
         {
-            return result.Status == global::PrideRen.Core.Services.WindowPlacementResultStatus.TargetUnavailable;
+            return result.Status == global::PrideRen.Core.Services.WindowPlacementResultStatus.Skipped;
         }
 
         internal bool IsSuccess(global::PrideRen.Core.Models.MonitorOperationResult result)
@@ -208,12 +204,12 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
         internal bool IsPlacementOk(global::PrideRen.Core.Services.WindowPlacementResult result)
         {
-            return result.Status == global::PrideRen.Core.Services.WindowPlacementResultStatus.Placed;
+            return result.Status == global::PrideRen.Core.Services.WindowPlacementResultStatus.Success;
         }
 
         internal bool IsPlacementPending(global::PrideRen.Core.Services.WindowPlacementResult result)
         {
-            return result.Status == global::PrideRen.Core.Services.WindowPlacementResultStatus.TargetWindowMissing;
+            return result.Status == global::PrideRen.Core.Services.WindowPlacementResultStatus.Partial;
         }
 
         /// <summary>
@@ -248,7 +244,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
         internal bool IsAvailable(global::PrideRen.Core.Models.WindowsDisplayTopologyTarget target)
         {
-            return target.Availability == global::PrideRen.Core.Models.WindowsDisplayTopologyAvailability.Available;
+            return target.Availability == global::PrideRen.Core.Models.WindowsDisplayTopologyAvailability.InactiveAvailable;
         }
 
         internal bool CanBringBackDisplay(global::PrideRen.App.ViewModels.InactiveWindowsDisplayViewModel display)
@@ -504,14 +500,14 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         /// </summary>
         internal void StartFetch()
         {
-            ResultTask = Owner.a(SnapshotArray);
+            ResultTask = Owner.ReconcileLayerTopologyAsync(SnapshotArray);
         }
 
         internal void UpdateHashSet()
         {
             // The id set ignores case, in line with the OrdinalIgnoreCase comparisons used for
             // monitor ids throughout this class.
-            Owner.selectedKeys = global::System.Linq.Enumerable.ToHashSet<string>(global::System.Linq.Enumerable.Select<global::PrideRen.Core.Models.MonitorSnapshot, string>(SnapshotArray, global::PrideRen.App.ViewModels.MainViewModel.DelegateCache.DelegateFactory.a), global::System.StringComparer.OrdinalIgnoreCase);
+            Owner.selectedKeys = global::System.Linq.Enumerable.ToHashSet<string>(global::System.Linq.Enumerable.Select<global::PrideRen.Core.Models.MonitorSnapshot, string>(SnapshotArray, global::PrideRen.App.ViewModels.MainViewModel.DelegateCache.DelegateFactory.SnapshotStableId), global::System.StringComparer.OrdinalIgnoreCase);
         }
 
         internal void ApplySnapshots()
@@ -570,23 +566,23 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 // application or dispatcher, the else branch runs on the current thread.
                 if (global::System.Windows.Application.Current?.Dispatcher is { } dispatcher && !dispatcher.CheckAccess())
                 {
-                    global::PrideRen.Core.Services.ChillBrightnessChangeResult result = await dispatcher.InvokeAsync(Owner.N).Task.Unwrap();
+                    global::PrideRen.Core.Services.ChillBrightnessChangeResult result = await dispatcher.InvokeAsync(() => Owner.ReapplyChillAsync(Owner.cancellationSource.Token)).Task.Unwrap();
                     // A message appears only when at least one target failed. It receives
                     // AppliedCount and Results.Count, for example 2 and 3 when two of three
                     // targets were applied.
                     if (result.FailureCount > 0)
                     {
-                        Owner.A(global::App.Desktop.Localizer.A(global::Resources.UiStrings.DY(), result.AppliedCount, result.Results.Count), true, false);
+                        Owner.SetStatus(global::App.Desktop.Localizer.Get(global::Resources.UiStrings.DY(), result.AppliedCount, result.Results.Count), true, false);
                     }
                 }
                 else
                 {
                     // This path passes the view model's cancellation token directly.
                     global::PrideRen.Core.Services.ChillBrightnessChangeResult result =
-                        await Owner.B(Owner.cancellationSource.Token);
+                        await Owner.ReapplyChillAsync(Owner.cancellationSource.Token);
                     if (result.FailureCount > 0)
                     {
-                        Owner.A(global::App.Desktop.Localizer.A(global::Resources.UiStrings.DY(), result.AppliedCount, result.Results.Count), true, false);
+                        Owner.SetStatus(global::App.Desktop.Localizer.Get(global::Resources.UiStrings.DY(), result.AppliedCount, result.Results.Count), true, false);
                     }
                 }
             }
@@ -596,7 +592,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             catch (global::System.Exception ex)
             {
                 Owner.localLog.Error(global::Resources.UiStrings.arp(), global::Resources.UiStrings.avp(), ex);
-                Owner.A(ex.Message, true, false);
+                Owner.SetStatus(ex.Message, true, false);
             }
         }
 
@@ -706,7 +702,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         /// </summary>
         internal bool RunGate()
         {
-            return Gate.IsCurrent();
+            return Gate.IsCurrent;
         }
 
         /// <summary>
@@ -715,7 +711,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         /// </summary>
         internal global::PrideRen.Core.Models.PresetAppliedKeySnapshot CreateKeySnapshot(global::PrideRen.App.ViewModels.MainViewModel.MonitorKeyEntry entry)
         {
-            return new global::PrideRen.Core.Models.PresetAppliedKeySnapshot(entry.Key, entry.DesiredValue, entry.Before, Owner.col.Last(entry.Key));
+            return new global::PrideRen.Core.Models.PresetAppliedKeySnapshot(entry.Key, entry.DesiredValue, entry.Before, Owner.writeJournal?.Last(entry.Key));
         }
     }
 
@@ -733,7 +729,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         /// </summary>
         internal bool IsInactiveAvailableTarget(global::PrideRen.Core.Models.WindowsDisplayTopologyTarget target)
         {
-            return !target.IsActive && target.Availability == global::PrideRen.Core.Models.WindowsDisplayTopologyAvailability.Available && global::System.MemoryExtensions.Contains(AllowedIds, target.MonitorId, global::System.StringComparer.OrdinalIgnoreCase);
+            return !target.IsActive && target.Availability == global::PrideRen.Core.Models.WindowsDisplayTopologyAvailability.InactiveAvailable && global::System.MemoryExtensions.Contains(AllowedIds, target.MonitorId, global::System.StringComparer.OrdinalIgnoreCase);
         }
 
         internal bool IsInIdSet(global::PrideRen.App.ViewModels.MonitorItemViewModel monitor)
@@ -747,7 +743,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         /// </summary>
         internal string DescribeResult(global::PrideRen.Core.Models.MonitorOperationResult result)
         {
-            return global::PrideRen.App.ViewModels.MainViewModel.A(result.MonitorId, NameByMonitorId) + global::Resources.UiStrings.aus() + result.Message;
+            return global::PrideRen.App.ViewModels.MainViewModel.GetMonitorName(result.MonitorId, NameByMonitorId) + global::Resources.UiStrings.aus() + result.Message;
         }
     }
 
@@ -791,14 +787,14 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 // A monitor with no matching target in the inventory is marked Missing.
                 binding.Monitor.SetWindowsTopologyAvailability(target?.Availability ??
                                                        PrideRen.Core.Models.
-                                                       WindowsDisplayTopologyAvailability.Missing);
+                                                       WindowsDisplayTopologyAvailability.Unavailable);
             }
             // Cleared and rebuilt, so entries for targets that are no longer Available disappear.
             Owner.InactiveWindowsDisplays.Clear();
             // Every Available target is listed here, whatever its IsActive value.
             foreach (var candidate in Inventory.Targets.Where(candidate =>
                          candidate.Availability ==
-                         global::PrideRen.Core.Models.WindowsDisplayTopologyAvailability.Available))
+                         global::PrideRen.Core.Models.WindowsDisplayTopologyAvailability.InactiveAvailable))
             {
                 ProfileTargetMatcher matcher = new ProfileTargetMatcher();
                 matcher.Target = candidate;
@@ -807,7 +803,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 // The canonical hex code is computed only when a saved profile has a return input
                 // code. With no matching profile, both values stay null.
                 string? canonicalHexCode = displayReturnInputCode is byte code
-                    ? MainViewModel.A(profile, code)
+                    ? MainViewModel.FormatInputValue(profile, code)
                     : null;
                 Owner.InactiveWindowsDisplays.Add(new InactiveWindowsDisplayViewModel(
                     matcher.Target.MonitorId,
@@ -818,7 +814,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                     Owner.BringBackDisplayFromOtherPcAsync));
             }
             // Raised once, after the whole list has been rebuilt.
-            Owner.Raise(global::Resources.UiStrings.aVN());
+            Owner.Raise(nameof(HasInactiveWindowsDisplays));
         }
     }
 

@@ -5,15 +5,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using App.Desktop;
-using PrideRen.App.Abstractions;
 using PrideRen.App.Behaviors;
 using PrideRen.App.Mvvm;
-using PrideRen.App.Services;
-using PrideRen.App.Themes;
 using PrideRen.Core.Abstractions;
 using PrideRen.Core.Models;
 using PrideRen.Core.Services;
-using PrideRen.Windows.Abstractions;
 using Forms = System.Windows.Forms;
 using UiStrings = Resources.UiStrings;
 
@@ -26,7 +22,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         // Monitors that cannot leave the Windows layout return an empty result with nothing
         // changed.
         if (!monitor.CanDisableInWindows)
-            return ApplyLegacyResult(Guid.Empty, Array.Empty<MonitorOperationResult>(), Array.Empty<PresetInputApplicationResult>(), null);
+            return BuildApplyResult(Guid.Empty, Array.Empty<MonitorOperationResult>(), Array.Empty<PresetInputApplicationResult>(), null);
 
         // Cleared in the finally block on every return and exception.
         IsApplyingWindowsTopology = true;
@@ -58,7 +54,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             SetStatus(Localizer.Get(UiStrings.InputSwitching(), new object[] { logonUiMonitorName, input.Name }), false, false);
 
             MonitorOperationResult setInputAsyncResult;
-            using (WriteOriginContext.Push(WriteOrigin.LogonUIWrite))
+            using (WriteOriginContext.Push(WriteOrigin.User))
             {
                 setInputAsyncResult = await monitorControlService
                     .SetInputAsync(monitor.Id, input.Code);
@@ -74,7 +70,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                         $"{logonUiMonitorName}{UiStrings.InputSwitchLogArrow()}{input.Name}{UiStrings.InputSwitchLogSeparator()}{setInputAsyncResult.Message}",
                         setInputAsyncResult.Exception);
 
-                return ApplyLegacyResult(Guid.Empty, [setInputAsyncResult], Array.Empty<PresetInputApplicationResult>(), null);
+                return BuildApplyResult(Guid.Empty, [setInputAsyncResult], Array.Empty<PresetInputApplicationResult>(), null);
             }
 
             // Recorded once the monitor accepted the input, so it stays set even if the topology
@@ -86,7 +82,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             var originalDetectionRevision = Volatile.Read(ref lastRefreshTicks);
             var topologyResult = await windowsTopologyService.ApplyAsync(
                     new WindowsDisplayTopologyMutation(Array.Empty<string>(), [monitor.Id], null),
-                    BuildWindowsTopologyPolicy());
+                    GetTopologyProfiles());
             var topologyMonitorResult = topologyResult.Results.FirstOrDefault(item => !item.IsSuccess);
 
             // Any failed monitor result, or nothing applied with no monitors expected to stay
@@ -96,24 +92,26 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 SetStatus(topologyMonitorResult?.Message
                     ?? topologyResult.Results.FirstOrDefault()?.Message
                     ?? Localizer.Get("Tools.Topology.Ipc.Missing"), true, topologyMonitorResult is not null);
-                return ApplyLegacyResult(Guid.Empty, [setInputAsyncResult, .. topologyResult.Results], Array.Empty<PresetInputApplicationResult>(), null);
+                return BuildApplyResult(Guid.Empty, [setInputAsyncResult, .. topologyResult.Results], Array.Empty<PresetInputApplicationResult>(), null);
             }
 
-            var refreshResult = await RefreshMonitorsCoreAsync(
+            var refreshResult = await WaitForRefreshedMonitorsAsync(
                     [monitor.Id],
-                    allowDuringInputChange: false,
-                    expectedDetectionRevision: originalDetectionRevision);
+                    originalDetectionRevision,
+                    MonitorDetectionMode.Fast,
+                    false,
+                    CancellationToken.None);
             if (refreshResult is not null)
             {
                 SetStatus(refreshResult.Message, true, true);
-                return ApplyLegacyResult(Guid.Empty, [setInputAsyncResult, .. topologyResult.Results, refreshResult], Array.Empty<PresetInputApplicationResult>(), null);
+                return BuildApplyResult(Guid.Empty, [setInputAsyncResult, .. topologyResult.Results, refreshResult], Array.Empty<PresetInputApplicationResult>(), null);
             }
 
-            await RefreshTopologyPublicationAsync();
+            await LoadTopologyInventoryAsync(CancellationToken.None);
 
             SetStatus(Localizer.Get("MainViewModel.InputSwitched", new object[] { logonUiMonitorName, input.Name }), true, false);
 
-            return ApplyLegacyResult(Guid.Empty, [setInputAsyncResult, .. topologyResult.Results], Array.Empty<PresetInputApplicationResult>(), null);
+            return BuildApplyResult(Guid.Empty, [setInputAsyncResult, .. topologyResult.Results], Array.Empty<PresetInputApplicationResult>(), null);
         }
         finally
         {

@@ -30,7 +30,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
                 var mutationResult = await Owner.windowsTopologyService.ApplyAsync(
                     new WindowsDisplayTopologyMutation([MonitorId], [], null),
-                    Owner.CurrentWindowsDisplayTopologyBaselineResolver(),
+                    Owner.GetTopologyProfiles(),
                     CancellationToken.None);
                 var mutationFailure = mutationResult.Results.FirstOrDefault(result => !result.IsSuccess);
                 // Only a failed result, or nothing applied with no monitor expected active, stops
@@ -47,23 +47,23 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                     // The last flag is true only when a result actually failed. The generic
                     // fallback message is not marked as an error.
                     Owner.SetStatus(reason, true, mutationFailure is not null);
-                    return HardwarePresetApplication(
+                    return BuildApplyResult(
                         Guid.Empty,
                         mutationResult.Results,
                         [],
                         null);
                 }
 
-                var operationResult = await Owner.DetectMonitorsAsync(
+                var operationResult = await Owner.WaitForRefreshedMonitorsAsync(
                     [MonitorId],
-                    true,
                     expectedPersistedGeneration,
-                    MonitorDetectionMode.WindowsTopologyPreset,
+                    MonitorDetectionMode.Fast,
+                    true,
                     CancellationToken.None);
                 if (operationResult is not null)
                 {
                     Owner.SetStatus(operationResult.Message, true, true);
-                    return HardwarePresetApplication(
+                    return BuildApplyResult(
                         Guid.Empty,
                         [.. mutationResult.Results, operationResult],
                         [],
@@ -77,7 +77,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 MonitorOperationResult setResult;
                 // Only this input write is tagged as a user action. The origin applies only while
                 // the push scope is open.
-                using (WriteOriginContext.Push(WriteOrigin.UserAction))
+                using (WriteOriginContext.Push(WriteOrigin.User))
                 {
                     setResult = await Owner.monitorControlService.SetInputAsync(MonitorId, ReturnInputCode, CancellationToken.None);
                 }
@@ -106,7 +106,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                     await resetTask;
                 }
 
-                await Owner.RefreshWindowsDisplayTopologyAsync(CancellationToken.None);
+                await Owner.LoadTopologyInventoryAsync(CancellationToken.None);
                 if (setResult.WasApplied)
                 {
                     // The item may be gone after detection. The confirmed input is recorded only
@@ -121,7 +121,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                     Owner.SetStatus(Localizer.Format(UiStrings.WindowsTopologyStatusFailure(), new object[] { monitorName, inputName }), true, !setResult.IsSuccess);
                 }
 
-                return HardwarePresetApplication(
+                return BuildApplyResult(
                     Guid.Empty,
                     [.. mutationResult.Results, setResult],
                     [],
@@ -160,11 +160,11 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 var expectedPersistedGeneration = Volatile.Read(ref Owner.lastRefreshTicks);
                 var mutationResult = await Owner.windowsTopologyService.ApplyAsync(
                     new WindowsDisplayTopologyMutation(monitorIds, fallbackMonitorIds, null),
-                    Owner.CurrentWindowsDisplayTopologyBaselineResolver(),
+                    Owner.GetTopologyProfiles(),
                     CancellationToken.None);
                 // Only rejected results stop this path. Any other unsuccessful result still goes
                 // on to detection, and the status below is never flagged as an error.
-                var mutationFailure = mutationResult.Results.FirstOrDefault(result => result.IsRejected);
+                var mutationFailure = mutationResult.Results.FirstOrDefault(DelegateCache.DelegateFactory.IsRejected);
                 if (mutationFailure is not null ||
                     !mutationResult.Applied &&
                     mutationResult.ExpectedActiveMonitorIds.Count == 0)
@@ -173,7 +173,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                                   mutationResult.Results.FirstOrDefault()?.Message ??
                                   Localizer.Get(UiStrings.WindowsTopologyApplyFailed());
                     Owner.SetStatus(reason, true, false);
-                    return HardwarePresetApplication(
+                    return BuildApplyResult(
                         Guid.Empty,
                         mutationResult.Results,
                         [],
@@ -184,30 +184,30 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 // its second argument. For example, monitorIds [] with fallbackMonitorIds [A, B]
                 // detects A and B with false.
                 var effectiveChangedInventoryIds = monitorIds.Count > 0 ? monitorIds : fallbackMonitorIds;
-                var operationResult = await Owner.DetectMonitorsAsync(
+                var operationResult = await Owner.WaitForRefreshedMonitorsAsync(
                     effectiveChangedInventoryIds,
-                    monitorIds.Count > 0,
                     expectedPersistedGeneration,
-                    MonitorDetectionMode.ManualTargeted,
+                    MonitorDetectionMode.Fast,
+                    monitorIds.Count > 0,
                     CancellationToken.None);
                 if (operationResult is not null)
                 {
                     Owner.SetStatus(operationResult.Message, true, false);
-                    return HardwarePresetApplication(
+                    return BuildApplyResult(
                         Guid.Empty,
                         [.. mutationResult.Results, operationResult],
                         [],
                         null);
                 }
 
-                await Owner.RefreshWindowsDisplayTopologyAsync(CancellationToken.None);
+                await Owner.LoadTopologyInventoryAsync(CancellationToken.None);
                 Owner.SetStatus(
                     Localizer.Get(monitorIds.Count > 0
                         ? UiStrings.WindowsTopologyChangedMonitorsDetected()
                         : UiStrings.MonitorOperationApplyNoBlockWrites()),
                     true,
                     false);
-                return HardwarePresetApplication(
+                return BuildApplyResult(
                     Guid.Empty,
                     mutationResult.Results,
                     [],
@@ -247,7 +247,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
         internal MonitorKeyEntry CreateEntry((ResolvedPresetWrite, int) item)
         {
-            return new MonitorKeyEntry(item.Item1.Key, item.Item1.DesiredValue, Owner.lastAppliedStates.Last(item.Item1.Key));
+            return new MonitorKeyEntry(item.Item1.Key, item.Item1.DesiredValue, Owner.writeJournal?.Last(item.Item1.Key));
         }
     }
 
@@ -284,7 +284,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
         internal Task<ChillBrightnessChangeResult> ApplyChangeAsync()
         {
-            return Owner.ApplyChillBrightnessAsync(targets, Owner.lastBrightnessValue, false, CancellationToken.None);
+            return Owner.SetChillLayerBrightnessAsync(targets, Owner.lastBrightnessValue, false, CancellationToken.None);
         }
     }
 

@@ -3,7 +3,6 @@ using System.Windows.Threading;
 using App.Desktop;
 using PrideRen.App.Localization;
 using PrideRen.App.Mvvm;
-using PrideRen.App.Services;
 using PrideRen.Core.Models;
 using PrideRen.Core.Services;
 
@@ -21,7 +20,7 @@ public sealed partial class MainViewModel : ObservableObject, Behaviors.ISliderI
         {
             // One set of snapshots is taken before the loop and shared by every layer's
             // deactivation.
-            var snapshots = Owner.A(Owner.H());
+            var snapshots = Owner.CaptureTargetSnapshots(Owner.CaptureChillBrightnessTargets());
             var results = new List<MonitorOperationResult>();
             // Ids come from both maps, and DistinctBy keeps the first pair for each LayerId, so a
             // key from monitorStateByKey wins over the one in monitorKeysById. ToArray takes a
@@ -39,8 +38,8 @@ public sealed partial class MainViewModel : ObservableObject, Behaviors.ISliderI
                 // removed, and the results gathered so far are discarded with the exception.
                 cancellationToken.ThrowIfCancellationRequested();
                 var deactivation = await coordinator.DeactivateRetainingFailedRestoresAsync(layer.LayerId, snapshots, cancellationToken);
-                Owner.A(deactivation);
-                results.AddRange(MainViewModel.a(deactivation));
+                Owner.ApplyDeactivationResult(deactivation);
+                results.AddRange(MainViewModel.GetDeactivationResults(deactivation));
                 // A layer the coordinator still holds after deactivation kept some failed
                 // restores. Its key stays in monitorKeysById so a later change can try that layer
                 // again. Only a layer that is fully gone has its state entries dropped.
@@ -87,11 +86,11 @@ public sealed partial class MainViewModel : ObservableObject, Behaviors.ISliderI
         /// <summary>
         /// The ??= builds the factory delegate once, so every later start passes the same instance.
         /// </summary>
-        public Task<ChillBrightnessChangeResult> StartChillBrightnessAsync() => Owner.A<ChillBrightnessChangeResult>(CachedFactory ??= ExecuteChillBrightnessAsync);
+        public Task<ChillBrightnessChangeResult> StartChillBrightnessAsync() => Owner.RunTrackedAsync(CachedFactory ??= ExecuteChillBrightnessAsync);
         /// <summary>
         /// lastBrightnessValue is read when the run starts, not when the closure was built.
         /// </summary>
-        public Task<ChillBrightnessChangeResult> ExecuteChillBrightnessAsync() => Owner.A(Targets, Owner.lastBrightnessValue, true, CancellationToken);
+        public Task<ChillBrightnessChangeResult> ExecuteChillBrightnessAsync() => Owner.SetChillLayerBrightnessAsync(Targets, Owner.lastBrightnessValue, true, CancellationToken);
     }
 
     private sealed class RestoreKeyMonitorMatcher
@@ -128,7 +127,7 @@ public sealed partial class MainViewModel : ObservableObject, Behaviors.ISliderI
         public uint Brightness;
         public ValueTuple<MonitorItemViewModel, uint, MonitorOperationResult>[] Entries;
         public Task PendingTask;
-        public (MonitorItemViewModel Item, uint Brightness) PairWithBrightness(MonitorItemViewModel monitor) => (monitor, Owner.A(monitor, Brightness));
+        public (MonitorItemViewModel Item, uint Brightness) PairWithBrightness(MonitorItemViewModel monitor) => (monitor, Owner.GetSyncTargetBrightness(monitor, Brightness));
         public async Task<(MonitorItemViewModel Item, uint Brightness, MonitorOperationResult Result)> ApplyBrightnessAsync((MonitorItemViewModel Item, uint Brightness) item) =>
             (item.Item, item.Brightness, await Owner.monitorControlService.SetBrightnessAsync(item.Item.Id, item.Brightness));
         public void ApplyBrightnessResults()
@@ -177,11 +176,11 @@ public sealed partial class MainViewModel : ObservableObject, Behaviors.ISliderI
         public IReadOnlyList<ChillBrightnessTarget> Targets;
         public MainViewModel Owner;
         public Func<Task<ChillBrightnessChangeResult>> CachedFactory;
-        public Task<ChillBrightnessChangeResult> StartRunAsync() => Owner.A<ChillBrightnessChangeResult>(CachedFactory ??= RunAsync);
+        public Task<ChillBrightnessChangeResult> StartRunAsync() => Owner.RunTrackedAsync(CachedFactory ??= RunAsync);
         /// <summary>
         /// Unlike ChillBrightnessClosure, this run gets a default token, so it cannot be cancelled.
         /// </summary>
-        public Task<ChillBrightnessChangeResult> RunAsync() => Owner.A(Targets, Owner.lastBrightnessValue, true, default(System.Threading.CancellationToken));
+        public Task<ChillBrightnessChangeResult> RunAsync() => Owner.SetChillLayerBrightnessAsync(Targets, Owner.lastBrightnessValue, true, default(System.Threading.CancellationToken));
     }
 
     private sealed class CoordinatorWriteScope<TResult>
@@ -218,8 +217,8 @@ public sealed partial class MainViewModel : ObservableObject, Behaviors.ISliderI
         public Preset Preset;
         public WriteOrigin Origin;
         public object State;
-        public Task<PresetApplicationResult> ApplyPresetAsync3() => Owner.A(Preset, Origin);
-        public Task<PresetApplyOutcome> ApplyPresetWithContextAsync(SerialTaskQueue.WorkToken token) => Owner.A(Preset, Origin, State, token);
+        public Task<PresetApplicationResult> ApplyPresetAsync3() => Owner.ApplyPresetWithResultAsync(Preset, Origin);
+        public Task<PresetApplyOutcome> ApplyPresetWithContextAsync(SerialTaskQueue.WorkToken token) => Owner.ApplyPresetWithOriginAsync(Preset, Origin, State, token);
     }
 
     private sealed class WriteKeyTransitionClosure
@@ -232,7 +231,7 @@ public sealed partial class MainViewModel : ObservableObject, Behaviors.ISliderI
         public StateLayerWriteContext WriteContext;
         public System.Threading.CancellationToken CancellationToken;
         public bool IsForced;
-        public Task<MonitorOperationResult> ApplyTransitionAsync() => Owner.A(WriteKey, State, Transition, Origin, WriteContext, CancellationToken, IsForced);
+        public Task<MonitorOperationResult> ApplyTransitionAsync() => Owner.QueueMonitorWriteAsync(WriteKey, State, Transition, Origin, WriteContext, CancellationToken, IsForced);
     }
 
     private sealed class TransitionRunner
@@ -245,7 +244,7 @@ public sealed partial class MainViewModel : ObservableObject, Behaviors.ISliderI
         public StateLayerWriteContext WriteContext;
         public System.Threading.CancellationToken CancellationToken;
         public bool IsForced;
-        public Task<MonitorOperationResult> RunTransitionAsync() => Owner.a(WriteKey, State, Transition, Origin, WriteContext, CancellationToken, IsForced);
+        public Task<MonitorOperationResult> RunTransitionAsync() => Owner.WriteMonitorValueAsync(WriteKey, State, Transition, Origin, WriteContext, CancellationToken, IsForced);
     }
 
     private sealed class MonitorBrightnessAccessor

@@ -27,7 +27,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         {
             var outcome = await ApplyPresetCoreAsync(preset, origin, payload, workToken);
             // Only applies made from the UI are remembered.
-            if (origin == WriteOrigin.Ui)
+            if (origin == WriteOrigin.User)
             {
                 RememberAppliedPreset(preset, outcome.Result);
             }
@@ -70,7 +70,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         }
 
         // For example, 3 of 4 monitors succeeding shows the partial message with 3 and 4.
-        ShowStatus(
+        SetStatus(
             context.Entries.Length == targets.Length
                 ? Settings.RelativeBrightnessSync
                     ? Localizer.Format(UiStrings.RelativeBrightnessApplied(), context.Entries.Length)
@@ -170,7 +170,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         // The whole wait is capped at refreshInterval. Because the source is linked, cancelling
         // the caller's token also stops it.
         linkedSource.CancelAfter(refreshInterval);
-        var retryDelay = detectionMode == MonitorDetectionMode.Normal
+        var retryDelay = detectionMode == MonitorDetectionMode.Fast
             ? TimeSpan.FromMilliseconds(120)
             : TimeSpan.FromMilliseconds(250);
 
@@ -191,7 +191,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                     {
                         return new MonitorOperationResult(
                             UiStrings.MonitorRefreshOperation(),
-                            MonitorOperationStatus.Canceled,
+                            MonitorOperationStatus.Failed,
                             UiStrings.MonitorRefreshStoppedForShutdown(),
                             null);
                     }
@@ -207,7 +207,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         {
             return new MonitorOperationResult(
                 UiStrings.MonitorRefreshOperation(),
-                MonitorOperationStatus.Canceled,
+                MonitorOperationStatus.TimedOut,
                 verbose ? UiStrings.MonitorRefreshTimedOutDetailed() : UiStrings.MonitorRefreshTimedOut(),
                 null);
         }
@@ -239,7 +239,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         }
         catch (Exception ex)
         {
-            ShowStatus(ex.Message, true, false);
+            SetStatus(ex.Message, true, false);
             localLog.Error(UiStrings.ChillLogSource(), UiStrings.ChillDeactivationFailed(), ex);
         }
     }

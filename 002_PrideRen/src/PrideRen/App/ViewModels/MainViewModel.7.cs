@@ -23,7 +23,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         // is handled before the key's monitor lookup.
         if (key == WriteKey.PrimaryDisplay && value is string displayId)
         {
-            var target = Monitors.FirstOrDefault(item => string.Equals(item.Snapshot.DisplayId, displayId, StringComparison.OrdinalIgnoreCase));
+            var target = Monitors.FirstOrDefault(item => string.Equals(item.Id, displayId, StringComparison.OrdinalIgnoreCase));
             if (target is null)
             {
                 return new MonitorOperationResult(displayId, MonitorOperationStatus.Unavailable, Strings.PrimaryDisplayUnavailable, null);
@@ -31,7 +31,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
             if (target.Snapshot.IsPrimary)
             {
-                return new MonitorOperationResult(displayId, MonitorOperationStatus.NoOp, Strings.PrimaryDisplayAlreadySet, null);
+                return new MonitorOperationResult(displayId, MonitorOperationStatus.Skipped, Strings.PrimaryDisplayAlreadySet, null);
             }
 
             var primaryResult = await primaryDisplayService.SetPrimaryAsync(
@@ -49,7 +49,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             return primaryResult;
         }
 
-        var monitor = Monitors.FirstOrDefault(m => string.Equals(m.Snapshot.DisplayId, key.DisplayId, StringComparison.OrdinalIgnoreCase));
+        var monitor = Monitors.FirstOrDefault(m => string.Equals(m.Id, key.DisplayId, StringComparison.OrdinalIgnoreCase));
         if (monitor is null)
         {
             return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unavailable, Strings.MonitorUnavailable, null);
@@ -63,14 +63,14 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 return await monitorControlService.SetPowerAsync(key.DisplayId, enabled, cancellationToken);
 
             case SettingKind.Brightness when value is uint featureValue:
-                return await SetFeaturePreservingConfiguredOffsetAsync(
+                return await ApplyLevelWithTransitionAsync(
                     key.DisplayId,
                     featureValue,
+                    persistPortableVcpBaseline,
                     presetTransition,
                     token => monitorControlService.GetBrightnessAsync(key.DisplayId, token),
                     (candidateValue, token) => monitorControlService.SetBrightnessAsync(key.DisplayId, candidateValue, token),
-                    cancellationToken,
-                    persistPortableVcpBaseline);
+                    cancellationToken);
 
             case SettingKind.Input when value is byte input:
             {
@@ -79,7 +79,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 // the target is skipped.
                 if (currentResult.Status == MonitorOperationStatus.Success && currentInput == input)
                 {
-                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.NoOp, Strings.InputAlreadySelected, null);
+                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Skipped, Strings.InputAlreadySelected, null);
                 }
 
                 var inputResult = await monitorControlService.SetInputAsync(key.DisplayId, input, cancellationToken);
@@ -96,28 +96,28 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             // Code 0x10 never matches this case, so such a request falls through to the default
             // branch and is reported as Unadjustable. A value that is not a uint falls through the
             // same way.
-            case SettingKind.VcpCode when key.VcpCode is { } vcpCode && (byte)vcpCode != 0x10 && value is uint vcpValue:
+            case SettingKind.Vcp when key.VcpCode is { } vcpCode && (byte)vcpCode != 0x10 && value is uint vcpValue:
             {
-                // The feature is found by its name as two uppercase hex digits compared without
-                // case, so code 0x1A matches a feature named "1A" or "1a".
-                var vcpFeature = monitor.Snapshot.Capabilities.AdjustableFeatures.FirstOrDefault(f => string.Equals(f.Name, vcpCode.ToString("X2"), StringComparison.OrdinalIgnoreCase));
-                if (vcpFeature is null || vcpFeature.Kind != FeatureKind.Vcp)
+                // The feature is found by its code among the advertised ones; only a continuous
+                // one can take a level.
+                var vcpFeature = monitor.Snapshot.Capabilities.AdjustableFeatures.FirstOrDefault(f => f.Code == vcpCode);
+                if (vcpFeature is null || vcpFeature.Kind != FeatureKind.Continuous)
                 {
-                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unadjustable,
+                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unsupported,
                         $"VCP code 0x{vcpCode:X2} is not advertised by this monitor for reliable adjustment.", null);
                 }
 
-                return await SetFeaturePreservingConfiguredOffsetAsync(
+                return await ApplyLevelWithTransitionAsync(
                     key.DisplayId,
                     vcpValue,
+                    false,
                     presetTransition,
-                    token => monitorControlService.GetVcpFeatureAsync(key.DisplayId, vcpCode, token),
-                    (candidateValue, token) => monitorControlService.SetVcpFeatureAsync(key.DisplayId, vcpCode, candidateValue, token),
-                    cancellationToken,
-                    false);
+                    token => monitorControlService.GetFeatureAsync(key.DisplayId, vcpCode, token),
+                    (candidateValue, token) => monitorControlService.SetFeatureAsync(key.DisplayId, vcpCode, candidateValue, token),
+                    cancellationToken);
             }
 
-            case SettingKind.HDR when value is bool hdrEnabled:
+            case SettingKind.Hdr when value is bool hdrEnabled:
             {
                 var snapshot = monitor.Snapshot;
                 var hdrState = await hdrService.ProbeAsync(snapshot, cancellationToken);
@@ -126,39 +126,39 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 // still goes on to the already-set check.
                 if (!hdrState.IsSupported || hdrState.IsForceDisabled && hdrEnabled)
                 {
-                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unadjustable, Strings.HdrUnsupported, null);
+                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unsupported, Strings.HdrUnsupported, null);
                 }
 
                 if (hdrState.IsEnabled == hdrEnabled)
                 {
-                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.NoOp, Strings.HdrAlreadySet, null);
+                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Skipped, Strings.HdrAlreadySet, null);
                 }
 
                 return await hdrService.SetHdrEnabledAsync(snapshot, hdrEnabled, cancellationToken);
             }
 
-            case SettingKind.GpuColorSaturation when value is uint saturation:
+            case SettingKind.Saturation when value is uint saturation:
             {
                 var snapshot = monitor.Snapshot;
                 var capability = await gpuColorProvider.ProbeAsync(snapshot, cancellationToken);
                 if (!capability.IsSupported || capability.Percentage is not { } currentSaturation)
                 {
-                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unadjustable, Strings.GpuSaturationUnsupported, null);
+                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unsupported, Strings.GpuSaturationUnsupported, null);
                 }
 
                 if (currentSaturation == saturation)
                 {
-                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.NoOp, Strings.GpuSaturationAlreadySet, null);
+                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Skipped, Strings.GpuSaturationAlreadySet, null);
                 }
 
                 // With no transition the target is written in one step. Otherwise
-                // TransitionValueAsync moves from the probed value towards the target.
-                if (presetTransition == PresetTransition.None)
+                // StepToLevelAsync moves from the probed value towards the target.
+                if (presetTransition == PresetTransition.Instant)
                 {
                     return await gpuColorProvider.SetSaturationAsync(snapshot, saturation, cancellationToken);
                 }
 
-                return await TransitionValueAsync(
+                return await StepToLevelAsync(
                     key.DisplayId,
                     currentSaturation,
                     saturation,
@@ -167,21 +167,21 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                     cancellationToken);
             }
 
-            case SettingKind.SdrBrightness when value is double:
-                return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.NoOp, Strings.SdrBrightnessSwitchApplied, null);
+            case SettingKind.SoftwareGamma when value is double:
+                return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Skipped, Strings.SdrBrightnessSwitchApplied, null);
 
             case SettingKind.Scale when value is uint percentage:
             {
                 var scale = monitor.Snapshot.DisplayScale;
                 if (scale is null || !scale.AvailablePercentages.Contains(percentage))
                 {
-                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unadjustable,
+                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unsupported,
                         $"{Strings.ScaleUnavailablePrefix}{percentage}{Strings.ScaleUnavailableSuffix}", null);
                 }
 
                 if (scale.CurrentPercentage == percentage)
                 {
-                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.NoOp,
+                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Skipped,
                         $"{Strings.ScaleAlreadySetPrefix}{percentage}{Strings.ScaleAlreadySetSuffix}", null);
                 }
 
@@ -193,13 +193,13 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 var resolutionState = monitor.Snapshot.Resolution;
                 if (resolutionState is null || !resolutionState.AvailableResolutions.Contains(resolution))
                 {
-                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unadjustable,
+                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unsupported,
                         $"{Strings.ResolutionUnavailablePrefix}{resolution.Width}{Strings.ResolutionSeparator}{resolution.Height}{Strings.ResolutionUnavailableSuffix}", null);
                 }
 
                 if (resolutionState.Current == resolution)
                 {
-                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.NoOp,
+                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Skipped,
                         $"{Strings.ResolutionAlreadySetPrefix}{resolution.Width}{Strings.ResolutionSeparator}{resolution.Height}{Strings.ResolutionAlreadySetSuffix}", null);
                 }
 
@@ -216,7 +216,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 // one.
                 if (effectiveResolution is null || !PresetDisplayModeValidation.SupportsRefreshRate(monitor.Snapshot, effectiveResolution, refreshRateHertz))
                 {
-                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unadjustable,
+                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unsupported,
                         $"{Strings.RefreshRateUnavailablePrefix}{roundedHertz}{Strings.RefreshRateUnavailableSuffix}", null);
                 }
 
@@ -227,7 +227,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                     && monitor.Snapshot.RefreshRates is not null
                     && (int)Math.Round(monitor.Snapshot.RefreshRates.CurrentHertz) == roundedHertz)
                 {
-                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.NoOp,
+                    return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Skipped,
                         $"{Strings.RefreshRateAlreadySetPrefix}{roundedHertz}{Strings.RefreshRateAlreadySetSuffix}", null);
                 }
 
@@ -235,7 +235,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             }
 
             default:
-                return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unadjustable, Strings.UnsupportedWriteRequest, null);
+                return new MonitorOperationResult(key.DisplayId, MonitorOperationStatus.Unsupported, Strings.UnsupportedWriteRequest, null);
         }
     }
 }

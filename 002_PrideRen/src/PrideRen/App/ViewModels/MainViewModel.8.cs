@@ -18,7 +18,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         var context = new TopologyRefresher { Owner = this };
         try
         {
-            context.Inventory = await windowsTopologyService.GetInventoryAsync(GetTopologyInventoryRequest(), cancellationToken);
+            context.Inventory = await windowsTopologyService.GetInventoryAsync(GetTopologyProfiles(), cancellationToken);
             if (!TryRunTracked(context.RefreshTopology))
             {
                 return null;
@@ -48,13 +48,13 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             }
 
             InactiveWindowsDisplays.Clear();
-            Raise(Resources.UiStrings.aVN());
+            Raise(nameof(HasInactiveWindowsDisplays));
             localLog.Error(Resources.UiStrings.arh(), Resources.UiStrings.avk(), ex);
             return null;
         }
     }
 
-    private async Task<MonitorRefreshCompletion> RefreshMonitorsGuarded(
+    private partial async Task<MonitorRefreshCompletion> RefreshMonitorsGuarded(
         bool suppressBusy,
         MonitorDetectionMode detectionMode,
         CancellationToken cancellationToken,
@@ -182,13 +182,13 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         return completion;
     }
 
-    private async Task SetMonitorLabelAsync(string monitorName, uint index)
+    private async Task SetMonitorBrightnessAsync(string monitorId, uint brightness)
     {
         var writer = new BrightnessRestoreWriter
         {
             Owner = this,
-            StableId = monitorName,
-            Brightness = index,
+            StableId = monitorId,
+            Brightness = brightness,
             RefreshTask = Task.CompletedTask,
         };
         if (!TryRunTracked(writer.ApplyBrightnessToProfile))
@@ -199,7 +199,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         await writer.RefreshTask;
     }
 
-    private async Task ApplyUpdateAsync()
+    private partial async Task ApplyUpdateAsync()
     {
         if (availableUpdate is null)
         {
@@ -217,8 +217,8 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         try
         {
             updateErrorMessage = null;
-            Raise(Resources.UiStrings.ara());
-            Raise(Resources.UiStrings.arB());
+            Raise(nameof(UpdateErrorMessage));
+            Raise(nameof(HasUpdateError));
             // Not cancellable from here. Only UpdateInstallException is caught.
             await updateInstallService.InstallAsync(availableUpdate, progress, localLog, PrepareForUpdateInstall, CancellationToken.None);
             onUpdateChanged?.Invoke();
@@ -227,16 +227,16 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         {
             updatePhase = UpdatePhase.Failed;
             updateErrorMessage = ex.Message;
-            Raise(Resources.UiStrings.aRz());
-            Raise(Resources.UiStrings.arA());
-            Raise(Resources.UiStrings.ara());
-            Raise(Resources.UiStrings.arB());
-            DismissUpdateCommand.RaiseCanExecuteChanged();
+            Raise(nameof(IsUpdateInstalling));
+            Raise(nameof(UpdateActionLabel));
+            Raise(nameof(UpdateErrorMessage));
+            Raise(nameof(HasUpdateError));
+            UpdateActionCommand.RaiseCanExecuteChanged();
             localLog.Error(Resources.UiStrings.arb(), Resources.UiStrings.avl(), ex);
         }
     }
 
-    private async Task SetPrimaryDisplayAsync(MonitorItemViewModel monitor)
+    public partial async Task SetPrimaryDisplayAsync(MonitorItemViewModel monitor)
     {
         // Already primary: only a status is shown, and busy is never set.
         if (monitor.IsPrimary)
@@ -298,7 +298,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         {
             // Capped at 100, so a setting of 150 never dims anything.
             var focusLimit = Math.Min(Settings.FocusBrightnessPercent, 100u);
-            using (WriteOriginContext.Push(WriteOrigin.System))
+            using (WriteOriginContext.Push(WriteOrigin.User))
             {
                 // Restores the saved value only when it differs from the current rounded one. For
                 // example, 54.6 rounds to 55, and a saved 40 is written.

@@ -13,7 +13,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
     /// </summary>
     private async Task FlushBrightnessSyncAsync(bool reportSummary)
     {
-        l();
+        StopFocusFollow();
         if (!updateCheckStarted && brightnessByMonitor.Count == 0)
         {
             return;
@@ -22,7 +22,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         // While this is set, FollowFocusedMonitorAsync returns early, so focus following cannot
         // run in the middle of a flush. The finally block always clears it.
         isOsdVisible = true;
-        M();
+        RaiseFocusStateChanged();
         try
         {
             var succeeded = 0;
@@ -75,20 +75,23 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             presetFilter       = null;
             selectedPresetKey  = null;
             nextUpdateCheckAt  = null;
-            A(global::AppLocalization.Localizer.A(global::Resources.UiStrings.Ko(), succeeded), true, failed > 0);
+            SetStatus(global::AppLocalization.Localizer.Get(global::Resources.UiStrings.Ko(), succeeded), true, failed > 0);
             if (reportSummary)
             {
-                A(false, null, 0u, failed == 0 ? PresetApplicationStatus.Applied : PresetApplicationStatus.Failed);
+                RecordFocusBrightnessApplication(false, null, 0u, failed == 0 ? PresetApplicationStatus.Success : PresetApplicationStatus.Failed);
             }
         }
         finally
         {
             isOsdVisible = false;
-            M();
+            RaiseFocusStateChanged();
         }
     }
 
-    private async Task DownloadAppUpdateFromNoticeAsync()
+    /// <summary>
+    /// The update notice's dismiss: the version is skipped from now on.
+    /// </summary>
+    private partial async Task CheckForUpdatesAsync()
     {
         if (availableUpdate is null)
         {
@@ -107,7 +110,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
     internal async Task FollowFocusedMonitorAsync(DateTimeOffset? now)
     {
-        // Follows the monitor only once the cursor has stayed on it for at least crv. For example,
+        // Follows the monitor only once the cursor has stayed on it for at least FocusFollowDwell. For example,
         // with a 500 ms dwell, calls at 0, 300 and 600 ms fire on the third.
         if (!updateCheckStarted || isOsdVisible || isCoordinatorBusy || !Settings.FocusFollowCursor || labelProvider == null)
         {
@@ -139,7 +142,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             return;
         }
 
-        if (nextUpdateCheckAt is not { } focusedSince || !(timestamp - focusedSince >= crv))
+        if (nextUpdateCheckAt is not { } focusedSince || !(timestamp - focusedSince >= FocusFollowDwell))
         {
             return;
         }
@@ -147,7 +150,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         // Cleared before awaiting, so the next dwell starts fresh.
         selectedPresetKey = null;
         nextUpdateCheckAt = null;
-        await B(monitor.Id);
+        await ApplyFocusBrightnessAsync(monitor.Id);
     }
 
     private async Task<MonitorOperationResult> StepToLevelAsync(
@@ -158,13 +161,13 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         Func<uint, CancellationToken, Task<MonitorOperationResult>> applyLevel,
         CancellationToken cancellationToken)
     {
-        var levels = A(startLevel, endLevel);
+        var levels = BuildBrightnessSteps(startLevel, endLevel);
         if (levels.Count == 0)
         {
-            return new MonitorOperationResult(monitorId, MonitorOperationStatus.NotChanged, global::Resources.UiStrings.aVW(), null);
+            return new MonitorOperationResult(monitorId, MonitorOperationStatus.Skipped, global::Resources.UiStrings.aVW(), null);
         }
 
-        var duration  = A(transition);
+        var duration  = GetTransitionDuration(transition);
         // The fade time is split evenly across the steps. For example, 1 s over 20 levels gives 50
         // ms per step. If there are more levels than ticks, the delay is zero and the steps run
         // without waiting.
@@ -186,7 +189,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             }
         }
 
-        return lastResult ?? new MonitorOperationResult(monitorId, MonitorOperationStatus.Unknown, global::Resources.UiStrings.aVw(), null);
+        return lastResult ?? new MonitorOperationResult(monitorId, MonitorOperationStatus.Failed, global::Resources.UiStrings.aVw(), null);
     }
 
     private async Task<MonitorOperationResult> ApplyLevelWithTransitionAsync(
@@ -212,7 +215,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 return await applyLevel(targetLevel, cancellationToken);
             }
 
-            return new MonitorOperationResult(monitorId, MonitorOperationStatus.NotChanged, global::Resources.UiStrings.aVW(), null);
+            return new MonitorOperationResult(monitorId, MonitorOperationStatus.Skipped, global::Resources.UiStrings.aVW(), null);
         }
 
         if (transition == PresetTransition.Instant)

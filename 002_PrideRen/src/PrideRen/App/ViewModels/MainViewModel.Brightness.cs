@@ -1,7 +1,6 @@
 using App.Desktop;
 using PrideRen.App.Behaviors;
 using PrideRen.App.Mvvm;
-using PrideRen.App.Services;
 using PrideRen.Core.Models;
 using PrideRen.Core.Services;
 using System;
@@ -22,7 +21,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
     public async Task ApplyFocusBrightnessAsync(string? requestedPresetName, bool isForced)
     {
         // With fewer than two displays there is nothing besides the focus to dim.
-        var candidates = Monitors.Where(IsAdjustableWhilePowered).ToArray();
+        var candidates = Monitors.Where(DelegateCache.DelegateFactory.IsAdjustableWhilePowered).ToArray();
         if (candidates.Length < 2)
             return;
 
@@ -32,7 +31,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         var focusMonitor = (!string.IsNullOrWhiteSpace(focusId)
                 ? candidates.FirstOrDefault(monitor => string.Equals(monitor.Id, focusId, StringComparison.OrdinalIgnoreCase))
                 : null)
-            ?? candidates.FirstOrDefault(IsPrimaryItem)
+            ?? candidates.FirstOrDefault(DelegateCache.DelegateFactory.IsPrimaryItem)
             ?? candidates[0];
         var otherMonitors = candidates.Where(monitor => monitor != focusMonitor).ToArray();
         if (otherMonitors.Length == 0)
@@ -40,7 +39,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
         // The finally block always clears this flag, even if a write throws.
         isOsdVisible = true;
-        NotifyOsdVisibilityChanged();
+        RaiseFocusStateChanged();
         try
         {
             var ceiling = Math.Min(Settings.FocusBrightnessPercent, 100u);
@@ -48,7 +47,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             // all is above the ceiling.
             if (candidates.All(monitor => (uint)Math.Clamp(Math.Round(monitor.Brightness), 0d, 100d) <= ceiling))
             {
-                ShowStatus(Localizer.Format(UiStrings.FocusBrightnessAlreadyDimmed(), ceiling), true, false);
+                SetStatus(Localizer.Format(UiStrings.FocusBrightnessAlreadyDimmed(), ceiling), true, false);
                 return;
             }
 
@@ -109,7 +108,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 selectedPresetKey = null;
                 nextUpdateCheckAt = null;
                 IsBrightnessSyncEnabled = false;
-                ShowStatus(
+                SetStatus(
                     Localizer.Format(UiStrings.FocusBrightnessApplied(), focusMonitor.Name, appliedCount, ceiling),
                     true,
                     failureCount > 0);
@@ -117,23 +116,23 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                     true,
                     focusMonitor.Name,
                     ceiling,
-                    failureCount == 0 ? PresetApplicationStatus.Succeeded : PresetApplicationStatus.PartiallySucceeded);
+                    failureCount == 0 ? PresetApplicationStatus.Success : PresetApplicationStatus.PartialSuccess);
                 OnFocusBrightnessApplied();
             }
             else if (failureCount > 0)
             {
-                ShowStatus(Localizer.Format(UiStrings.FocusBrightnessNotApplied()), true, true);
+                SetStatus(Localizer.Format(UiStrings.FocusBrightnessNotApplied()), true, true);
                 RecordFocusBrightnessApplication(false, focusMonitor.Name, ceiling, PresetApplicationStatus.Failed);
             }
             else
             {
-                ShowStatus(Localizer.Format(UiStrings.FocusBrightnessNotApplied()), true, false);
+                SetStatus(Localizer.Format(UiStrings.FocusBrightnessNotApplied()), true, false);
             }
         }
         finally
         {
             isOsdVisible = false;
-            NotifyOsdVisibilityChanged();
+            RaiseFocusStateChanged();
         }
     }
 
@@ -153,7 +152,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         // deactivation in this pass.
         var snapshots = CaptureTargetSnapshots(targets);
         var results = new List<MonitorOperationResult>();
-        foreach (var target in targets.Where(CanAdjustBrightness))
+        foreach (var target in targets.Where(DelegateCache.DelegateFactory.CanAdjustBrightness))
         {
             // Cancellation is checked only between displays, so displays already switched keep
             // their new layer.
@@ -177,7 +176,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                     {
                         Target = new DisplaysTarget { DisplayIds = new[] { target.MonitorId } },
                         Percentage = Math.Min(percentage, 100u),
-                        Transition = PresetTransition.None
+                        Transition = PresetTransition.Instant
                     }
                 }
             };
@@ -194,7 +193,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             var layer = coordinator.GetLayer(layerId);
             // If no key became active, the new layer is dropped and the previous layer stays
             // tracked and untouched.
-            if (layer == null || !layer.Keys.Any(IsKeyActive))
+            if (layer == null || !layer.Keys.Any(DelegateCache.DelegateFactory.IsKeyActive))
             {
                 await coordinator.DeactivateAsync(layerId, cancellationToken);
                 results.Add(CreateOperationResult(
@@ -210,12 +209,12 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             if (keyResult?.ApplyStatus == StateLayerApplyStatus.Applied)
             {
                 RecordChillBrightnessResult(
-                    new ChillBrightnessChangeResult(new ReadOnlyList<MonitorOperationResult>(
+                    new ChillBrightnessChangeResult([
                         new MonitorOperationResult(
                             target.MonitorId,
-                            MonitorOperationStatus.Applied,
+                            MonitorOperationStatus.Success,
                             keyResult.Message ?? UiStrings.ChillBrightnessApplied(),
-                            null))),
+                            null)]),
                     Math.Min(percentage, 100u),
                     null);
             }
@@ -277,12 +276,12 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 if (pendingBrightnessValue != null || !chillActive || isTopologyDirty)
                     continue;
 
-                ApplyChillBrightnessChangeResult(result, true, lastBrightnessValue);
+                ApplyChillBrightnessResult(result, true, lastBrightnessValue);
             }
         }
         catch (Exception ex)
         {
-            ShowStatus(ex.Message, true, false);
+            SetStatus(ex.Message, true, false);
             localLog.Error(UiStrings.ChillLayerName(), UiStrings.ChillBrightnessApplyFailed(), ex);
         }
         finally

@@ -1,6 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
-using PrideRen.App;
+using App.Desktop;
 using PrideRen.Core.Localization;
 using PrideRen.App.Mvvm;
 using PrideRen.Core.Models;
@@ -11,7 +11,7 @@ namespace PrideRen.App.ViewModels;
 
 public sealed partial class MainViewModel
 {
-    private async Task<PresetApplyOutcome> ApplyPresetAsync(PresetApplyRequest request, Preset preset, bool confirmed, Guid origin)
+    private async Task<PresetApplyOutcome> ApplyPresetCoreAsync(Preset preset, WriteOrigin origin, object confirmed, SerialTaskQueue.WorkToken request)
     {
         // Works on a copy so the caller's preset can change during the awaits below without
         // affecting this run. Null lists become empty, null entries are dropped, and each record
@@ -24,11 +24,11 @@ public sealed partial class MainViewModel
             Color = preset.Color,
             Assignments = (preset.Assignments ?? [])
                 .Where(item => item is not null)
-                .Select(item => item with { })
+                .Select(item => item.DeepClone())
                 .ToList(),
             WindowPlacements = (preset.WindowPlacements ?? [])
                 .Where(item => item is not null)
-                .Select(item => item with { })
+                .Select(item => item.Clone())
                 .ToList()
         };
 
@@ -40,24 +40,24 @@ public sealed partial class MainViewModel
             Preset placementPreset = new Preset
             {
                 WindowPlacements = (snapshot.WindowPlacements ?? [])
-                    .Select(item => item with { })
+                    .Select(item => item.Clone())
                     .ToList()
             };
             // The first resolve uses no topology data. An invalid preset is persisted with its
             // issues before any monitor is touched.
-            PresetResolutionResult preflight = presetTopologyResolver.Resolve(snapshot);
+            PresetTopologyPlan preflight = presetTopologyResolver.Resolve(snapshot);
             if (!preflight.IsValid)
             {
                 return Persist(snapshot, preflight.Issues, confirmed);
             }
 
             string[] implicitEnableCandidates = presetTopologyResolver.GetImplicitEnableCandidates(snapshot)
-                .Where(_monitorAdapterService.IsManagedMonitorId)
+                .Where(IsManagedMonitorId)
                 .ToArray();
             if (implicitEnableCandidates.Length > 0)
             {
                 WindowsDisplayTopologyInventory? topologyInventory =
-                    await LoadTopologyInventoryAsync();
+                    await LoadTopologyInventoryAsync(CancellationToken.None);
                 // Without an inventory, connectivity can't be judged, so every candidate is
                 // reported as failed instead of being enabled blindly.
                 if (topologyInventory is null)
@@ -80,7 +80,7 @@ public sealed partial class MainViewModel
                     .Select(group => group.Single())
                     .Where(target =>
                         implicitEnableCandidates.Contains(target.MonitorId, StringComparer.OrdinalIgnoreCase) &&
-                        target.Connectivity == WindowsDisplayTopologyConnectivity.Disconnected)
+                        target.Availability == WindowsDisplayTopologyAvailability.Unavailable)
                     .Select(target => target.MonitorId)
                     .ToArray();
                 // Replaces the first result, so every later step uses the connectivity-aware
@@ -106,8 +106,8 @@ public sealed partial class MainViewModel
                         new WindowsDisplayTopologyMutation(
                             EnableMonitorIds: preflight.EnableMonitorIds,
                             DisableMonitorIds: [],
-                            ExplicitPrimaryMonitorId: null),
-                        CreateDetectionSourceVersion());
+                            PreferredPrimaryMonitorId: null),
+                        GetTopologyProfiles());
                 operationResults.AddRange(topologyResult.Results);
                 // Stops when the mutation failed, or when nothing changed and no monitor is
                 // expected active. If nothing changed but monitors are expected active, they were
@@ -125,11 +125,12 @@ public sealed partial class MainViewModel
                 // Confirms the enabled monitors are actually active before settings are sent to
                 // them. A detection failure aborts before any monitor settings are written.
                 MonitorOperationResult? topologyDetectionFailure =
-                    await DetectAfterTopologyMutationAsync(
+                    await WaitForRefreshedMonitorsAsync(
                         preflight.EnableMonitorIds,
-                        expectedActive: true,
                         detectionSourceGeneration,
-                        MonitorDetectionMode.Observed);
+                        MonitorDetectionMode.Fast,
+                        true,
+                        CancellationToken.None);
                 if (topologyDetectionFailure is not null)
                 {
                     operationResults.Add(topologyDetectionFailure);
@@ -146,7 +147,7 @@ public sealed partial class MainViewModel
             // same id.
             Dictionary<string, string> monitorNames = Settings.Monitors.ToDictionary(
                 profile => profile.StableId,
-                profile => profile.DisplayName,
+                DelegateCache.DelegateFactory.ProfileDisplayName,
                 StringComparer.OrdinalIgnoreCase);
             foreach (MonitorItemViewModel monitor in Monitors)
             {
@@ -155,14 +156,14 @@ public sealed partial class MainViewModel
 
             // Captured before presetService writes anything, so the keys hold the values from
             // before the apply. A null result means no applied notification is produced.
-            var rollbackKeys = CaptureAppliedKeys(preflight.NormalPreset, monitors);
+            var rollbackKeys = CaptureAppliedKeys(preflight.NormalPreset!, monitors);
 
             localLog.Information(
                 LogEvents.PresetApplyStart,
                 $"preset={snapshot.Name}; snapshots={monitors.Count}");
 
             PresetApplicationResult presetResult = await presetService.ApplyAsync(
-                preflight.NormalPreset,
+                preflight.NormalPreset!,
                 monitors,
                 Settings.CommandDelayMilliseconds);
             operationResults.AddRange(presetResult.Results);
@@ -173,20 +174,20 @@ public sealed partial class MainViewModel
                 {
                     MonitorItemViewModel? monitor = Monitors
                         .FirstOrDefault(item =>
-                            string.Equals(item.Id, inputResult.Input.MonitorId, StringComparison.OrdinalIgnoreCase));
-                    monitor?.ApplyPresetState(inputResult.Input);
+                            string.Equals(item.Id, inputResult.MonitorId, StringComparison.OrdinalIgnoreCase));
+                    monitor?.ApplyConfirmedInput(inputResult.Input);
                 }
             }
 
             PresetResolutionResult resolved = presetKeyResolver.Resolve(
-                preflight.NormalPreset,
+                preflight.NormalPreset!,
                 monitors);
-            var committedMonitorIds = resolved.ResolvedWrites
-                .Where(write => write.WasApplied)
-                .Select(write => write.MonitorId)
+            var committedMonitorIds = presetResult.Results
+                .Where(result => result.WasApplied)
+                .Select(result => result.MonitorId)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             HashSet<string> readbackMonitorIds = resolved.ResolvedWrites
-                .Where(write => write.RequiresReadback)
+                .Where(DelegateCache.DelegateFactory.IsBrightnessWrite)
                 .Select(write => write.MonitorId)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -196,7 +197,7 @@ public sealed partial class MainViewModel
             {
                 PresetInputApplicationResult[] disableInputResults = presetResult.InputResults
                     .Where(result => string.Equals(
-                        result.Input.MonitorId,
+                        result.MonitorId,
                         disableMonitorId,
                         StringComparison.OrdinalIgnoreCase))
                     .ToArray();
@@ -231,8 +232,8 @@ public sealed partial class MainViewModel
                         new WindowsDisplayTopologyMutation(
                             EnableMonitorIds: [],
                             DisableMonitorIds: disableMonitorIds,
-                            ExplicitPrimaryMonitorId: preflight.ExplicitPrimaryMonitorId),
-                        CreateDetectionSourceVersion());
+                            PreferredPrimaryMonitorId: preflight.ExplicitPrimaryMonitorId),
+                        GetTopologyProfiles());
                 operationResults.AddRange(topologyResult.Results);
                 // A detection failure after disabling is recorded but does not stop the readback
                 // or window placement.
@@ -240,11 +241,12 @@ public sealed partial class MainViewModel
                     (topologyResult.Applied || topologyResult.ExpectedActiveMonitorIds.Count > 0))
                 {
                     MonitorOperationResult? topologyDetectionFailure =
-                        await DetectAfterTopologyMutationAsync(
+                        await WaitForRefreshedMonitorsAsync(
                             disableMonitorIds,
-                            expectedActive: false,
                             detectionSourceGeneration,
-                            MonitorDetectionMode.Observed);
+                            MonitorDetectionMode.Fast,
+                            false,
+                            CancellationToken.None);
                     if (topologyDetectionFailure is not null)
                     {
                         operationResults.Add(topologyDetectionFailure);
@@ -267,19 +269,19 @@ public sealed partial class MainViewModel
                     GetMonitorSnapshots(),
                     CancellationToken.None,
                     () => request.IsCurrent,
-                    request.TryInvoke);
+                    request.RunIfCurrent);
             MonitorOperationResult[] failedOperationResults = operationResults
                 .Where(item => !item.WasApplied)
                 .ToArray();
             WindowPlacementResult[] windowFailures = windowResult.Results
-                .Where(item => item.Status == WindowPlacementResultStatus.Failed)
+                .Where(item => item.Status == WindowPlacementResultStatus.Partial)
                 .ToArray();
             // There is one line per failed monitor operation, but window failures are collapsed
             // into a single count line.
             string[] operationMessages = failedOperationResults
                 .Select(item => $"{GetMonitorName(item.MonitorId, monitorNames)}: {item.Message}")
                 .Concat(windowFailures.Length == 0
-                    ? []
+                    ? Array.Empty<string>()
                     : [AppLocalization.Localizer.Format("WindowApplicationFailureCountFormat", windowFailures.Length)])
                 .ToArray();
             // At most two messages are shown, and the rest become a count. For example, 5 messages
@@ -328,14 +330,14 @@ public sealed partial class MainViewModel
                 string applicationName = string.IsNullOrWhiteSpace(windowFailure.ApplicationName)
                     ? System.IO.Path.GetFileNameWithoutExtension(windowFailure.ExecutablePath)
                     : windowFailure.ApplicationName;
-                if (windowFailure.Status == WindowPlacementResultStatus.Failed)
+                if (windowFailure.Status == WindowPlacementResultStatus.Partial)
                 {
                     localLog.Error(
                         LogEvents.WindowPlacementApplyFailed,
                         $"preset={snapshot.Name}; application={applicationName}; {windowFailure.Message}",
                         exception: null);
                 }
-                else if (windowFailure.Status == WindowPlacementResultStatus.Warning)
+                else if (windowFailure.Status == WindowPlacementResultStatus.CorrectedAfterScaleChange)
                 {
                     localLog.Information(
                         LogEvents.WindowPlacementApplyFailed,
@@ -345,10 +347,10 @@ public sealed partial class MainViewModel
 
             // Window warnings count as successes here.
             int successCount = operationResults.Count(item => item.WasApplied) + windowResult.Results.Count(item =>
-                item.Status is WindowPlacementResultStatus.Success or WindowPlacementResultStatus.Warning);
+                item.Status is WindowPlacementResultStatus.Success or WindowPlacementResultStatus.CorrectedAfterScaleChange);
             localLog.Information(
                 LogEvents.PresetApplyStart,
-                $"preset={snapshot.Name}; appliedTargets={successCount}; failedTargets={failedOperationResults.Length + windowFailures.Length}; windowFailures={windowResult.Results.Count(item => item.Status == WindowPlacementResultStatus.Failed)}");
+                $"preset={snapshot.Name}; appliedTargets={successCount}; failedTargets={failedOperationResults.Length + windowFailures.Length}; windowFailures={windowResult.Results.Count(item => item.Status == WindowPlacementResultStatus.Partial)}");
 
             if (presetResult.PrimaryDisplayResult?.WasApplied == true)
             {
@@ -360,7 +362,7 @@ public sealed partial class MainViewModel
 
             if (!preflight.HasTopologyChanges)
             {
-                RefreshAsync(true, MonitorDetectionMode.FastDisplayTopology);
+                _ = RefreshAsync(true, MonitorDetectionMode.Fast);
             }
 
             // The origin travels with the rollback keys so receivers can tell where the apply
@@ -371,10 +373,10 @@ public sealed partial class MainViewModel
                     snapshot.Id,
                     origin,
                     rollbackKeys.Select(item => new PresetAppliedKeySnapshot(
-                        item.Source,
-                        item.MonitorId,
-                        item.VcpCode,
-                        item.Value)).ToArray());
+                        item.Key,
+                        item.DesiredValue,
+                        item.Before,
+                        writeJournal?.Last(item.Key))).ToArray());
             return new PresetApplyOutcome(
                 applyResult,
                 notification,

@@ -33,7 +33,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
     private readonly PresetTopologyResolver presetTopologyResolver;
     private readonly WindowPlacementService windowPlacementService;
     private readonly IWindowsDisplayTopologyService windowsTopologyService;
-    private readonly IWriteJournal journal;
+    private readonly IWriteJournal? writeJournal;
     private readonly ChillBrightnessControlService? chillBrightnessService;
     private StateLayerCoordinator stateLayerCoordinator;
 
@@ -48,11 +48,11 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
     /// Brightness values chosen through SynchronizedBrightness are enqueued here after rounding to
     /// whole percent.
     /// </summary>
-    private readonly LatestValueQueue<uint> latestBrightnessQueue = new();
+    private readonly LatestValueQueue<uint> latestBrightnessQueue;
     /// <summary>
     /// A count of (1, 1) lets only one caller hold this lock at a time.
     /// </summary>
-    private readonly SemaphoreSlim observerSyncLock = new(1, 1);
+    private readonly SemaphoreSlim refreshGate = new(1, 1);
     private readonly object refreshLock = new();
     private readonly object topologyLock = new();
     private readonly CancellationTokenSource cancellationSource = new();
@@ -226,7 +226,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
     /// A new filtered array is built on every read, and HasHomePresets and HasNoHomePresets each
     /// filter the list again.
     /// </summary>
-    public IReadOnlyList<Preset> HomePresets => Presets.Where(preset => preset.ShowOnHome).ToArray();
+    public IReadOnlyList<Preset> HomePresets => Presets.Where(preset => !preset.IsHiddenOnHome).ToArray();
 
     public bool HasHomePresets => HomePresets.Count > 0;
 

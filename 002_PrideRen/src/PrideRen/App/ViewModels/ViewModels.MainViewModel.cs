@@ -48,7 +48,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         IDisplayRefreshRateService? refreshRate = null,
         IHdrService? hdr = null,
         IDisplayResolutionService? resolution = null,
-        DistributionChannel distributionChannel = DistributionChannel.Github,
+        DistributionChannel distributionChannel = DistributionChannel.Installed,
         UpdateInstallService? updateInstallService = null,
         Action? quitForUpdate = null,
         IWriteJournal? writeJournal = null,
@@ -68,7 +68,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         monitorKeysById = new Dictionary<Guid, string>();
         pendingKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // A count of one with a maximum of one allows a single holder at a time.
-        operationSemaphore = new SemaphoreSlim(1, 1);
+        refreshGate = new SemaphoreSlim(1, 1);
         refreshLock = new object();
         topologyLock = new object();
         cancellationSource = new CancellationTokenSource();
@@ -105,8 +105,8 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         monitorControlService = control;
         primaryDisplayService = primaryDisplay;
         displayScaleService = displayScale;
-        displayRefreshRateService = refreshRate ?? new DefaultRefreshRateService();
-        displayResolutionService = resolution ?? new DefaultResolutionService();
+        displayRefreshRateService = refreshRate ?? new global::Adapters.StubDisplayRefreshRateService();
+        displayResolutionService = resolution ?? new global::Adapters.StubDisplayResolutionService();
         hdrService = hdr ?? new DefaultHdrService();
         gpuColorProvider = gpuColor;
         softwareGammaProvider = softwareGamma ?? new DefaultSoftwareGammaService();
@@ -125,7 +125,8 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         // The convergence window is 20 seconds unless a timeout is passed in.
         refreshInterval = topologyConvergenceTimeout ?? TimeSpan.FromSeconds(20);
         // The preset service gets the already resolved services, so any defaults chosen above are
-        // shared with it, and it receives null for the ninth argument.
+        // shared with it, and it receives null for the ninth argument. The core preset service
+        // takes no software gamma provider.
         presetService = new PresetService(
             control,
             discovery,
@@ -135,12 +136,11 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             displayResolutionService,
             hdrService,
             gpuColorProvider,
-            null,
-            softwareGammaProvider);
-        // Brightness values are sent to ApplyLatestBrightnessAsync through this queue; a failure
+            null);
+        // Brightness values are sent to ApplyBrightnessToAllMonitorsAsync through this queue; a failure
         // is reported through the closure, and the queue becoming idle clears the brightness sync
         // state.
-        latestBrightnessQueue = new LatestValueQueue<uint>(ApplyLatestBrightnessAsync);
+        latestBrightnessQueue = new LatestValueQueue<uint>(ApplyBrightnessToAllMonitorsAsync);
         latestBrightnessQueue.Failed += commands.ReportError;
         latestBrightnessQueue.BecameIdle += commands.ClearBrightnessSync;
 
@@ -154,12 +154,12 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         toggleBrightnessSyncRelayCommand = new RelayCommand(ToggleBrightnessSync, commands.GetCanSynchronizeBrightness);
         toggleChillRelayCommand = new AsyncRelayCommand(ToggleChillAsync, commands.GetCanToggleChill);
         ToggleFocusCommand = new AsyncRelayCommand(commands.ToggleFocusTask, commands.GetCanToggleFocus);
-        dismissUpdateRelayCommand = new AsyncRelayCommand(ApplyUpdateAsync, commands.HasUpdateInstallerReady);
-        updateActionRelayCommand = new AsyncRelayCommand(CheckForUpdatesAsync, commands.HasUpdateTarget);
+        dismissUpdateRelayCommand = new AsyncRelayCommand(CheckForUpdatesAsync, commands.HasUpdateTarget);
+        updateActionRelayCommand = new AsyncRelayCommand(ApplyUpdateAsync, commands.HasUpdateInstallerReady);
 
         // Presets are added in ascending SortOrder; the order of the settings list itself is left
         // as it is.
-        foreach (var preset in settings.Presets.OrderBy(item => item.SortOrder))
+        foreach (var preset in settings.Presets.OrderBy(item => item.Order))
         {
             Presets.Add(preset);
         }
@@ -229,9 +229,9 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         var application = pendingUpdateAction?.Invoke();
         if (application is not null)
         {
-            closure.Layer = application.Value;
+            closure.Step = application.Value;
             ActiveLayerPills.Add(new ActiveLayerPill(
-                Localizer.Get("ActiveApplicationLayerFormat", closure.Layer.Item1),
+                Localizer.Get("ActiveApplicationLayerFormat", closure.Step.Item1),
                 Localizer.Get("WithdrawApplicationLayerTooltip"),
                 new AsyncRelayCommand(closure.RunStepAsync, null)));
         }
@@ -251,7 +251,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
         // Bindings on the derived properties are not updated by changes to the collection, so they
         // are raised by hand after each rebuild.
-        Raise(nameof(HasActiveLayerPills));
+        Raise(nameof(HasActiveLayers));
         Raise(nameof(ActiveLayerSummary));
     }
 
@@ -270,12 +270,12 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         availableUpdate = update;
         updatePhase = null;
         updateErrorMessage = null;
-        Raise(nameof(UpdateAvailable));
-        Raise(nameof(UpdateHeadline));
-        Raise(nameof(UpdateDetails));
-        Raise(nameof(UpdateActionText));
-        Raise(nameof(UpdateActionTooltip));
-        Raise(nameof(UpdateStatusText));
+        Raise(nameof(HasUpdateAvailable));
+        Raise(nameof(UpdateAvailableLabel));
+        Raise(nameof(UpdateActionLabel));
+        Raise(nameof(IsUpdateInstalling));
+        Raise(nameof(HasUpdateError));
+        Raise(nameof(UpdateErrorMessage));
         DismissUpdateCommand.RaiseCanExecuteChanged();
         UpdateActionCommand.RaiseCanExecuteChanged();
     }
@@ -326,12 +326,15 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
     /// </summary>
     public void RefreshLocalization()
     {
-        Raise(nameof(ElevationStatusText));
-        Raise(nameof(DiagnosticsText));
-        Raise(nameof(DiagnosticPanelCloseGlyph));
-        Raise(nameof(DiagnosticPanelCloseAutomationName));
-        Raise(nameof(StatusText));
-        Raise(nameof(MonitorSummaryText));
+        Raise(nameof(MonitorCountLabel));
+        Raise(nameof(ChillLockedLabel));
+        Raise(nameof(ChillButtonLabel));
+        Raise(nameof(SyncModeLabel));
+        Raise(nameof(SyncModeToolTip));
+        Raise(nameof(SynchronizedBrightnessCaption));
+        Raise(nameof(UpdateAvailableLabel));
+        Raise(nameof(UpdateActionLabel));
+        RefreshActiveLayers();
 
         foreach (var monitor in Monitors)
         {
@@ -341,7 +344,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
     public partial Task<MonitorRefreshResult> RefreshAsync(
         bool silent = false,
-        MonitorDetectionMode detectionMode = MonitorDetectionMode.Normal);
+        MonitorDetectionMode detectionMode = MonitorDetectionMode.Fast);
 
     public partial Task<MonitorRefreshResult> RefreshDisplaySettingsAsync();
 
@@ -350,7 +353,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
     /// </summary>
     internal Task<MonitorRefreshCompletion> RefreshWithOptions(
         bool forceRefresh = false,
-        MonitorDetectionMode detectionMode = MonitorDetectionMode.Normal,
+        MonitorDetectionMode detectionMode = MonitorDetectionMode.Fast,
         bool ignoreThrottle = false)
     {
         return RefreshMonitorsInternal(forceRefresh, detectionMode, default, ignoreThrottle);
@@ -507,9 +510,9 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         lastUpdateVersion = matcher.Signature;
         matcher.PresetIds = (Settings.Automations ?? new List<Automation>())
             .Where(matcher.MatchesSignatureAutomation)
-            .Select(automation => automation.PresetId)
+            .Select(automation => automation.PresetId!.Value)
             .ToHashSet();
-        var preset = Settings.Presets.OrderBy(item => item.SortOrder).FirstOrDefault(matcher.IsPresetInSet);
+        var preset = Settings.Presets.OrderBy(item => item.Order).FirstOrDefault(matcher.IsPresetInSet);
         if (preset is null)
         {
             return;
@@ -529,7 +532,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         IReadOnlyList<MonitorSnapshot> snapshots,
         IReadOnlyDictionary<string, int>? inputGenerationsBeforeDetect = null)
     {
-        var orderedSnapshots = snapshots.OrderBy(GetDisplayOrder).ThenBy(item => item.Order).ToArray();
+        var orderedSnapshots = snapshots.OrderBy(GetDisplayOrder).ThenBy(item => item.PhysicalIndex).ToArray();
         if (lastPresetKey is not null && DateTimeOffset.UtcNow < lastRefreshedAt && orderedSnapshots.Any(IsAwaitingPresetRefresh))
         {
             orderedSnapshots = orderedSnapshots.Select(ApplyPendingPresetValues).ToArray();
@@ -612,7 +615,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                     displayRefreshRateService,
                     displayResolutionService,
                     hdrService,
-                    OnMonitorActivated,
+                    OnMonitorStatus,
                     SetMonitorBrightnessAsync,
                     gpuColorProvider,
                     localLog,
@@ -651,7 +654,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         // Called with a null check.
         ToggleFocusCommand?.RaiseCanExecuteChanged();
         Raise(nameof(CanToggleFocus));
-        Raise(nameof(MonitorSummaryText));
+        Raise(nameof(MonitorCountLabel));
         Raise(nameof(HasMultipleMonitors));
         Raise(nameof(CanSynchronizeBrightness));
         ToggleBrightnessSyncCommand.RaiseCanExecuteChanged();
