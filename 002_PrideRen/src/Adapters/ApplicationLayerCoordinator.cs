@@ -101,7 +101,7 @@ internal sealed class ApplicationLayerCoordinator : IDisposable
     /// </summary>
     public Task SuspendAsync()
     {
-        return SuspendOwnedRuntimeAsync(ApplicationLayerSuspendMode.NormalOperation, StringTable.Bf(), detach: false, rethrowOnError: false);
+        return SuspendOwnedRuntimeAsync(ApplicationLayerSuspendMode.Restore, StringTable.Bf(), detach: false, rethrowOnError: false);
     }
 
     /// <summary>
@@ -109,7 +109,7 @@ internal sealed class ApplicationLayerCoordinator : IDisposable
     /// </summary>
     public Task SuspendAndAbandonAsync()
     {
-        return SuspendOwnedRuntimeAsync(ApplicationLayerSuspendMode.Recovery, StringTable.BG(), detach: false, rethrowOnError: true);
+        return SuspendOwnedRuntimeAsync(ApplicationLayerSuspendMode.Abandon, StringTable.BG(), detach: false, rethrowOnError: true);
     }
 
     /// <summary>
@@ -133,7 +133,7 @@ internal sealed class ApplicationLayerCoordinator : IDisposable
     /// </summary>
     public Task AbandonAsync()
     {
-        return SuspendOwnedRuntimeAsync(ApplicationLayerSuspendMode.Recovery, StringTable.BH(), detach: true, rethrowOnError: false);
+        return SuspendOwnedRuntimeAsync(ApplicationLayerSuspendMode.Abandon, StringTable.BH(), detach: true, rethrowOnError: false);
     }
 
     /// <summary>
@@ -215,7 +215,7 @@ internal sealed class ApplicationLayerCoordinator : IDisposable
                 // after the await succeeds, so a failed suspend is retried on the next evaluation.
                 if (!_runtimeParked)
                 {
-                    await _runtime.SuspendAsync(ApplicationLayerSuspendMode.NormalOperation).ConfigureAwait(false);
+                    await _runtime.SuspendAsync(ApplicationLayerSuspendMode.Restore).ConfigureAwait(false);
                     _runtimeParked = true;
                 }
             }
@@ -255,7 +255,7 @@ internal sealed class ApplicationLayerCoordinator : IDisposable
                 RunOnDispatcher(StopEvents);
                 await _runtime.SuspendAsync(mode).ConfigureAwait(false);
 
-                if (mode == ApplicationLayerSuspendMode.Recovery && _controller.ActiveLayerId.HasValue)
+                if (mode == ApplicationLayerSuspendMode.Abandon && _controller.ActiveLayerId.HasValue)
                 {
                     await _controller.AbandonAsync(CancellationToken.None).ConfigureAwait(false);
                     // Abandon is checked by re-reading ActiveLayerId. A layer that is still active
@@ -269,7 +269,7 @@ internal sealed class ApplicationLayerCoordinator : IDisposable
 
                 _log.Information(
                     StringTable.aGo(),
-                    mode == ApplicationLayerSuspendMode.NormalOperation
+                    mode == ApplicationLayerSuspendMode.Restore
                         ? StringTable.LoadString3860() + reason + StringTable.y()
                         : StringTable.LoadString3859() + reason + StringTable.y());
             }
