@@ -556,18 +556,13 @@ public sealed partial class MainViewModel
     }
 
     /// <summary>
-    /// Runs a chill change as tracked work: it is refused once the view model stops, and stopping
-    /// waits for it.
+    /// Runs a chill change as tracked work, so stopping waits for it. It is not refused after the
+    /// stop: releasing chill at exit comes after it.
     /// </summary>
     private async Task<T> RunTrackedAsync<T>(Func<Task<T>> change)
     {
         lock (refreshLock)
         {
-            if (isRefreshQueued)
-            {
-                throw new OperationCanceledException();
-            }
-
             pendingRefreshCount++;
         }
 

@@ -11,7 +11,7 @@ namespace PrideRen.App.ViewModels;
 
 public sealed partial class MainViewModel
 {
-    private async Task<PresetApplyOutcome> ApplyPresetCoreAsync(Preset preset, WriteOrigin origin, object confirmed, SerialTaskQueue.WorkToken request)
+    private async Task<PresetApplyOutcome> ApplyPresetCoreAsync(Preset preset, WriteOrigin origin, object requestToken, SerialTaskQueue.WorkToken request)
     {
         // Works on a copy so the caller's preset can change during the awaits below without
         // affecting this run. Null lists become empty, null entries are dropped, and each record
@@ -48,7 +48,7 @@ public sealed partial class MainViewModel
             PresetTopologyPlan preflight = presetTopologyResolver.Resolve(snapshot);
             if (!preflight.IsValid)
             {
-                return Persist(snapshot, preflight.Issues, confirmed);
+                return Persist(snapshot, preflight.Issues, requestToken);
             }
 
             string[] implicitEnableCandidates = presetTopologyResolver.GetImplicitEnableCandidates(snapshot)
@@ -68,7 +68,7 @@ public sealed partial class MainViewModel
                     return Persist(
                         snapshot,
                         failedResults,
-                        confirmed);
+                        requestToken);
                 }
 
                 // Only monitor ids that map to exactly one target are trusted, because an id
@@ -90,7 +90,7 @@ public sealed partial class MainViewModel
                     disconnectedPresetMonitorIds);
                 if (!preflight.IsValid)
                 {
-                    return Persist(snapshot, preflight.Issues, confirmed);
+                    return Persist(snapshot, preflight.Issues, requestToken);
                 }
             }
 
@@ -119,7 +119,7 @@ public sealed partial class MainViewModel
                     return Persist(
                         snapshot,
                         operationResults,
-                        confirmed);
+                        requestToken);
                 }
 
                 // Confirms the enabled monitors are actually active before settings are sent to
@@ -137,7 +137,7 @@ public sealed partial class MainViewModel
                     return Persist(
                         snapshot,
                         operationResults,
-                        confirmed);
+                        requestToken);
                 }
             }
 
@@ -380,7 +380,7 @@ public sealed partial class MainViewModel
             return new PresetApplyOutcome(
                 applyResult,
                 notification,
-                confirmed);
+                requestToken);
         }
         finally
         {
