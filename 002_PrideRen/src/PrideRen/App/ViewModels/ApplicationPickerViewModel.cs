@@ -43,6 +43,26 @@ public sealed class ApplicationSelectionOutcome
         new() { Kind = ApplicationSelectionKind.Duplicate, DuplicateAutomation = automation };
 }
 
+/// <summary>One picker row: the running instances that share a normalized executable name.</summary>
+public sealed class ApplicationPickerRowViewModel
+{
+    public required string DisplayName { get; init; }
+    public required string ExecutableName { get; init; }
+
+    /// <summary>Every running instance in the group.</summary>
+    public required IReadOnlyList<ApplicationCandidate> Members { get; init; }
+
+    /// <summary>One instance per distinct executable path or packaged identity.</summary>
+    public required IReadOnlyList<ApplicationCandidate> DistinctPathMembers { get; init; }
+
+    /// <summary>True for the row of the rule being repicked.</summary>
+    public bool MatchesCurrentRule { get; init; }
+
+    /// <summary>True when the name stands for more than one installed executable, so the user must
+    /// choose between them (or the generic name scope).</summary>
+    public bool IsAmbiguous => DistinctPathMembers.Count > 1;
+}
+
 /// <summary>
 /// Groups running applications by normalized executable name and turns a picked row, a browsed file
 /// or a group member into a trigger. Shared window hosts are refused whenever an exact path is
@@ -305,7 +325,7 @@ public sealed class ApplicationPickerViewModel : ObservableObject
         // Without the exact-path contract, a row with no identifiable member falls back to its
         // first instance and matches by executable name.
         ApplicationCandidate representative = packagedMember ?? row.Members[0];
-        return BuildSelection(BuildTrigger(representative, requiresExactPath ? ApplicationMatchMode.ExactExecutableMember : ApplicationMatchMode.ByExecutableName));
+        return BuildSelection(BuildTrigger(representative, requiresExactPath ? ApplicationMatchMode.ExecutablePath : ApplicationMatchMode.ExecutableName));
     }
 
     /// <summary>Builds a trigger from a file selected by Browse.</summary>
@@ -354,8 +374,8 @@ public sealed class ApplicationPickerViewModel : ObservableObject
         ApplicationAutomationTrigger trigger = new()
         {
             MatchMode = requiresExactPath
-                ? ApplicationMatchMode.ExactExecutableMember
-                : ApplicationMatchMode.ByExecutableName,
+                ? ApplicationMatchMode.ExecutablePath
+                : ApplicationMatchMode.ExecutableName,
             ExecutableName = executableName,
             ExecutablePath = availabilityPath,
             DisplayName = displayName,
@@ -378,7 +398,7 @@ public sealed class ApplicationPickerViewModel : ObservableObject
             return ApplicationSelectionOutcome.Unsupported;
         }
 
-        return BuildSelection(BuildTrigger(member, ApplicationMatchMode.ExactExecutableMember));
+        return BuildSelection(BuildTrigger(member, ApplicationMatchMode.ExecutablePath));
     }
 
     /// <summary>Builds the generic all-path trigger for a group of members; refused when an
@@ -398,7 +418,7 @@ public sealed class ApplicationPickerViewModel : ObservableObject
         // the executable name at any location.
         ApplicationAutomationTrigger generic = new()
         {
-            MatchMode = ApplicationMatchMode.ByExecutableName,
+            MatchMode = ApplicationMatchMode.ExecutableName,
             ExecutableName = representative.Identity.ExecutableName,
             ExecutablePath = string.Empty,
             DisplayName = representative.DisplayName,

@@ -1,7 +1,8 @@
 namespace PrideRen.App.ViewModels;
 
 /// <summary>
-/// Result of picking an application, including ambiguous and duplicate matches.
+/// Result of picking an application, including ambiguous and duplicate matches and a refused
+/// (unsupported) one.
 /// </summary>
 public enum ApplicationSelectionKind
 {
@@ -9,4 +10,5 @@ public enum ApplicationSelectionKind
     Picked = 1,
     Ambiguous = 2,
     Duplicate = 3,
+    Unsupported = 4,
 }

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Input;
 using App.Desktop;
 using PrideRen.App.Mvvm;
-using PrideRen.App.Services;
 using PrideRen.Core.Abstractions;
 
 namespace PrideRen.App.ViewModels;
@@ -36,7 +35,7 @@ public sealed class HotkeyEditorViewModel : ObservableObject
 		}
 	}
 
-	public string DisplayText => IsCapturing ? Localizer.Of(Localizer.HotkeyCapturing) : KeyGestures.Format(_get());
+	public string DisplayText => IsCapturing ? Localizer.Of(Localizer.HotkeyCapturing) : Adapters.HotkeyText.ToDisplayText(_get());
 
 	public string ConflictWarning
 	{
@@ -83,14 +82,14 @@ public sealed class HotkeyEditorViewModel : ObservableObject
 	public bool TryCapture(ModifierKeys modifiers, Key key)
 	{
 		// A key without a modifier, or a lone modifier key, is refused and capture stays active.
-		if (!IsCapturing || modifiers == ModifierKeys.None || KeyGestures.IsModifierKey(key))
+		if (!IsCapturing || modifiers == ModifierKeys.None || Adapters.HotkeyText.IsFunctionKey(key))
 		{
 			return false;
 		}
 
 		// The gesture is stored before capture ends, so the DisplayText raised by IsCapturing
 		// already reads it through _get.
-		_set(KeyGestures.Format(modifiers, key));
+		_set(Adapters.HotkeyText.ToStorageText(modifiers, key));
 		IsCapturing = false;
 		// Gesture is computed from _get, so changes made through _set must be announced manually.
 		Raise(nameof(Gesture));

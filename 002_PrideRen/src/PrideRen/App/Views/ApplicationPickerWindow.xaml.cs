@@ -62,8 +62,8 @@ public partial class ApplicationPickerWindow
             _ => false,
             _ => null,
             repickExecutableName: null,
-            exactPathOnly: true,
-            injectedProcessProvider: true);
+            requiresExactPath: true,
+            allowsPackagedIdentity: true);
         var window = new ApplicationPickerWindow(viewModel) { Owner = owner };
         var result = window.ShowDialog() == true;
         trigger = result ? window.Result : null;
