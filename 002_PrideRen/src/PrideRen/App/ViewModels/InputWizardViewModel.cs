@@ -252,7 +252,7 @@ public sealed class InputWizardViewModel : ObservableObject
         // Taken first so the timer cannot fire and restore while the confirmation is being
         // applied.
         row.TakePendingRestore();
-        editor.ApplyInputSuggestion(row.Code, row.Name);
+        editor.UpsertInput(row.Code, row.Name);
         row.MarkConfirmed();
         Raise(nameof(ConfirmedSummary));
         Raise(nameof(HasConfirmedInputs));
@@ -277,7 +277,7 @@ public sealed class InputWizardViewModel : ObservableObject
         }
         else
         {
-            editor.RejectInputSuggestion(row.Code, row.Name, false);
+            editor.ApplyInputSuggestion(row.Code, row.Name, false);
             row.MarkRejected();
             Rows.Remove(row);
         }

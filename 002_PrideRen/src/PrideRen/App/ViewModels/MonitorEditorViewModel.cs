@@ -5,11 +5,11 @@ using System.Globalization;
 using System.Linq;
 using App.Desktop;
 using PrideRen.App.Mvvm;
-using PrideRen.App.Services;
 using PrideRen.App.Views;
 using PrideRen.Core.Abstractions;
 using PrideRen.Core.Models;
 using PrideRen.Core.Services;
+using Strings = PrideRen.App.Localization.StringCatalog;
 
 namespace PrideRen.App.ViewModels;
 
@@ -52,7 +52,7 @@ public sealed class MonitorEditorViewModel : ObservableObject
                 name,
                 Strings.RestoreSessionBaselineAction,
                 Strings.Cancel,
-                isDangerous: false));
+                defaultToConfirm: true));
         _customName = profile.CustomName;
         _reassociationKey = profile.ReassociationKey;
         // Subscribed before the first RebuildInputs so the initial items get their move limits
@@ -174,7 +174,7 @@ public sealed class MonitorEditorViewModel : ObservableObject
     }
     public string ConnectionSummary => Snapshot.ConnectorTechnology switch
     {
-        ConnectorTechnology.Internal => Strings.InternalDisplay,
+        _ when Snapshot.IsInternalDisplay => Strings.InternalDisplay,
         ConnectorTechnology.DisplayPort => Strings.ConnectorDisplayPortShort,
         ConnectorTechnology.Hdmi => Strings.ConnectorHdmiShort,
         ConnectorTechnology.Dvi => Strings.ConnectorDviShort,
@@ -506,7 +506,7 @@ public sealed class MonitorEditorViewModel : ObservableObject
             }
             // An existing editor keeps its common/rare placement; only its capability data is
             // updated.
-            editor.UpdateCapability(capability);
+            editor.UpdateFromFeature(capability);
             var currentIndex = Features.IndexOf(editor);
             if (currentIndex != index) Features.Move(currentIndex, index);
         }
@@ -586,7 +586,7 @@ public sealed class MonitorEditorViewModel : ObservableObject
         // the last cannot move down.
         for (var index = 0; index < Inputs.Count; index++)
         {
-            Inputs[index].SetMoveLimits(index > 0, index < Inputs.Count - 1);
+            Inputs[index].UpdateMoveState(index > 0, index < Inputs.Count - 1);
         }
     }
 
@@ -639,7 +639,7 @@ public sealed class MonitorEditorViewModel : ObservableObject
         var result = await _control.SetInputAsync(Id, input.Code);
         // The live monitor's input is updated only on success. The result message is shown either
         // way.
-        if (result.Status == MonitorOperationStatus.Succeeded)
+        if (result.Status == MonitorOperationStatus.Success)
         {
             _liveMonitor?.ApplyConfirmedInput(input.Code);
         }

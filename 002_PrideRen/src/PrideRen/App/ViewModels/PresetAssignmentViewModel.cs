@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using PrideRen.App.Mvvm;
 using PrideRen.Core.Models;
+using Strings = PrideRen.App.Localization.StringCatalog;
 
 namespace PrideRen.App.ViewModels;
 

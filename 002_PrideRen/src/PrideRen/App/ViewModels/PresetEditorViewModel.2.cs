@@ -5,11 +5,9 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using PrideRen.App.Infrastructure;
 using PrideRen.App.Mvvm;
 using PrideRen.Core.Models;
 using PrideRen.Core.Services;
-using PrideRen.Windows.Displays;
 
 namespace PrideRen.App.ViewModels;
 

@@ -79,13 +79,13 @@ public sealed class PresetSettingEditorViewModel : ObservableObject
         // in it.
         TransitionChoices =
         [
-            new PresetTransitionChoice(PresetTransition.Immediate,
+            new PresetTransitionChoice(PresetTransition.Instant,
                 Localizer.Format(Strings.TransitionImmediate)),
-            new PresetTransitionChoice(PresetTransition.Slow,
+            new PresetTransitionChoice(PresetTransition.Seconds10,
                 Localizer.Format(Strings.TransitionSlow)),
-            new PresetTransitionChoice(PresetTransition.Regular,
+            new PresetTransitionChoice(PresetTransition.Seconds5,
                 Localizer.Format(Strings.TransitionRegular)),
-            new PresetTransitionChoice(PresetTransition.Quick,
+            new PresetTransitionChoice(PresetTransition.Seconds2,
                 Localizer.Format(Strings.TransitionQuick)),
         ];
         // Only HDR, monitor power and topology rows get two entries. Every other kind gets an
@@ -275,10 +275,10 @@ public sealed class PresetSettingEditorViewModel : ObservableObject
     public string TransitionSummary => Assignment is ContinuousPresetAssignment continuous
         ? continuous.Transition switch
         {
-            PresetTransition.Immediate => string.Empty,
-            PresetTransition.Slow => Localizer.Format(Strings.TransitionSlow),
-            PresetTransition.Regular => Localizer.Format(Strings.TransitionRegular),
-            PresetTransition.Quick => Localizer.Format(Strings.TransitionQuick),
+            PresetTransition.Instant => string.Empty,
+            PresetTransition.Seconds10 => Localizer.Format(Strings.TransitionSlow),
+            PresetTransition.Seconds5 => Localizer.Format(Strings.TransitionRegular),
+            PresetTransition.Seconds2 => Localizer.Format(Strings.TransitionQuick),
             _ => string.Empty,
         }
         : string.Empty;

@@ -17,4 +17,9 @@ public enum PresetSettingKind
     MonitorPower = 9,
     WindowsTopology = 10,
     ReadOnly = 11,
+    SoftwareGamma = 12,
+    // Other names of MonitorContinuous: the editor's add-setting list calls a monitor feature
+    // DdcFeature, and the numeric editor calls its VCP rows Volume.
+    DdcFeature = MonitorContinuous,
+    Volume = MonitorContinuous,
 }

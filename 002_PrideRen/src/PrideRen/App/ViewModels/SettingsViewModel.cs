@@ -11,7 +11,6 @@ using System.Windows.Data;
 using System.Windows.Threading;
 using App.Desktop;
 using PrideRen.App.Mvvm;
-using PrideRen.App.Services;
 using PrideRen.App.SystemServices;
 using PrideRen.App.Views;
 using PrideRen.Core.Abstractions;

@@ -174,7 +174,7 @@ public sealed class WindowPlacementEditorViewModel : ObservableObject
         Zones.Add(new WindowPlacementZoneChoice(
             WindowPlacementZones.RightHalf, Localizer.Tr(LocKeys.ZoneRightHalf)));
         Zones.Add(new WindowPlacementZoneChoice(
-            WindowPlacementZones.AllMonitors, Localizer.Tr(LocKeys.ZoneAllMonitors)));
+            WindowPlacementZones.FullWorkArea, Localizer.Tr(LocKeys.ZoneAllMonitors)));
 
         // Adding the unknown saved zone guarantees First below finds a match and doesn't throw.
         if (!WindowPlacementZones.IsKnown(savedZone))
