@@ -12,4 +12,10 @@ public interface IApplicationProcessProvider
     IReadOnlyList<ApplicationCandidate> GetRunningApplications();
 
     ApplicationCandidate DescribeExecutable(string executablePath);
+
+    /// <summary>
+    /// One candidate per process that owns a window, used to repair window placements saved under
+    /// an older packaged-application path. A provider that can't list windows offers none.
+    /// </summary>
+    IReadOnlyList<ApplicationCandidate> GetWindowPlacementRepairCandidates() => [];
 }

@@ -147,6 +147,7 @@ internal static class StringCatalog
     public static string TransitionRegular => nameof(TransitionRegular);
     public static string TransitionSlow => nameof(TransitionSlow);
     public static string Unknown => nameof(Unknown);
+    public static string WindowManagementUnavailable => nameof(WindowManagementUnavailable);
     public static string WindowsExtendMode => nameof(WindowsExtendMode);
     public static string WindowsMirrorMode => nameof(WindowsMirrorMode);
     public static string WindowsTopologyPendingSupportHint => nameof(WindowsTopologyPendingSupportHint);

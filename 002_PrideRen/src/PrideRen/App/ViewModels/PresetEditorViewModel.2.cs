@@ -8,6 +8,7 @@ using System.Windows;
 using PrideRen.App.Mvvm;
 using PrideRen.Core.Models;
 using PrideRen.Core.Services;
+using Strings = PrideRen.App.Localization.StringCatalog;
 
 namespace PrideRen.App.ViewModels;
 
@@ -18,8 +19,8 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         // The display id is compared case-insensitively, and code 0 is dropped. For a repeated
         // code the last assignment wins: values 15 then 17 for one code map it to 17.
         return Model.Assignments
-            .Where(a => string.Equals(a.DisplayId, monitorId, StringComparison.OrdinalIgnoreCase))
-            .Select(a => new KeyValuePair<byte, uint>(a.VcpCode, a.Value))
+            .Where(a => MatchesDisplayId(a, monitorId))
+            .Select(FeatureValue)
             .Where(pair => pair.Key != 0)
             .GroupBy(pair => pair.Key)
             .ToDictionary(group => group.Key, group => group.Last().Value);
@@ -28,13 +29,13 @@ public sealed partial class PresetEditorViewModel : ObservableObject
     private void AddMissingAssignments(IReadOnlyDictionary<string, PresetAssignmentViewModel> overrides, IReadOnlyCollection<MonitorEditorViewModel> monitors)
     {
         // Overrides for monitors absent from the given list are parked in
-        // suppressedPrimaryOverrides, keyed by monitor id, replacing any earlier entry.
+        // targetlessAssignments, keyed by monitor id, replacing any earlier entry.
         HashSet<string> membership = monitors.Select(m => m.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var (monitorId, assignment) in overrides)
         {
             if (!membership.Contains(monitorId))
             {
-                suppressedPrimaryOverrides[monitorId] = assignment;
+                targetlessAssignments[monitorId] = assignment;
             }
         }
     }
@@ -50,9 +51,9 @@ public sealed partial class PresetEditorViewModel : ObservableObject
 
         // Keys are copied so entries can be removed inside the loop. Each removed override is
         // unsubscribed.
-        foreach (string monitorId in suppressedPrimaryOverrides.Keys.ToArray())
+        foreach (string monitorId in targetlessAssignments.Keys.ToArray())
         {
-            if (!membership.Contains(monitorId) && suppressedPrimaryOverrides.Remove(monitorId, out PresetAssignmentViewModel? removedAssignment))
+            if (!membership.Contains(monitorId) && targetlessAssignments.Remove(monitorId, out PresetAssignmentViewModel? removedAssignment))
             {
                 UnsubscribeAssignment(removedAssignment);
             }
@@ -534,7 +535,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
     public bool AddWindowPlacement(ApplicationAutomationTrigger trigger)
     {
         string executablePath = ApplicationAutomationMatcher.NormalizeExecutablePath(
-            trigger.MatchMode == ApplicationMatchMode.Path ? trigger.ExecutablePath : trigger.LastKnownPath);
+            trigger.MatchMode == ApplicationMatchMode.ExecutablePath ? trigger.ExecutablePath : trigger.LastKnownPath);
         string aumid = WindowPlacementIdentity.NormalizeAumid(trigger.ApplicationUserModelId);
         // Without either a path or an AUMID there is no identity to store.
         if (executablePath.Length == 0 && aumid.Length == 0)
@@ -557,7 +558,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         else if (!WindowPlacementIdentity.TryCreateVersionedInstallIdentity(executablePath, out identity!, out _))
         {
             identity = new WindowPlacementApplicationIdentity(
-                WindowPlacementIdentityKind.ExactExe,
+                WindowPlacementIdentityKind.ExactPath,
                 executablePath,
                 string.Empty,
                 string.Empty,
@@ -565,7 +566,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         }
 
         // Skip applications that already have a placement in this preset.
-        var existing = Model.WindowPlacements.Any(p => p.Identity.Equals(identity));
+        var existing = Model.WindowPlacements.Any(p => WindowPlacementApplicationIdentity.TryFrom(p, out var placed, out _) && placed.StableKey == identity.StableKey);
         if (existing)
         {
             return false;
@@ -579,22 +580,22 @@ public sealed partial class PresetEditorViewModel : ObservableObject
             IdentityKind = identity.Kind,
             ApplicationUserModelId = identity.Kind == WindowPlacementIdentityKind.PackagedAumid
                 ? identity.ApplicationUserModelId : null,
-            VersionedInstallRoot = identity.Kind == WindowPlacementIdentityKind.VersionedInstallExe ? identity.InstallRoot : null,
-            ExecutableName = identity.Kind == WindowPlacementIdentityKind.VersionedInstallExe ? identity.ExecutableName : null,
+            VersionedInstallRoot = identity.Kind == WindowPlacementIdentityKind.VersionedInstall ? identity.InstallRoot : null,
+            ExecutableName = identity.Kind == WindowPlacementIdentityKind.VersionedInstall ? identity.ExecutableName : null,
             ApplicationName = string.IsNullOrWhiteSpace(trigger.DisplayName)
                 ? System.IO.Path.GetFileNameWithoutExtension(executablePath)
                 : trigger.DisplayName.Trim(),
             DisplayStableId = monitorId,
-            Zone = Strings.PlacementDefaultZone,
+            Zone = WindowPlacementZones.FullWorkArea,
         };
 
         Model.WindowPlacements ??= [];
         Model.WindowPlacements.Add(placement);
         WindowPlacements.Add(CreateWindowPlacementEditor(placement));
-        Raise(nameof(Strings.PresetWindowPlacementsHeading));
-        Raise(nameof(Strings.PhraseWindowPlacementSummaryFormat));
-        Raise(nameof(Strings.CaptionWindowPlacements));
-        Raise(nameof(Strings.PlacementRemove));
+        Raise(nameof(HasWindowPlacements));
+        Raise(nameof(WindowPlacementSummary));
+        Raise(nameof(WindowManagementAvailabilityMessage));
+        Raise(nameof(WindowPlacementSettingsDescription));
         RaiseAllChanged();
         return true;
     }

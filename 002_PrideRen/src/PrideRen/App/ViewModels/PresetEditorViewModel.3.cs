@@ -25,7 +25,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
                 existing.DisplayStableId = capturedPlacement.DisplayStableId;
                 // Unknown zones fall back to the default zone so a preset never stores a zone the
                 // editor cannot show.
-                existing.Zone = WindowPlacementZones.IsKnown(capturedPlacement.Zone) ? capturedPlacement.Zone : WindowPlacementZones.DefaultZone;
+                existing.Zone = WindowPlacementZones.IsKnown(capturedPlacement.Zone) ? capturedPlacement.Zone : WindowPlacementZones.FullWorkArea;
                 captureCount++;
                 continue;
             }
@@ -37,12 +37,12 @@ public sealed partial class PresetEditorViewModel : ObservableObject
             {
                 ExecutablePath = identity.ExecutablePath,
                 IdentityKind = identity.Kind,
-                ApplicationUserModelId = identity.Kind == WindowPlacementIdentityKind.Packaged ? identity.ApplicationUserModelId : null,
+                ApplicationUserModelId = identity.Kind == WindowPlacementIdentityKind.PackagedAumid ? identity.ApplicationUserModelId : null,
                 VersionedInstallRoot = identity.Kind == WindowPlacementIdentityKind.VersionedInstall ? identity.InstallRoot : null,
                 ExecutableName = identity.Kind == WindowPlacementIdentityKind.VersionedInstall ? identity.ExecutableName : null,
                 ApplicationName = capturedPlacement.ApplicationName,
                 DisplayStableId = capturedPlacement.DisplayStableId,
-                Zone = WindowPlacementZones.IsKnown(capturedPlacement.Zone) ? capturedPlacement.Zone : WindowPlacementZones.DefaultZone,
+                Zone = WindowPlacementZones.IsKnown(capturedPlacement.Zone) ? capturedPlacement.Zone : WindowPlacementZones.FullWorkArea,
                 LaunchIfMissing = false
             });
             captureCount++;
@@ -84,7 +84,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
     {
         // The process query runs only when a provider exists and some entry is still a plain
         // executable-path identity without typed fields.
-        if (WindowApplicationProcessProvider is null || !Model.WindowPlacements.Any(placement => placement.IdentityKind == WindowPlacementIdentityKind.ExecutablePath && !placement.HasTypedIdentityFields))
+        if (WindowApplicationProcessProvider is null || !Model.WindowPlacements.Any(placement => placement.IdentityKind == WindowPlacementIdentityKind.ExactPath && !placement.HasTypedIdentityFields))
             return false;
         IReadOnlyList<ApplicationCandidate> candidates;
         // A failing provider leaves every entry unmigrated. The next rebuild tries again.
@@ -94,11 +94,11 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         var migrated = false;
         foreach (var placement in Model.WindowPlacements)
         {
-            if (placement.IdentityKind != WindowPlacementIdentityKind.ExecutablePath || placement.HasTypedIdentityFields) continue;
+            if (placement.IdentityKind != WindowPlacementIdentityKind.ExactPath || placement.HasTypedIdentityFields) continue;
             if (!WindowPlacementIdentity.TryRepairLegacyPackagedIdentity(placement.ExecutablePath, appX, out var repaired)) continue;
             // Converting to a packaged identity clears the versioned-install fields so only one
             // kind of typed identity remains.
-            placement.IdentityKind = WindowPlacementIdentityKind.Packaged;
+            placement.IdentityKind = WindowPlacementIdentityKind.PackagedAumid;
             placement.ExecutablePath = repaired.ExecutablePath;
             placement.ApplicationUserModelId = repaired.ApplicationUserModelId;
             placement.VersionedInstallRoot = null;
@@ -167,7 +167,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         return knownLabels
             .Select(pair => new WindowPlacementDisplayChoice(pair.Key, pair.Value, capturedIds.Contains(pair.Key)))
             .OrderByDescending(choice => choice.IsAvailable)
-            .ThenBy(choice => choice.DisplayName, StringComparer.CurrentCultureIgnoreCase)
+            .ThenBy(choice => choice.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToArray();
     }
 
@@ -180,7 +180,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
             var choice = monitorEditors.FirstOrDefault(monitor => monitor.Id.Equals(editor.MonitorId, StringComparison.OrdinalIgnoreCase));
             // Input counts as supported when the editor has at least one known code and either the
             // monitor is not connected or its capabilities report input-source support.
-            var supportsInput = editor.Choices.Any(input => input.Code != HardwareInputCodes.Unknown) && (choice is null || choice.Snapshot.Capabilities.SupportsInputSource);
+            var supportsInput = editor.Choices.Any(input => input.Code is not null) && (choice is null || choice.Snapshot.Capabilities.SupportsInputSource);
 
             SetHardwareAssignment(assignments, editor.MonitorId, supportsInput, editor.Selected?.Code,
                 (Func<InputAssignment, bool>)(assignment => true),
@@ -189,10 +189,10 @@ public sealed partial class PresetEditorViewModel : ObservableObject
 
             foreach (var feature in editor.Features)
             {
-                if (feature.Code == VcpFeatureCatalog.Brightness)
+                if (feature.Code == 0x10)
                 {
                     // Brightness is always treated as supported. A disabled feature passes null.
-                    SetHardwareAssignment(assignments, editor.MonitorId, true, feature.IsEnabled ? feature.Value : null,
+                    SetHardwareAssignment(assignments, editor.MonitorId, true, feature.IsEnabled ? feature.Value : (uint?)null,
                         (Func<BrightnessAssignment, bool>)(assignment => true),
                         value => new BrightnessAssignment { Target = CreateDisplaysTarget(editor.MonitorId), Percentage = value },
                         (assignment, value) => assignment.Percentage = value);
@@ -200,7 +200,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
                 }
 
                 // Other VCP features may be stored as continuous or legacy assignments.
-                var current = assignments.Where(assignment => assignment.Target.Matches(editor.MonitorId) && assignment switch
+                var current = assignments.Where(assignment => MatchesDisplayId(assignment, editor.MonitorId) && assignment switch
                 {
                     VcpContinuousAssignment vcp => vcp.Code == feature.Code,
                     LegacyVcpAssignment legacyVcp => legacyVcp.Code == feature.Code,
@@ -236,7 +236,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
             // When resolution is unsupported, stored resolution assignments are kept as they are.
             if (editor.SupportsResolution)
             {
-                var current = assignments.OfType<ResolutionAssignment>().Where(assignment => assignment.Target.Matches(editor.MonitorId)).ToList();
+                var current = assignments.OfType<ResolutionAssignment>().Where(assignment => MatchesDisplayId(assignment, editor.MonitorId)).ToList();
                 if (resolution is null) foreach (var old in current) assignments.Remove(old);
                 else
                 {
@@ -257,7 +257,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         // ends up with none.
         if (hasPrimaryDisplay)
         {
-            assignments.RemoveAll(assignment => assignment.Code == PresetAssignmentCode.PrimaryDisplay);
+            assignments.RemoveAll(assignment => assignment is PrimaryDisplayAssignment);
             // The stored ID is the fallback, so a primary display missing from the choices
             // survives saving.
             var monitorId = SelectedPrimary?.MonitorId ?? primaryDisplayId;
@@ -286,7 +286,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
             {
                 // A missing selection or a disabled feature leaves the stored value unchanged.
                 case InputAssignment input when editor.Selected?.Code is { } code: input.Input = code; break;
-                case BrightnessAssignment brightness: if (editor.Features.FirstOrDefault(feature => feature.Code == VcpFeatureCatalog.Brightness) is { IsEnabled: true } brightnessFeature) brightness.Percentage = brightnessFeature.Value; break;
+                case BrightnessAssignment brightness: if (editor.Features.FirstOrDefault(feature => feature.Code == 0x10) is { IsEnabled: true } brightnessFeature) brightness.Percentage = brightnessFeature.Value; break;
                 case LegacyVcpAssignment legacy when editor.Features.FirstOrDefault(feature => feature.Code == legacy.Code) is { IsEnabled: true } legacyFeature: legacy.Value = legacyFeature.Value; break;
                 case VcpContinuousAssignment continuous when editor.Features.FirstOrDefault(feature => feature.Code == continuous.Code) is { IsEnabled: true } continuousFeature: continuous.Percentage = continuousFeature.Value; break;
                 case ScaleAssignment scale when editor.SelectedScale?.Percentage is { } percentage: scale.Percentage = percentage; break;
@@ -296,7 +296,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         }
         if (hasPrimaryDisplay)
         {
-            assignments.RemoveAll(assignment => assignment.Code == PresetAssignmentCode.PrimaryDisplay);
+            assignments.RemoveAll(assignment => assignment is PrimaryDisplayAssignment);
             var monitorId = SelectedPrimary?.MonitorId ?? primaryDisplayId;
             if (monitorId is not null)
                 assignments.Add(new PrimaryDisplayAssignment { Target = new DisplaysTarget { DisplayIds = [monitorId] } });
@@ -308,14 +308,14 @@ public sealed partial class PresetEditorViewModel : ObservableObject
     /// For a monitor ID present in both sources, the entry from Assignments wins because First
     /// keeps the earlier item in concatenation order.
     /// </summary>
-    private IReadOnlyList<PresetAssignmentViewModel> GetAllAssignmentViewModels() => Assignments.Concat(env.Values)
+    private IReadOnlyList<PresetAssignmentViewModel> GetAllAssignmentViewModels() => Assignments.Concat(targetlessAssignments.Values)
         .GroupBy(assignment => assignment.MonitorId, StringComparer.OrdinalIgnoreCase).Select(group => group.First()).ToArray();
 
     private PresetAssignmentViewModel? FindAssignmentViewModel(string displayId)
     {
-        // Uses the same precedence as GetAllAssignmentViewModels: Assignments before env.
+        // Uses the same precedence as GetAllAssignmentViewModels: Assignments before the parked ones.
         return FindAssignmentByMonitor(displayId)
-            ?? (env.TryGetValue(displayId, out var editor) ? editor : null);
+            ?? (targetlessAssignments.TryGetValue(displayId, out var editor) ? editor : null);
     }
 
     private void SetPrimaryDisplay(string? storedMonitorId)

@@ -12,14 +12,14 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         // pending editors below and the matching add options don't show the same setting twice.
         inputSourceTargets.RemoveWhere(HasInputAssignmentFor);
         knownProfileKeys.RemoveWhere(HasMonitorPowerAssignmentFor);
-        eof.RemoveWhere(HasWindowsTopologyAssignmentFor);
+        capturedWindowsTopologyDisplayIds.RemoveWhere(HasWindowsTopologyAssignmentFor);
         Targets.Clear();
         AdvancedTargets.Clear();
         EmptyStateAddOptions.Clear();
         // Only assignments aimed at exactly one display are grouped per monitor, and ids are
         // matched ignoring case. Multi-display and other targets go to AdvancedTargets.
         var assignmentGroups = Model.Assignments
-            .Where(assignment => assignment.Target is DisplaysTarget { DisplayIds.Count: 1 })
+            .Where(assignment => assignment.Target is DisplaysTarget { DisplayIds.Length: 1 })
             .GroupBy(assignment => ((DisplaysTarget)assignment.Target).DisplayIds[0], StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.ToList(), StringComparer.OrdinalIgnoreCase);
 
@@ -65,7 +65,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         // Assignments grouped by the same description share one advanced entry, named after the
         // first one's target.
         foreach (var group in Model.Assignments
-            .Where(assignment => assignment.Target is not DisplaysTarget { DisplayIds.Count: 1 })
+            .Where(assignment => assignment.Target is not DisplaysTarget { DisplayIds.Length: 1 })
             .GroupBy(GetTargetDescription))
         {
             var first = group.First();
@@ -85,7 +85,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
                     $"{target.MonitorName} — {selectedOption.Name}",
                     selectedOption.GroupName,
                     selectedOption.Kind,
-                    () => selectedOption.Add(),
+                    () => selectedOption.AddCommand.Execute(null),
                     selectedOption.VcpCode));
             }
         }
@@ -113,7 +113,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
             targetId,
             monitorName,
             isConnected,
-            () => RemoveTargetRequested?.Invoke(targetId),
+            () => RefreshTargetOptions(targetId),
             changedDisplayIds.Contains(targetId),
             SetTargetExpanded);
         var assignmentGroup = FindAssignmentByMonitor(targetId);
@@ -178,7 +178,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
 
         // Unlike input and power, a pending topology editor needs neither a connection nor an
         // assignment group, so assignmentGroup may be null here.
-        if (eof.Contains(targetId))
+        if (capturedWindowsTopologyDisplayIds.Contains(targetId))
         {
             var occupancyEditor = new PresetSettingEditorViewModel(
                 null,
@@ -268,7 +268,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
                     $"{target.MonitorName} — {selectedOption.Name}",
                     selectedOption.GroupName,
                     selectedOption.Kind,
-                    () => selectedOption.Add(),
+                    () => selectedOption.AddCommand.Execute(null),
                     selectedOption.VcpCode));
             }
         }
@@ -317,16 +317,16 @@ public sealed partial class PresetEditorViewModel : ObservableObject
 
         foreach (var feature in assignmentGroup.Features)
         {
-            // Only DDC features become per-code options; other feature kinds are handled by the
+            // Only continuous DDC features become per-code options; other feature kinds are handled by the
             // dedicated checks below.
-            if (feature.Kind != FeatureKind.Ddc)
+            if (feature.Kind != FeatureKind.Continuous)
             {
                 continue;
             }
 
             var hasVcpAssignment = assignments.Any(assignment =>
-                assignment is VcpAssignment vcpAssignment
-                && vcpAssignment.Code == feature.Code);
+                assignment is VcpContinuousAssignment { Code: var continuousCode } && continuousCode == feature.Code
+                || assignment is LegacyVcpAssignment { Code: var legacyCode } && legacyCode == feature.Code);
             if (hasVcpAssignment)
             {
                 continue;
@@ -412,7 +412,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         }
 
         if (assignments.All(assignment => assignment is not WindowsTopologyAssignment)
-            && !eof.Contains(target.MonitorId))
+            && !capturedWindowsTopologyDisplayIds.Contains(target.MonitorId))
         {
             AddOption(
                 target,

@@ -46,9 +46,9 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         PresetAssignment? assignment;
         if (kind == PresetSettingKind.Input)
         {
-            // A choice whose Input is null stands for "not captured", so it is left out of this
+            // A choice whose Code is null stands for "not captured", so it is left out of this
             // list.
-            var choices = item.Choices.Where(choice => choice.Input is not null).ToArray();
+            var choices = item.Choices.Where(choice => choice.Code is not null).ToArray();
             if (choices.Length == 0
                 || Model.Assignments.OfType<InputAssignment>().Any(existing =>
                     MatchesDisplayId(existing, displayId)))
@@ -57,7 +57,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
             }
 
             if (!item.TryGetReliableCurrentInput(out var current)
-                || choices.All(choice => choice.Input != current))
+                || choices.All(choice => choice.Code != current))
             {
                 // When the current input can't be read reliably, or isn't one of the offered
                 // choices, the display waits for a manual pick. CommitInputChoice turns that pick
@@ -230,7 +230,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
 
         var item = FindAssignmentByMonitor(displayId);
         // Only a code that is offered among the choices is accepted.
-        if (item is null || item.Choices.All(choice => choice.Input != input))
+        if (item is null || item.Choices.All(choice => choice.Code != input))
         {
             return;
         }
@@ -314,7 +314,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
             // With no matching choice, PrimaryChoices[0] is used, so PrimaryChoices must not be
             // empty here.
             selectedPrimaryChoice = PrimaryChoices.FirstOrDefault(choice =>
-                                        string.Equals(choice.DisplayId, primaryDisplayId, StringComparison.OrdinalIgnoreCase))
+                                        string.Equals(choice.MonitorId, primaryDisplayId, StringComparison.OrdinalIgnoreCase))
                                     ?? PrimaryChoices[0];
             hasPrimaryDisplay = true;
             UpdatePrimaryFlags();
@@ -322,7 +322,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
             return;
         }
 
-        if (!registeredMonitorsById.TryGetValue(displayId, out var item))
+        if (!targetlessAssignments.TryGetValue(displayId, out var item))
         {
             return;
         }
@@ -331,7 +331,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         {
             case InputAssignment:
                 // Each captured kind resets to its null choice, and a VCP feature is disabled.
-                item.Selected = item.Choices.First(choice => choice.Input is null);
+                item.Selected = item.Choices.First(choice => choice.Code is null);
                 break;
             case BrightnessAssignment or LegacyVcpAssignment or VcpContinuousAssignment:
                 var feature = FindFeatureFor(item, assignment);
@@ -376,14 +376,14 @@ public sealed partial class PresetEditorViewModel : ObservableObject
             var input = FindLastAssignment<InputAssignment>(Model, displayId)?.Input;
             // A captured input code that isn't among the choices gets a choice of its own, so the
             // First call below always finds a match.
-            if (input is { } inputCode && item.Choices.All(choice => choice.Input != inputCode))
+            if (input is { } inputCode && item.Choices.All(choice => choice.Code != inputCode))
             {
                 item.Choices.Add(new InputChoice(inputCode, Localizer.Format(UiStrings.InputCodeFormat(), new object[] { inputCode })));
             }
 
-            // When nothing is captured, input is null, and First then needs the choice whose Input
+            // When nothing is captured, input is null, and First then needs the choice whose Code
             // is null.
-            item.Selected = item.Choices.First(choice => choice.Input == input);
+            item.Selected = item.Choices.First(choice => choice.Code == input);
             foreach (var feature in item.Features)
             {
                 // The last matching assignment wins. For example, if brightness is captured as 40
@@ -440,7 +440,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
                     .Select(target => target.DisplayIds[0])
                     .LastOrDefault();
                 selectedPrimaryChoice = PrimaryChoices.FirstOrDefault(choice =>
-                                            string.Equals(choice.DisplayId, primaryDisplayId, StringComparison.OrdinalIgnoreCase))
+                                            string.Equals(choice.MonitorId, primaryDisplayId, StringComparison.OrdinalIgnoreCase))
                                         ?? PrimaryChoices[0];
                 hasPrimaryDisplay = true;
                 UpdatePrimaryFlags();
@@ -458,12 +458,12 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         // The last profile with this id wins, compared case-insensitively. The name falls back to
         // the custom name, then the friendly name, then the id itself.
         var profile = monitorProfiles.LastOrDefault(candidate =>
-            string.Equals(candidate.DisplayId, displayId, StringComparison.OrdinalIgnoreCase));
+            string.Equals(candidate.StableId, displayId, StringComparison.OrdinalIgnoreCase));
         return profile?.CustomName ?? profile?.LastKnownFriendlyName ?? displayId;
     }
 
     private bool HasMonitorProfile(string displayId) => monitorProfiles.Any(profile =>
-        string.Equals(profile.DisplayId, displayId, StringComparison.OrdinalIgnoreCase));
+        string.Equals(profile.StableId, displayId, StringComparison.OrdinalIgnoreCase));
 
     private static PresetFeatureViewModel? FindFeatureFor(PresetAssignmentViewModel item, PresetAssignment assignment)
     {

@@ -199,7 +199,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
 	private bool HasPrimaryDisplayChoice(PrimaryDisplayChoice choice)
 	{
 		// An entry with no selected target never matches a choice.
-		return Assignments.Any((PresetAssignmentViewModel assignment) => assignment.SupportsPrimaryDisplay && assignment.IsPrimaryChecked && assignment.SelectedTarget?.DisplayId == choice.DisplayId);
+		return Assignments.Any((PresetAssignmentViewModel assignment) => assignment.IsCurrentPrimary && string.Equals(assignment.MonitorId, choice.MonitorId, StringComparison.OrdinalIgnoreCase));
 	}
 
 	private bool IsAssignmentApplicable(PresetAssignment assignment)
@@ -221,9 +221,9 @@ public sealed partial class PresetEditorViewModel : ObservableObject
 		// support flag; input and all other kinds always return false.
 		return assignment switch
 		{
-			Core.Models.BrightnessAssignment => System.Linq.Enumerable.All(targetViewModel.Features, feature => feature.FeatureKind != PresetFeatureKind.Brightness),
-			Core.Models.LegacyVcpAssignment vcp => System.Linq.Enumerable.All(targetViewModel.Features, feature => feature.Vcp?.Code != vcp.Code),
-			Core.Models.VcpContinuousAssignment continuous => System.Linq.Enumerable.All(targetViewModel.Features, feature => feature.Vcp?.Code != continuous.Code),
+			Core.Models.BrightnessAssignment => System.Linq.Enumerable.All(targetViewModel.Features, feature => !feature.IsBrightness),
+			Core.Models.LegacyVcpAssignment vcp => System.Linq.Enumerable.All(targetViewModel.Features, feature => feature.Code != vcp.Code),
+			Core.Models.VcpContinuousAssignment continuous => System.Linq.Enumerable.All(targetViewModel.Features, feature => feature.Code != continuous.Code),
 			Core.Models.ScaleAssignment => !targetViewModel.SupportsDisplayScale,
 			Core.Models.ResolutionAssignment => !targetViewModel.SupportsResolution,
 			Core.Models.RefreshAssignment => !targetViewModel.SupportsRefreshRate,

@@ -134,14 +134,14 @@ public sealed partial class PresetEditorViewModel : ObservableObject
     public bool HasNoWindowPlacements => !HasWindowPlacements;
 
     public string WindowPlacementsBadge =>
-        AppLocalization.Localizer.A(Resources.UiStrings.FR(), new object[] { WindowPlacements.Count });
+        AppLocalization.Localizer.Format(Resources.UiStrings.FR(), new object[] { WindowPlacements.Count });
 
-    public bool HasOverviewTargets => Targets.Any(target => target.HasOverview);
+    public bool HasOverviewTargets => Targets.Any(target => target.HasOverviewSettings);
 
     /// <summary>
     /// A new array is built on every read, so callers get a snapshot and not a live view.
     /// </summary>
-    public IReadOnlyList<PresetTargetEditorViewModel> OverviewTargets => Targets.Where(target => target.HasOverview).ToArray();
+    public IReadOnlyList<PresetTargetEditorViewModel> OverviewTargets => Targets.Where(target => target.HasOverviewSettings).ToArray();
 
     public bool IsWindowManagementExpanded
     {
@@ -150,7 +150,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
     }
 
     public string WindowManagementSummary =>
-        AppLocalization.Localizer.A(Resources.UiStrings.fs(), new object[]
+        AppLocalization.Localizer.Format(Resources.UiStrings.fs(), new object[]
         {
             WindowPlacements.Count,
             WindowPlacements.Count(window => window.LaunchIfMissing)
@@ -248,7 +248,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         // that display isn't connected, the selection shows "no primary", but primaryDisplayId
         // still holds the saved id.
         var primaryAssignment = model.Assignments.OfType<PrimaryDisplayAssignment>()
-            .Select(a => a.Display).OfType<DisplaysTarget>().Where(t => t.DisplayIds.Count == 1)
+            .Select(a => a.Target).OfType<DisplaysTarget>().Where(t => t.DisplayIds.Length == 1)
             .Select(t => t.DisplayIds[0]).LastOrDefault();
         primaryDisplayId = primaryAssignment;
         selectedPrimaryChoice = PrimaryChoices.FirstOrDefault(p => string.Equals(p.MonitorId, primaryAssignment, StringComparison.OrdinalIgnoreCase)) ?? noPrimary;
@@ -274,9 +274,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         // 0x10 saved as 30 and then 70 gives 70.
         var featureValues = Model.Assignments
             .Where(a => MatchesDisplayId(a, monitor.Id))
-            .Select(a => a is FeatureAssignment feature
-                ? new KeyValuePair<byte, uint>(feature.Code, feature.Value)
-                : default)
+            .Select(FeatureValue)
             .Where(pair => pair.Key != 0)
             .GroupBy(pair => pair.Key)
             .ToDictionary(group => group.Key, group => group.Last().Value);
@@ -288,7 +286,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         return new PresetAssignmentViewModel(
             monitor.Id,
             monitor.DisplayName,
-            monitor.Inputs.Select(input => input.Choice),
+            monitor.Inputs.Select(input => new InputChoice(input.Code, input.Name)),
             inputAssignment?.Input,
             adjustmentFeatures,
             featureValues,
@@ -306,10 +304,9 @@ public sealed partial class PresetEditorViewModel : ObservableObject
 
     private List<MonitorFeature> BuildFeatures(MonitorEditorViewModel monitor)
     {
-        // The pattern `is A or B` binds tighter than `&&`, so a feature must be one of the two
-        // kinds and also read and write as a group.
+        // Only brightness (0x10) and contrast (0x12) are offered as editable features.
         var groupCapableBrightness = monitor.Snapshot.Capabilities.AdjustableFeatures
-            .Where(f => f.Kind is FeatureKind.RgbChannel or FeatureKind.DisplayGrayscaleBias && f.ReadsAndWritesAsGroup)
+            .Where(f => f.Code is 0x10 or 0x12)
             .ToList();
         var baseline = brightnessReader?.Invoke(monitor.Id);
         var nativeBrightnessIndex = groupCapableBrightness.FindIndex(f => f.Code is 0x10 or 0x13);
@@ -358,7 +355,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
             monitorEditors = monitorArray;
             // Without explicit profiles, the profiles are derived from the monitors themselves,
             // unlike the constructor, which starts empty.
-            monitorProfiles = knownProfiles is null ? monitorEditors.Select(m => m.ToProfile()).ToArray() : [.. knownProfiles];
+            monitorProfiles = knownProfiles is null ? monitorEditors.Select(m => m.Profile).ToArray() : [.. knownProfiles];
             ignoredStableIds = [.. monitorEditors.Select(m => m.Id)];
             RemoveOrphanedAssignments();
             PruneKnownKeys();
@@ -371,7 +368,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
                 if (oldAssignmentsByMonitorId.TryGetValue(monitor.Id, out var assignment) ||
                     targetlessAssignments.Remove(monitor.Id, out assignment))
                 {
-                    assignment.UpdateMonitorState(monitor, BuildFeatures(monitor), BuildInputCodeMap(monitor.Id));
+                    assignment.ApplySnapshot(monitor, BuildFeatures(monitor), BuildInputCodeMap(monitor.Id));
                 }
                 else
                 {

@@ -26,6 +26,8 @@ public sealed class PresetFeatureViewModel : ObservableObject
 
 	public string CodeText => $"M{_code:X2}";
 
+	public bool IsBrightness => _code == 0x10;
+
 	public bool IsEnabled
 	{
 		get => _isEnabled;

@@ -1,3 +1,5 @@
+using PrideRen.Core.Models;
+
 namespace PrideRen.App.ViewModels;
 
 /// <summary>
@@ -7,4 +9,8 @@ public sealed record PrimaryDisplayChoice(string? MonitorId, string Name);
 public sealed record InputChoice(byte? Code, string Name);
 public sealed record PresetScaleChoice(uint? Percentage, string Name);
 public sealed record PresetRefreshRateChoice(double? Hertz, string Name);
-public sealed record PresetResolutionChoice(int? Width, int? Height, string Name);
+public sealed record PresetResolutionChoice(int? Width, int? Height, string Name)
+{
+    /// <summary>Null for the entry that leaves the resolution as it is.</summary>
+    public ScreenResolution? Resolution => Width is { } width && Height is { } height ? new(width, height) : null;
+}

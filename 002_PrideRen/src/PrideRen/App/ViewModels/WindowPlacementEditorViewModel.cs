@@ -144,6 +144,9 @@ public sealed class WindowPlacementEditorViewModel : ObservableObject
         }
     }
 
+    internal bool TargetsMonitor(string monitorId) =>
+        string.Equals(Model.DisplayStableId, monitorId, StringComparison.OrdinalIgnoreCase);
+
     internal void RefreshDisplays()
     {
         var savedDisplay = Model.DisplayStableId;
