@@ -120,8 +120,8 @@ public sealed class MonitorEditorViewModel : ObservableObject
         => _liveMonitor?.SupportsPower
         ?? (!Snapshot.IsInternalDisplay && Snapshot.Capabilities.SupportsDdcCi);
 
-    public string DisplayName => DisplayNameFormatter.GetDisplayNameOrCustom(Snapshot, CustomName);
-    public string DetectedName => DisplayNameFormatter.GetDisplayName(Snapshot);
+    public string DisplayName => Adapters.DisplayNameResolver.GetDisplayName(Snapshot, CustomName);
+    public string DetectedName => Adapters.DisplayNameResolver.GetDisplayName(Snapshot);
     public string WindowsDisplayNumber => MonitorItemViewModel.ParseWindowsDisplayNumber(DeviceName);
     public bool IsPrimary => Snapshot.IsPrimary;
     public bool IsInternalDisplay => Snapshot.IsInternalDisplay;
