@@ -11,5 +11,6 @@ public enum AppLanguage
     German,
     Spanish,
     Italian,
-    Chinese
+    Chinese,
+    Portuguese
 }

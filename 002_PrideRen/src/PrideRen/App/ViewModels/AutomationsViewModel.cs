@@ -21,6 +21,7 @@ using PrideRen.App.Views;
 using PrideRen.Core.Abstractions;
 using PrideRen.Core.Models;
 using PrideRen.Core.Services;
+using Strings = PrideRen.App.Localization.StringCatalog;
 
 namespace PrideRen.App.ViewModels;
 
@@ -361,7 +362,7 @@ public sealed partial class AutomationsViewModel : ObservableObject
             var trigger = CurrentApplicationTrigger;
             return trigger is not null
                 && !string.IsNullOrWhiteSpace(trigger.ExecutableName)
-                && (trigger.MatchMode != ApplicationMatchMode.Specific
+                && (trigger.MatchMode != ApplicationMatchMode.ExecutablePath
                     || !string.IsNullOrWhiteSpace(trigger.ExecutablePath));
         }
     }
@@ -399,8 +400,8 @@ public sealed partial class AutomationsViewModel : ObservableObject
     /// </summary>
     public bool ApplicationScopeIsSpecific
     {
-        get => CurrentApplicationTrigger?.MatchMode == ApplicationMatchMode.Specific;
-        set { if (value) SwitchApplicationMatchMode(ApplicationMatchMode.Specific); }
+        get => CurrentApplicationTrigger?.MatchMode == ApplicationMatchMode.ExecutablePath;
+        set { if (value) SwitchApplicationMatchMode(ApplicationMatchMode.ExecutablePath); }
     }
 
     /// <summary>
@@ -412,7 +413,7 @@ public sealed partial class AutomationsViewModel : ObservableObject
         get
         {
             var trigger = CurrentApplicationTrigger;
-            return trigger is not null && trigger.MatchMode != ApplicationMatchMode.Specific;
+            return trigger is not null && trigger.MatchMode != ApplicationMatchMode.ExecutablePath;
         }
         set { if (value) SwitchApplicationMatchMode(ApplicationMatchMode.ExecutableName); }
     }
@@ -446,7 +447,7 @@ public sealed partial class AutomationsViewModel : ObservableObject
             }
 
             var rule = SelectedRow.Automation;
-            if (rule?.Trigger is not ApplicationAutomationTrigger { MatchMode: ApplicationMatchMode.Specific, ExecutablePath: { Length: > 0 } } trigger)
+            if (rule?.Trigger is not ApplicationAutomationTrigger { MatchMode: ApplicationMatchMode.ExecutablePath, ExecutablePath: { Length: > 0 } } trigger)
             {
                 return false;
             }
@@ -503,7 +504,7 @@ public sealed partial class AutomationsViewModel : ObservableObject
         // A Specific rule looks for a rule matching by name, and any other mode looks for a
         // Specific rule. For example, rule A matching "app.exe" by path and rule B matching
         // "APP.EXE" by name annotate each other.
-        if (trigger.MatchMode == ApplicationMatchMode.Specific)
+        if (trigger.MatchMode == ApplicationMatchMode.ExecutablePath)
         {
             return otherApplicationRules.Any(rule => rule.Trigger is ApplicationAutomationTrigger { MatchMode: ApplicationMatchMode.ExecutableName } other
                     && string.Equals(ApplicationAutomationMatcher.NormalizeExecutableName(other.ExecutableName), executableKey, StringComparison.OrdinalIgnoreCase))
@@ -511,7 +512,7 @@ public sealed partial class AutomationsViewModel : ObservableObject
                 : string.Empty;
         }
 
-        return otherApplicationRules.Any(rule => rule.Trigger is ApplicationAutomationTrigger { MatchMode: ApplicationMatchMode.Specific } other
+        return otherApplicationRules.Any(rule => rule.Trigger is ApplicationAutomationTrigger { MatchMode: ApplicationMatchMode.ExecutablePath } other
                 && string.Equals(ApplicationAutomationMatcher.NormalizeExecutableName(other.ExecutableName), executableKey, StringComparison.OrdinalIgnoreCase))
             ? string.Format(Strings.AutomationsApplicationAlsoMatchedByPathFormat, trigger.ExecutableName)
             : string.Empty;
@@ -636,7 +637,7 @@ public sealed partial class AutomationsViewModel : ObservableObject
 
     /// <summary>
     /// Empty when the selected schedule has no current indicator. Otherwise the text combines the
-    /// editor's Brightness, the target name and the indicator's GetEffective() value.
+    /// editor's Brightness, the target name and the indicator's end time.
     /// </summary>
     public string ScheduleActiveBody
     {
@@ -645,7 +646,7 @@ public sealed partial class AutomationsViewModel : ObservableObject
             var indicator = SelectedScheduleIndicator();
             return indicator is null
                 ? string.Empty
-                : string.Format(Strings.AutomationsScheduleActiveBodyFormat, Brightness, ScheduleTargetName, indicator.GetEffective());
+                : string.Format(Strings.AutomationsScheduleActiveBodyFormat, Brightness, ScheduleTargetName, indicator.EndTime);
         }
     }
 
@@ -1449,10 +1450,10 @@ public sealed partial class AutomationsViewModel : ObservableObject
     public IReadOnlyList<ScheduleTargetOption> CreateScheduleTargets() =>
     [
         new ScheduleTargetOption(
-            monitorId: null,
-            name: Strings.AutomationsAllMonitorsLabel,
-            isAvailable: !_settings.GlobalScheduleEnabled,
-            unavailableReason: _settings.GlobalScheduleEnabled ? Strings.AutomationsTypeAlreadyAdded : string.Empty),
+            MonitorId: null,
+            Name: Strings.AutomationsAllMonitorsLabel,
+            IsAvailable: !_settings.GlobalScheduleEnabled,
+            UnavailableReason: _settings.GlobalScheduleEnabled ? Strings.AutomationsTypeAlreadyAdded : string.Empty),
         .. (_settings.Monitors ?? []).Select(TargetOption)
     ];
 
@@ -1579,7 +1580,7 @@ public sealed partial class AutomationsViewModel : ObservableObject
             return;
         }
         // Specific scope needs a path; without one the request is ignored.
-        if (mode == ApplicationMatchMode.Specific && string.IsNullOrEmpty(trigger.ExecutablePath))
+        if (mode == ApplicationMatchMode.ExecutablePath && string.IsNullOrEmpty(trigger.ExecutablePath))
         {
             return;
         }
@@ -1820,11 +1821,11 @@ public sealed partial class AutomationsViewModel : ObservableObject
         foreach (var row in Rows.Where(r => r.Kind == AutomationRuleKind.Schedule))
         {
             // A monitor's schedule row is active only when an indicator is stored for its stable
-            // id and IsOutdated() is false. The all-monitors row is judged across every stored
-            // indicator.
+            // id and IsGlobal is false (its own schedule drives it). The all-monitors row is
+            // active when any stored indicator comes from the global schedule.
             row.IsActive = row.MonitorProfile is null
-                ? _indicatorsByMonitorId.Values.Any(i => i.IsOutdated())
-                : _indicatorsByMonitorId.TryGetValue(row.MonitorProfile.StableId, out var one) && !one.IsOutdated();
+                ? _indicatorsByMonitorId.Values.Any(i => i.IsGlobal)
+                : _indicatorsByMonitorId.TryGetValue(row.MonitorProfile.StableId, out var one) && !one.IsGlobal;
         }
 
         Raise(nameof(IsSelectedScheduleActive));
@@ -1841,9 +1842,9 @@ public sealed partial class AutomationsViewModel : ObservableObject
         }
         if (SelectedRow.MonitorProfile is { } profile)
         {
-            return _indicatorsByMonitorId.TryGetValue(profile.StableId, out var one) && !one.IsOutdated() ? one : null;
+            return _indicatorsByMonitorId.TryGetValue(profile.StableId, out var one) && !one.IsGlobal ? one : null;
         }
-        return _indicatorsByMonitorId.Values.FirstOrDefault(i => i.IsOutdated());
+        return _indicatorsByMonitorId.Values.FirstOrDefault(i => i.IsGlobal);
     }
 
     public void SelectFirstReference(Guid presetId)
@@ -1952,12 +1953,12 @@ public sealed partial class AutomationsViewModel : ObservableObject
             executableName = Strings.AutomationsTypeApplicationName;
         }
         // The disk is checked only for Specific rules with a path; name-matched rules never warn.
-        var hasMissingApplicationPath = trigger.MatchMode == ApplicationMatchMode.Specific
+        var hasMissingApplicationPath = trigger.MatchMode == ApplicationMatchMode.ExecutablePath
             && !string.IsNullOrEmpty(trigger.ExecutablePath)
             && !PathExistsOnDisk(automation.Id, trigger.ExecutablePath);
         // A blank name, or a Specific rule with a blank path, cannot match any executable.
         var hasIncompleteIdentity = string.IsNullOrWhiteSpace(trigger.ExecutableName)
-            || (trigger.MatchMode == ApplicationMatchMode.Specific && string.IsNullOrWhiteSpace(trigger.ExecutablePath));
+            || (trigger.MatchMode == ApplicationMatchMode.ExecutablePath && string.IsNullOrWhiteSpace(trigger.ExecutablePath));
         var hasProblem = presetEffect.IsEffectWarning || hasIncompleteIdentity || hasMissingApplicationPath;
         var problemTitle = presetEffect.ProblemTitle;
         var problemBody = presetEffect.ProblemBody;
@@ -2664,6 +2665,17 @@ public sealed partial class AutomationsViewModel : ObservableObject
         _ => false
     };
 
+    /// <summary>
+    /// An event kind holds one rule and needs a preset to apply, matching IsCreatableType.
+    /// </summary>
+    private void AddEventOption<TTrigger>(List<AutomationTypeOptionViewModel> options, AutomationRuleKind kind, string name, string hint, bool hasPresets)
+        where TTrigger : AutomationTrigger
+    {
+        var exists = _settings.Automations?.Any(automation => automation.Trigger is TTrigger) == true;
+        var reason = exists ? Strings.AutomationsTypeAlreadyAdded : hasPresets ? string.Empty : Strings.AutomationsNeedPresetReason;
+        options.Add(Option(kind, name, hint, hasPresets && !exists, reason, needsPreset: !hasPresets && !exists));
+    }
+
     private static AutomationTypeOptionViewModel Option(AutomationRuleKind kind, string name, string hint, bool isAvailable, string unavailableReason, bool needsPreset = false) => new()
     {
         Kind = kind,
@@ -2836,6 +2848,24 @@ public sealed partial class AutomationsViewModel : ObservableObject
     /// Announces the property and refreshes the command, so both the bound state and the button
     /// follow.
     /// </summary>
+    /// <summary>
+    /// True when the open draft holds what its kind needs: a preset for event, display-set and
+    /// application rules, a captured display set, a valid idle timeout, valid schedule times (or
+    /// coordinates for a solar schedule), and an application that no other rule claims.
+    /// ConfirmDraft still refuses a rule that exists meanwhile.
+    /// </summary>
+    public bool CanConfirmDraft => IsDraft && _draftKind switch
+    {
+        AutomationRuleKind.Battery or AutomationRuleKind.AcPower or AutomationRuleKind.LowBattery
+            or AutomationRuleKind.SessionLock or AutomationRuleKind.SessionUnlock or AutomationRuleKind.Resume => _draftPresetId is not null,
+        AutomationRuleKind.DisplaySet => _draftPresetId is not null && HasDisplaySetSignature,
+        AutomationRuleKind.Idle => IsIdleTimeoutValid,
+        AutomationRuleKind.Schedule => _draftUseSolar ? HasValidSolarCoordinates : IsScheduleStartValid && IsScheduleEndValid,
+        AutomationRuleKind.Application => _applicationDraftTrigger is { } trigger && _draftPresetId is not null
+            && !IsDuplicateApplicationTrigger(trigger),
+        _ => false,
+    };
+
     private void RaiseCanConfirmDraftChanged()
     {
         Raise(nameof(CanConfirmDraft));
@@ -2962,11 +2992,18 @@ public sealed partial class AutomationsViewModel : ObservableObject
     private bool UnusedDisplaySetPreset(Preset preset) => !IsPresetUsedByDisplaySet(preset.Id);
 
     private ScheduleTargetOption TargetOption(MonitorProfile profile)
-        => new(profile.StableId, MonitorName(profile), isAvailable: !profile.ScheduleEnabled, unavailableReason: profile.ScheduleEnabled ? Strings.AutomationsTypeAlreadyAdded : string.Empty);
+        => new(profile.StableId, MonitorName(profile), IsAvailable: !profile.ScheduleEnabled, UnavailableReason: profile.ScheduleEnabled ? Strings.AutomationsTypeAlreadyAdded : string.Empty);
 
     private void ActiveRefreshTimer_Tick(object? sender, EventArgs e)
     {
         // Each tick re-reads the layer controller's active layer and updates the application rows.
         RefreshActiveStates();
+    }
+
+    /// <summary>Formats of the editor texts: coordinates without exponent, schedule times as stored.</summary>
+    private static class FormatCode
+    {
+        public const string Double = "0.######";
+        public const string TimeSeconds = "HH:mm";
     }
 }

@@ -747,7 +747,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
             {
                 return;
             }
-            Automations?.SetActive(value == SettingsSection.Automations);
+            Automations?.SetIdleMonitoring(value == SettingsSection.Automations);
         }
     }
 
@@ -830,7 +830,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
             }
             var gesture = PresetHotkeyGesture(SelectedPreset.Model.Id);
             return !string.IsNullOrWhiteSpace(gesture)
-                ? Localizer.Get(UiStrings.ShortcutAssignedFormat, HotkeyGestureText.ToDisplayText(gesture))
+                ? Localizer.Get(UiStrings.ShortcutAssignedFormat, Adapters.HotkeyText.ToDisplayText(gesture))
                 : Localizer.Get(UiStrings.ShortcutNone);
         }
     }
@@ -1064,7 +1064,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
             null,
             _applicationProcessProvider,
             _applicationLayerController);
-        Automations.SetActive(SelectedSection == SettingsSection.Automations);
+        Automations.SetIdleMonitoring(SelectedSection == SettingsSection.Automations);
         UpdatePresetCommands();
         UpdateMonitorCommands();
         // The existing items are tracked explicitly because they were added before the collection
@@ -1760,7 +1760,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
             source.PropertyChanged -= handler;
         }
         _nestedPropertyHandlers.Clear();
-        Automations?.Detach();
+        Automations?.StopActivityTimer();
     }
 
     /// <summary>
@@ -1825,7 +1825,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
                 RebuildDisconnectedDisplays(Monitors);
             }
             RefreshPresetMonitors();
-            Automations?.RefreshMonitorOptions();
+            Automations?.RefreshRows();
             RaiseMonitorStateChanged();
             UpdateMonitorCommands();
             return;
@@ -1868,7 +1868,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
         {
             RefreshPresetMonitors();
         }
-        Automations?.RefreshMonitorOptions();
+        Automations?.RefreshRows();
         RebuildDisconnectedDisplays(Monitors);
         RaiseMonitorStateChanged();
         Status = Localizer.Get(UiStrings.MonitorsDetectedFormat, Monitors.Count);
@@ -2055,7 +2055,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
         _settings.Automations ??= new List<Automation>();
         _settings.Automations.RemoveAll(automation =>
             automation?.Trigger is DisplaySetAutomationTrigger trigger && SignatureContainsDisplay(trigger.Signature, stableId));
-        Automations?.RemoveDisplayReferences(stableId);
+        Automations?.RemoveDisplaySetSignature(stableId);
         foreach (var preset in Presets)
         {
             preset.RemoveAssignment(stableId, _settings.Monitors);
@@ -2065,7 +2065,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
             RemoveDisplayFromPlacements(preset, stableId);
         }
         RebuildDisconnectedDisplays(Monitors);
-        Automations?.RefreshMonitorOptions();
+        Automations?.RefreshRows();
         Automations?.Rebuild(null);
         ScheduleAutoSave();
     }
@@ -2988,7 +2988,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
         var update = await _checkForUpdates();
         UpdateCheckStatus = update is null
             ? Localizer.Get(UiStrings.NoUpdateAvailable)
-            : Localizer.Get(UiStrings.UpdateAvailableFormat, update.Version);
+            : Localizer.Get(UiStrings.UpdateAvailableFormat(), update.Version);
     }
 
     /// <summary>
