@@ -38,8 +38,8 @@ public partial class ApplicationPickerWindow
         string? repickExecutableName = null)
     {
         var viewModel = new ApplicationPickerViewModel(automations.ProcessProvider,
-            candidate => automations.CanUseApplicationScopeAcrossSupportedSurfaces(candidate, excludeAutomationId),
-            candidate => automations.FindConfiguredApplicationScope(candidate, excludeAutomationId),
+            candidate => automations.IsDuplicateApplicationTrigger(candidate, excludeAutomationId),
+            candidate => automations.FindDuplicateAutomation(candidate, excludeAutomationId),
             repickExecutableName);
         var window = new ApplicationPickerWindow(viewModel) { Owner = owner };
         var result = window.ShowDialog() == true;
@@ -78,7 +78,7 @@ public partial class ApplicationPickerWindow
 
     private void Browse_Click(object sender, RoutedEventArgs e)
     {
-        var dialog = new OpenFileDialog
+        var dialog = new Microsoft.Win32.OpenFileDialog
         {
             Title = Localizer.Get("AppPickBrowse"),
             Filter = Localizer.Get("ExecutableFileFilter")
