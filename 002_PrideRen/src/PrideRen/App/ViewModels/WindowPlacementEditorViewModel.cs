@@ -144,6 +144,9 @@ public sealed class WindowPlacementEditorViewModel : ObservableObject
         }
     }
 
+    internal bool TargetsMonitor(string monitorId) =>
+        string.Equals(Model.DisplayStableId, monitorId, StringComparison.OrdinalIgnoreCase);
+
     internal void RefreshDisplays()
     {
         var savedDisplay = Model.DisplayStableId;
@@ -174,7 +177,7 @@ public sealed class WindowPlacementEditorViewModel : ObservableObject
         Zones.Add(new WindowPlacementZoneChoice(
             WindowPlacementZones.RightHalf, Localizer.Tr(LocKeys.ZoneRightHalf)));
         Zones.Add(new WindowPlacementZoneChoice(
-            WindowPlacementZones.AllMonitors, Localizer.Tr(LocKeys.ZoneAllMonitors)));
+            WindowPlacementZones.FullWorkArea, Localizer.Tr(LocKeys.ZoneAllMonitors)));
 
         // Adding the unknown saved zone guarantees First below finds a match and doesn't throw.
         if (!WindowPlacementZones.IsKnown(savedZone))
