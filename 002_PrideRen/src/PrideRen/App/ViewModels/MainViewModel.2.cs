@@ -814,7 +814,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                     Owner.BringBackDisplayFromOtherPcAsync));
             }
             // Raised once, after the whole list has been rebuilt.
-            Owner.Raise(nameof(HasInactiveWindowsDisplays));
+            Owner.Raise(global::Resources.UiStrings.aVN());
         }
     }
 

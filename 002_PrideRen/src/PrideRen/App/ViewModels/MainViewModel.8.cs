@@ -48,7 +48,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             }
 
             InactiveWindowsDisplays.Clear();
-            Raise(nameof(HasInactiveWindowsDisplays));
+            Raise(Resources.UiStrings.aVN());
             localLog.Error(Resources.UiStrings.arh(), Resources.UiStrings.avk(), ex);
             return null;
         }
@@ -217,8 +217,8 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         try
         {
             updateErrorMessage = null;
-            Raise(nameof(UpdateErrorMessage));
-            Raise(nameof(HasUpdateError));
+            Raise(Resources.UiStrings.ara());
+            Raise(Resources.UiStrings.arB());
             // Not cancellable from here. Only UpdateInstallException is caught.
             await updateInstallService.InstallAsync(availableUpdate, progress, localLog, PrepareForUpdateInstall, CancellationToken.None);
             onUpdateChanged?.Invoke();
@@ -227,10 +227,10 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         {
             updatePhase = UpdatePhase.Failed;
             updateErrorMessage = ex.Message;
-            Raise(nameof(IsUpdateInstalling));
-            Raise(nameof(UpdateActionLabel));
-            Raise(nameof(UpdateErrorMessage));
-            Raise(nameof(HasUpdateError));
+            Raise(Resources.UiStrings.aRz());
+            Raise(Resources.UiStrings.arA());
+            Raise(Resources.UiStrings.ara());
+            Raise(Resources.UiStrings.arB());
             UpdateActionCommand.RaiseCanExecuteChanged();
             localLog.Error(Resources.UiStrings.arb(), Resources.UiStrings.avl(), ex);
         }
