@@ -75,6 +75,11 @@ public sealed class AppSettings
     public string? LastAnonymousHeartbeatVersion { get; set; }
     /// <summary>An update version the user chose to skip.</summary>
     public string? SkippedUpdateVersion { get; set; }
+    /// <summary>
+    /// Base address of the update host (its manifest and the anonymous heartbeat); without it no
+    /// update check or heartbeat reaches the network.
+    /// </summary>
+    public string? UpdateServerUrl { get; set; }
 
     public bool IdleDimmingEnabled { get; set; }
     public bool IdleDimmingPaused { get; set; }
@@ -172,6 +177,7 @@ public sealed class AppSettings
         LastAnonymousHeartbeatMonthUtc = other.LastAnonymousHeartbeatMonthUtc;
         LastAnonymousHeartbeatVersion = other.LastAnonymousHeartbeatVersion;
         SkippedUpdateVersion = other.SkippedUpdateVersion;
+        UpdateServerUrl = other.UpdateServerUrl;
         IdleDimmingEnabled = other.IdleDimmingEnabled;
         IdleDimmingPaused = other.IdleDimmingPaused;
         IdleFullscreenIsActivity = other.IdleFullscreenIsActivity;

@@ -11,4 +11,10 @@ internal static class RalbevanPilotLaunchArguments
     public static string KeepAppDataEnvironmentVariable => nameof(KeepAppDataEnvironmentVariable);
     public static string NoTrayIconArgument => nameof(NoTrayIconArgument);
     public static string TempProductDirectoryName => nameof(TempProductDirectoryName);
+    public static string SimulationArgument => nameof(SimulationArgument);
+    public static string SafeModeArgument => nameof(SafeModeArgument);
+    public static string BrandingVersionArgumentPrefix => nameof(BrandingVersionArgumentPrefix);
+    public static string InitializeArgument => nameof(InitializeArgument);
+    public static string WaitForExitArgument => nameof(WaitForExitArgument);
+    public static string SoftwareGammaStateFileName => nameof(SoftwareGammaStateFileName);
 }

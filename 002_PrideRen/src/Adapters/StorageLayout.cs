@@ -5,7 +5,7 @@ using StringTables;
 
 namespace Adapters;
 
-internal sealed record StorageLayout(
+internal sealed partial record StorageLayout(
     bool IsPortableRequested,
     bool IsIsolatedRequested,
     bool IsReadOnlyRequested,

@@ -289,6 +289,7 @@ internal static class UiStrings
     public static string HdrAlreadySet => nameof(HdrAlreadySet);
     public static string HdrUnsupported => nameof(HdrUnsupported);
     public static string HexByteFormat() => nameof(HexByteFormat);
+    public static string HeartbeatPath() => nameof(HeartbeatPath);
     public static string HexPrefix() => nameof(HexPrefix);
     public static string hL() => nameof(hL);
     public static string HotkeyConflictDuplicate => nameof(HotkeyConflictDuplicate);

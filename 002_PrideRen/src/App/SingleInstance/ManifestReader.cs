@@ -7,7 +7,8 @@ namespace App.SingleInstance;
 internal static class ManifestReader
 {
     internal const int SchemaVersion = 1;
-    internal const string LatestManifestUrl = "https://downloads.prideren.example/latest.json";
+    /// <summary>The manifest's name under the update host's address (AppSettings.UpdateServerUrl).</summary>
+    internal const string ManifestFileName = "latest.json";
     internal const string ManifestHost = "downloads.prideren.example";
     internal const string SiteHost = "prideren.example";
     internal const string DownloadPageUrl = "https://prideren.example/download.html";

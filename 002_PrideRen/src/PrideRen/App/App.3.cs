@@ -1,8 +1,6 @@
 using App.Desktop;
-using App.PowerEvents;
+using PowerEvents;
 using App.Settings;
-using B;
-using C;
 using Microsoft.Win32;
 using PrideRen.App.ViewModels;
 using PrideRen.App.Views;

@@ -35,18 +35,28 @@ public sealed class UpdateCheckService
         _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
     }
 
+    /// <summary>
+    /// Reads the manifest under the update host's address; with no address configured there is
+    /// nothing to check and the result is null.
+    /// </summary>
     public async System.Threading.Tasks.Task<UpdateInfo?> CheckForUpdateAsync(
         Version currentVersion,
         ILocalLog log,
+        string? serverUrl,
         System.Threading.CancellationToken cancellationToken = default)
     {
+        if (!Uri.TryCreate(serverUrl, UriKind.Absolute, out var server))
+        {
+            return null;
+        }
+
         // Only network, timeout, JSON and format failures are caught and logged as a failed check;
         // any other exception reaches the caller.
         try
         {
             using var request = new System.Net.Http.HttpRequestMessage(
                 System.Net.Http.HttpMethod.Get,
-                ManifestReader.LatestManifestUrl);
+                new Uri(server, ManifestReader.ManifestFileName));
             request.Headers.Accept.ParseAdd("application/json");
 
             // Because the client does not follow redirects, a 3xx answer is not a success status

@@ -18,12 +18,12 @@ namespace PrideRen.App.Views
 
         public void ShowNotice(string presetName, string caption, PresetApplicationStatus status, string? colorHex = null)
         {
-            // Any status other than Success or Partial, including values added later, gets the
+            // Any status other than Success or PartialSuccess, including values added later, gets the
             // failure look.
             var (icon, iconBrush, badgeBrush, captionBrush) = status switch
             {
                 PresetApplicationStatus.Success => ("✓", "AccentBrush", "AccentSoftBrush", "AccentTextBrush"),
-                PresetApplicationStatus.Partial => ("!", "WarningBrush", "WarningSoftBrush", "WarningBrush"),
+                PresetApplicationStatus.PartialSuccess => ("!", "WarningBrush", "WarningSoftBrush", "WarningBrush"),
                 _ => ("×", "DangerBrush", "DangerSoftBrush", "DangerTextBrush"),
             };
 

@@ -5,6 +5,17 @@ using System.Windows;
 
 namespace PrideRen.App.Views
 {
+    /// <summary>The release notes of this version and the earlier ones (collapsed).</summary>
+    public partial class ReleaseNotesWindow : Window
+    {
+        public ReleaseNotesWindow()
+        {
+            InitializeComponent();
+            global::App.Settings.ThemeManager.ApplyWhenReady(this);
+            DataContext = new ReleaseNotesViewModel(ReleaseNotesCatalog.All);
+        }
+    }
+
     internal sealed class ReleaseNotesViewModel
     {
         public ReleaseNotesViewModel(IReadOnlyList<ReleaseNote> releaseNotes)

@@ -1,0 +1,89 @@
+using System.Windows;
+using System.Windows.Controls;
+using App.Settings;
+using PrideRen.App.ViewModels;
+using PrideRen.Core.Models;
+
+namespace PrideRen.App.Views;
+
+/// <summary>
+/// The quick panel over the notification area (hidden again when it loses focus while AutoHide is
+/// on), or a plain window when the program is launched on its own.
+/// </summary>
+public partial class FlyoutWindow : Window
+{
+    public FlyoutWindow()
+    {
+        InitializeComponent();
+        ThemeManager.ApplyWhenReady(this);
+        Deactivated += (_, _) =>
+        {
+            if (AutoHide)
+            {
+                Hide();
+            }
+        };
+    }
+
+    public bool AutoHide { get; set; } = true;
+
+    /// <summary>
+    /// How far the sync toggle moved on screen, in device-independent pixels, the last time it
+    /// was toggled through ToggleBrightnessSyncForQa (the sync slider opens or closes below it).
+    /// </summary>
+    public double LastBrightnessSyncAnchorDelta { get; private set; }
+
+    private MainViewModel? ViewModel => DataContext as MainViewModel;
+
+    /// <summary>Bottom-right of the work area, where the notification area is.</summary>
+    public void ShowNearNotificationArea()
+    {
+        NativeDisplay.SetBottomRight(this);
+        Show();
+        UpdateLayout();
+        NativeDisplay.SetBottomRight(this);
+        Activate();
+    }
+
+    public void ShowAsLaunchedWindow()
+    {
+        AutoHide = false;
+        ShowInTaskbar = true;
+        Show();
+        UpdateLayout();
+        var workArea = SystemParameters.WorkArea;
+        Left = workArea.Left + (workArea.Width - ActualWidth) / 2;
+        Top = workArea.Top + (workArea.Height - ActualHeight) / 2;
+        if (WindowState == WindowState.Minimized)
+        {
+            WindowState = WindowState.Normal;
+        }
+
+        Activate();
+    }
+
+    public void ToggleBrightnessSyncForQa()
+    {
+        UpdateLayout();
+        var before = BrightnessSyncToggle.TranslatePoint(new Point(), this).Y + Top;
+        ViewModel?.ToggleBrightnessSyncCommand.Execute(null);
+        UpdateLayout();
+        LastBrightnessSyncAnchorDelta = BrightnessSyncToggle.TranslatePoint(new Point(), this).Y + Top - before;
+    }
+
+    private void Preset_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Tag: Preset preset } && ViewModel is { } viewModel)
+        {
+            _ = viewModel.ApplyPresetAsync(preset, WriteOrigin.User);
+        }
+    }
+
+    private void SetPrimary_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Tag: MonitorItemViewModel monitor } && ViewModel is { } viewModel)
+        {
+            _ = viewModel.SetPrimaryDisplayAsync(monitor);
+        }
+    }
+}
