@@ -38,8 +38,8 @@ public partial class ApplicationPickerWindow
         string? repickExecutableName = null)
     {
         var viewModel = new ApplicationPickerViewModel(automations.ProcessProvider,
-            candidate => automations.CanUseApplicationScopeAcrossSupportedSurfaces(candidate, excludeAutomationId),
-            candidate => automations.FindConfiguredApplicationScope(candidate, excludeAutomationId),
+            candidate => automations.FindDuplicateAutomation(candidate, excludeAutomationId) is not null,
+            candidate => automations.FindDuplicateAutomation(candidate, excludeAutomationId),
             repickExecutableName);
         var window = new ApplicationPickerWindow(viewModel) { Owner = owner };
         var result = window.ShowDialog() == true;
