@@ -32,6 +32,9 @@ public sealed class JsonSettingsStore : ISettingsStore
 
     public string SettingsPath => _settingsPath;
 
+    /// <summary>Each settings file the last load found but could not read, with the reason.</summary>
+    public IReadOnlyList<string> LastLoadDiagnostics { get; private set; } = [];
+
     private string BackupPath => SettingsPath + ".bak";
 
     public async Task<AppSettings> LoadAsync(CancellationToken cancellationToken = default)
@@ -42,9 +45,11 @@ public sealed class JsonSettingsStore : ISettingsStore
             // Each step is tried only when the previous one returned null: a missing file, invalid
             // JSON or an IOException all count as absent. When both files are unusable the result
             // is a fresh AppSettings, which is not written back until the next save.
-            AppSettings? settings = await LoadFromFileAsync(_settingsPath, cancellationToken).ConfigureAwait(false)
-                ?? await LoadFromFileAsync(BackupPath, cancellationToken).ConfigureAwait(false)
+            var diagnostics = new List<string>();
+            AppSettings? settings = await LoadFromFileAsync(_settingsPath, diagnostics, cancellationToken).ConfigureAwait(false)
+                ?? await LoadFromFileAsync(BackupPath, diagnostics, cancellationToken).ConfigureAwait(false)
                 ?? new AppSettings();
+            LastLoadDiagnostics = diagnostics;
 
             // Rejects files written by a newer schema instead of silently dropping fields this
             // build does not know. A file that fails to parse falls through to the backup and then
@@ -165,7 +170,40 @@ public sealed class JsonSettingsStore : ISettingsStore
         }
     }
 
-    private static async Task<AppSettings?> LoadFromFileAsync(string path, CancellationToken cancellationToken)
+    /// <summary>
+    /// Reads settings from an exported file. The file is migrated and normalized like a loaded one
+    /// unless its version is newer than this build reads (the caller refuses it); a file of an
+    /// older version gives a warning naming that version. Malformed JSON throws JsonException.
+    /// </summary>
+    public static AppSettings? DeserializeSettings(string json, out IReadOnlyList<string> warnings)
+    {
+        var settings = JsonSerializer.Deserialize<AppSettings>(json, SerializerOptions);
+        var currentVersion = new AppSettings().Version;
+        warnings = settings is not null && settings.Version < currentVersion
+            ? [$"{nameof(AppSettings.Version)} {settings.Version}"]
+            : [];
+        if (settings is not null && settings.Version <= 19)
+        {
+            MigrateLegacySettings(settings);
+            NormalizeSettings(settings);
+        }
+
+        return settings;
+    }
+
+    /// <summary>
+    /// Imported settings never carry the consent to start applications: every window placement's
+    /// launch-if-missing choice is cleared, so only the user turns it on again.
+    /// </summary>
+    public static void ClearImportedWindowLaunchConsent(AppSettings settings)
+    {
+        foreach (var placement in (settings.Presets ?? []).SelectMany(preset => preset.WindowPlacements ?? []))
+        {
+            placement.LaunchIfMissing = false;
+        }
+    }
+
+    private static async Task<AppSettings?> LoadFromFileAsync(string path, List<string> diagnostics, CancellationToken cancellationToken)
     {
         if (!File.Exists(path))
         {
@@ -180,12 +218,9 @@ public sealed class JsonSettingsStore : ISettingsStore
             return await JsonSerializer.DeserializeAsync<AppSettings>(stream, SerializerOptions, cancellationToken)
                 .ConfigureAwait(false);
         }
-        catch (JsonException)
+        catch (Exception exception) when (exception is JsonException or IOException)
         {
-            return null;
-        }
-        catch (IOException)
-        {
+            diagnostics.Add($"{path}: {exception.Message}");
             return null;
         }
     }

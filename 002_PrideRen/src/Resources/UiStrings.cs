@@ -569,4 +569,7 @@ internal static class UiStrings
     public static string WindowsTopologyChangedMonitorsDetected() => nameof(WindowsTopologyChangedMonitorsDetected);
     public static string WindowsTopologyStatusFailure() => nameof(WindowsTopologyStatusFailure);
     public static string WindowsTopologyStatusSuccess() => nameof(WindowsTopologyStatusSuccess);
+    public static string IsolationArgumentPrefix() => nameof(IsolationArgumentPrefix);
+    public static string SourceArgumentPrefix() => nameof(SourceArgumentPrefix);
+    public static string ExecutableExtension() => nameof(ExecutableExtension);
 }

@@ -10,7 +10,9 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Win32;
+using Adapters;
 using App.Desktop;
+using PrideRen.App.SystemServices;
 using PrideRen.Core.Abstractions;
 using PrideRen.Core.Models;
 using UiStrings = global::Resources.UiStrings;
@@ -19,7 +21,7 @@ namespace PrideRen.App;
 
 public partial class App : Application
 {
-    private async Task RunLayoutSyncAfterSessionSwitchAsync(Func<LayoutSync, Task> handler, SessionSwitchReason reason)
+    private async Task RunLayoutSyncAfterSessionSwitchAsync(Func<ApplicationLayerCoordinator, Task> handler, SessionSwitchReason reason)
     {
         // The field is read once into a local, so the handler always receives the instance that
         // passed the null check.
@@ -27,7 +29,7 @@ public partial class App : Application
         if (sync is null)
             return;
 
-        var completed = await blv.A(() => handler(sync)).ConfigureAwait(false);
+        var completed = await blv.Read(() => handler(sync)).ConfigureAwait(false);
         // A false result means the wrapped handler did not complete; only then is the switch
         // reason logged.
         if (!completed)
@@ -58,6 +60,6 @@ public partial class App : Application
 
         // An assembly without a version is treated as 0.0.0.
         var version = Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0);
-        await new UpdateChecker(null, null).A(appSettings, version, channel, O, null, default);
+        await new UpdateChecker(null, null).SendHeartbeatAsync(appSettings, version, channel, () => settingsStore.SaveAsync(appSettings), localLog, default);
     }
 }

@@ -54,7 +54,7 @@ public partial class App : Application
         }
 
         var currentVersion = Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0);
-        var update = await new UpdateCheckService().CheckForUpdateAsync(currentVersion, localLog, default);
+        var update = await new UpdateCheckService().CheckForUpdateAsync(currentVersion, localLog, appSettings.UpdateServerUrl, default);
         // The skipped version is cleared only when an update is found, and this method does not
         // save the setting.
         if (update is not null && clearSkippedVersion)
@@ -185,7 +185,7 @@ public partial class App : Application
                 version,
                 mainViewModel.IsSimulation,
                 appSettings,
-                mainViewModel.Monitors.Select(monitor => monitor.ToSnapshot()).ToArray(),
+                mainViewModel.Monitors.Select(monitor => monitor.Snapshot).ToArray(),
                 localLog.Recent,
                 settingsDirectory),
             default);

@@ -1,6 +1,10 @@
+using Adapters;
 using App.Desktop;
 using PowerEvents;
 using App.Settings;
+using App.SingleInstance;
+using Monitoring;
+using PrideRen.App.SystemServices;
 using Microsoft.Win32;
 using PrideRen.App.ViewModels;
 using PrideRen.App.Views;
@@ -19,24 +23,22 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
+using Localizer = App.Desktop.Localizer;
 using UiStrings = Resources.UiStrings;
 
 namespace PrideRen.App;
 
 public partial class App : Application
 {
-    private async Task HandleLaunchArgsAsync(string[] arguments, LaunchContext context)
+    private async Task HandleLaunchArgsAsync(string[] arguments, StorageLayout context)
     {
-        RefreshOptions options = new RefreshOptions();
-        options.Owner = this;
-
-        TrayController = new MonitorProbe(context.IsIsolated());
+        TrayController = new SingleInstanceGuard(context.IsIsolatedRequested);
         // Only one instance may own the tray. If the claim fails, this launch's command goes to
         // the running instance over its pipe, waiting at most 1500 ms, and this process shuts down
         // before building anything else.
-        if (!TrayController.TryClaim())
+        if (!TrayController.IsFirstInstance)
         {
-            await MonitorProbe.SendAsync(ResolveCommand(arguments), TrayController.GetPipeName(), 1500);
+            await SingleInstanceGuard.TrySendAsync(ResolveCommand(arguments), TrayController.PipeName, 1500);
             Shutdown();
             return;
         }
@@ -44,19 +46,77 @@ public partial class App : Application
         SystemEvents.UserPreferenceChanged += OnUserPreferenceChanged;
         localLog.Information(UiStrings.qP(), UiStrings.aPU() + string.Join(' ', arguments));
 
-        bool isFirstRun = context.IsSimulated();
-        bool hasSettings = context.IsSafeMode();
-        bool isSaved = context.IsPassthrough();
+        bool isFirstRun = context.IsSimulationRequested;
+        bool hasSettings = context.IsSafeModeRequested;
+        bool isSaved = context.IsReadOnlyRequested;
 
-        JsonSettingsStore settingsStore = new JsonSettingsStore(context.GetSettingsDirectory());
+        // The closure's jobs, as local functions.
+        void LogSettingsWriteFailure(Exception exception) => localLog.Error(UiStrings.aOi(), UiStrings.aPu(), exception);
+        void LogFailure(Exception exception) => localLog.Error(UiStrings.qP(), exception.Message, exception);
+        void LogInformation(string message) => localLog.Information(UiStrings.qP(), message);
+        Task SaveSettingsAsync() => this.settingsStore!.SaveAsync(appSettings!);
+        void RefreshAfterSleepPreventionChanged() => Dispatcher.BeginInvoke(() => mainViewModel?.ReloadSettings());
+        void OnFlyoutVisibleChanged(object sender, DependencyPropertyChangedEventArgs e) => TrimMemoryIfIdle();
+        void ShowPresetOsd(PresetOsdNotice notice)
+        {
+            if (appSettings!.ShowOsd)
+                osdOverlay?.ShowPresetOsd(notice.PresetName, notice.Detail ?? Localizer.Get(notice.Status.ToString()), notice.Status, notice.ColorHex);
+        }
+        void ShowChillOsd(ChillOsdNotice notice)
+        {
+            if (appSettings!.ShowOsd)
+                osdOverlay?.ShowPresetOsd(Localizer.Get(UiStrings.ChillOsdTitle()),
+                    notice.IsActive ? Localizer.Format(UiStrings.ChillOsdThreshold(), notice.Percentage) : Localizer.Get(notice.Status.ToString()), notice.Status, null);
+        }
+        void ShowFocusOsd(FocusOsdNotice notice)
+        {
+            if (appSettings!.ShowOsd)
+                osdOverlay?.ShowPresetOsd(Localizer.Get(nameof(FocusOsdNotice)), notice.FocusedDisplayName ?? string.Empty, notice.Status, null);
+        }
+        (string Title, Func<Task> GetDiagnostics)? GetActiveLayerAction() =>
+            layoutSync is { } sync && applicationLayerController?.ActiveLayerId is { } layerId
+                ? (layerId.ToString(), sync.SuspendAndAbandonAsync)
+                : null;
+        void ClearActiveLayer()
+        {
+            appSettings!.PreventSystemSleep = false;
+            _ = themeRefresher?.RunExclusive();
+        }
+        Task RunQuickActionAsync() => mainViewModel?.ToggleFocusAsync(null) ?? Task.CompletedTask;
+        Task RunSecondaryQuickActionAsync()
+        {
+            var monitor = mainViewModel?.Monitors.FirstOrDefault(m => string.Equals(m.Id, appSettings!.KvmHotkeyMonitorId ?? GetCursorMonitorId(), StringComparison.OrdinalIgnoreCase));
+            var input = monitor?.KvmTargetInputs.FirstOrDefault(i => appSettings!.KvmHotkeyTargetInputCode is not { } code || i.Code == code);
+            return monitor is not null && input is not null ? mainViewModel!.SendToOtherPcAsync(monitor, input) : Task.CompletedTask;
+        }
+        void TogglePreventSleep()
+        {
+            appSettings!.PreventSystemSleep = !appSettings.PreventSystemSleep;
+            _ = themeRefresher?.RunExclusive();
+        }
+        Task ResetSettingsAsync() => ResetSettingsFromTrayAsync();
+        void HandleRemoteCommand(string command) => Dispatcher.BeginInvoke(() => DispatchCommand(command));
+        Task RefreshOnDisplayChangeAsync() => RetryMonitorRefreshAsync(TimeSpan.FromMilliseconds(1), shutdownCts.Token,
+            () => Dispatcher.InvokeAsync(RefreshMonitorsOnUiAsync).Task.Unwrap(), refreshReporter.WaitForGenerationAsync, () => Task.CompletedTask);
+        void OnPrimaryDisplayChanged(string deviceName)
+        {
+            LogInformation(deviceName);
+            updateScheduler?.RequestRefresh();
+        }
+        Task BeforeSessionSwitchAsync(SessionSwitchReason reason) =>
+            reason == SessionSwitchReason.SessionLock ? RunLayoutSyncAfterSessionSwitchAsync(sync => sync.SuspendAsync(), reason) : Task.CompletedTask;
+        Task AfterSessionSwitchAsync(SessionSwitchReason reason) =>
+            reason == SessionSwitchReason.SessionUnlock ? RunLayoutSyncAfterSessionSwitchAsync(sync => sync.ResumeAsync(), reason) : Task.CompletedTask;
+
+        JsonSettingsStore settingsStore = new JsonSettingsStore(context.GetSettingsFilePath);
         // All writes go through the sequencing wrapper held in this.settingsStore.
         // LastLoadDiagnostics is read from the inner JSON store, because only that object exposes
         // it.
-        ActivationHandler = new SequencedSettingsStore(settingsStore, options.LogSettingsWriteFailure);
+        ActivationHandler = new SequencedSettingsStore(settingsStore, LogSettingsWriteFailure);
         this.settingsStore = ActivationHandler;
 
         RegistryStartupService registryStartupService = new RegistryStartupService();
-        if (context.ShouldMigrateLegacyStartup())
+        if (context.ShouldMigrateLegacyStartup)
         {
             registryStartupService.MigrateLegacyRegistration();
         }
@@ -91,7 +151,7 @@ public partial class App : Application
             appSettings.Theme = AppTheme.Dark;
         }
 
-        string? languageArgument = arguments.FirstOrDefault(ArgumentFilters.PredicateFactory.IsLanguageArgument);
+        string? languageArgument = arguments.FirstOrDefault(argument => argument.StartsWith(UiStrings.aOE(), StringComparison.OrdinalIgnoreCase));
         if (languageArgument != null)
         {
             // The prefix is stripped by length and the rest compared in lower case. An
@@ -144,7 +204,7 @@ public partial class App : Application
             preventSleepService = new PreventSleepService();
         }
         displayWatcher = new SleepBlocker(preventSleepService, localLog);
-        themeRefresher = new SleepPreventionScheduler(displayWatcher, appSettings, options.RefreshSleepPreventionAsync, options.OnSleepPreventionChanged, null, localLog);
+        themeRefresher = new SleepPreventionScheduler(displayWatcher, appSettings, SaveSettingsAsync, RefreshAfterSleepPreventionChanged, null, localLog);
         await themeRefresher.RunExclusive();
 
         // This argument is accepted only with isFirstRun. It switches on every optional control in
@@ -171,17 +231,17 @@ public partial class App : Application
         {
             throw new InvalidOperationException(UiStrings.apC());
         }
-        if (hasChanged && !arguments.Any(ArgumentFilters.PredicateFactory.IsSourceArgument))
+        if (hasChanged && !arguments.Any(argument => argument.StartsWith(UiStrings.SourceArgumentPrefix(), StringComparison.OrdinalIgnoreCase)))
         {
             throw new InvalidOperationException(UiStrings.apc());
         }
 
-        bool isRefreshing = arguments.Any(ArgumentFilters.PredicateFactory.IsIsolationArgument);
+        bool isRefreshing = arguments.Any(argument => argument.StartsWith(UiStrings.IsolationArgumentPrefix(), StringComparison.OrdinalIgnoreCase));
         // Legacy license files are removed only on a non-isolated, non-isSaved launch without an
         // isolation argument.
-        if (!context.IsIsolated() && !isSaved && !isRefreshing)
+        if (!context.IsIsolatedRequested && !isSaved && !isRefreshing)
         {
-            ProductInfo.RemoveLegacyLicenseFiles(ProductInfo.DataDirectory, options.LogLicenseCleanupFailure);
+            ProductInfo.RemoveLegacyLicenseFiles(ProductInfo.DataDirectory, LogFailure);
         }
 
         bool isDiscovered = arguments.Contains(UiStrings.aOg(), StringComparer.OrdinalIgnoreCase);
@@ -192,7 +252,7 @@ public partial class App : Application
             throw new InvalidOperationException(UiStrings.apD());
         }
 
-        string? scenarioArgument = arguments.FirstOrDefault(ArgumentFilters.PredicateFactory.IsScenarioArgument);
+        string? scenarioArgument = arguments.FirstOrDefault(argument => argument.StartsWith(UiStrings.aOH(), StringComparison.OrdinalIgnoreCase));
         // The scenario value is trimmed and matched case-insensitively against four known names.
         // An unknown name throws and quotes the value as given.
         string? cachePath = scenarioArgument != null ? scenarioArgument.Substring(UiStrings.aOH().Length).Trim() : null;
@@ -222,7 +282,7 @@ public partial class App : Application
         IWindowsDisplayTopologyService topologyService;
         if (isFirstRun)
         {
-            string? monitorCountArgument = arguments.FirstOrDefault(ArgumentFilters.PredicateFactory.IsMonitorCountArgument);
+            string? monitorCountArgument = arguments.FirstOrDefault(argument => argument.StartsWith(UiStrings.aOI(), StringComparison.OrdinalIgnoreCase));
             // The monitor count defaults to 3 when the argument is missing or does not parse. A
             // scenario requires the count to end up as exactly 3.
             int monitorCount = monitorCountArgument != null && int.TryParse(monitorCountArgument.Substring(UiStrings.aOI().Length), out int parsedCount) ? parsedCount : 3;
@@ -262,20 +322,20 @@ public partial class App : Application
             WindowsMonitorBrightnessService brightnessService = new WindowsMonitorBrightnessService(localLog, null);
             discoveryService = new WindowsMonitorDiscoveryService(localLog, ddcCoordinator, appSettings, brightnessService);
             monitorDiscovery = discoveryService;
-            monitorControlService = new MonitorControlService(discoveryService, ddcCoordinator, localLog, options.GetDdcRetryCount, brightnessService);
+            monitorControlService = new MonitorControlService(discoveryService, ddcCoordinator, localLog, () => appSettings.CommandTimeoutMilliseconds, brightnessService);
             primaryDisplayService = new PrimaryDisplayService();
             displayScaleService = new DisplayScaleService();
             refreshRateService = new DisplayRefreshRateService();
             resolutionService = new DisplayResolutionService();
             hdrService = new HdrService();
             gpuColorProvider = new CompositeGpuColorProvider([new NvidiaVibranceProvider(), new AmdSaturationProvider()]);
-            ISoftwareGammaStateStore gammaStateStore = new JsonSoftwareGammaStateStore(context.GetSoftwareGammaStatePath());
+            ISoftwareGammaStateStore gammaStateStore = new JsonSoftwareGammaStateStore(context.SoftwareGammaStatePath);
             // Under isSaved, gamma state is readable but never persisted.
             if (isSaved)
             {
                 gammaStateStore = new ReadOnlySoftwareGammaStateStore(gammaStateStore);
             }
-            softwareGammaProvider = new NvidiaSoftwareGammaProvider(gammaStateStore, options.LogSoftwareGamma);
+            softwareGammaProvider = new NvidiaSoftwareGammaProvider(gammaStateStore, LogInformation);
             topologyService = new WindowsDisplayTopologyService();
         }
 
@@ -291,15 +351,15 @@ public partial class App : Application
         // service built above.
         if (isSaved)
         {
-            monitorControlService = new ProxyMonitorControlService(monitorControlService);
-            primaryDisplayService = new PassthroughPrimaryDisplayService();
-            displayScaleService = new PassthroughDisplayScaleService();
-            refreshRateService = new PassthroughRefreshRateService();
-            resolutionService = new PassthroughResolutionService();
-            hdrService = new PassthroughHdrService(hdrService);
-            gpuColorProvider = new PassthroughGpuColorProvider(gpuColorProvider);
+            monitorControlService = new FallbackMonitorControlService(monitorControlService);
+            primaryDisplayService = new StubPrimaryDisplayService();
+            displayScaleService = new StubDisplayScaleService();
+            refreshRateService = new StubDisplayRefreshRateService();
+            resolutionService = new StubDisplayResolutionService();
+            hdrService = new ForwardingHdrService(hdrService);
+            gpuColorProvider = new ForwardingGpuColorProvider(gpuColorProvider);
             softwareGammaProvider = new PassthroughSoftwareGammaProvider(softwareGammaProvider);
-            topologyService = new PassthroughTopologyService(topologyService);
+            topologyService = new ForwardingTopologyService(topologyService);
             localLog.Information(UiStrings.qP(), UiStrings.apJ());
         }
 
@@ -313,16 +373,16 @@ public partial class App : Application
         softwareGammaProvider = new RecordingSoftwareGammaProvider(softwareGammaProvider, writeJournal);
         chillBrightnessControl = new ChillBrightnessControlService(monitorControlService);
         monitorControlService = chillBrightnessControl;
-        monitorSnapshotCache = new JsonMonitorSnapshotCache(context.GetSnapshotCachePath());
+        monitorSnapshotCache = new JsonMonitorSnapshotCache(context.GetCacheFilePath);
 
         DistributionChannel channel = ResolveDistributionChannel(context, DistributionChannelService.Detect);
-        WindowPlacementService windowPlacementService = CreateWindowPlacementService(context.IsIsolated(), isSaved, isRefreshing, options.LogWindowPlacement, null, null);
+        WindowPlacementService windowPlacementService = CreateWindowPlacementService(context.IsIsolatedRequested, isSaved, isRefreshing, LogInformation, null, null);
 
         // With isFirstRun, snapshots are neither saved nor cleared. An isolated context gets no
         // initialization callback.
-        Func<IReadOnlyList<MonitorSnapshot>, Task>? saveSnapshots = isFirstRun ? null : SaveMonitorSnapshotsAsync;
-        Func<Task>? clearSnapshots = isFirstRun ? null : options.ClearSnapshotCacheAsync;
-        Action? startInitialization = context.IsIsolated() ? null : StartInitializationOnce;
+        Func<IReadOnlyList<MonitorSnapshot>, Task>? saveSnapshots = isFirstRun ? null : SaveSnapshotsAsync;
+        Func<Task>? clearSnapshots = isFirstRun ? null : SaveSettingsAsync;
+        Action? startInitialization = context.IsIsolatedRequested ? null : StartInitializationOnce;
         mainViewModel = new MainViewModel(
             monitorDiscovery,
             monitorControlService,
@@ -354,8 +414,8 @@ public partial class App : Application
         mainViewModel.LiveRefreshCompleted += CompleteMonitorRefresh;
 
         applicationProcessProvider = new WindowsApplicationProcessProvider();
-        launchGate = new MainViewModelHost(mainViewModel, Dispatcher);
-        StateLayerIo stateLayerIo = new StateLayerIo(monitorControlService, hdrService, gpuColorProvider, new StateLayerExecutor(mainViewModel));
+        launchGate = new MonitorSnapshotProvider(mainViewModel, Dispatcher);
+        StateLayerIo stateLayerIo = new StateLayerIo(monitorControlService, hdrService, gpuColorProvider, new StateLayerWriteAdapter(mainViewModel));
         stateLayerCoordinator = new StateLayerCoordinator(stateLayerIo, writeJournal, null);
         mainViewModel.SetStateLayerCoordinator(stateLayerCoordinator);
 
@@ -363,11 +423,11 @@ public partial class App : Application
         // flags. Otherwise applicationLayerController and layoutSync are not assigned here.
         if (AllFlagsClear(isFirstRun, isSaved, isRefreshing, hasSettings))
         {
-            ApplicationLayerConfigProvider configProvider = new ApplicationLayerConfigProvider(appSettings, Dispatcher);
+            ApplicationLayerConfigurationProvider configProvider = new ApplicationLayerConfigurationProvider(appSettings, Dispatcher);
             ApplicationLayerController controller = new ApplicationLayerController(stateLayerCoordinator, launchGate);
             applicationLayerController = controller;
             ApplicationLayerRuntime runtime = new ApplicationLayerRuntime(configProvider, applicationProcessProvider, controller);
-            layoutSync = new LayoutSync(mainViewModel, configProvider, controller, runtime, new WindowsForegroundEventSource(new UiThreadDispatcher(Dispatcher)), Dispatcher, localLog);
+            layoutSync = new ApplicationLayerCoordinator(mainViewModel, configProvider, controller, runtime, new WindowsForegroundEventSource(new UiThreadDispatcher(Dispatcher)), Dispatcher, localLog);
         }
 
         // Cached snapshots are restored only on a real, non-isolation-argument run. The discovery
@@ -385,40 +445,40 @@ public partial class App : Application
         flyoutWindow = new FlyoutWindow { DataContext = mainViewModel };
         if (!isFirstRun)
         {
-            flyoutWindow.IsVisibleChanged += options.OnFlyoutVisibleChanged;
+            flyoutWindow.IsVisibleChanged += OnFlyoutVisibleChanged;
         }
 
         osdOverlay = new OsdPresenter();
-        mainViewModel.PresetOsdRequested += options.ShowPresetOsd;
-        mainViewModel.ChillOsdRequested += options.ShowChillOsd;
-        mainViewModel.FocusOsdRequested += options.ShowFocusOsd;
-        mainViewModel.ConfigureActiveLayerHooks(options.OpenLayerSettings, ShowDiagnosticLog, options.GetActiveLayerAction, options.ClearActiveLayer, GetCursorMonitorId);
+        mainViewModel.PresetOsdRequested += ShowPresetOsd;
+        mainViewModel.ChillOsdRequested += ShowChillOsd;
+        mainViewModel.FocusOsdRequested += ShowFocusOsd;
+        mainViewModel.ConfigureActiveLayerHooks(() => OpenSettingsSection(SettingsSection.Automations), ShowDiagnosticLog, GetActiveLayerAction, ClearActiveLayer, GetCursorMonitorId);
 
-        commandRouter = new IdentifyOverlayManager();
-        windowHost = new HotkeyManager(flyoutWindow, appSettings, AdjustBrightnessAsync, ToggleFlyout, ApplyPresetByGuidAsync, options.RunQuickActionAsync, options.RunSecondaryQuickActionAsync);
+        commandRouter = new NotificationAreaController();
+        windowHost = new HotkeyManager(flyoutWindow, appSettings, AdjustBrightnessAsync, ToggleFlyout, ApplyPresetByGuidAsync, RunQuickActionAsync, RunSecondaryQuickActionAsync);
         HotKeyManager = new HotKeyManager(
             flyoutWindow,
             PrepareFlyoutNearTray,
-            options.OnSettingsOpened,
-            options.ExportDiagnosticsAsync,
+            OpenSettings,
+            PromptForExportPathAsync,
             StartInitializationOnce,
-            options.ApplyPresetAsync,
+            ApplyPresetOnUiAsync,
             AdjustBrightnessAsync,
             startupService,
             appSettings,
             this.settingsStore,
             localLog,
             selectedSettingsTarget,
-            options.CanCheckForUpdates,
-            options.RunUpdateCheckAsync,
-            options.IsPreventSleepActive,
-            options.TogglePreventSleep,
-            options.IsChillModeActive,
-            options.ResetSettingsAsync);
+            () => !isFirstRun && context.AllowsNetworkFeatures,
+            CheckForUpdatesManuallyAsync,
+            () => appSettings.PreventSystemSleep,
+            TogglePreventSleep,
+            () => mainViewModel.IsChillActive,
+            ResetSettingsAsync);
         GetFlyoutHandle(flyoutWindow);
         // Listening starts only after the flyout and hotkeys exist, so a forwarded command finds
         // them built.
-        TrayController.StartListening(options.HandleRemoteCommand);
+        TrayController.LineReceived += HandleRemoteCommand;
 
         // Everything up to the return below is the normal interactive start. The code after this
         // block runs only when an isolation argument is present and drives scripted test and
@@ -445,18 +505,18 @@ public partial class App : Application
                 // set. Network calls also require both the context and the matching setting, and
                 // they are not awaited.
                 PendingCommand = System.Windows.Forms.Screen.PrimaryScreen?.DeviceName;
-                autoUpdater = new AutoUpdater(ArgumentFilters.PredicateFactory.GetCurrentVersion, options.LogUpdater, null, null, options.LogUpdaterFailure);
-                updateScheduler = new ScheduledTask(TimeSpan.FromSeconds(3), options.RunScheduledUpdateCheckAsync, options.LogScheduledUpdate, options.LogScheduledUpdateFailure, null, null);
+                updateScheduler = new DisplayChangeDebouncer(TimeSpan.FromSeconds(3), RefreshOnDisplayChangeAsync, LogInformation, LogFailure, null, null);
+                autoUpdater = new DeviceNameWatcher(() => System.Windows.Forms.Screen.PrimaryScreen?.DeviceName, OnPrimaryDisplayChanged, null, null, LogFailure);
                 SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
-                idleWatcher = new PowerAutomationController(appSettings, new PowerModeWatcher(), ApplyPresetOnUiAsync, localLog);
-                sessionTracker = new SessionSwitchHandler(appSettings, new SessionEventSource(), ApplyPresetOnUiAsync, localLog, options.BeforeSessionSwitchAsync, options.AfterSessionSwitchAsync);
-                telemetryClient = new ChillModeScheduler(appSettings, new IdleSource(), OnIdleAsync, ApplyPresetOnUiAsync, localLog, OnChillStartedAsync, OnChillEndedAsync);
-                StartMonitorRefreshLoop(shutdownCts.Token);
-                if (context.AllowsNetworkFeatures() && appSettings.CheckForUpdatesAutomatically)
+                idleWatcher = new PresetCommandHandler(appSettings, new PresetCommandRouter(), ApplyPresetOnUiAsync, localLog);
+                sessionTracker = new SessionSwitchHandler(appSettings, new SessionSwitchListener(), ApplyPresetOnUiAsync, localLog, BeforeSessionSwitchAsync, AfterSessionSwitchAsync);
+                telemetryClient = new ChillModeScheduler(appSettings, new PowerModeListener(), RefreshAfterResumeAsync, ApplyPresetOnUiAsync, localLog, SuspendLayersForResumeAsync, ResumeLayersAfterResumeAsync);
+                _ = PeriodicallyRefreshMonitorsAsync(shutdownCts.Token);
+                if (context.AllowsNetworkFeatures && appSettings.CheckForUpdatesAutomatically)
                 {
                     _ = CheckForUpdatesAsync(false);
                 }
-                if (context.AllowsNetworkFeatures() && appSettings.SendAnonymousUsageStats)
+                if (context.AllowsNetworkFeatures && appSettings.SendAnonymousUsageStats)
                 {
                     _ = HandleChannelChangeAsync(channel);
                 }
@@ -475,7 +535,7 @@ public partial class App : Application
             {
                 throw new InvalidOperationException(UiStrings.apK());
             }
-            string screenshotArgument = arguments.FirstOrDefault(ArgumentFilters.PredicateFactory.IsScreenshotDirectoryArgument) ?? throw new InvalidOperationException(UiStrings.apk());
+            string screenshotArgument = arguments.FirstOrDefault(argument => argument.StartsWith(UiStrings.aOA(), StringComparison.OrdinalIgnoreCase)) ?? throw new InvalidOperationException(UiStrings.apk());
             string snapshotKey = screenshotArgument.Substring(UiStrings.aOA().Length).Trim('"');
             Directory.CreateDirectory(snapshotKey);
             await mainViewModel.RefreshAsync(false, default);
@@ -486,7 +546,7 @@ public partial class App : Application
             flyoutWindow.AutoHide = false;
             flyoutWindow.ShowNearNotificationArea();
             await Task.Delay(120);
-            ImageExporter.ExportWindow(flyoutWindow, Path.Combine(snapshotKey, UiStrings.apL()));
+            ImageExporter.Save(flyoutWindow, Path.Combine(snapshotKey, UiStrings.apL()));
             await refreshTask;
         }
         else if (isDiscovered)
@@ -515,11 +575,11 @@ public partial class App : Application
             if (monitors.Length != 0)
             {
                 Preset preset = new Preset { Name = UiStrings.apM(), Order = appSettings.Presets.Count };
-                DisplaysTarget target = new DisplaysTarget { DisplayIds = new[] { monitors[0].Id } };
-                preset.Assignments.Add(new InputAssignment { Target = target.DeepClone(), Input = 17 });
-                preset.Assignments.Add(new BrightnessAssignment { Target = target.DeepClone(), Percentage = 55 });
-                preset.Assignments.Add(new VcpContinuousAssignment { Target = target.DeepClone(), Code = 18, Percentage = 68 });
-                preset.Assignments.Add(new VcpContinuousAssignment { Target = target.DeepClone(), Code = 98, Percentage = 30 });
+                DisplaysTarget NewTarget() => new DisplaysTarget { DisplayIds = new[] { monitors[0].Id } };
+                preset.Assignments.Add(new InputAssignment { Target = NewTarget(), Input = 17 });
+                preset.Assignments.Add(new BrightnessAssignment { Target = NewTarget(), Percentage = 55 });
+                preset.Assignments.Add(new VcpContinuousAssignment { Target = NewTarget(), Code = 18, Percentage = 68 });
+                preset.Assignments.Add(new VcpContinuousAssignment { Target = NewTarget(), Code = 98, Percentage = 30 });
                 string? secondMonitorId = monitors.ElementAtOrDefault(1)?.Id;
                 if (secondMonitorId != null)
                 {
@@ -539,12 +599,12 @@ public partial class App : Application
             }
             // Counts visible monitors before and after a forced refresh, for RunStartupAsync to
             // receive.
-            int attempt = mainViewModel.Monitors.Count(ArgumentFilters.PredicateFactory.IsVisibleBeforeRefresh);
+            int attempt = mainViewModel.Monitors.Count;
             await mainViewModel.RefreshAsync(true, default);
             lockObject = new
             {
                 VisibleBeforeRefresh = attempt,
-                VisibleAfterRefresh = mainViewModel.Monitors.Count(ArgumentFilters.PredicateFactory.IsVisibleAfterRefresh)
+                VisibleAfterRefresh = mainViewModel.Monitors.Count
             };
         }
 
@@ -568,19 +628,19 @@ public partial class App : Application
 
         if (arguments.Contains(UiStrings.apO(), StringComparer.OrdinalIgnoreCase))
         {
-            options.SelectedMonitor = mainViewModel.Monitors.FirstOrDefault();
-            if (options.SelectedMonitor != null)
+            MonitorItemViewModel? selectedMonitor = mainViewModel.Monitors.FirstOrDefault();
+            if (selectedMonitor != null)
             {
                 // First throws if no settings entry matches the selected monitor. Every adjustable
                 // feature code is enabled before the forced refresh.
-                appSettings.Monitors.First(options.MatchesSelectedMonitor).EnabledFeatureCodes = options.SelectedMonitor.Snapshot.Capabilities.AdjustableFeatures
-                    .Select(ArgumentFilters.PredicateFactory.GetFeatureCode)
+                appSettings.Monitors.First(profile => string.Equals(profile.StableId, selectedMonitor.Id, StringComparison.OrdinalIgnoreCase)).EnabledFeatureCodes = selectedMonitor.Snapshot.Capabilities.AdjustableFeatures
+                    .Select(feature => feature.Code)
                     .ToList();
                 await mainViewModel.RefreshAsync(true, default);
             }
         }
 
-        string[] brightnessArguments = arguments.Where(ArgumentFilters.PredicateFactory.IsBrightnessArgument).ToArray();
+        string[] brightnessArguments = arguments.Where(argument => argument.StartsWith(UiStrings.aOe(), StringComparison.OrdinalIgnoreCase)).ToArray();
         if (brightnessArguments.Length != 0)
         {
             if (!arguments.Contains(UiStrings.apo(), StringComparer.OrdinalIgnoreCase))
@@ -588,8 +648,8 @@ public partial class App : Application
                 throw new InvalidOperationException(UiStrings.apP());
             }
             MonitorItemViewModel[] orderedMonitors = mainViewModel.Monitors
-                .Where(ArgumentFilters.PredicateFactory.IsNumberedDisplay)
-                .OrderBy(ArgumentFilters.PredicateFactory.GetDisplayNumber)
+                .Where(monitor => int.TryParse(monitor.WindowsDisplayNumber, out _))
+                .OrderBy(monitor => int.Parse(monitor.WindowsDisplayNumber))
                 .ToArray();
             // With three or more numbered displays, the middle one by display number is off-limits
             // to the benchmark. With 5 displays that is index 2; with 4 it is also index 2, the
@@ -598,7 +658,6 @@ public partial class App : Application
             List<object> items = new List<object>();
             foreach (string brightnessArgument in brightnessArguments)
             {
-                BrightnessEntry entry = new BrightnessEntry();
                 string value = brightnessArgument.Substring(UiStrings.aOe().Length);
                 // The id and value are split at the last colon, so a monitor id that contains
                 // colons still parses. Index 0 means an empty id and is rejected. The value must
@@ -608,15 +667,15 @@ public partial class App : Application
                 {
                     throw new InvalidOperationException(UiStrings.app() + value);
                 }
-                entry.MonitorId = value.Substring(0, separatorIndex);
-                if (string.Equals(entry.MonitorId, snapshotKey, StringComparison.OrdinalIgnoreCase))
+                string monitorId = value.Substring(0, separatorIndex);
+                if (string.Equals(monitorId, snapshotKey, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidOperationException(UiStrings.apQ());
                 }
-                MonitorItemViewModel? selectedMonitor = mainViewModel.Monitors.FirstOrDefault(entry.Matches);
+                MonitorItemViewModel? selectedMonitor = mainViewModel.Monitors.FirstOrDefault(monitor => string.Equals(monitor.Id, monitorId, StringComparison.OrdinalIgnoreCase));
                 if (selectedMonitor == null)
                 {
-                    throw new InvalidOperationException(UiStrings.apq() + entry.MonitorId);
+                    throw new InvalidOperationException(UiStrings.apq() + monitorId);
                 }
                 // Brightness is read before ArmBrightnessInput. The stopwatch times the set
                 // together with the wait for the monitor's brightness to go idle.
@@ -637,7 +696,7 @@ public partial class App : Application
                 });
             }
 
-            string? reportArgument = arguments.FirstOrDefault(ArgumentFilters.PredicateFactory.IsBrightnessReportArgument);
+            string? reportArgument = arguments.FirstOrDefault(argument => argument.StartsWith(UiStrings.aOF(), StringComparison.OrdinalIgnoreCase));
             if (reportArgument != null)
             {
                 string reportPath = reportArgument.Substring(UiStrings.aOF().Length).Trim('"');

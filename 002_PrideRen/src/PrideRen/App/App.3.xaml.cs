@@ -11,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using App.Settings;
+using App.SingleInstance;
 using PrideRen.App;
 using PrideRen.App.ViewModels;
 using PrideRen.App.Views;
@@ -34,7 +35,7 @@ public partial class App : System.Windows.Application
         // Keys are compared ignoring case, so IDs differing only in case share one entry, and the
         // indexer below overwrites rather than throws.
         var brightnessById = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase);
-        foreach (var currentItem in mainViewModel.Monitors.Where(monitor => monitor.IsOnline))
+        foreach (var currentItem in mainViewModel.Monitors.Where(monitor => monitor.IsPowerOn))
         {
             var (result, brightness) = await monitorControlService.GetBrightnessAsync(currentItem.Id);
             // The empty property pattern rejects a null brightness and unwraps the nullable value
@@ -81,18 +82,18 @@ public partial class App : System.Windows.Application
         InvokeFlyoutButton();
         await ApplyOverlayStateAsync(true);
         var zeroBrightness = await LoadMonitorBrightnessAsync(0);
-        ImageExporter.SaveWindow(flyoutWindow, Path.Combine(SettingsFolder, "05-desktop-adjusted.png"));
+        ImageExporter.Save(flyoutWindow, Path.Combine(SettingsFolder, "05-desktop-adjusted.png"));
         settingsWindow.SelectSection(SettingsSection.Panel);
-        ImageExporter.SaveWindow(settingsWindow, Path.Combine(SettingsFolder, "07-settings-window.png"));
+        ImageExporter.Save(settingsWindow, Path.Combine(SettingsFolder, "07-settings-window.png"));
         // This must be true while chill is shown and false after hiding, per the check below.
         var chillVisibleBefore = settingsViewModel.IsChillBrightnessPercentVisible;
         settingsViewModel.ChillBrightnessPercent = 35;
         var firstChillBrightness = await LoadMonitorBrightnessAsync(35);
-        ImageExporter.SaveWindow(settingsWindow, Path.Combine(SettingsFolder, "08-settings-flyout.png"));
+        ImageExporter.Save(settingsWindow, Path.Combine(SettingsFolder, "08-settings-flyout.png"));
         InvokeFlyoutButton();
         await ApplyOverlayStateAsync(false);
         var restoredBrightness = await NormalizeBrightnessAsync(snapshot);
-        ImageExporter.SaveWindow(flyoutWindow, Path.Combine(SettingsFolder, "09-desktop-before-close.png"));
+        ImageExporter.Save(flyoutWindow, Path.Combine(SettingsFolder, "09-desktop-before-close.png"));
         InvokeFlyoutButton();
         await ApplyOverlayStateAsync(true);
         var secondChillBrightness = await LoadMonitorBrightnessAsync(35);
@@ -101,8 +102,8 @@ public partial class App : System.Windows.Application
         settingsViewModel.ShowChillControl = false;
         await ApplyOverlayStateAsync(false);
         var finalBrightness = await NormalizeBrightnessAsync(snapshot);
-        ImageExporter.SaveWindow(flyoutWindow, Path.Combine(SettingsFolder, "10-desktop-returned.png"));
-        ImageExporter.SaveWindow(settingsWindow, Path.Combine(SettingsFolder, "11-settings-window-after-close.png"));
+        ImageExporter.Save(flyoutWindow, Path.Combine(SettingsFolder, "10-desktop-returned.png"));
+        ImageExporter.Save(settingsWindow, Path.Combine(SettingsFolder, "11-settings-window-after-close.png"));
         if (!chillVisibleBefore
             || settingsViewModel.IsChillBrightnessPercentVisible
             || mainViewModel.ShowChillControl)
@@ -145,24 +146,25 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
-    /// Returns an exit code: 0 for Passed or PassedWithWarnings, 1 for any other outcome.
+    /// Waits for the running copy to exit. Returns an exit code: 0 when no other copy was running
+    /// (Locked) or it has exited (Unlocked), 1 for any other outcome.
     /// </summary>
     internal static async Task<int> RunProbeAsync(
-        Func<MonitorProbe?>? timeoutFactory,
+        Func<SingleInstanceGuard?>? timeoutFactory,
         bool useDefaultTimeout,
         TimeSpan? timeout,
         int attempts,
-        Func<ProbeContext, TimeSpan, Task<ProbeOutcome>> probeDelegate)
+        Func<ProcessIdentity, TimeSpan, Task<SessionState>>? probeDelegate)
     {
         // If the factory is absent or returns null, a probe is built from useDefaultTimeout.
         // Either probe is disposed when the method ends.
-        using var probe = timeoutFactory?.Invoke() ?? new MonitorProbe(useDefaultTimeout);
-        var outcome = await probe.RunAsync(
-            "self-test",
-            timeout ?? ArgumentChecks.DefaultProbeTimeout,
+        using var probe = timeoutFactory?.Invoke() ?? new SingleInstanceGuard(useDefaultTimeout);
+        var outcome = await probe.WaitUntilExitAsync(
+            Timeouts.IdentityQuery,
+            timeout ?? Timeouts.InstanceExitWait,
             attempts,
             probeDelegate);
-        return outcome is ProbeOutcome.Passed or ProbeOutcome.PassedWithWarnings ? 0 : 1;
+        return outcome is SessionState.Locked or SessionState.Unlocked ? 0 : 1;
     }
 
     /// <summary>
@@ -181,8 +183,8 @@ public partial class App : System.Windows.Application
                 // only when neither window is open.
                 if (mainViewModel is not null && flyoutWindow?.IsVisible != true && settingsWindow?.IsVisible != true)
                 {
-                    PrepareMonitorRefresh();
-                    _ = await mainViewModel.RefreshAsync(true, MonitorDetectionMode.Default);
+                    TrimMemoryIfIdle();
+                    _ = await mainViewModel.RefreshAsync(true, MonitorDetectionMode.Fast);
                 }
             }
         }

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using PrideRen.App.ViewModels;
+using UiStrings = Resources.UiStrings;
 
 namespace PrideRen.App;
 
@@ -20,15 +21,12 @@ public partial class App : Application
         await Task.WhenAll(secondTask, firstTask).ConfigureAwait(false);
     }
 
+    private static Task StartTask(Func<Task> taskFactory) => Task.Run(taskFactory);
+
     private async Task WaitForMonitorsReadyAsync()
     {
-        var cancellationToken = activationCancellation.Token;
-        await initialRefreshReady.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
-        // pendingRefresh is read only after the initial refresh completes; null there throws.
-        await (pendingRefresh ?? throw new InvalidOperationException(global::Resources.UiStrings.PendingRefreshMissingMessage()))
-            .SetRefreshResultAsync(MonitorRefreshResult.Usable)
-            .WaitAsync(cancellationToken)
-            .ConfigureAwait(false);
+        // Completes with the first usable monitor refresh (CompleteMonitorRefresh); exit cancels the wait.
+        await initialRefreshReady.Task.WaitAsync(shutdownCts.Token).ConfigureAwait(false);
     }
 
     private async Task<Dictionary<string, uint>> LoadMonitorBrightnessAsync(uint requestId)
@@ -50,7 +48,7 @@ public partial class App : Application
         // One more read after the deadline so the message shows the latest values.
         var lastSnapshot = await ReadBrightnessSnapshotAsync();
         throw new TimeoutException(
-            $"{global::Resources.UiStrings.BrightnessTimeoutPrefix()}{JsonSerializer.Serialize(lastSnapshot)}{global::Resources.UiStrings.BrightnessTimeoutExpected()}{requestId}{global::Resources.UiStrings.BrightnessTimeoutSuffix()}");
+            $"{UiStrings.BrightnessTimeoutPrefix()}{JsonSerializer.Serialize(lastSnapshot)}{UiStrings.BrightnessTimeoutExpected()}{requestId}{UiStrings.BrightnessTimeoutSuffix()}");
     }
 
     private async Task<Dictionary<string, uint>> NormalizeBrightnessAsync(IReadOnlyDictionary<string, uint> expectedValues)
@@ -69,9 +67,9 @@ public partial class App : Application
 
         var lastSnapshot = await ReadBrightnessSnapshotAsync();
         throw new TimeoutException(string.Concat(
-            global::Resources.UiStrings.BrightnessMapTimeoutPrefix(),
+            UiStrings.BrightnessMapTimeoutPrefix(),
             JsonSerializer.Serialize(lastSnapshot),
-            global::Resources.UiStrings.BrightnessMapTimeoutSuffix()));
+            UiStrings.BrightnessMapTimeoutSuffix()));
     }
 
     private async Task ApplyOverlayStateAsync(bool targetChillState)
@@ -90,6 +88,6 @@ public partial class App : Application
         }
 
         throw new TimeoutException(
-            $"{global::Resources.UiStrings.ChillTimeoutPrefix()}{targetChillState}{global::Resources.UiStrings.ChillTimeoutSuffix()}");
+            $"{UiStrings.ChillTimeoutPrefix()}{targetChillState}{UiStrings.ChillTimeoutSuffix()}");
     }
 }

@@ -37,7 +37,7 @@ namespace PrideRen.App
                 Directory.CreateDirectory(Path.GetDirectoryName(exportPath) ?? throw new InvalidOperationException(UiStrings.ExportDirectoryMissingMessage()));
                 // The anonymous projection fixes the exported JSON shape to exactly these members.
                 // Input buttons are reduced to value, label and shortcut.
-                var exportedMonitors = mainViewModel.Monitors.Select(static v => new { v.OriginId, v.Model, v.Manufacturer, v.FriendlyName, v.Bounds, v.Dpi, v.IsAttached, v.IsPrimary, v.IsStale, v.SourceId, v.Ddc, v.ScaleState, v.SupportsBrightness, InputButtons = v.InputButtons.Select(static u => new { u.Value, u.Label, u.KeyboardShortcut }), v.StatusBadge });
+                var exportedMonitors = mainViewModel.Monitors.Select(static v => new { v.Id, Model = v.Snapshot.Identity.ProductCode, v.Snapshot.Identity.Manufacturer, FriendlyName = v.Name, v.Snapshot.Bounds, v.IsPrimary, Ddc = v.Snapshot.Capabilities.SupportsDdcCi, ScaleState = v.Snapshot.DisplayScale, v.SupportsBrightness, InputButtons = v.InputButtons.Select(static u => new { u.Code, u.Name, u.IsActive }), StatusBadge = v.SupportMessage });
                 File.WriteAllText(exportPath, JsonSerializer.Serialize(exportedMonitors, new JsonSerializerOptions { WriteIndented = true }));
             }
             var notifyArgument = names.FirstOrDefault(u => u.StartsWith(UiStrings.NotifyArgument(), StringComparison.OrdinalIgnoreCase));
@@ -73,12 +73,12 @@ namespace PrideRen.App
                     throw new InvalidOperationException(string.Concat(UiStrings.InvalidInputMessage(), inputText));
                 // Input, power and scale always act on the first monitor in the list.
                 var inputMonitor = mainViewModel.Monitors.FirstOrDefault() ?? throw new InvalidOperationException(UiStrings.NoMonitorMessage());
-                var inputButton = inputMonitor.InputButtons.FirstOrDefault(b => b.Value == inputValue) ?? throw new InvalidOperationException($"{UiStrings.InputNotFoundPrefix()}{inputValue.ToString(UiStrings.HexByteFormat())}{UiStrings.InputNotFoundSuffix()}");
+                var inputButton = inputMonitor.InputButtons.FirstOrDefault(b => b.Code == inputValue) ?? throw new InvalidOperationException($"{UiStrings.InputNotFoundPrefix()}{inputValue.ToString(UiStrings.HexByteFormat())}{UiStrings.InputNotFoundSuffix()}");
                 inputButton.SelectCommand.Execute(null);
                 // Waiting for the input change to go idle before refreshing keeps the refresh from
                 // reading the old input into the captured state.
                 await inputMonitor.GetInputIdle();
-                await mainViewModel.RefreshAsync(true, MonitorDetectionMode.Standard);
+                await mainViewModel.RefreshAsync(true, MonitorDetectionMode.Fast);
             }
             // Exact, case-insensitive match, not a prefix match.
             if (names.Contains(UiStrings.PowerToggleArgument(), StringComparer.OrdinalIgnoreCase))
@@ -161,7 +161,7 @@ namespace PrideRen.App
             flyoutWindow.AutoHide = false;
             ImageExporter.Save(flyoutWindow, Path.Combine(currentName, UiStrings.FlyoutImageFile()));
             // CurrentInput is null for a monitor with no current input button.
-            File.WriteAllText(Path.Combine(currentName, UiStrings.FlyoutStateFile()), JsonSerializer.Serialize(new { Status = mainViewModel.Status, HasStatus = mainViewModel.HasStatus, IsBrightnessSyncEnabled = mainViewModel.IsBrightnessSyncEnabled, LastBrightnessSyncAnchorDelta = flyoutWindow.LastBrightnessSyncAnchorDelta, BrightnessRefreshRecovery = brightnessRefreshRecovery, Monitors = mainViewModel.Monitors.Select(static v => new { v.Label, v.VcpMccsSupported, v.BrightnessPercent, v.ScaleState, CurrentInput = v.CurrentInputButton?.Value, v.SupportsBrightness, v.InputSourceLabel, v.IsScreenOn, v.CanTogglePower }) }, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(Path.Combine(currentName, UiStrings.FlyoutStateFile()), JsonSerializer.Serialize(new { Status = mainViewModel.Status, HasStatus = mainViewModel.HasStatus, IsBrightnessSyncEnabled = mainViewModel.IsBrightnessSyncEnabled, LastBrightnessSyncAnchorDelta = flyoutWindow.LastBrightnessSyncAnchorDelta, BrightnessRefreshRecovery = brightnessRefreshRecovery, Monitors = mainViewModel.Monitors.Select(static v => new { Label = v.Name, VcpMccsSupported = v.Snapshot.Capabilities.SupportsDdcCi, BrightnessPercent = v.Brightness, ScaleState = v.Snapshot.DisplayScale, CurrentInput = v.InputButtons.FirstOrDefault(static u => u.IsActive)?.Code, v.SupportsBrightness, InputSourceLabel = v.InputSourceHint, IsScreenOn = v.IsPowerOn, CanTogglePower = v.TogglePowerCommand.CanExecute(null) }) }, new JsonSerializerOptions { WriteIndented = true }));
             // Settings captures in this block run only when a discovery mode text is given or
             // chillVisible is set.
             if (text != null || chillVisible)
@@ -180,14 +180,14 @@ namespace PrideRen.App
                     {
                         // Prefers the monitor marked selected, otherwise the last one. The result
                         // is null when the list is empty.
-                        routeSettings.SelectedMonitor = routeSettings.Monitors.FirstOrDefault(v => v.IsSelected) ?? routeSettings.Monitors.LastOrDefault() ?? routeSettings.Monitors.FirstOrDefault();
+                        routeSettings.SelectedMonitor = routeSettings.SelectedMonitor ?? routeSettings.Monitors.LastOrDefault();
                     }
                     else if (section == SettingsSection.Presets && names.Contains(UiStrings.ExpandPresetArgument(), StringComparer.OrdinalIgnoreCase))
                     {
                         routeSettings.SelectedPreset = routeSettings.Presets.LastOrDefault();
                         // The selected target of the last preset, otherwise its first target. This
                         // is null when there are no presets or the preset has no targets.
-                        var routeTarget = routeSettings.SelectedPreset?.Targets.FirstOrDefault(v => v.IsSelected) ?? routeSettings.SelectedPreset?.Targets.FirstOrDefault();
+                        var routeTarget = routeSettings.SelectedPreset?.Targets.FirstOrDefault(v => v.IsExpanded) ?? routeSettings.SelectedPreset?.Targets.FirstOrDefault();
                         if (routeTarget != null && !routeTarget.IsExpanded)
                             routeTarget.ToggleExpandedCommand.Execute(null);
                     }
@@ -200,7 +200,7 @@ namespace PrideRen.App
                 // Any non-null text triggers one discover refresh and an extra capture.
                 if (text != null)
                 {
-                    await mainViewModel.RefreshAsync(true, MonitorDetectionMode.Discover);
+                    await mainViewModel.RefreshAsync(true, MonitorDetectionMode.Full);
                     ImageExporter.Save(settingsWindow, Path.Combine(currentName, UiStrings.DiscoveredSettingsImageFile()));
                 }
                 if (chillVisible
@@ -217,7 +217,7 @@ namespace PrideRen.App
                 // a further image is saved.
                 if (string.Equals(text, UiStrings.DiscoverModeName(), StringComparison.OrdinalIgnoreCase))
                 {
-                    await mainViewModel.RefreshAsync(true, MonitorDetectionMode.Discover);
+                    await mainViewModel.RefreshAsync(true, MonitorDetectionMode.Full);
                     ImageExporter.Save(settingsWindow, Path.Combine(currentName, UiStrings.LatestSettingsImageFile()));
                 }
             }
@@ -247,7 +247,7 @@ namespace PrideRen.App
                 if (settingsWindow.DataContext is SettingsViewModel presetSettings)
                 {
                     presetSettings.SelectedPreset = presetSettings.Presets.LastOrDefault();
-                    var presetTarget = presetSettings.SelectedPreset?.Targets.FirstOrDefault(v => v.IsSelected) ?? presetSettings.SelectedPreset?.Targets.FirstOrDefault();
+                    var presetTarget = presetSettings.SelectedPreset?.Targets.FirstOrDefault(v => v.IsExpanded) ?? presetSettings.SelectedPreset?.Targets.FirstOrDefault();
                     if (presetTarget != null && !presetTarget.IsExpanded)
                         presetTarget.ToggleExpandedCommand.Execute(null);
                     if (names.Contains(UiStrings.EditPresetSettingArgument(), StringComparer.OrdinalIgnoreCase))
@@ -255,7 +255,7 @@ namespace PrideRen.App
                         if (!flagA) throw new InvalidOperationException(UiStrings.PresetEditCaptureOnlyMessage());
                         // Editing needs an expanded target with at least one editable setting,
                         // otherwise it throws.
-                        var presetSetting = presetTarget?.Settings.FirstOrDefault(v => v.IsEditable) ?? throw new InvalidOperationException(UiStrings.NoEditableSettingMessage());
+                        var presetSetting = presetTarget?.Settings.FirstOrDefault(v => v.CanEdit) ?? throw new InvalidOperationException(UiStrings.NoEditableSettingMessage());
                         presetSetting.EditCommand.Execute(null);
                     }
                 }
@@ -342,14 +342,18 @@ namespace PrideRen.App
             {
                 // The scope window's filter accepts the Opens trigger, while the picker below
                 // accepts Offered.
-                var scopePicker = new ApplicationPickerViewModel(null, static v => v == ApplicationAutomationTrigger.Opens, static v => v.ToAutomation(), null, false, false);
+                // QA renders: no candidate counts as a duplicate.
+                PrideRen.Core.Models.ApplicationIdentity BuildQaExecutablePath(string name) => new(name + UiStrings.ExecutableExtension(),
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), name, name + UiStrings.ExecutableExtension()));
+                var processProvider = applicationProcessProvider ?? new PrideRen.Windows.SystemServices.WindowsApplicationProcessProvider();
+                var scopePicker = new ApplicationPickerViewModel(processProvider, static _ => false, static _ => null, null, false, false);
                 var scopeWindow = ApplicationScopeWindow.CreateForQaRender([
                     new ApplicationCandidate(BuildQaExecutablePath(UiStrings.FirstSampleApplication()), UiStrings.FirstSampleApplicationName()),
                     new ApplicationCandidate(BuildQaExecutablePath(UiStrings.SecondSampleApplication()), UiStrings.SecondSampleApplicationName())
                 ], scopePicker);
                 ImageExporter.Save(scopeWindow, Path.Combine(currentName, UiStrings.ApplicationScopeImageFile()));
                 scopeWindow.Close();
-                var pickerWindow = ApplicationPickerWindow.CreateForQaRender(new ApplicationPickerViewModel(null, static v => v == ApplicationAutomationTrigger.Offered, static v => v.ToAutomation(), null, false, false));
+                var pickerWindow = ApplicationPickerWindow.CreateForQaRender(new ApplicationPickerViewModel(processProvider, static _ => false, static _ => null, null, false, false));
                 ImageExporter.Save(pickerWindow, Path.Combine(currentName, UiStrings.ApplicationPickerImageFile()));
                 pickerWindow.Close();
             }
@@ -361,7 +365,7 @@ namespace PrideRen.App
                     ImageExporter.Save(typePicker, Path.Combine(currentName, UiStrings.AutomationTypeImageFile()));
                     typePicker.Close();
                     // Only the first monitor in the list, at index 0, gets the primary note.
-                    var scheduleTargets = new AutomationScheduleTargetWindow(automationSettings.Monitors.Select(static (v, index) => new ScheduleTargetOption(v.OriginId, v.Label, null, index == 0 ? UiStrings.PrimaryScheduleTargetNote() : null)).ToArray());
+                    var scheduleTargets = new AutomationScheduleTargetWindow(automationSettings.Monitors.Select(static (v, index) => new ScheduleTargetOption(v.Id, v.DisplayName, true, index == 0 ? UiStrings.PrimaryScheduleTargetNote() : string.Empty)).ToArray());
                     ImageExporter.Save(scheduleTargets, Path.Combine(currentName, UiStrings.ScheduleTargetImageFile()));
                     scheduleTargets.Close();
                 }
@@ -380,11 +384,7 @@ namespace PrideRen.App
                 var osd = new OsdWindow
                 {
                     DataContext = mainViewModel.Monitors.Where(v => v.SupportsBrightness)
-                        .Select(v => new OsdMonitorEntry(v.Label, () => v.BrightnessPercent, value => Dispatcher.BeginInvoke(async () =>
-                        {
-                            try { await v.SetRefreshRateAsync(value); }
-                            catch { }
-                        })))
+                        .Select(v => new OsdMonitorEntry(v.Name, (int)Math.Round(v.Brightness)))
                         .ToArray()
                 };
                 osd.ShowNearBottom();
@@ -409,7 +409,7 @@ namespace PrideRen.App
             {
                 // Runs after every capture so it sees the final window state. It gets the same
                 // capture directory.
-                await HandleCommandAsync(currentName);
+                await CaptureSettingsCloseDemoAsync(currentName);
             }
             // Every path that reaches the capture steps ends here unless an exception was thrown
             // earlier.

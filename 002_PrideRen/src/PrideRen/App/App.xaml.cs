@@ -6,8 +6,11 @@ using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using Adapters;
 using App.Desktop;
 using App.Settings;
+using App.SingleInstance;
+using Monitoring;
 using PrideRen.App.Mvvm;
 using PrideRen.App.ViewModels;
 using PrideRen.App.Views;
@@ -16,13 +19,14 @@ using PrideRen.Core.Abstractions;
 using PrideRen.Core.Models;
 using PrideRen.Core.Services;
 using PrideRen.Windows.SystemServices;
+using Localizer = App.Desktop.Localizer;
 using UiStrings = Resources.UiStrings;
 
 namespace PrideRen.App;
 
 public partial class App : global::System.Windows.Application
 {
-    private MonitorProbe? TrayController;
+    private SingleInstanceGuard? TrayController;
     private string? PendingCommand;
     private HotKeyManager? HotKeyManager;
     private FlyoutWindow? flyoutWindow;
@@ -36,25 +40,35 @@ public partial class App : global::System.Windows.Application
     private IStartupService? startupService;
     private ILocalLog? localLog;
     private JsonMonitorSnapshotCache? monitorSnapshotCache;
-    private MonitorRefreshResult2? monitorRefresh;
-    private ItemPipeline<MonitorRefreshResult2>? pendingRefresh;
     private HotkeyManager? windowHost;
     private OsdPresenter? osdOverlay;
-    private IdentifyOverlayManager? commandRouter;
+    private NotificationAreaController? commandRouter;
     private SleepBlocker? displayWatcher;
     private SleepPreventionScheduler? themeRefresher;
-    private PowerAutomationController? idleWatcher;
+    private PresetCommandHandler? idleWatcher;
     private SessionSwitchHandler? sessionTracker;
     private ChillModeScheduler? telemetryClient;
-    private LayoutSync? layoutSync;
+    private ApplicationLayerCoordinator? layoutSync;
     private StateLayerCoordinator? stateLayerCoordinator;
-    private LaunchGate? launchGate;
+    private MonitorSnapshotProvider? launchGate;
     private IApplicationProcessProvider? applicationProcessProvider;
     private IApplicationLayerController? applicationLayerController;
     private Task? initializationTask;
     private bool isExiting;
-    private ScheduledTask? updateScheduler;
-    private AutoUpdater? autoUpdater;
+    private DisplayChangeDebouncer? updateScheduler;
+    private DeviceNameWatcher? autoUpdater;
+    private BrightnessScheduler? activationListener;
+    private string? selectedSettingsTarget;
+    private bool startupCancelled;
+    private readonly IWriteJournal writeJournal = new InMemoryWriteJournal();
+    private readonly RunOnceGate snapshotStore = new();
+    private readonly RefreshReporter refreshReporter = new();
+    private readonly ExclusiveGate blv = new();
+    private readonly CancellationTokenSource shutdownCts = new();
+    private readonly TaskCompletionSource initialRefreshReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly Dictionary<string, AutomationIndicator> automationIndicators = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly TimeSpan BackgroundTaskTimeout = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan SettingsFlushTimeout = TimeSpan.FromSeconds(5);
     private int osdGeneration;
     private bool startedInBackground;
 
@@ -191,7 +205,7 @@ public partial class App : global::System.Windows.Application
     /// </summary>
     internal static string ResolveCommand(string[] args)
     {
-        if (ArgumentChecks.HasInitializeFlag(args))
+        if (Timeouts.HasInitializeFlag(args))
             return UiStrings.InitializeCommand();
 
         var presetArgument = args.FirstOrDefault(arg =>
@@ -216,7 +230,7 @@ public partial class App : global::System.Windows.Application
     private void DispatchCommand(string command)
     {
         // The initialize command is handled first and never falls through to the other branches.
-        if (ArgumentChecks.TryRunInitialize(command, StartInitializationOnce))
+        if (Timeouts.TryRunInitialize(command, StartInitializationOnce))
             return;
 
         if (string.Equals(command, UiStrings.ShowWindowCommand(), StringComparison.OrdinalIgnoreCase))
@@ -244,7 +258,7 @@ public partial class App : global::System.Windows.Application
                 string.Equals(p.Name, presetName, StringComparison.OrdinalIgnoreCase));
             if (preset is not null)
             {
-                _ = mainViewModel!.ApplyPresetAsync(preset, WriteOrigin.UserCommand);
+                _ = mainViewModel!.ApplyPresetAsync(preset, WriteOrigin.User);
                 return;
             }
 
@@ -335,13 +349,13 @@ public partial class App : global::System.Windows.Application
         return Dispatcher.InvokeAsync(async () =>
         {
             if (mainViewModel is not null)
-                await mainViewModel.ApplyPresetAsync(preset, WriteOrigin.UserCommand);
+                await mainViewModel.ApplyPresetAsync(preset, WriteOrigin.User);
         }).Task.Unwrap();
     }
 
     private Task ApplyPresetByGuidAsync(Guid presetId)
     {
-        return mainViewModel?.ApplyPresetByIdAsync(presetId, WriteOrigin.UserCommand) ?? Task.CompletedTask;
+        return mainViewModel?.ApplyPresetByIdAsync(presetId, WriteOrigin.User) ?? Task.CompletedTask;
     }
 
     private Task AdjustBrightnessAsync(int delta)
@@ -358,7 +372,7 @@ public partial class App : global::System.Windows.Application
                 osdOverlay?.ShowPresetOsd(
                     Localizer.Get(UiStrings.ChillOsdTitle()),
                     Localizer.Format(UiStrings.ChillOsdThreshold(), appSettings.ChillBrightnessPercent),
-                    PresetApplicationStatus.Applied,
+                    PresetApplicationStatus.Success,
                     null);
             }
             return Task.CompletedTask;
@@ -367,7 +381,7 @@ public partial class App : global::System.Windows.Application
         var osdEntries = new List<OsdMonitorEntry>();
         // Only monitors that are on are stepped. Monitors that are off are also left out of the
         // OSD.
-        foreach (var monitor in mainViewModel.Monitors.Where(static monitor => monitor.IsOn))
+        foreach (var monitor in mainViewModel.Monitors.Where(static monitor => monitor.IsPowerOn))
         {
             monitor.ArmBrightnessInput();
             // The result is clamped to 0..100. For example, 95 + 10 gives 100 and 3 - 5 gives 0.
@@ -396,7 +410,8 @@ public partial class App : global::System.Windows.Application
             return null;
 
         var cursor = System.Windows.Forms.Cursor.Position;
-        return mainViewModel.Monitors.FirstOrDefault(monitor => monitor.Bounds.Contains(cursor))?.Id;
+        return mainViewModel.Monitors.FirstOrDefault(monitor => monitor.Snapshot.Bounds is { } bounds
+            && cursor.X >= bounds.Left && cursor.X < bounds.Right && cursor.Y >= bounds.Top && cursor.Y < bounds.Bottom)?.Id;
     }
 
     private void ShowDiagnosticLog()
@@ -404,7 +419,7 @@ public partial class App : global::System.Windows.Application
         if (localLog is null)
             return;
 
-        new DiagnosticLogWindow(localLog.Recent, new AsyncRelayCommand(PromptForFilePathAsync, null)).ShowDialog();
+        new DiagnosticLogWindow(localLog.Recent, new AsyncRelayCommand(PromptForExportPathAsync, null)).ShowDialog();
     }
 
     private void OpenSettings()
@@ -452,13 +467,13 @@ public partial class App : global::System.Windows.Application
             startupService,
             localLog,
             new Action(ApplySettingsChanges),
-            new Func<Task<string>>(PromptForFilePathAsync),
-            new Func<Task<string>>(PromptForExportPathAsync),
-            new Func<Task<bool>>(ConfirmResetAsync),
+            new Func<Task<string?>>(PromptForExportPathAsync),
+            new Func<Task<string?>>(ExportSettingsAsync),
+            new Func<Task<bool>>(ImportSettingsAsync),
             null,
             null,
-            mainViewModel.IsSimulation ? null : new Func<Task<UpdateInfo>>(CheckForUpdatesFromSettingsAsync),
-            new Action(OnSettingsActionRequested),
+            mainViewModel.IsSimulation ? null : new Func<Task<UpdateInfo?>>(CheckForUpdatesManuallyAsync),
+            new Action(IdentifyDisplays),
             null,
             null,
             null,
@@ -469,18 +484,18 @@ public partial class App : global::System.Windows.Application
             null,
             selectedSettingsTarget,
             null,
-            new Func<bool>(IsAutomationAvailable),
-            new Func<IReadOnlyCollection<string>>(GetKnownApplicationNames),
-            new Func<string, uint?>(GetMonitorBrightness),
-            new Func<Preset, Task>(ApplyPresetFromSettingsAsync),
-            new Func<IReadOnlyCollection<string>>(GetRunningApplicationNames),
+            () => mainViewModel.IsDetecting,
+            () => mainViewModel.Monitors.Select(monitor => monitor.Id).ToArray(),
+            monitorId => chillBrightnessControl is not null && chillBrightnessControl.TryGetCapturedBrightness(monitorId, out var baseline) ? baseline : null,
+            new Func<Preset, Task>(ApplyPresetOnUiAsync),
+            () => windowHost?.DeferredGestures ?? Array.Empty<string>(),
             new Func<IReadOnlyList<CapturedWindowPlacement>>(CaptureWindowPlacements));
 
         // ApplyAutomationIndicator only reaches the view model that is current at that time.
         // Stored indicators are replayed here so a fresh view model starts in sync.
         foreach (var (key, indicator) in automationIndicators)
         {
-            settingsViewModel.Automations.SetIndicator(key, indicator);
+            settingsViewModel.Automations?.SetMonitorIndicator(key, indicator);
         }
 
         // Without a section, the view model keeps its own initial selection.
@@ -496,7 +511,7 @@ public partial class App : global::System.Windows.Application
         if (mainViewModel is null)
             return Array.Empty<CapturedWindowPlacement>();
 
-        var snapshots = mainViewModel.Monitors.Select(monitor => monitor.ToSnapshot()).ToArray();
+        var snapshots = mainViewModel.Monitors.Select(monitor => monitor.Snapshot).ToArray();
         if (snapshots.Length == 0)
             return Array.Empty<CapturedWindowPlacement>();
 
@@ -506,11 +521,11 @@ public partial class App : global::System.Windows.Application
         {
             var firstMonitorId = snapshots[0].Identity.StableId;
             var secondMonitorId = snapshots.Length > 1 ? snapshots[1].Identity.StableId : firstMonitorId;
-            return new ReadOnlyArrayList<CapturedWindowPlacement>(new[]
+            return new[]
             {
                 new CapturedWindowPlacement(
                     new WindowPlacementApplicationIdentity(
-                        WindowPlacementIdentityKind.Executable,
+                        WindowPlacementIdentityKind.ExactPath,
                         UiStrings.SampleWindow1Identity(),
                         string.Empty,
                         string.Empty,
@@ -520,7 +535,7 @@ public partial class App : global::System.Windows.Application
                     UiStrings.SampleWindow1Placement()),
                 new CapturedWindowPlacement(
                     new WindowPlacementApplicationIdentity(
-                        WindowPlacementIdentityKind.Executable,
+                        WindowPlacementIdentityKind.ExactPath,
                         UiStrings.SampleWindow2Identity(),
                         string.Empty,
                         string.Empty,
@@ -530,7 +545,7 @@ public partial class App : global::System.Windows.Application
                     UiStrings.SampleWindow2Placement()),
                 new CapturedWindowPlacement(
                     new WindowPlacementApplicationIdentity(
-                        WindowPlacementIdentityKind.Executable,
+                        WindowPlacementIdentityKind.ExactPath,
                         UiStrings.SampleWindow3Identity(),
                         string.Empty,
                         string.Empty,
@@ -538,7 +553,7 @@ public partial class App : global::System.Windows.Application
                     UiStrings.SampleWindow3Title(),
                     secondMonitorId,
                     UiStrings.SampleWindow3Placement()),
-            });
+            };
         }
 
         return WindowPlacementSnapshotCapturer.Capture(new WindowsWindowPlacementBackend(), snapshots);
@@ -570,21 +585,23 @@ public partial class App : global::System.Windows.Application
         mainViewModel.ReloadSettings();
         mainViewModel.RefreshLocalization();
         windowHost?.RegisterAll();
-        layoutSync?.Reload();
+        layoutSync?.Reevaluate();
     }
 
     private void CompleteMonitorRefresh(MonitorRefreshCompletion completion)
     {
-        // The result is posted to the pipeline before the completion is reported.
-        pendingRefresh?.Post(completion.Result);
-        refreshReporter.Report(completion);
+        // The first usable refresh releases the waiters for ready monitors before the completion
+        // is reported.
+        if (completion.Result == MonitorRefreshResult.Usable)
+            initialRefreshReady.TrySetResult();
+        refreshReporter.OnRefreshCompleted(completion);
     }
 
     private void SetAutomationIndicator(string key, AutomationIndicator? indicator)
     {
         // Marshals onto the UI dispatcher, because indicators touch view models and the shared
         // dictionary.
-        DispatcherRunner.Run(Dispatcher, key, indicator, ApplyAutomationIndicator);
+        DispatcherRunner.InvokeOnDispatcher(Dispatcher, key, indicator!, ApplyAutomationIndicator);
     }
 
     private void ApplyAutomationIndicator(string key, AutomationIndicator? indicator)
@@ -603,7 +620,7 @@ public partial class App : global::System.Windows.Application
             automationIndicators[key] = indicator;
 
         if (settingsWindow?.DataContext is SettingsViewModel settingsViewModel)
-            settingsViewModel.Automations.SetIndicator(key, indicator);
+            settingsViewModel.Automations?.SetMonitorIndicator(key, indicator);
     }
 
     private void StartInitializationOnce()
@@ -613,7 +630,7 @@ public partial class App : global::System.Windows.Application
         if (initializationTask is not null)
             return;
 
-        initializationTask = InitializeAsync();
+        initializationTask = RunShutdownSequenceAsync();
     }
 
     internal static bool AllFlagsClear(bool first, bool second, bool third, bool fourth)
@@ -621,23 +638,24 @@ public partial class App : global::System.Windows.Application
         return !first && !second && !third && !fourth;
     }
 
-    internal static IStartupService ResolveStartupService(LaunchContext context, IStartupService startupService)
+    internal static IStartupService ResolveStartupService(StorageLayout context, IStartupService startupService)
     {
-        if (!context.IsSimulation())
+        if (!context.HasAnyFlag)
             return startupService;
 
-        // In simulation, a separate startup service is seeded with the real service's current
-        // IsEnabled value.
+        // In portable and isolated runs, a separate startup service is seeded with the real
+        // service's current IsEnabled value.
         IStartupService fixedStartupService = new global::App.Desktop.StartupService(startupService.IsEnabled);
         return fixedStartupService;
     }
 
-    internal static DistributionChannel ResolveDistributionChannel(LaunchContext context, Func<DistributionChannel> channelFactory)
+    internal static DistributionChannel ResolveDistributionChannel(StorageLayout context, Func<DistributionChannel> channelFactory)
     {
-        // The factory is only invoked outside simulation. Simulation always reports Unpackaged.
-        if (!context.IsSimulation())
+        // The factory is only invoked for a standard install. Portable and isolated runs always
+        // report Portable.
+        if (!context.HasAnyFlag)
             return channelFactory();
 
-        return DistributionChannel.Unpackaged;
+        return DistributionChannel.Portable;
     }
 }

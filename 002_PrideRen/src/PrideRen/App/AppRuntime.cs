@@ -6,8 +6,10 @@ using System.IO;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using global::Adapters;
 using global::App.Desktop;
 using global::App.Settings;
+using global::App.SingleInstance;
 using PrideRen.App.Views;
 using PrideRen.App.ViewModels;
 using PrideRen.Core;
@@ -20,6 +22,7 @@ using MessageBoxImage = System.Windows.MessageBoxImage;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using StartupEventArgs = System.Windows.StartupEventArgs;
 using Task = System.Threading.Tasks.Task;
+using Localizer = global::App.Desktop.Localizer;
 using UiStrings = global::Resources.UiStrings;
 
 public partial class App : Application
@@ -32,17 +35,17 @@ public partial class App : Application
     {
         base.OnStartup(e);
         string[] array = e.Args;
-        LaunchContext options = LaunchContext.Parse(array);
-        selectedSettingsTarget = options.GetSettingsTarget();
-        // A forwarded command hands work to the running copy and exits with the code that call
-        // returns, before any log or migration is touched.
-        if (ArgumentChecks.HasForwardedCommand(array))
+        StorageLayout options = StorageLayout.Parse(array);
+        selectedSettingsTarget = options.BrandingVersion;
+        // A launch that waits for the running copy to exit does only that, and exits with the code
+        // that wait returns, before any log or migration is touched.
+        if (Timeouts.HasForwardedCommand(array))
         {
-            Shutdown(await ForwardToRunningInstanceAsync(options.GetForwardRequest()));
+            Shutdown(await RunProbeAsync(null, options.IsIsolatedRequested, null, 1500, null));
             return;
         }
         bool externalSettingsReset = false;
-        if (options.ShouldMigrateLegacyData())
+        if (options.ShouldMigrateLegacyData)
         {
             // A failed migration is ignored and startup continues; externalSettingsReset stays
             // false, so no migration notice is logged.
@@ -59,7 +62,7 @@ public partial class App : Application
         }
         // The log is created only after migration, so the migration notice lands in the log at the
         // new location.
-        localLog = new RotatingFileLog(options.GetLogDirectory());
+        localLog = new RotatingFileLog(options.LogDirectory);
         if (externalSettingsReset)
         {
             localLog.Information(UiStrings.LegacyDataCategory(), UiStrings.LegacyDataMigratedMessage());
@@ -92,7 +95,7 @@ public partial class App : Application
     {
         // Listener stop starts first so it runs alongside the theme and monitor stops, and is
         // awaited only after them.
-        Task listenerTask = activationListener.StopAsync();
+        Task listenerTask = activationListener?.StopAsync() ?? Task.CompletedTask;
         try
         {
             try
@@ -100,23 +103,23 @@ public partial class App : Application
                 BeginShutdown();
                 // Both stops start before either is awaited, so they run concurrently; either may
                 // be null if never created.
-                Task themeTask = themeRefresher?.StopAsync();
-                Task monitorTask = mainViewModel?.StopAsync();
+                Task? themeTask = themeRefresher?.Stop();
+                Task? monitorTask = mainViewModel?.StopAsync();
                 if (themeTask != null)
                 {
-                    await WaitForTaskAsync(themeTask, UiStrings.ThemeRefresherStopLabel(), localLog);
+                    await AwaitWithTimeoutAsync(themeTask, UiStrings.ThemeRefresherStopLabel(), localLog);
                 }
                 if (monitorTask != null)
                 {
-                    await WaitForTaskAsync(monitorTask, UiStrings.MonitorStopLabel(), localLog);
+                    await AwaitWithTimeoutAsync(monitorTask, UiStrings.MonitorStopLabel(), localLog);
                 }
-                await WaitForTaskAsync(listenerTask, localLog);
+                await AwaitBackgroundTaskAsync(listenerTask, localLog);
                 try
                 {
                     if (layoutSync != null)
                     {
-                        await layoutSync.FlushAsync();
-                        // isExiting is set only when the flush succeeds.
+                        await layoutSync.AbandonAsync();
+                        // isExiting is set only when the layers were abandoned.
                         isExiting = true;
                     }
                 }
@@ -131,7 +134,7 @@ public partial class App : Application
                         // ReleaseAsync must start on the UI thread; InvokeAsync yields the task it
                         // returns, which is then awaited for up to 30 seconds.
                         Task releaseTask = await base.Dispatcher.InvokeAsync(mainViewModel.ReleaseAsync).Task;
-                        await WaitForTaskAsync(releaseTask, UiStrings.MonitorReleaseLabel(), localLog, TimeSpan.FromSeconds(30.0));
+                        await AwaitWithTimeoutAsync(releaseTask, UiStrings.MonitorReleaseLabel(), localLog, TimeSpan.FromSeconds(30.0));
                     }
                     catch (Exception ex2)
                     {
@@ -151,7 +154,7 @@ public partial class App : Application
                 }
                 if (ActivationHandler != null && appSettings != null)
                 {
-                    await PersistOnExitAsync(ActivationHandler, appSettings, localLog);
+                    await FlushSettingsWithTimeoutAsync(ActivationHandler, appSettings, localLog);
                 }
             }
             catch (Exception ex4)
@@ -212,90 +215,35 @@ public partial class App : Application
         return true;
     }
 
-    private async Task ConfigureStartupAsync(LaunchContext options, bool forceRefresh)
+    /// <summary>
+    /// After the first refresh: the brightness schedule (which first restores the saved
+    /// brightness), the per-application layers and the startup preset start.
+    /// </summary>
+    private async Task ConfigureStartupAsync(StorageLayout options, bool forceRefresh)
     {
         if (mainViewModel == null || appSettings == null || monitorControlService == null || localLog == null || stateLayerCoordinator == null || launchGate == null)
         {
             return;
         }
-        // The pipeline is built once; later calls reuse it and only enqueue a new refresh.
-        if (pendingRefresh == null)
+        // With cached monitors already shown, the first refresh runs silently.
+        await mainViewModel.RefreshAsync(forceRefresh || mainViewModel.Monitors.Count > 0, default(MonitorDetectionMode));
+        if (startupCancelled)
         {
-            // Refreshes queued through the pipeline use Combined detection, while the first
-            // refresh below uses the default mode.
-            pendingRefresh = new ItemPipeline<MonitorRefreshResult2>(() => this.mainViewModel.RefreshAsync(this.mainViewModel.Monitors.Count > 0, MonitorDetectionMode.Combined), ArgumentFilters.PredicateFactory.A, GetCursorMonitorId, ArgumentFilters.PredicateFactory.a, async delegate(MonitorRefreshResult2 refreshResult)
-            {
-                ApplyRefreshResult(refreshResult);
-                launchGate.SetMonitorsMissing(mainViewModel.Monitors.Count == 0);
-                // The pipeline is completed and the gate opened before the early return, so a
-                // pending activation or cancelled startup never leaves the gate closed.
-                pendingRefresh.Complete();
-                launchGate.Open();
-                if (pendingActivation != null || startupCancelled)
-                {
-                    return;
-                }
-                if (base.MainWindow == null)
-                {
-                    CreateMainWindow();
-                }
-                string startupWarning = ShowDiagnosticLog();
-                if (startupWarning != null)
-                {
-                    localLog.Warning(UiStrings.StartupWarningCategory(), startupWarning);
-                }
-                // A startup scene takes precedence; the default profile is tried only when no
-                // scene is set.
-                if (startupScene != null)
-                {
-                    try
-                    {
-                        ProfileApplyResult result = await profileService.ApplyStartupSceneAsync(startupScene);
-                        if (result.IsSuccess)
-                        {
-                            localLog.Information(UiStrings.StartupSceneCategory(), UiStrings.StartupSceneAppliedPrefix() + startupScene + UiStrings.StartupSceneAppliedSuffix());
-                        }
-                        else
-                        {
-                            localLog.Warning(UiStrings.StartupProfileCategory(), UiStrings.StartupSceneFailedPrefix() + ProfileApplyResultTextMapper.ToText(result.ErrorCode) + UiStrings.ErrorDetailSeparator() + result.ErrorDetail + UiStrings.ErrorDetailSuffix());
-                        }
-                    }
-                    catch (Exception ex5)
-                    {
-                        localLog.Error(UiStrings.StartupProfileCategory(), UiStrings.StartupSceneErrorPrefix() + ex5.Message + UiStrings.StartupErrorSuffix(), ex5);
-                    }
-                }
-                else if (applyDefaultProfileOnStartup)
-                {
-                    try
-                    {
-                        ProfileApplyResult result = await profileService.ApplyStartupDefaultProfileAsync();
-                        // A restored configuration is reported ahead of plain success; cancelled
-                        // applies are not logged.
-                        if (result.StatusFlags.HasFlag(ProfileApplyStatusFlag.ConfigurationRestored))
-                        {
-                            localLog.Information(UiStrings.ConfigurationRestoredCategory(), UiStrings.ConfigurationRestoredMessage());
-                        }
-                        else if (result.IsSuccess)
-                        {
-                            localLog.Information(UiStrings.DefaultProfileCategory(), UiStrings.DefaultProfileAppliedPrefix() + result.ProfileName + UiStrings.DefaultProfileAppliedSuffix());
-                        }
-                        else if (!result.IsCancelled)
-                        {
-                            localLog.Warning(UiStrings.StartupProfileCategory(), UiStrings.DefaultProfileFailedPrefix() + ProfileApplyResultTextMapper.ToText(result.ErrorCode) + UiStrings.ErrorDetailSeparator() + result.ErrorDetail + UiStrings.ErrorDetailSuffix());
-                        }
-                    }
-                    catch (Exception ex6)
-                    {
-                        localLog.Error(UiStrings.StartupProfileCategory(), UiStrings.DefaultProfileErrorPrefix() + ex6.Message + UiStrings.StartupErrorSuffix(), ex6);
-                    }
-                }
-            });
-            // Signals waiters only after the pipeline exists, so they never see a null pipeline.
-            pipelineReady.TrySetResult();
+            return;
         }
-        MonitorRefreshResult refreshResult = await mainViewModel.RefreshAsync(mainViewModel.Monitors.Count > 0, default(MonitorDetectionMode));
-        await pendingRefresh.EnqueueAsync(refreshResult);
+        BrightnessScheduler scheduler = CreateBrightnessScheduler(false);
+        try
+        {
+            await scheduler.RestoreBrightnessAsync();
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+        _ = scheduler.StartAsync();
+        layoutSync?.Activate();
+        await StartupPresetApplier.ApplyStartupPreset(appSettings, ApplyPresetOnUiAsync,
+            exception => localLog.Error(UiStrings.StartupProfileCategory(), exception.Message, exception));
     }
 
     private static async Task RetryMonitorRefreshAsync(TimeSpan interval, CancellationToken cancellationToken, Func<Task<MonitorRefreshCompletion>> fetch, Func<long, CancellationToken, Task> onRetry, Func<Task> onSettled)
