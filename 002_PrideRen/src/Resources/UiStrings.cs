@@ -289,6 +289,7 @@ internal static class UiStrings
     public static string HdrAlreadySet => nameof(HdrAlreadySet);
     public static string HdrUnsupported => nameof(HdrUnsupported);
     public static string HexByteFormat() => nameof(HexByteFormat);
+    public static string HeartbeatPath() => nameof(HeartbeatPath);
     public static string HexPrefix() => nameof(HexPrefix);
     public static string hL() => nameof(hL);
     public static string HotkeyConflictDuplicate => nameof(HotkeyConflictDuplicate);
@@ -568,4 +569,7 @@ internal static class UiStrings
     public static string WindowsTopologyChangedMonitorsDetected() => nameof(WindowsTopologyChangedMonitorsDetected);
     public static string WindowsTopologyStatusFailure() => nameof(WindowsTopologyStatusFailure);
     public static string WindowsTopologyStatusSuccess() => nameof(WindowsTopologyStatusSuccess);
+    public static string IsolationArgumentPrefix() => nameof(IsolationArgumentPrefix);
+    public static string SourceArgumentPrefix() => nameof(SourceArgumentPrefix);
+    public static string ExecutableExtension() => nameof(ExecutableExtension);
 }
