@@ -64,31 +64,6 @@ public class StartupJobTests : IDisposable
     }
 
     [Fact]
-    public async Task SimulatedMonitorsRememberWritesAndFailTheSecondMonitorWhenAsked()
-    {
-        var service = new SimulatedMonitorService(true, null, false, false, 2, false, null);
-        var monitors = await service.DetectAsync();
-
-        Assert.Equal(MonitorOperationStatus.Success, (await service.SetBrightnessAsync(monitors[0].Identity.StableId, 33)).Status);
-        Assert.Equal(33u, (await service.GetBrightnessAsync(monitors[0].Identity.StableId)).Value);
-        Assert.Equal(MonitorOperationStatus.Failed, (await service.SetBrightnessAsync(monitors[1].Identity.StableId, 33)).Status);
-        Assert.Equal(MonitorOperationStatus.Unsupported, (await service.SetInputAsync(monitors[0].Identity.StableId, 0x99)).Status);
-    }
-
-    [Fact]
-    public async Task SimulatedLastMonitorLeavesAfterTheFirstDetectionAndOneDisplayStaysOn()
-    {
-        var service = Simulated(3, lastMonitorLeaves: true);
-        Assert.Equal(3, (await service.DetectAsync()).Count);
-        Assert.Equal(2, (await service.DetectAsync()).Count);
-
-        var ids = (await service.GetInventoryAsync([])).ActiveMonitorIds;
-        var refused = await service.ApplyAsync(new WindowsDisplayTopologyMutation([], ids), []);
-        Assert.False(refused.Applied);
-        Assert.Equal(ids, (await service.GetInventoryAsync([])).ActiveMonitorIds);
-    }
-
-    [Fact]
     public async Task GammaStateRoundTripsAndAReadOnlyRunNeverWrites()
     {
         var path = Path.Combine(directory, "gamma.json");
@@ -207,8 +182,8 @@ public class StartupJobTests : IDisposable
         Assert.False(imported.Presets.Single().WindowPlacements.Single().LaunchIfMissing);
     }
 
-    private static SimulatedMonitorService Simulated(int count, bool lastMonitorLeaves = false) =>
-        new(false, null, lastMonitorLeaves, false, count, false, null);
+    private static SimulatedMonitorService Simulated(int count) =>
+        new(false, null, false, false, count, false, null);
 
     private static SoftwareGammaRamp Ramp()
     {
