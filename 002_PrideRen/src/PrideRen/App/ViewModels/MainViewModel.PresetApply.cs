@@ -80,7 +80,7 @@ public sealed partial class MainViewModel
                     .Select(group => group.Single())
                     .Where(target =>
                         implicitEnableCandidates.Contains(target.MonitorId, StringComparer.OrdinalIgnoreCase) &&
-                        target.Availability == WindowsDisplayTopologyAvailability.Unavailable)
+                        target.Availability == WindowsDisplayTopologyAvailability.InactiveAvailable)
                     .Select(target => target.MonitorId)
                     .ToArray();
                 // Replaces the first result, so every later step uses the connectivity-aware
