@@ -128,7 +128,7 @@ internal sealed class NvidiaSoftwareGammaProvider : ISoftwareGammaProvider
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var current = device.Read(target.Identity.DeviceName);
+            var current = device.Read(target.RouteKey);
             if (current is null || !current.IsValid)
             {
                 return Unavailable(current is null ? SoftwareGammaUnavailableReason.DisplayDeviceNotFound : SoftwareGammaUnavailableReason.UnsupportedByDriver);
@@ -169,7 +169,7 @@ internal sealed class NvidiaSoftwareGammaProvider : ISoftwareGammaProvider
         {
             var document = (await store.LoadAsync(cancellationToken).ConfigureAwait(false)).Document;
             var entry = Find(document, target);
-            var current = device.Read(target.Identity.DeviceName);
+            var current = device.Read(target.RouteKey);
             if (current is null || !current.IsValid)
             {
                 return new MonitorOperationResult(id, MonitorOperationStatus.Unsupported, nameof(IGammaRampDevice));
@@ -195,7 +195,7 @@ internal sealed class NvidiaSoftwareGammaProvider : ISoftwareGammaProvider
                 return new MonitorOperationResult(id, MonitorOperationStatus.Blocked, nameof(ISoftwareGammaStateStore));
             }
 
-            var verified = device.Write(target.Identity.DeviceName, ramp) && device.Read(target.Identity.DeviceName)?.SameSamples(ramp) == true;
+            var verified = device.Write(target.RouteKey, ramp) && device.Read(target.RouteKey)?.SameSamples(ramp) == true;
             var recorded = verified
                 ? pending with { LastVerifiedActual = ramp, LastVerifiedFactor = factor, PendingIntent = null }
                 : pending with { PendingIntent = null, RecoveryRequired = true, Diagnostic = nameof(IGammaRampDevice.Write) };
@@ -225,7 +225,7 @@ internal sealed class NvidiaSoftwareGammaProvider : ISoftwareGammaProvider
                 return new MonitorOperationResult(id, MonitorOperationStatus.Skipped, nameof(RestoreBaselineAsync));
             }
 
-            if (!device.Write(target.Identity.DeviceName, entry.Baseline) || device.Read(target.Identity.DeviceName)?.SameSamples(entry.Baseline) != true)
+            if (!device.Write(target.RouteKey, entry.Baseline) || device.Read(target.RouteKey)?.SameSamples(entry.Baseline) != true)
             {
                 return new MonitorOperationResult(id, MonitorOperationStatus.Failed, nameof(RestoreBaselineAsync));
             }
