@@ -41,9 +41,9 @@ public sealed partial class MonitorControlService
     private Task<(MonitorOperationResult Result, uint? CurrentPercentage)> ReadFeaturePercentAsync(string monitorId, byte code, bool singleAttempt, CancellationToken cancellationToken)
         => ReadFeatureCoreAsync(monitorId, code, singleAttempt, static (current, maximum) => ToPercent(current, maximum), cancellationToken);
 
-    /// <summary>Reads the feature's raw current value, checked against its reported range.</summary>
+    /// <summary>Reads the feature's raw current value; the maximum is ignored, as discovery does.</summary>
     private Task<(MonitorOperationResult Result, uint? CurrentValue)> ReadFeatureRangeAsync(string monitorId, byte code, bool singleAttempt, CancellationToken cancellationToken)
-        => ReadFeatureCoreAsync(monitorId, code, singleAttempt, static (current, maximum) => maximum != 0 ? current : null, cancellationToken);
+        => ReadFeatureCoreAsync(monitorId, code, singleAttempt, static (current, _) => current, cancellationToken);
 
     private async Task<(MonitorOperationResult Result, uint? Value)> ReadFeatureCoreAsync(string monitorId, byte code, bool singleAttempt, Func<uint, uint, uint?> map, CancellationToken cancellationToken)
     {

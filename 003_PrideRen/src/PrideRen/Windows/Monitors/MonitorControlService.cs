@@ -90,14 +90,14 @@ public sealed partial class MonitorControlService : IMonitorControlService
         // anything else is reported unsupported with the code in the message.
         if (System.Linq.Enumerable.FirstOrDefault(refreshed.Capabilities.AdjustableFeatures, f => f.Code == code && f.Kind == FeatureKind.Continuous) is null)
             return (new MonitorOperationResult(monitorId, MonitorOperationStatus.Unsupported, StringDecoder.DecodedString182() + code.ToString(StringDecoder.DecodedString150()) + StringDecoder.DecodedString350(), null), null);
-        return await ReadFeatureRawAsync(monitorId, code, cancellationToken);
+        return await ReadFeatureAsync(monitorId, code, cancellationToken);
     }
 
     public async Task<(MonitorOperationResult Result, byte? Value)> GetInputAsync(string monitorId, CancellationToken cancellationToken = default)
     {
         if (await UnsupportedFeatureAsync(monitorId, cancellationToken) is { } unsupported)
             return (unsupported, null);
-        var (result, value) = await ReadFeatureAsync(monitorId, 0x60, cancellationToken);
+        var (result, value) = await ReadFeatureRawAsync(monitorId, 0x60, cancellationToken);
         // Input codes must fit in a byte; a larger reading, or no reading at all, comes back as
         // null alongside the read result.
         return (result, value <= byte.MaxValue ? (byte?)value.Value : null);
