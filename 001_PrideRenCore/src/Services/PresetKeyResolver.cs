@@ -146,6 +146,7 @@ public sealed class PresetKeyResolver
             RefreshAssignment refresh => (new WriteKey(machineKey, SettingKind.RefreshRate), refresh.Hertz),
             HdrAssignment hdr => (new WriteKey(machineKey, SettingKind.Hdr), hdr.Enabled),
             SaturationAssignment saturation => (new WriteKey(machineKey, SettingKind.Saturation), saturation.Percentage),
+            GammaAssignment gamma => (new WriteKey(machineKey, SettingKind.SoftwareGamma), gamma.Factor),
             MonitorPowerAssignment power => (new WriteKey(machineKey, SettingKind.Power), power.PowerOn),
             _ => (null, null)
         };

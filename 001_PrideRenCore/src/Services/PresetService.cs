@@ -5,7 +5,8 @@ namespace PrideRen.Core.Services;
 
 /// <summary>
 /// Applies a named preset in a fixed order: power-on, input, brightness, continuous VCPs,
-/// other VCPs, scale, resolution, refresh, HDR, saturation, primary display, then power-off.
+/// other VCPs, scale, resolution, refresh, HDR, saturation, software gamma, primary display, then
+/// power-off.
 /// Individual monitor failures never stop remaining valid work.
 /// </summary>
 public sealed partial class PresetService
@@ -25,6 +26,7 @@ public sealed partial class PresetService
     private readonly IDisplayResolutionService? resolutionService;
     private readonly IHdrService? hdrService;
     private readonly IGpuColorProvider? gpuColorProvider;
+    private readonly ISoftwareGammaProvider? softwareGammaProvider;
     private readonly Func<TimeSpan, CancellationToken, Task> delayAsync;
 
     public PresetService(
@@ -36,7 +38,8 @@ public sealed partial class PresetService
         IDisplayResolutionService? resolutionService = null,
         IHdrService? hdrService = null,
         IGpuColorProvider? gpuColorProvider = null,
-        Func<TimeSpan, CancellationToken, Task>? delayAsync = null)
+        Func<TimeSpan, CancellationToken, Task>? delayAsync = null,
+        ISoftwareGammaProvider? softwareGammaProvider = null)
     {
         this.controlService = controlService;
         this.discoveryService = discoveryService;
@@ -46,6 +49,7 @@ public sealed partial class PresetService
         this.resolutionService = resolutionService;
         this.hdrService = hdrService;
         this.gpuColorProvider = gpuColorProvider;
+        this.softwareGammaProvider = softwareGammaProvider;
         // The delay is injectable so that the transition scheduler can be driven without waiting
         // on real time.
         this.delayAsync = delayAsync ?? ((duration, token) => Task.Delay(duration, token));
@@ -379,6 +383,18 @@ public sealed partial class PresetService
             delayMilliseconds,
             cancellationToken);
 
+        foreach (var gamma in EnumerateAssignments<GammaAssignment>(resolution, operationResults, null, default))
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            operationResults.Add(!snapshots.TryGetValue(gamma.MonitorId, out var snapshot)
+                ? new MonitorOperationResult(gamma.MonitorId, MonitorOperationStatus.Unavailable, "Monitor disappeared before software gamma apply.")
+                : softwareGammaProvider is null
+                    ? new MonitorOperationResult(gamma.MonitorId, MonitorOperationStatus.Unsupported, "Software gamma provider is not configured.")
+                    : await softwareGammaProvider.SetFactorAsync(snapshot, ReadTypedWriteValue<double>(gamma.Write), true, cancellationToken));
+            await DelayBetweenMonitorOperationsAsync(delayMilliseconds, cancellationToken);
+        }
+
+        MonitorOperationResult? primaryDisplayResult = null;
         // A preset-level primary issue, one with no assignment, replaces any per-entry primary
         // handling.
         var primaryIssue = resolution.Issues.FirstOrDefault(issue =>
@@ -429,6 +445,8 @@ public sealed partial class PresetService
                             availableMonitors,
                             cancellationToken));
                     }
+
+                    primaryDisplayResult = operationResults[^1];
                 }
             }
         }
@@ -456,7 +474,8 @@ public sealed partial class PresetService
                 : PresetApplicationStatus.Failed;
         return new PresetApplicationResult(preset.Id, status, operationResults)
         {
-            InputResults = inputResults
+            InputResults = inputResults,
+            PrimaryDisplayResult = primaryDisplayResult
         };
     }
 

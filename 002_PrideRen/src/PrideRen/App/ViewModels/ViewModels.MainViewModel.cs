@@ -125,8 +125,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         // The convergence window is 20 seconds unless a timeout is passed in.
         refreshInterval = topologyConvergenceTimeout ?? TimeSpan.FromSeconds(20);
         // The preset service gets the already resolved services, so any defaults chosen above are
-        // shared with it, and it receives null for the ninth argument. The core preset service
-        // takes no software gamma provider.
+        // shared with it, and it receives null for the ninth argument.
         presetService = new PresetService(
             control,
             discovery,
@@ -136,7 +135,8 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             displayResolutionService,
             hdrService,
             gpuColorProvider,
-            null);
+            null,
+            softwareGammaProvider);
         // Brightness values are sent to ApplyBrightnessToAllMonitorsAsync through this queue; a failure
         // is reported through the closure, and the queue becoming idle clears the brightness sync
         // state.
