@@ -4,5 +4,5 @@ namespace PrideRen.Core.Services;
 internal static class DesktopStatePaths
 {
     public const string UserDataDirectoryName = "Logs";
-    public const string CurrentFileName = "PrideRen.log";
+    public const string CurrentFileName = "app.log";
 }

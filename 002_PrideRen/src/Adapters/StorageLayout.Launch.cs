@@ -37,8 +37,8 @@ internal sealed partial record StorageLayout
 
     public bool AllowsNetworkFeatures => HasNoFlags && !IsSimulationRequested;
 
-    /// <summary>Null in standard mode: the log keeps its own folder under the data directory.</summary>
-    public string? LogDirectory => RootDirectory;
+    /// <summary>The settings folder, where the diagnostics export reads the log.</summary>
+    public string? LogDirectory => RootDirectory ?? PrideRen.Core.ProductInfo.DataDirectory;
 
     public string SoftwareGammaStatePath => Path.Combine(
         RootDirectory ?? PrideRen.Core.ProductInfo.DataDirectory, RalbevanPilotLaunchArguments.SoftwareGammaStateFileName);

@@ -1,3 +1,5 @@
+using System.IO.Compression;
+using Adapters;
 using PrideRen.App.SystemServices;
 using PrideRen.Core.Abstractions;
 using PrideRen.Core.Models;
@@ -6,7 +8,8 @@ using PrideRen.Core.Services;
 namespace PrideRen.Tests.Core;
 
 // Writes as the program joins them: the preset service over the simulated monitors (which also
-// stand in for the primary display service and the gamma provider). Selecting the displays a preset turns on sits in MainViewModel's preset
+// stand in for the primary display service and the gamma provider), and the diagnostics export
+// over the program's log. Selecting the displays a preset turns on sits in MainViewModel's preset
 // apply, which reaches Application.Current and can't load here.
 public sealed class PresetWriteTests : IDisposable
 {
@@ -38,5 +41,22 @@ public sealed class PresetWriteTests : IDisposable
 
         Assert.True(result.PrimaryDisplayResult!.WasApplied);
         Assert.Equal("SIM-02", result.PrimaryDisplayResult.MonitorId);
+    }
+
+    [Fact]
+    public async Task The_diagnostics_zip_holds_the_line_the_programs_log_wrote()
+    {
+        var layout = StorageLayout.FromArguments([RalbevanPilotLaunchArguments.NoTrayIconArgument], _ => null, () => directory);
+        new RotatingFileLog(layout.LogDirectory).Information("Area", "a logged line");
+        var destination = Path.Combine(directory, "diagnostics.zip");
+
+        await DiagnosticExportService.ExportAsync(new DiagnosticExportRequest(
+            destination, "1.0.0", false, new AppSettings(), [], [], Path.GetDirectoryName(layout.GetSettingsFilePath)!));
+
+        using var zip = ZipFile.OpenRead(destination);
+        using var log = new StreamReader(zip.GetEntry("app.log")!.Open());
+        Assert.Contains("a logged line", log.ReadToEnd());
+        var standard = StorageLayout.Parse([]);
+        Assert.Equal(Path.GetDirectoryName(standard.GetSettingsFilePath), standard.LogDirectory);
     }
 }

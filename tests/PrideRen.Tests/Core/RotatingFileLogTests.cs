@@ -6,7 +6,7 @@ public sealed class RotatingFileLogTests : IDisposable
 {
     private readonly string directory = Directory.CreateTempSubdirectory("log").FullName;
 
-    private string Current => Path.Combine(directory, "PrideRen.log");
+    private string Current => Path.Combine(directory, "app.log");
 
     public void Dispose() => Directory.Delete(directory, true);
 
