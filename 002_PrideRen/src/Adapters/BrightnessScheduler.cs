@@ -233,11 +233,14 @@ internal sealed class BrightnessScheduler : IDisposable
 
         // The global schedule takes precedence: while its window is open, per-monitor schedules
         // are neither applied nor removed, and existing monitor layers keep their state.
-        if (settings.GlobalScheduleEnabled && IsWithin(now, settings.GlobalScheduleStart, settings.GlobalScheduleEnd))
+        var globalWindow = ResolveWindow(settings.GlobalScheduleUseSolar, settings.GlobalScheduleStart, settings.GlobalScheduleEnd,
+            settings.GlobalScheduleStartOffsetMinutes, settings.GlobalScheduleEndOffsetMinutes);
+
+        if (settings is { GlobalScheduleEnabled: true, GlobalSchedulePaused: false } && IsWithin(now, globalWindow))
         {
             if (globalLayer is null)
             {
-                await ApplyGlobalScheduleAsync(displays, snapshots, token);
+                await ApplyGlobalScheduleAsync(globalWindow!.Value.End, displays, snapshots, token);
             }
             else if (UpdateIndicators(displays))
             {
@@ -396,6 +399,7 @@ internal sealed class BrightnessScheduler : IDisposable
     }
 
     private async Task ApplyGlobalScheduleAsync(
+        string endTime,
         IReadOnlyList<MonitorGroup> displays,
         IReadOnlyList<MonitorSnapshot> snapshots,
         CancellationToken token)
@@ -403,7 +407,7 @@ internal sealed class BrightnessScheduler : IDisposable
         // The session is stored before activation for the same reason: a failed or partial
         // activation still leaves an id that EndGlobalScheduleAsync or StopAsync will release, and
         // the next tick will not activate a second global layer.
-        var session = new GlobalScheduleSession(Guid.NewGuid(), settings.GlobalScheduleEnd);
+        var session = new GlobalScheduleSession(Guid.NewGuid(), endTime);
         globalLayer = session;
 
         var displayIds = displays.Select(monitor => monitor.StableId()).ToArray();
@@ -599,8 +603,10 @@ internal sealed class BrightnessScheduler : IDisposable
         {
             var profile = FindMonitorProfile(monitorId);
 
-            var shouldApply = profile is { ScheduleEnabled: true } &&
-                              IsWithin(now, profile.ScheduleStart, profile.ScheduleEnd);
+            var window = profile is null ? null : ResolveWindow(profile.ScheduleUseSolar, profile.ScheduleStart, profile.ScheduleEnd,
+                profile.ScheduleStartOffsetMinutes, profile.ScheduleEndOffsetMinutes);
+            var shouldApply = profile is { ScheduleEnabled: true, SchedulePaused: false } &&
+                              IsWithin(now, window);
 
             if (shouldApply &&
                 monitorsById.TryGetValue(monitorId, out var monitor) &&
@@ -610,7 +616,7 @@ internal sealed class BrightnessScheduler : IDisposable
                 // every tick; it is only removed once the monitor's window closes.
                 var layer = new ScheduledKeyLayer(
                     Guid.NewGuid(),
-                    profile!.ScheduleEnd);
+                    window!.Value.End);
 
                 monitorLayers.Add(monitorId, layer);
 
@@ -627,7 +633,7 @@ internal sealed class BrightnessScheduler : IDisposable
                                 {
                                     DisplayIds = [monitorId]
                                 },
-                                Percentage = profile.ScheduledBrightness
+                                Percentage = profile!.ScheduledBrightness
                             }
                         ]
                     };
@@ -925,6 +931,19 @@ internal sealed class BrightnessScheduler : IDisposable
         using var _ = WriteOriginContext.Push(WriteOrigin.Automation);
         return await monitorControl.SetBrightnessAsync(displayId, percentage, cancellationToken);
     }
+
+    /// <summary>
+    /// With solar timing the window is tonight's sunset to sunrise at the saved location, shifted
+    /// by the offsets, as the automation editor shows it; null when it cannot be resolved.
+    /// </summary>
+    private (string Start, string End)? ResolveWindow(bool useSolar, string start, string end, int startOffset, int endOffset) =>
+        useSolar
+            ? SolarTimeCalculator.ResolveNightWindow(DateOnly.FromDateTime(DateTime.Now), settings.SolarLatitude,
+                settings.SolarLongitude, TimeZoneInfo.Local, startOffset, endOffset)
+            : (start, end);
+
+    private static bool IsWithin(TimeOnly now, (string Start, string End)? window) =>
+        window is { } resolved && IsWithin(now, resolved.Start, resolved.End);
 
     /// <summary>
     /// Parses both bounds with the shared time format; if either fails to parse the window counts
