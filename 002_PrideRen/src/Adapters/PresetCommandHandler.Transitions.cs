@@ -8,7 +8,7 @@ internal sealed partial class PresetCommandHandler
     /// Reads a power change as the automation it starts. In PowerState2, Changed means on battery,
     /// Disconnected means on AC power and Connected means unknown. The charge falling on battery
     /// from above the low-battery threshold to at or below it gives On (the low-battery preset)
-    /// when a low-battery automation exists; AC counts as above, so unplugging at a low charge
+    /// when an enabled low-battery automation exists; AC counts as above, so unplugging at a low charge
     /// counts too. Otherwise a move from AC to battery gives Off (the battery preset) and one from
     /// battery to AC gives Dimmed (the AC preset). A move from the unknown state only learns the
     /// state and gives null.
@@ -25,7 +25,7 @@ internal sealed partial class PresetCommandHandler
         }
 
         if (onBattery && current.BatteryPercent.HasValue && wasAbove && !isAbove &&
-            AutomationSettings.FindAutomation<LowBatteryAutomationTrigger>(this.settings) is not null)
+            AutomationSettings.FindEnabledAutomation<LowBatteryAutomationTrigger>(this.settings) is not null)
         {
             return PowerState.On;
         }

@@ -114,9 +114,9 @@ internal sealed partial class PresetCommandHandler : IDisposable
                // anything else the AC trigger's.
                Guid? presetId = transition switch
                {
-                    PowerState.Off => AutomationSettings.FindAutomation<BatteryAutomationTrigger>(this.settings)?.PresetId,
-                    PowerState.On => AutomationSettings.FindAutomation<LowBatteryAutomationTrigger>(this.settings)?.PresetId,
-                    _ => AutomationSettings.FindAutomation<AcPowerAutomationTrigger>(this.settings)?.PresetId,
+                    PowerState.Off => AutomationSettings.FindEnabledAutomation<BatteryAutomationTrigger>(this.settings)?.PresetId,
+                    PowerState.On => AutomationSettings.FindEnabledAutomation<LowBatteryAutomationTrigger>(this.settings)?.PresetId,
+                    _ => AutomationSettings.FindEnabledAutomation<AcPowerAutomationTrigger>(this.settings)?.PresetId,
                };
 
                if (!presetId.HasValue)

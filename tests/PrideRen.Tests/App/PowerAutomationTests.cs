@@ -10,7 +10,7 @@ public class PowerAutomationTests
 
     private static PowerState2 Battery(int? percent) => new(DisplayEventKind.Changed, percent);
 
-    private sealed class FakePowerSource(PowerState2 current) : IDisplayEventSource
+    internal sealed class FakePowerSource(PowerState2 current) : IDisplayEventSource
     {
         private Action<PowerState2>? changed;
 

@@ -77,8 +77,8 @@ internal sealed class SessionSwitchHandler : System.IDisposable
             await InvokeCallbackAsync(prepareForEvent, reason, StringTable.LoadString3911()).ConfigureAwait(false);
 
             Guid? presetId = reason == SessionSwitchReason.SessionLock
-                ? PrideRen.Core.Models.AutomationSettings.FindAutomation<SessionLockAutomationTrigger>(settings)?.PresetId
-                : PrideRen.Core.Models.AutomationSettings.FindAutomation<SessionUnlockAutomationTrigger>(settings)?.PresetId;
+                ? PrideRen.Core.Models.AutomationSettings.FindEnabledAutomation<SessionLockAutomationTrigger>(settings)?.PresetId
+                : PrideRen.Core.Models.AutomationSettings.FindEnabledAutomation<SessionUnlockAutomationTrigger>(settings)?.PresetId;
             // No automation configured for this reason: nothing is applied, but the after-hook
             // still runs in finally.
             if (!presetId.HasValue)
