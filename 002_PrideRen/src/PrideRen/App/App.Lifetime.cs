@@ -147,7 +147,7 @@ public partial class App
         Dispatcher.InvokeAsync(() => mainViewModel!.RefreshAsync(true)).Task.Unwrap();
 
     private Task<MonitorRefreshCompletion> RefreshMonitorsOnUiAsync() =>
-        mainViewModel!.RefreshWithOptions(true, MonitorDetectionMode.Full);
+        mainViewModel!.RefreshWithOptions(false, MonitorDetectionMode.Full);
 
     private async Task<SettingsDisplayRefreshResult> RefreshDisplaysFromSettingsAsync()
     {
@@ -158,7 +158,7 @@ public partial class App
 
     /// <summary>Resume from sleep: the monitors are detected again before the resume preset.</summary>
     private Task RefreshAfterResumeAsync() =>
-        Dispatcher.InvokeAsync(() => mainViewModel!.RefreshAsync(true, MonitorDetectionMode.Full)).Task.Unwrap();
+        Dispatcher.InvokeAsync(() => mainViewModel!.RefreshAsync(false, MonitorDetectionMode.Full)).Task.Unwrap();
 
     private async Task SuspendLayersForResumeAsync()
     {
