@@ -475,6 +475,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
             Raise(nameof(ReliableHdrState));
             Raise(nameof(IsHdrEnabled));
             Raise(nameof(HdrButtonLabel));
+            ToggleHdrCommand.RaiseCanExecuteChanged();
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
@@ -896,6 +897,8 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
         Raise(nameof(InputSourceHint));
         Raise(nameof(ShowInputSection));
         Raise(nameof(SupportsPower));
+        TogglePowerCommand.RaiseCanExecuteChanged();
+        Raise(nameof(CanAdjustBrightness));
         Raise(nameof(WindowsDisplayNumber));
         Raise(nameof(PositionSummary));
         Raise(nameof(SupportsDisplayScale));
@@ -913,6 +916,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
             Raise(nameof(ReliableHdrState));
             Raise(nameof(IsHdrEnabled));
             Raise(nameof(HdrButtonLabel));
+            ToggleHdrCommand.RaiseCanExecuteChanged();
             RefreshSupportMessage();
         }
         if (routeChanged && _gpuColor is not null)
