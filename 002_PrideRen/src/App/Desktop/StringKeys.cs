@@ -8,6 +8,7 @@ internal static class StringKeys
     public static string InputCodeFormat => nameof(InputCodeFormat);
     public static string MainWindow_InactiveWindows_BringBack => nameof(MainWindow_InactiveWindows_BringBack);
     public static string MainWindow_InactiveWindows_BringBack_ToolTip => nameof(MainWindow_InactiveWindows_BringBack_ToolTip);
+    public static string MainWindow_DisableInWindows => nameof(MainWindow_DisableInWindows);
     public static string MainWindow_SwitchToGenericInput_Item => nameof(MainWindow_SwitchToGenericInput_Item);
     public static string Res_Wizard_NoRestore => nameof(Res_Wizard_NoRestore);
     public static string Wizard_Restore => nameof(Wizard_Restore);

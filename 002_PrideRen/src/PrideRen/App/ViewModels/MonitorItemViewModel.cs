@@ -121,6 +121,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
             Raise(nameof(KvmSendToolTip));
         }
     }
+    public string DisableInWindowsLabel => Localizer.GetString(StringKeys.MainWindow_DisableInWindows);
 
     private readonly ObservableCollection<InputSource> _kvmTargetInputs = new();
     public ObservableCollection<InputSource> KvmTargetInputs => _kvmTargetInputs;
@@ -315,6 +316,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
         Raise(nameof(PowerButtonLabel));
         Raise(nameof(PowerButtonToolTip));
         Raise(nameof(KvmSendToolTip));
+        Raise(nameof(DisableInWindowsLabel));
         Raise("FocusPinToolTip");
         Raise(nameof(InputSourceHint));
         Raise(nameof(BrightnessCaption));

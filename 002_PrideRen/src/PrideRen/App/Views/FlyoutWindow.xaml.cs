@@ -71,6 +71,12 @@ public partial class FlyoutWindow : Window
         LastBrightnessSyncAnchorDelta = BrightnessSyncToggle.TranslatePoint(new Point(), this).Y + Top - before;
     }
 
+    private void DisplayScale_Arm(object sender, EventArgs e) => ((sender as FrameworkElement)?.DataContext as MonitorItemViewModel)?.ArmDisplayScaleInput();
+
+    private void RefreshRate_Arm(object sender, EventArgs e) => ((sender as FrameworkElement)?.DataContext as MonitorItemViewModel)?.ArmRefreshRateInput();
+
+    private void Resolution_Arm(object sender, EventArgs e) => ((sender as FrameworkElement)?.DataContext as MonitorItemViewModel)?.ArmResolutionInput();
+
     private void Preset_Click(object sender, RoutedEventArgs e)
     {
         if (sender is FrameworkElement { Tag: Preset preset } && ViewModel is { } viewModel)
@@ -84,6 +90,14 @@ public partial class FlyoutWindow : Window
         if (sender is FrameworkElement { Tag: MonitorItemViewModel monitor } && ViewModel is { } viewModel)
         {
             _ = viewModel.SetPrimaryDisplayAsync(monitor);
+        }
+    }
+
+    private void DisableInWindows_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Tag: MonitorItemViewModel monitor } && ViewModel is { } viewModel)
+        {
+            _ = viewModel.DisableWindowsDisplayAsync(monitor);
         }
     }
 }
