@@ -189,7 +189,7 @@ public partial class App
 
     private Task CloseWindowsAsync()
     {
-        flyoutWindow?.Close();
+        flyoutWindow?.CloseForExit();
         settingsWindow?.CloseForExit();
         osdOverlay?.Dispose();
         commandRouter?.Dispose();

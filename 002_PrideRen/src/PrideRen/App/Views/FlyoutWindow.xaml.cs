@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using App.Settings;
@@ -12,6 +13,8 @@ namespace PrideRen.App.Views;
 /// </summary>
 public partial class FlyoutWindow : Window
 {
+    private bool closingForExit;
+
     public FlyoutWindow()
     {
         InitializeComponent();
@@ -69,6 +72,23 @@ public partial class FlyoutWindow : Window
         ViewModel?.ToggleBrightnessSyncCommand.Execute(null);
         UpdateLayout();
         LastBrightnessSyncAnchorDelta = BrightnessSyncToggle.TranslatePoint(new Point(), this).Y + Top - before;
+    }
+
+    internal void CloseForExit()
+    {
+        closingForExit = true;
+        Close();
+    }
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        if (!closingForExit)
+        {
+            e.Cancel = true;
+            Hide();
+        }
+
+        base.OnClosing(e);
     }
 
     private void DisplayScale_Arm(object sender, EventArgs e) => ((sender as FrameworkElement)?.DataContext as MonitorItemViewModel)?.ArmDisplayScaleInput();
