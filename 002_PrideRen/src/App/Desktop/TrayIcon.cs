@@ -81,7 +81,7 @@ internal sealed class HotKeyManager : IDisposable
             ContextMenuStrip = new ContextMenuStrip(),
             Visible = true,
         };
-        icon.ContextMenuStrip.Opening += (_, _) => BuildMenu(icon.ContextMenuStrip);
+        icon.ContextMenuStrip.Opening += (_, e) => { BuildMenu(icon.ContextMenuStrip); e.Cancel = false; };
         icon.MouseClick += (_, e) =>
         {
             if (e.Button == MouseButtons.Left)
