@@ -22,7 +22,7 @@ namespace PrideRen.App.Views
             // failure look.
             var (icon, iconBrush, badgeBrush, captionBrush) = status switch
             {
-                PresetApplicationStatus.Success => ("✓", "AccentBrush", "AccentSoftBrush", "AccentTextBrush"),
+                PresetApplicationStatus.Success => ("✓", "AccentBrush", "AccentSoftBrush", "AccentBrush"),
                 PresetApplicationStatus.PartialSuccess => ("!", "WarningBrush", "WarningSoftBrush", "WarningBrush"),
                 _ => ("×", "DangerBrush", "DangerSoftBrush", "DangerTextBrush"),
             };
