@@ -121,6 +121,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
             Raise(nameof(KvmSendToolTip));
         }
     }
+    public string DisableInWindowsLabel => Localizer.GetString(StringKeys.MainWindow_DisableInWindows);
 
     private readonly ObservableCollection<InputSource> _kvmTargetInputs = new();
     public ObservableCollection<InputSource> KvmTargetInputs => _kvmTargetInputs;
@@ -315,6 +316,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
         Raise(nameof(PowerButtonLabel));
         Raise(nameof(PowerButtonToolTip));
         Raise(nameof(KvmSendToolTip));
+        Raise(nameof(DisableInWindowsLabel));
         Raise("FocusPinToolTip");
         Raise(nameof(InputSourceHint));
         Raise(nameof(BrightnessCaption));
@@ -475,6 +477,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
             Raise(nameof(ReliableHdrState));
             Raise(nameof(IsHdrEnabled));
             Raise(nameof(HdrButtonLabel));
+            ToggleHdrCommand.RaiseCanExecuteChanged();
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
@@ -896,6 +899,8 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
         Raise(nameof(InputSourceHint));
         Raise(nameof(ShowInputSection));
         Raise(nameof(SupportsPower));
+        TogglePowerCommand.RaiseCanExecuteChanged();
+        Raise(nameof(CanAdjustBrightness));
         Raise(nameof(WindowsDisplayNumber));
         Raise(nameof(PositionSummary));
         Raise(nameof(SupportsDisplayScale));
@@ -913,6 +918,7 @@ public sealed class MonitorItemViewModel : ObservableObject, IDisposable, PrideR
             Raise(nameof(ReliableHdrState));
             Raise(nameof(IsHdrEnabled));
             Raise(nameof(HdrButtonLabel));
+            ToggleHdrCommand.RaiseCanExecuteChanged();
             RefreshSupportMessage();
         }
         if (routeChanged && _gpuColor is not null)

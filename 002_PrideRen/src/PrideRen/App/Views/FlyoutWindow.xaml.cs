@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using App.Settings;
@@ -12,6 +13,8 @@ namespace PrideRen.App.Views;
 /// </summary>
 public partial class FlyoutWindow : Window
 {
+    private bool closingForExit;
+
     public FlyoutWindow()
     {
         InitializeComponent();
@@ -71,6 +74,29 @@ public partial class FlyoutWindow : Window
         LastBrightnessSyncAnchorDelta = BrightnessSyncToggle.TranslatePoint(new Point(), this).Y + Top - before;
     }
 
+    internal void CloseForExit()
+    {
+        closingForExit = true;
+        Close();
+    }
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        if (!closingForExit)
+        {
+            e.Cancel = true;
+            Hide();
+        }
+
+        base.OnClosing(e);
+    }
+
+    private void DisplayScale_Arm(object sender, EventArgs e) => ((sender as FrameworkElement)?.DataContext as MonitorItemViewModel)?.ArmDisplayScaleInput();
+
+    private void RefreshRate_Arm(object sender, EventArgs e) => ((sender as FrameworkElement)?.DataContext as MonitorItemViewModel)?.ArmRefreshRateInput();
+
+    private void Resolution_Arm(object sender, EventArgs e) => ((sender as FrameworkElement)?.DataContext as MonitorItemViewModel)?.ArmResolutionInput();
+
     private void Preset_Click(object sender, RoutedEventArgs e)
     {
         if (sender is FrameworkElement { Tag: Preset preset } && ViewModel is { } viewModel)
@@ -84,6 +110,14 @@ public partial class FlyoutWindow : Window
         if (sender is FrameworkElement { Tag: MonitorItemViewModel monitor } && ViewModel is { } viewModel)
         {
             _ = viewModel.SetPrimaryDisplayAsync(monitor);
+        }
+    }
+
+    private void DisableInWindows_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Tag: MonitorItemViewModel monitor } && ViewModel is { } viewModel)
+        {
+            _ = viewModel.DisableWindowsDisplayAsync(monitor);
         }
     }
 }
