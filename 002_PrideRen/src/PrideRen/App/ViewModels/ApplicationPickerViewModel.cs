@@ -183,6 +183,7 @@ public sealed class ApplicationPickerViewModel : ObservableObject
         HasDuplicateConflict = false;
         DuplicateMessage = string.Empty;
         duplicateAutomation = null;
+        Raise(nameof(DuplicateAutomation));
         HasUnsupportedSelection = false;
     }
 
@@ -440,6 +441,7 @@ public sealed class ApplicationPickerViewModel : ObservableObject
 
         Automation? existing = findDuplicate(trigger);
         duplicateAutomation = existing;
+        Raise(nameof(DuplicateAutomation));
         // The message is assigned before the flag, so anything reacting to HasDuplicateConflict
         // already sees the text.
         DuplicateMessage = AppLocalization.Localizer.Get(UiTextKeys.AutomationDuplicateTrigger);
