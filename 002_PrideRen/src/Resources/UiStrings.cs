@@ -339,6 +339,7 @@ internal static class UiStrings
     public static string LanguageItalian => nameof(LanguageItalian);
     public static string LanguagePortuguese => nameof(LanguagePortuguese);
     public static string LanguageSpanish => nameof(LanguageSpanish);
+    public static string LanguageSystem => nameof(LanguageSystem);
     public static string LatestSettingsImageFile() => nameof(LatestSettingsImageFile);
     public static string LayoutSyncFailedMessage() => nameof(LayoutSyncFailedMessage);
     public static string LegacyDataCategory() => nameof(LegacyDataCategory);

@@ -51,6 +51,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
         "CanIdentifyDisplays",
         nameof(PreventSleepModeOptions),
         nameof(IsPreventSleepUntilTimeVisible),
+        nameof(IsPreventSleepCustomDurationVisible),
         "PreventSystemSleepStatus",
         nameof(PreventSleepCustomMinutes),
         nameof(PreventSleepRemaining),
@@ -1553,6 +1554,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
         ThemeOptions.Add(new ThemeOption(AppTheme.Light, Localizer.Get(UiStrings.ThemeLight)));
         ThemeOptions.Add(new ThemeOption(AppTheme.Dark, Localizer.Get(UiStrings.ThemeDark)));
         LanguageOptions.Clear();
+        LanguageOptions.Add(new LanguageOption(AppLanguage.System, Localizer.Get(UiStrings.LanguageSystem)));
         LanguageOptions.Add(new LanguageOption(AppLanguage.English, Localizer.Get(UiStrings.LanguageEnglish)));
         LanguageOptions.Add(new LanguageOption(AppLanguage.German, Localizer.Get(UiStrings.LanguageGerman)));
         LanguageOptions.Add(new LanguageOption(AppLanguage.French, Localizer.Get(UiStrings.LanguageFrench)));
@@ -1585,6 +1587,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
         Raise(nameof(PreventSleepModeOptions));
         Raise(nameof(SelectedPreventSleepMode));
         Raise(nameof(IsPreventSleepUntilTimeVisible));
+        Raise(nameof(IsPreventSleepCustomDurationVisible));
         Raise("PreventSystemSleepStatus");
         Raise(nameof(PreventSleepRemaining));
     }
@@ -1657,6 +1660,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
         }
         Raise(nameof(PreventSystemSleep));
         Raise(nameof(IsPreventSleepUntilTimeVisible));
+        Raise(nameof(IsPreventSleepCustomDurationVisible));
         Raise("PreventSystemSleepStatus");
         Raise(nameof(PreventSleepRemaining));
         UpdateSleepTimer();
@@ -1722,6 +1726,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
         Raise(nameof(SelectedPreventSleepMode));
         Raise(nameof(PreventSleepUntilLocalTime));
         Raise(nameof(IsPreventSleepUntilTimeVisible));
+        Raise(nameof(IsPreventSleepCustomDurationVisible));
         Raise("PreventSystemSleepStatus");
         Raise(nameof(PreventSleepRemaining));
         UpdateSleepTimer();
@@ -2944,6 +2949,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
         Raise(nameof(SelectedPreventSleepMode));
         Raise(nameof(PreventSleepUntilLocalTime));
         Raise(nameof(IsPreventSleepUntilTimeVisible));
+        Raise(nameof(IsPreventSleepCustomDurationVisible));
         Raise("PreventSystemSleepStatus");
         Raise(nameof(PreventSleepRemaining));
         Raise(nameof(RestoreBrightnessAtStartup));
