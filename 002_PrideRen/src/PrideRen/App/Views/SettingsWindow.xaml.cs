@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Interop;
 using App.Settings;
 using PrideRen.App.ViewModels;
@@ -111,6 +112,36 @@ public partial class SettingsWindow : Window
         {
             AutomationTypePickerWindow.Show(automations, this);
         }
+    }
+
+    /// <summary>
+    /// While a shortcut editor is capturing, every key goes to it: Escape cancels, any other key is
+    /// offered with the held modifiers (the system key while Alt is held).
+    /// </summary>
+    private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (ViewModel is not { } viewModel)
+        {
+            return;
+        }
+
+        var editor = viewModel.Hotkeys.FirstOrDefault(hotkey => hotkey.IsCapturing)
+            ?? (viewModel.SelectedPreset?.Hotkey is { IsCapturing: true } presetHotkey ? presetHotkey : null);
+        if (editor is null)
+        {
+            return;
+        }
+
+        if (e.Key == Key.Escape)
+        {
+            editor.CancelCapture();
+        }
+        else
+        {
+            editor.TryCapture(Keyboard.Modifiers, e.Key == Key.System ? e.SystemKey : e.Key);
+        }
+
+        e.Handled = true;
     }
 
     private void ReleaseNotes_Click(object sender, RoutedEventArgs e) => CreateReleaseNotesWindow().ShowDialog();
