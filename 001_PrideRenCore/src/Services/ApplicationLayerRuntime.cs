@@ -451,7 +451,14 @@ public sealed class ApplicationLayerRuntime
             }
 
             ClearNoRuleGrace();
-            cancellation?.Cancel();
+            try
+            {
+                cancellation?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The evaluation finished and released its source after it was read above.
+            }
             // Waits for the loop to finish so the controller is not touched by an evaluation and
             // by the suspend at the same time.
             await idleWait.ConfigureAwait(false);
