@@ -34,8 +34,9 @@ internal sealed class Delay : Abstractions.IDelayScheduler
                     }
                 },
                 null,
-                delay,
+                Timeout.InfiniteTimeSpan,
                 Timeout.InfiniteTimeSpan);
+            _timer.Change(delay, Timeout.InfiniteTimeSpan);
         }
 
         public void Dispose()
