@@ -36,7 +36,8 @@ internal sealed class DebounceProvider : Abstractions.IDelayScheduler
                 {
                     Dispose();
                 }
-            }, null, delay, Timeout.InfiniteTimeSpan);
+            }, null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+            timer.Change(delay, Timeout.InfiniteTimeSpan);
         }
 
         public void Dispose() => timer.Dispose();
