@@ -65,9 +65,9 @@ public static class DiagnosticExportService
                     await WriteJsonAsync(archive, "diagnostics.json", request.RecentDiagnostics, cancellationToken);
                     await WriteTextAsync(archive, "ddc.txt", "DDC/CI details are included in monitors.json.", cancellationToken);
 
-                    // The stored settings file uses the same entry name as the serialized settings
-                    // written above, so the archive may hold two entries named settings.json.
-                    AddFile(archive, request.ApplicationDataDirectory, "settings.json", "settings.json");
+                    // The stored settings file gets its own entry name so it stays apart from the
+                    // serialized settings written above.
+                    AddFile(archive, request.ApplicationDataDirectory, "settings.json", "stored-settings.json");
 
                     var profilesDirectory = Path.Combine(request.ApplicationDataDirectory, "profiles");
                     // A missing profiles folder is skipped; only top-level .json files are copied.
