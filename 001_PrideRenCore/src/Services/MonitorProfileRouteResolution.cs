@@ -68,6 +68,7 @@ public static class MonitorProfileRouteResolution
                 // Profiles already pointing at this owner are skipped so that unchanged profiles
                 // are not returned as changes.
                 if (ReferenceEquals(profile, owner)
+                    || liveRoutes.Keys.Any(id => string.Equals(id, profile.StableId, StringComparison.OrdinalIgnoreCase))
                     || !string.Equals(
                         NormalizeDisplayPath(profile.LastKnownDisplayPath),
                         displayPath,
