@@ -119,7 +119,7 @@ internal static class PresetSummarizer
         {
             0 => string.Empty,
             1 => labels[0],
-            _ => string.Join(Strings.List_Separator, labels[..^1]) + Localizer.Translate(Strings.List_LastSeparator) + labels[^1],
+            _ => string.Join(Localizer.Translate(Strings.List_Separator), labels[..^1]) + Localizer.Translate(Strings.List_LastSeparator) + labels[^1],
         };
     }
 }
