@@ -42,18 +42,25 @@ internal sealed class ExclusiveGate
 
     public async Task RunExclusiveAsync(Action activate, Func<Task> assignmentWork)
     {
+        bool wasActive;
+        Task drained;
         lock (_gate)
-            activate();
+        {
+            wasActive = _active;
+            // RunExclusive takes the same lock again, so no assignment starts in between.
+            drained = RunExclusive(activate);
+        }
 
         try
         {
+            await drained.ConfigureAwait(false);
             await assignmentWork().ConfigureAwait(false);
         }
         finally
         {
-            // The flag is cleared even when assignmentWork throws.
+            // The flag is restored even when assignmentWork throws.
             lock (_gate)
-                _active = false;
+                _active = wasActive;
         }
     }
 
