@@ -31,22 +31,30 @@ internal sealed class AsyncGate
 
     public async Task ExecuteExclusiveAsync(Action action, Func<Task> work)
     {
+        bool wasExclusive;
+        Task drainTask;
         lock (syncRoot)
         {
+            wasExclusive = exclusive;
+            exclusive = true;
             action();
+            drainTask = activeCount == 0
+                ? Task.CompletedTask
+                : (drained ?? (drained = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously))).Task;
         }
 
         try
         {
+            await drainTask.ConfigureAwait(false);
             await work().ConfigureAwait(false);
         }
         finally
         {
             lock (syncRoot)
             {
-                // Clearing the flag in finally lets ordinary work resume even when the exclusive
-                // work throws.
-                exclusive = false;
+                // Restoring the previous flag in finally lets ordinary work resume even when the
+                // exclusive work throws.
+                exclusive = wasExclusive;
             }
         }
     }
