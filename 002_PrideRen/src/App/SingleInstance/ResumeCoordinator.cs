@@ -125,10 +125,6 @@ internal sealed class ResumeCoordinator : IDisposable
 			{
 				localLog.Error(StringTable.LoadString3903(), StringTable.LoadString3906(), ex);
 			}
-			if (!disposed)
-			{
-				await RunGuardedAsync(afterResumeAsync, StringTable.LoadString3907()).ConfigureAwait(continueOnCapturedContext: false);
-			}
 		}
 		catch (OperationCanceledException)
 		{
@@ -136,6 +132,13 @@ internal sealed class ResumeCoordinator : IDisposable
 		catch (Exception ex2)
 		{
 			localLog.Error(StringTable.LoadString3903(), StringTable.LoadString3908(), ex2);
+		}
+		finally
+		{
+			if (!disposed)
+			{
+				await RunGuardedAsync(afterResumeAsync, StringTable.LoadString3907()).ConfigureAwait(continueOnCapturedContext: false);
+			}
 		}
 	}
 
