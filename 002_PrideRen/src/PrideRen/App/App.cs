@@ -34,7 +34,8 @@ namespace PrideRen.App
                 // Trim('"') strips quotes from both ends, so a quoted path and an unquoted one
                 // resolve to the same file.
                 var exportPath = exportArgument.Substring(UiStrings.MonitorExportArgument().Length).Trim('"');
-                Directory.CreateDirectory(Path.GetDirectoryName(exportPath) ?? throw new InvalidOperationException(UiStrings.ExportDirectoryMissingMessage()));
+                var exportDirectory = Path.GetDirectoryName(exportPath) ?? throw new InvalidOperationException(UiStrings.ExportDirectoryMissingMessage());
+                if (exportDirectory.Length > 0) Directory.CreateDirectory(exportDirectory);
                 // The anonymous projection fixes the exported JSON shape to exactly these members.
                 // Input buttons are reduced to value, label and shortcut.
                 var exportedMonitors = mainViewModel.Monitors.Select(static v => new { v.Id, Model = v.Snapshot.Identity.ProductCode, v.Snapshot.Identity.Manufacturer, FriendlyName = v.Name, v.Snapshot.Bounds, v.IsPrimary, Ddc = v.Snapshot.Capabilities.SupportsDdcCi, ScaleState = v.Snapshot.DisplayScale, v.SupportsBrightness, InputButtons = v.InputButtons.Select(static u => new { u.Code, u.Name, u.IsActive }), StatusBadge = v.SupportMessage });
