@@ -104,7 +104,9 @@ internal static class SoftSnapSliderBehavior
         var state = States.GetOrCreateValue(slider);
         // Only horizontal change is used, so this mapping assumes a horizontal slider.
         var logicalDelta = e.HorizontalChange / trackRange * range * (slider.IsDirectionReversed ? -1 : 1);
-        state.RawValue = Math.Clamp(state.RawValue + logicalDelta, slider.Minimum, slider.Maximum);
+        // The change is measured from the thumb, which sits where the last step left the value;
+        // the slider's own handler has already moved slider.Value by it.
+        state.RawValue = Math.Clamp((state.SnappedTo ?? state.RawValue) + logicalDelta, slider.Minimum, slider.Maximum);
 
         var result = SoftSnapCalculator.Apply(state.RawValue, state.SnappedTo, SnapPoints, SnapRadius, ReleaseRadius);
         state.SnappedTo = result.SnappedTo;
