@@ -238,7 +238,7 @@ public sealed class AutomationTypeOptionViewModel : ObservableObject
             AutomationRuleKind k = Kind;
             // Only these three kinds are classed as conditions. Every other kind, including any
             // kind added to the enum later, counts as an event.
-            return !(k is AutomationRuleKind.FocusEvent or AutomationRuleKind.DesktopEvent or AutomationRuleKind.SessionEvent);
+            return !(k is AutomationRuleKind.Schedule or AutomationRuleKind.Application or AutomationRuleKind.Idle);
         }
     }
 
