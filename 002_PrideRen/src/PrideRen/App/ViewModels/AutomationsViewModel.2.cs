@@ -1468,6 +1468,7 @@ public sealed partial class AutomationsViewModel : ObservableObject
                 _settings.IdleMediaIsActivity = _draftIdleMediaIsActivity;
                 // Idle targets are copied into the monitor profiles before dimming is turned on.
                 ApplyIdleTargets();
+                IdleTargets.Clear();
                 _settings.IdleDimmingEnabled = true;
                 break;
             case AutomationRuleKind.Schedule:
