@@ -2482,6 +2482,8 @@ public sealed partial class AutomationsViewModel : ObservableObject
                 _settings.IdleFullscreenIsActivity = _draftFullscreenIsActivity;
                 _settings.IdleMediaIsActivity = _draftMediaIsActivity;
                 PersistIdleTargets();
+                // The draft targets are dropped so the saved rule's editor builds its own targets.
+                IdleTargets.Clear();
                 _settings.IdleDimmingEnabled = true;
                 break;
             case AutomationRuleKind.Schedule:
