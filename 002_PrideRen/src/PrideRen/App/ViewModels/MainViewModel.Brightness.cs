@@ -271,7 +271,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 var targets = CaptureChillBrightnessTargets();
                 var result = await chillBrightnessService.RunActiveLayerOperationAsync(
                     targets,
-                    () => SetChillLayerBrightnessAsync(targets, lastBrightnessValue, false, CancellationToken.None));
+                    () => SetChillLayerBrightnessAsync(targets, lastBrightnessValue, true, CancellationToken.None));
                 // A newer value, or chill ending, makes this result stale, so it is not reported.
                 if (pendingBrightnessValue != null || !chillActive || isTopologyDirty)
                     continue;
