@@ -363,6 +363,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
 
         var knownMonitorIds = monitorEditors
             .Select(monitor => monitor.Id)
+            .Concat(monitorProfiles.Where(IsUncapturedProfile).Select(profile => profile.StableId))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var monitorId in assignedIds
                      .Concat(knownDisplayIds)
