@@ -154,6 +154,9 @@ public sealed class PresetTargetEditorViewModel : ObservableObject
         // is raised here after the add.
         Raise(UiStrings.PropertySettings);
         Raise(UiStrings.PropertyHasOverviewSettings);
+        Raise(nameof(CollapsedSummary));
+        Raise(nameof(HasPrimaryAssignment));
+        Raise(nameof(OverviewSettings));
     }
 
     public void AddOption(PresetAddSettingOptionViewModel option)
