@@ -185,7 +185,14 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
         autoSaveTimer.Tick += async (_, _) =>
         {
             autoSaveTimer.Stop();
-            await SaveAsync();
+            try
+            {
+                await SaveAsync();
+            }
+            catch (Exception exception)
+            {
+                Status = Localizer.TranslateFormat("Settings.Failed", exception.Message);
+            }
         };
         // The 15-second tick only re-raises the remaining-time text, so the countdown can lag by
         // up to 15 seconds.
