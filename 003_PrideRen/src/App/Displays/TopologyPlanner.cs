@@ -88,7 +88,7 @@ internal static class TopologyPlanner
         var warnings = new List<MonitorOperationResult>();
         // Duplicate IDs that differ only in case are merged, which matches the case-insensitive
         // keys of the match dictionary.
-        var disableIds = mutation.DisableMonitorIds.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        var disableIds = mutation.DisableMonitorIds.Where(id => !string.IsNullOrWhiteSpace(id)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         var groups = BuildDisplayGroups(snapshot, devices);
         var matches = ResolveMonitors(profiles, groups);
         // The preferred primary is checked alongside the disable IDs, so an unknown or conflicting
@@ -160,7 +160,7 @@ internal static class TopologyPlanner
         // The preferred primary has already been resolved in requestedIds, so its Target is known.
         // It must still be among the retained paths, otherwise it would be both disabled and
         // primary.
-        if (preferredId is not null)
+        if (!string.IsNullOrWhiteSpace(preferredId))
         {
             primaryKey = matches[preferredId].Target!.Key;
             if (!retainedPaths.Any(path => DisplayKey.FromPath(path) == primaryKey))
@@ -208,8 +208,8 @@ internal static class TopologyPlanner
     {
         var blockers = new List<MonitorOperationResult>();
         var warnings = new List<MonitorOperationResult>();
-        var enableIds = mutation.EnableMonitorIds.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        var disableIds = mutation.DisableMonitorIds.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        var enableIds = mutation.EnableMonitorIds.Where(id => !string.IsNullOrWhiteSpace(id)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        var disableIds = mutation.DisableMonitorIds.Where(id => !string.IsNullOrWhiteSpace(id)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         foreach (var id in enableIds.Intersect(disableIds, StringComparer.OrdinalIgnoreCase))
         {
             blockers.Add(new MonitorOperationResult(id, MonitorOperationStatus.Blocked, StringDecoder.DecodedString129(), null));
