@@ -74,7 +74,9 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
         IDeviceEnumerator native = new DisplayConfigProvider();
         if (!TryCaptureVerifiedTopology(native, routeKey, out var paths, out var modes, out var reason))
             throw new InvalidOperationException(reason);
-        return native.QueryDevices(paths, modes, DisplayConfig.BuildApplyFlags(false));
+        int rollback = native.QueryDevices(paths, modes, DisplayConfig.BuildApplyFlags(false));
+        if (rollback != 0) return rollback;
+        return native.QueryDevices(paths, modes, DisplayConfig.BuildApplyFlags(true));
     }
 
     /// <summary>
