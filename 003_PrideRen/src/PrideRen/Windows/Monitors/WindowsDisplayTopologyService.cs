@@ -216,10 +216,10 @@ public sealed class WindowsDisplayTopologyService : IWindowsDisplayTopologyServi
         // Returns the raw status code, where ErrorSuccess is zero. Topology-only plans pass only
         // paths; other plans pass paths and modes.
         return plan.IsTopologyOnly
-            ? _interop.GetDisplayConfigBufferSizes(
+            ? _interop.SetDisplayConfig(
                 plan.Paths,
                 flags)
-            : _interop.QueryDisplayConfig(
+            : _interop.SetDisplayConfig(
                 plan.Paths,
                 plan.Modes,
                 flags);
