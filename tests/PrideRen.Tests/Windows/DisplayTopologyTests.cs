@@ -109,6 +109,19 @@ public class DisplayTopologyTests
     }
 
     [Fact]
+    public void BlankIdsInARequestAreIgnored()
+    {
+        var topology = TwoActiveOneOff();
+        var api = new FakeDisplayConfig(topology);
+
+        var disable = TopologyPlanner.ApplyMutation(topology, api, Profiles(), new WindowsDisplayTopologyMutation([], ["b", " "], ""));
+        var enable = TopologyPlanner.ApplyMutation(topology, api, Profiles(), new WindowsDisplayTopologyMutation(["c", ""], [" "]));
+
+        Assert.True(disable.Success);
+        Assert.True(enable.Success);
+    }
+
+    [Fact]
     public void InventoryReportsStateAndMarksProfilesSharingAPathAmbiguous()
     {
         var profiles = Profiles().Append(new MonitorProfile { StableId = "a2", LastKnownDisplayPath = DevicePath(10) }).ToArray();
