@@ -146,6 +146,22 @@ public class MonitorProfileTests
     }
 
     [Fact]
+    public void A_profile_owning_another_live_route_is_not_superseded_on_its_stored_path()
+    {
+        var moved = Profile("mon_a", path: "path-1");
+        moved.RouteClaimSupersededBy = "mon_old";
+        var owner = Profile("mon_b", path: "path-1");
+        MonitorProfile[] profiles = [moved, owner];
+
+        var changed = MonitorProfileRouteResolution.RecordProvenRouteOwnership(
+            profiles, new Dictionary<string, string> { ["mon_a"] = "path-2", ["mon_b"] = "path-1" });
+
+        Assert.Equal([moved], changed);
+        Assert.Null(moved.RouteClaimSupersededBy);
+        Assert.Same(profiles, MonitorProfileRouteResolution.Resolve(profiles).Profiles);
+    }
+
+    [Fact]
     public void Stable_ids_follow_a_reliable_serial_and_otherwise_the_connection()
     {
         var serialOnPort1 = MonitorIdentityBuilder.BuildStableId("acm", "1234", "SN-1", "path-1", "dev-1");
