@@ -47,13 +47,14 @@ public sealed partial class PresetEditorViewModel : ObservableObject
 
         var connectedMonitorIds = monitorEditors
             .Select(monitor => monitor.Id)
+            .Concat(monitorProfiles.Where(IsUnassignedProfile).Select(monitor => monitor.StableId))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var targetId in inputSourceTargets
             .Concat(knownProfileKeys)
             .Distinct(StringComparer.OrdinalIgnoreCase))
         {
             // assignmentGroups now holds only the leftover groups added just above, so this skips
-            // pending ids that already have a connected or leftover target.
+            // pending ids that already have a connected, profile or leftover target.
             if (connectedMonitorIds.Contains(targetId) || assignmentGroups.ContainsKey(targetId))
             {
                 continue;
