@@ -70,6 +70,17 @@ public class PresetEditorTests
         Assert.NotNull(Assert.Single(editor.Targets.Single().Settings).Assignment);
     }
 
+    [Fact]
+    public void APendingInputKeepsOneTargetWhenItsMonitorDisconnects()
+    {
+        var editor = Open(new Preset(), inputIsInferred: true);
+        Option(editor, PresetSettingKind.Input).AddCommand.Execute(null);
+
+        editor.ApplyMonitors([], [new MonitorProfile { StableId = "mon-A", LastKnownDisplayPath = "DISPLAY1" }]);
+
+        Assert.Single(editor.Targets, target => target.MonitorId == "mon-A");
+    }
+
     [Theory]
     [InlineData(1.23, 1.25)]
     [InlineData(2.0, 1.6)]
