@@ -99,7 +99,7 @@ internal static class PresetAssignmentSummary
         {
             0 => string.Empty,
             1 => labels[0],
-            _ => string.Join(PrideRen.Core.Resources.Strings.ListSeparator, labels[..^1])
+            _ => string.Join(Localizer.Text(PrideRen.Core.Resources.Strings.ListSeparator), labels[..^1])
                  + Localizer.Text(PrideRen.Core.Resources.Strings.ListAnd) + labels[^1],
         };
     }
