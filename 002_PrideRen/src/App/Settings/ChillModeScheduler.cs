@@ -82,9 +82,8 @@ internal sealed class ChillModeScheduler : IDisposable
 
         try
         {
-            // The before-step is awaited without RunCallbackAsync, so if it throws, the refresh,
-            // apply and after-step are all skipped and the outer catch logs "Resume action
-            // failed."
+            // The before-step is awaited without RunCallbackAsync, so if it throws, the refresh
+            // and apply are skipped and the outer catch logs "Resume action failed."
             if (_beforeResume != null)
                 await _beforeResume().ConfigureAwait(false);
 
@@ -120,18 +119,18 @@ internal sealed class ChillModeScheduler : IDisposable
             {
                 _log.Error("ResumeAutomationRestoration", "Resume target apply failed.", ex);
             }
-
-            if (_disposed)
-                return;
-
-            // A failure in the after-step is logged as "Resume after action failed." by
-            // RunCallbackAsync and does not reach the outer catch.
-            await RunCallbackAsync(_afterResume, "after").ConfigureAwait(false);
         }
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
             _log.Error("ResumeAutomationRestoration", "Resume action failed.", ex);
+        }
+        finally
+        {
+            // A failure in the after-step is logged as "Resume after action failed." by
+            // RunCallbackAsync and does not escape.
+            if (!_disposed)
+                await RunCallbackAsync(_afterResume, "after").ConfigureAwait(false);
         }
     }
 
