@@ -113,7 +113,8 @@ internal static class SoftSnapSliderBehavior
             // Example: a range of 100 over 200 px of travel turns a 10 px move into 5.
             var valueDelta = e.HorizontalChange / travel * range;
             var directedDelta = valueDelta * (slider.IsDirectionReversed ? -1 : 1);
-            state.RawValue = Math.Clamp(state.RawValue + directedDelta, slider.Minimum, slider.Maximum);
+            // The change is measured from the thumb, which sits where the last step left the value.
+            state.RawValue = Math.Clamp((state.SnappedTo ?? state.RawValue) + directedDelta, slider.Minimum, slider.Maximum);
         }
 
         // SnapRadius is smaller than ReleaseRadius, and the previous SnappedTo is passed back in
