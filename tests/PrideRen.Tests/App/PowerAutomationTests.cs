@@ -1,4 +1,6 @@
 using Adapters;
+using App.Settings;
+using Microsoft.Win32;
 using PrideRen.Core.Models;
 
 namespace PrideRen.Tests.App;
@@ -80,6 +82,37 @@ public class PowerAutomationTests
         Assert.Equal(new[] { "low" }, await Run(Ac, true, Battery(10)));
         // Without a low-battery automation, unplugging still applies the battery preset.
         Assert.Equal(new[] { "battery" }, await Run(Ac, false, Battery(10)));
+    }
+
+    private sealed class FakePowerModes : IPowerModeNotifier
+    {
+        public Action<PowerModes>? Changed;
+
+        public void SubscribePowerMode(Action<PowerModes> handler) => Changed += handler;
+
+        public void UnsubscribePowerMode(Action<PowerModes> handler) => Changed -= handler;
+
+        public void Start()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    [Fact]
+    public async Task ResumeRunsTheAfterStepEvenWhenTheMonitorRefreshFails()
+    {
+        var power = new FakePowerModes();
+        var resumed = false;
+        using var scheduler = new ChillModeScheduler(new AppSettings(), power, () => throw new InvalidOperationException(),
+            _ => Task.CompletedTask, new TestLog(), () => Task.CompletedTask, () => { resumed = true; return Task.CompletedTask; });
+
+        power.Changed!(PowerModes.Resume);
+        await scheduler.PendingResume;
+
+        Assert.True(resumed);
     }
 
     [Fact]
