@@ -56,8 +56,8 @@ public static class SolarTimeCalculator
         // One offset, read at local noon, is used for both sunrise and sunset.
         var timeZoneOffsetHours = timeZone.GetUtcOffset(noon).TotalHours;
 
-        var sunrise = CalculateEventUtc(date, latitude, longitude, timeZoneOffsetHours, isSunrise: true);
-        var sunset = CalculateEventUtc(date, latitude, longitude, timeZoneOffsetHours, isSunrise: false);
+        var sunrise = CalculateEventLocalMinutes(date, latitude, longitude, timeZoneOffsetHours, isSunrise: true);
+        var sunset = CalculateEventLocalMinutes(date, latitude, longitude, timeZoneOffsetHours, isSunrise: false);
 
         return new SolarTimes(sunrise is { } rise ? ToTimeOnly(rise) : null,
                               sunset is { } set ? ToTimeOnly(set) : null);
@@ -109,7 +109,7 @@ public static class SolarTimeCalculator
     // NOAA solar position equations with the standard 90.833° solar zenith
     // (visible horizon including atmospheric refraction). The result is in
     // minutes after local midnight.
-    private static double? CalculateEventUtc(
+    private static double? CalculateEventLocalMinutes(
         DateOnly date, double latitude, double longitude,
         double timeZoneOffsetHours, bool isSunrise)
     {
@@ -141,17 +141,17 @@ public static class SolarTimeCalculator
         var sunDeclination = Math.Asin(sinSunDeclinationCoefficient);
 
         // This is squared next, because the equation of time uses tan²(obliquity/2).
-        var tanSemidiameter = Math.Tan(DegreesToRadians(obliquityCorrection / 2));
-        tanSemidiameter *= tanSemidiameter;
+        var tanHalfObliquitySquared = Math.Tan(DegreesToRadians(obliquityCorrection / 2));
+        tanHalfObliquitySquared *= tanHalfObliquitySquared;
 
         var meanLongitudeRadians = DegreesToRadians(meanLongitudeSun);
 
         // The factor 4 turns degrees into minutes of time.
         var equationOfTime =
-            4 * RadiansToDegrees(tanSemidiameter * Math.Sin(2 * meanLongitudeRadians) -
+            4 * RadiansToDegrees(tanHalfObliquitySquared * Math.Sin(2 * meanLongitudeRadians) -
                                  2 * eccentricityEarthOrbit * sinMeanAnomalySun +
-                                 4 * eccentricityEarthOrbit * tanSemidiameter * sinMeanAnomalySun * Math.Cos(2 * meanLongitudeRadians) -
-                                 0.5 * tanSemidiameter * tanSemidiameter * Math.Sin(4 * meanLongitudeRadians) -
+                                 4 * eccentricityEarthOrbit * tanHalfObliquitySquared * sinMeanAnomalySun * Math.Cos(2 * meanLongitudeRadians) -
+                                 0.5 * tanHalfObliquitySquared * tanHalfObliquitySquared * Math.Sin(4 * meanLongitudeRadians) -
                                  1.25 * eccentricityEarthOrbit * eccentricityEarthOrbit * sinDoubleMeanAnomalySun);
 
         const double SunZenith = 90.833;
@@ -173,12 +173,12 @@ public static class SolarTimeCalculator
 
         // 720 is noon in minutes. Each degree of longitude is 4 minutes, so Paris at 2.3522° east
         // gets noon about 9.4 minutes earlier. The zone offset then moves it to local time.
-        var eventTimeInMinutesUtc = 720 - 4 * longitude - equationOfTime + timeZoneOffsetHours * 60;
+        var solarNoonLocalMinutes = 720 - 4 * longitude - equationOfTime + timeZoneOffsetHours * 60;
 
         // Hour angle in degrees times 4 gives minutes either side of solar noon.
         return isSunrise
-                   ? eventTimeInMinutesUtc - hourAngleOnSurfaceDegrees * 4
-                   : eventTimeInMinutesUtc + hourAngleOnSurfaceDegrees * 4;
+                   ? solarNoonLocalMinutes - hourAngleOnSurfaceDegrees * 4
+                   : solarNoonLocalMinutes + hourAngleOnSurfaceDegrees * 4;
     }
 
     private static double GetJulianDay(DateOnly date)
@@ -193,13 +193,13 @@ public static class SolarTimeCalculator
             month += 12;
         }
 
-        var num = year / 100;
+        var century = year / 100;
         // Gregorian correction. For 2024 it is 2 - 20 + 5 = -13.
-        var num2 = 2 - num + num / 4;
+        var gregorianCorrection = 2 - century + century / 4;
 
-        // Result ends in .5, midnight UT. Example: 2000-01-01 becomes year 1999, month 13, num2
+        // Result ends in .5, midnight UT. Example: 2000-01-01 becomes year 1999, month 13, correction
         // -13, giving 2452653 + 428 + 1 - 13 - 1524.5 = 2451544.5.
-        return Math.Floor(365.25 * (year + 4716)) + Math.Floor(30.6001 * (month + 1)) + date.Day + num2 - 1524.5;
+        return Math.Floor(365.25 * (year + 4716)) + Math.Floor(30.6001 * (month + 1)) + date.Day + gregorianCorrection - 1524.5;
     }
 
     private static double NormalizeAngle(double angle)
