@@ -54,7 +54,7 @@ public sealed class JsonSettingsStore : ISettingsStore
             // Rejects files written by a newer schema instead of silently dropping fields this
             // build does not know. A file that fails to parse falls through to the backup and then
             // to defaults, but a readable newer file always throws here.
-            if (settings.Version > 19)
+            if (settings.Version > AppSettings.CurrentVersion)
             {
                 throw new InvalidDataException(
                     $"This build cannot read the settings version {settings.Version}.");
@@ -81,7 +81,7 @@ public sealed class JsonSettingsStore : ISettingsStore
         {
             // The same version guard as loading, so a caller cannot persist a document this build
             // would refuse to read back.
-            if (settings.Version > 19)
+            if (settings.Version > AppSettings.CurrentVersion)
             {
                 throw new InvalidDataException(
                     $"This build cannot read the settings version {settings.Version}.");
@@ -178,11 +178,10 @@ public sealed class JsonSettingsStore : ISettingsStore
     public static AppSettings? DeserializeSettings(string json, out IReadOnlyList<string> warnings)
     {
         var settings = JsonSerializer.Deserialize<AppSettings>(json, SerializerOptions);
-        var currentVersion = new AppSettings().Version;
-        warnings = settings is not null && settings.Version < currentVersion
+        warnings = settings is not null && settings.Version < AppSettings.CurrentVersion
             ? [$"{nameof(AppSettings.Version)} {settings.Version}"]
             : [];
-        if (settings is not null && settings.Version <= 19)
+        if (settings is not null && settings.Version <= AppSettings.CurrentVersion)
         {
             MigrateLegacySettings(settings);
             NormalizeSettings(settings);
@@ -266,7 +265,7 @@ public sealed class JsonSettingsStore : ISettingsStore
     public static void MigrateLegacySettings(AppSettings settings)
     {
         ArgumentNullException.ThrowIfNull(settings);
-        if (settings.Version > 19)
+        if (settings.Version > AppSettings.CurrentVersion)
         {
             throw new InvalidDataException($"This build cannot read the settings version {settings.Version}.");
         }
