@@ -11,7 +11,7 @@ namespace PrideRen.Core.Services;
 /// "set to PrideRen last time:" instead of going generic.
 ///
 /// Only the user-initiated call sites (presets / shortcuts & tray / primary UI) are wrapped with this
-/// decorator, so startup, restore, and rollback never feed the journal — preserving the Phase 7
+/// decorator, so startup, restore, and rollback never feed the journal — preserving the
 /// hard boundary that background flows never masquerade as user writes. The journal key is the target's
 /// STABLE IDENTITY (the same identity the apply/journal layer uses), not a raw monitor id, so the
 /// attribution follows the display the user selected, not a monitor handle that may have drifted.
