@@ -1,3 +1,0 @@
-using PrideRen.Core.Services;
-
-namespace PrideRen.Core.Models;
