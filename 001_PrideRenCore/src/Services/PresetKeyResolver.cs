@@ -7,7 +7,7 @@ public sealed class PresetKeyResolver
 
     private sealed record DecomposedAssignment(PresetAssignment Assignment, int VisualIndex);
     private sealed record ResolvedMachineKeys(IReadOnlyList<string> MachineKeys, PresetIssueValue? Issue = null);
-    private sealed record PresetIssueValue(string Reference, MonitorOperationStatus ActualMonitorState, string Reason);
+    private sealed record PresetIssueValue(string Reference, MonitorOperationStatus Status, string Reason);
     public PresetResolutionResult Resolve(Preset preset, IReadOnlyList<MonitorSnapshot> availableMonitors)
     {
         ArgumentNullException.ThrowIfNull(preset);
@@ -52,7 +52,7 @@ public sealed class PresetKeyResolver
                     AddIssue(
                         new PresetIssueValue("Macro / PrimaryDisplay", MonitorOperationStatus.Unsupported, "PrimaryDisplay supports exactly one selected display component."),
                         assignment: null,
-                        visualIndex: primaryDisplayAssignments[0].VisualIndex!,
+                        visualIndex: primaryDisplayAssignments[0].VisualIndex,
                         isSuppressed: false,
                         issues: issues,
                         entries: entries);
@@ -62,7 +62,7 @@ public sealed class PresetKeyResolver
                 var primaryMachineKey = ResolveTarget(primaryAssignment);
                 if (primaryMachineKey.Issue is not null)
                 {
-                    AddIssue(primaryMachineKey.Issue, primaryAssignment, item.VisualIndex!, isSuppressed: false, issues, entries);
+                    AddIssue(primaryMachineKey.Issue, primaryAssignment, item.VisualIndex, isSuppressed: false, issues, entries);
                     continue;
                 }
                 // ResolveTarget for PrimaryDisplay only returns without an issue when exactly one
@@ -72,17 +72,17 @@ public sealed class PresetKeyResolver
                     WriteKey.PrimaryDisplay,
                     action,
                     primaryAssignment,
-                    item.VisualIndex!,
+                    item.VisualIndex,
                     action);
                 writes.Add(primaryWrite);
-                entries.Add(new PresetResolutionEntry(primaryAssignment, item.VisualIndex!, primaryWrite, Issue: null, IsSuppressed: false));
+                entries.Add(new PresetResolutionEntry(primaryAssignment, item.VisualIndex, primaryWrite, Issue: null, IsSuppressed: false));
                 continue;
             }
             var assignment = item.Assignment;
             var machineKey = ResolveTarget(assignment.Target, availableMonitors);
             if (machineKey.Issue is not null)
             {
-                AddIssue(machineKey.Issue, assignment, item.VisualIndex!, isSuppressed: false, issues, entries);
+                AddIssue(machineKey.Issue, assignment, item.VisualIndex, isSuppressed: false, issues, entries);
                 continue;
             }
             // Discrete VCP assignments are never written; each routed display gets its own
@@ -91,14 +91,13 @@ public sealed class PresetKeyResolver
             {
                 foreach (var key in machineKey.MachineKeys)
                 {
-                    var actualMonitorState = MonitorOperationStatus.Unsupported;
                     AddIssue(
                         new PresetIssueValue(
                             key,
-                            actualMonitorState,
+                            MonitorOperationStatus.Unsupported,
                             $"VCP 0x{discrete.Code:X2} is a safety-forbidden discrete command and was suppressed."),
                         assignment,
-                        item.VisualIndex!,
+                        item.VisualIndex,
                         isSuppressed: true,
                         issues,
                         entries);
@@ -114,7 +113,7 @@ public sealed class PresetKeyResolver
                     AddIssue(
                         new PresetIssueValue("Macro / PrimaryDisplay", MonitorOperationStatus.Unsupported, "This assignment is not yet supported by the Windows resolver."),
                         assignment,
-                        item.VisualIndex!,
+                        item.VisualIndex,
                         isSuppressed: false,
                         issues,
                         entries);
@@ -122,9 +121,9 @@ public sealed class PresetKeyResolver
                 }
                 // TryCreateWrite leaves VisualIndex as -1; the real index is stamped here before
                 // the write is stored.
-                write = write! with { VisualIndex = item.VisualIndex! };
+                write = write! with { VisualIndex = item.VisualIndex };
                 writes.Add(write);
-                entries.Add(new PresetResolutionEntry(assignment, item.VisualIndex!, write, Issue: null, IsSuppressed: false));
+                entries.Add(new PresetResolutionEntry(assignment, item.VisualIndex, write, Issue: null, IsSuppressed: false));
             }
         }
         return new PresetResolutionResult(writes, issues, entries);
@@ -245,7 +244,7 @@ public sealed class PresetKeyResolver
     {
         var presetIssue = new PresetResolutionIssue(
             issue.Reference,
-            issue.ActualMonitorState,
+            issue.Status,
             issue.Reason,
             assignment,
             visualIndex);
