@@ -130,7 +130,7 @@ public sealed partial class PresetService
             delayMilliseconds,
             cancellationToken);
 
-        await ApplyContinuousLightingAsync(
+        await ApplyVcpContinuousAssignmentsAsync(
             resolution,
             snapshots,
             operationResults,
@@ -521,7 +521,7 @@ public sealed partial class PresetService
     /// Applies continuous VCP assignments instantly when every one is instant; otherwise runs them
     /// as stepped transitions.
     /// </summary>
-    private async Task ApplyContinuousLightingAsync(
+    private async Task ApplyVcpContinuousAssignmentsAsync(
         PresetResolutionResult resolution,
         IReadOnlyDictionary<string, MonitorSnapshot> snapshots,
         ICollection<MonitorOperationResult> operationResults,
