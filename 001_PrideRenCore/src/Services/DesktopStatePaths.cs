@@ -3,6 +3,6 @@ namespace PrideRen.Core.Services;
 /// <summary>Names of the log folder under the data folder and of the active log file.</summary>
 internal static class DesktopStatePaths
 {
-    public const string UserDataDirectoryName = "Logs";
+    public const string LogDirectoryName = "Logs";
     public const string CurrentFileName = "app.log";
 }

@@ -18,7 +18,7 @@ public sealed class RotatingFileLog : ILocalLog
     public RotatingFileLog(string? directory = null)
     {
         _directory = directory ?? Path.Combine(
-            ProductInfo.DataDirectory, DesktopStatePaths.UserDataDirectoryName);
+            ProductInfo.DataDirectory, DesktopStatePaths.LogDirectoryName);
     }
 
     public IReadOnlyList<DiagnosticEntry> Recent
