@@ -319,7 +319,7 @@ public sealed class ApplicationLayerRuntime
             }
             catch
             {
-                AbandonOnly(current);
+                SyncOwnershipWithController(current);
                 return true;
             }
 
@@ -327,7 +327,7 @@ public sealed class ApplicationLayerRuntime
             // slot. Activating now would override it.
             if (controller.ActiveLayerId is not null)
             {
-                AbandonOnly(current);
+                SyncOwnershipWithController(current);
                 return true;
             }
 
@@ -345,13 +345,13 @@ public sealed class ApplicationLayerRuntime
         }
         catch
         {
-            AbandonOnly(desired);
+            SyncOwnershipWithController(desired);
             return true;
         }
 
         // Ownership is recorded only if the controller reports the desired layer as active after
         // the call. This holds whether or not activation threw.
-        AbandonOnly(desired);
+        SyncOwnershipWithController(desired);
         return controller.ActiveLayerId != desired.AutomationId;
     }
 
@@ -390,7 +390,7 @@ public sealed class ApplicationLayerRuntime
         }
         catch
         {
-            AbandonOnly(current);
+            SyncOwnershipWithController(current);
             return true;
         }
 
@@ -404,7 +404,7 @@ public sealed class ApplicationLayerRuntime
             return false;
         }
 
-        AbandonOnly(current);
+        SyncOwnershipWithController(current);
         return true;
     }
 
@@ -584,7 +584,7 @@ public sealed class ApplicationLayerRuntime
     /// the reported layer equals this state's automation, and it is cleared when the owned id
     /// differs from the reported one.
     /// </summary>
-    private void AbandonOnly(OwnedLayerState state)
+    private void SyncOwnershipWithController(OwnedLayerState state)
     {
         Guid? actualLayer = controller.ActiveLayerId;
         lock (_syncRoot)
