@@ -20,7 +20,7 @@ public sealed class LatestValueQueue<T> : IDisposable
 
     private bool _disposed;
     private bool _continuationActive;
-    private bool _pendingValue;
+    private bool _hasPendingItem;
     private T? _pendingItem;
     /// <summary>
     /// Nesting count; while above zero, BecameIdle is held back and raised by the EndSequence that
@@ -87,7 +87,7 @@ public sealed class LatestValueQueue<T> : IDisposable
             if (_sequenceDepth == 0 &&
                 _idleNotificationPending &&
                 !_continuationActive &&
-                !_pendingValue)
+                !_hasPendingItem)
             {
                 _idleNotificationPending = false;
                 idleCallback = BecameIdle;
@@ -113,7 +113,7 @@ public sealed class LatestValueQueue<T> : IDisposable
                 }
 
                 _pendingItem = value;
-                _pendingValue = true;
+                _hasPendingItem = true;
                 // A running drain will pick up the overwritten value on its next pass, so no
                 // second loop is started.
                 if (_continuationActive)
@@ -153,14 +153,14 @@ public sealed class LatestValueQueue<T> : IDisposable
                 if (_disposed)
                 {
                     _continuationActive = false;
-                    _pendingValue = false;
+                    _hasPendingItem = false;
                     _sequenceDepth = 0;
                     _idleNotificationPending = false;
                     _idleSource.TrySetResult();
                     break;
                 }
 
-                if (!_pendingValue)
+                if (!_hasPendingItem)
                 {
                     // WhenIdle completes even during a sequence; only the BecameIdle event is
                     // deferred.
@@ -182,7 +182,7 @@ public sealed class LatestValueQueue<T> : IDisposable
                 else
                 {
                     item = _pendingItem;
-                    _pendingValue = false;
+                    _hasPendingItem = false;
                     hasItem = true;
                 }
             }
@@ -216,7 +216,7 @@ public sealed class LatestValueQueue<T> : IDisposable
             {
                 _disposed = true;
                 _idleGeneration++;
-                _pendingValue = false;
+                _hasPendingItem = false;
                 _sequenceDepth = 0;
                 _idleNotificationPending = false;
                 // When a drain is active, it completes the idle source itself on its next pass
@@ -247,7 +247,7 @@ public sealed class LatestValueQueue<T> : IDisposable
                 // and the drain both reach here.
                 if (_disposed ||
                     _continuationActive ||
-                    _pendingValue ||
+                    _hasPendingItem ||
                     _sequenceDepth != 0 ||
                     _idleGeneration != observedGeneration ||
                     _notifiedIdleGeneration == observedGeneration)
