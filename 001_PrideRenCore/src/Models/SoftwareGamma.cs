@@ -118,7 +118,7 @@ public static class SoftwareGammaMath
         if (span <= 0)
         {
             Array.Copy(channel.ToArray(), result, result.Length);
-            return ImmutableCollectionsMarshal.AsImmutableArray(result.ToArray());
+            return ImmutableCollectionsMarshal.AsImmutableArray(result);
         }
 
         // Raising the normalized level to the power 1/factor lifts mid-tones, while 0 and 1 map to
@@ -135,7 +135,7 @@ public static class SoftwareGammaMath
         // Le 0 du bloc et le maximum disponible restent exactement mesurés sur le panneau sélectionné.
         result[0] = channel[0];
         result[^1] = channel[^1];
-        return ImmutableCollectionsMarshal.AsImmutableArray(result.ToArray());
+        return ImmutableCollectionsMarshal.AsImmutableArray(result);
     }
 }
 
