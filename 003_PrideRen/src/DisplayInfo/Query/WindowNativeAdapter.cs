@@ -110,7 +110,7 @@ namespace DisplayInfo.Query
 
         public bool TryGetPlacementData(nint window, out WindowPlacementData placement, out int error)
         {
-            placement = new WindowPlacementData { Flags = (uint)System.Runtime.InteropServices.Marshal.SizeOf<WindowPlacementData>() };
+            placement = new WindowPlacementData { Length = (uint)System.Runtime.InteropServices.Marshal.SizeOf<WindowPlacementData>() };
             bool succeeded = NativeMethods.GetWindowPlacement(window, ref placement);
             // The last error is read right after the call so no later interop call overwrites it;
             // it is 0 on success.

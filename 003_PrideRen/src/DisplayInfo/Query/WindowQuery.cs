@@ -64,15 +64,12 @@ internal struct MonitorDeviceEntry
     public string DeviceName;
 }
 
-/// <summary>
-/// WINDOWPLACEMENT: Flags holds the structure length, ShowCmd the WPF_* flags and Reserved the
-/// show command.
-/// </summary>
+/// <summary>WINDOWPLACEMENT.</summary>
 internal struct WindowPlacementData
 {
+    public uint Length;
     public uint Flags;
     public uint ShowCmd;
-    public uint Reserved;
     public int MinPositionX;
     public int MinPositionY;
     public int MaxPositionX;

@@ -304,12 +304,12 @@ public sealed class WindowsWindowPlacementBackend : IWindowPlacementBackend
             }
 
             // Marks up the placement data before it is written back: the marshalled size of
-            // WindowPlacementData goes into Flags, bit 1 of ShowCmd is cleared and Reserved is set
+            // WindowPlacementData goes into Length, bit 1 of Flags is cleared and ShowCmd is set
             // to 4. These fields must be set here, after the read, because the read fills the
             // whole struct.
-            placement.Flags = (uint)Marshal.SizeOf<WindowPlacementData>();
-            placement.ShowCmd &= ~2u;
-            placement.Reserved = 4u;
+            placement.Length = (uint)Marshal.SizeOf<WindowPlacementData>();
+            placement.Flags &= ~2u;
+            placement.ShowCmd = 4u;
             // A failed set does not return at once. Its error code is kept, or null on success, so
             // the checks below still run and their messages carry the code through
             // FormatWithLastError.
