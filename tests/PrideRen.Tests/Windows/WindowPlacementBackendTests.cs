@@ -40,16 +40,16 @@ public class WindowPlacementBackendTests
 
         public IReadOnlyList<WindowRecord> GetMonitors() => Monitors;
         public bool TryGetPlacement(string deviceName, out WindowPlacementRect placement) => WorkAreas.TryGetValue(deviceName, out placement);
-        public nint GetParent(nint window) => DpiContext;
+        public nint SetThreadDpiAwarenessContext(nint context) => DpiContext;
         public bool IsVisible(nint window) => true;
-        public nint GetWindowLong(nint window, uint command) => window;
-        public nint GetClassName(nint window) => 0;
-        public long GetWindowTextLength(nint window) => 0;
+        public nint GetAncestor(nint window, uint command) => window;
+        public nint GetOwner(nint window) => 0;
         public long GetStyle(nint window) => 0;
+        public long GetExtendedStyle(nint window) => 0;
+        public bool IsHung(nint window) => false;
+        public bool TryIsCloaked(nint window, out bool value) { value = false; return true; }
         public bool IsMinimized(nint window) => false;
-        public bool TryIsTopMost(nint window, out bool value) { value = false; return true; }
-        public bool IsMaximized(nint window) => false;
-        public bool IsEnabled(nint window) => Zoomed;
+        public bool IsMaximized(nint window) => Zoomed;
         public bool TryGetTitle(nint window, out string title) { title = "Tool"; return true; }
         public bool TryGetBounds(nint window, out WindowPlacementRect bounds) { bounds = Bounds; return true; }
         public bool TryGetPlacementData(nint window, out WindowPlacementData placement, out int error) { placement = default; error = 0; return true; }

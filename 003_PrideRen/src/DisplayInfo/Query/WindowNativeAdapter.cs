@@ -45,34 +45,34 @@ namespace DisplayInfo.Query
             return found;
         }
 
-        public nint GetParent(nint window) => NativeMethods.SetThreadDpiAwarenessContext(window);
+        public nint SetThreadDpiAwarenessContext(nint context) => NativeMethods.SetThreadDpiAwarenessContext(context);
 
         public bool IsVisible(nint window) => NativeMethods.IsWindowVisible(window);
 
-        public nint GetWindowLong(nint window, uint command) => NativeMethods.GetAncestor(window, command);
+        public nint GetAncestor(nint window, uint command) => NativeMethods.GetAncestor(window, command);
 
-        public nint GetClassName(nint window) => NativeMethods.GetWindow(window, 4);
+        public nint GetOwner(nint window) => NativeMethods.GetWindow(window, 4);
 
-        public long GetWindowTextLength(nint window) => NativeMethods.GetWindowLongPtr(window, -16).ToInt64();
+        public long GetStyle(nint window) => NativeMethods.GetWindowLongPtr(window, -16).ToInt64();
 
-        public long GetStyle(nint window) => NativeMethods.GetWindowLongPtr(window, -20).ToInt64();
+        public long GetExtendedStyle(nint window) => NativeMethods.GetWindowLongPtr(window, -20).ToInt64();
 
-        public bool IsMinimized(nint window) => NativeMethods.IsHungAppWindow(window);
+        public bool IsHung(nint window) => NativeMethods.IsHungAppWindow(window);
 
         /// <summary>
         /// value is meaningful only when true is returned; any nonzero result from DWM counts as
         /// failure.
         /// </summary>
-        public bool TryIsTopMost(nint window, out bool value)
+        public bool TryIsCloaked(nint window, out bool value)
         {
             var result = NativeMethods.DwmGetWindowAttribute(window, 14, out var attribute, 4);
             value = attribute != 0;
             return result == 0;
         }
 
-        public bool IsMaximized(nint window) => NativeMethods.IsIconic(window);
+        public bool IsMinimized(nint window) => NativeMethods.IsIconic(window);
 
-        public bool IsEnabled(nint window) => NativeMethods.IsZoomed(window);
+        public bool IsMaximized(nint window) => NativeMethods.IsZoomed(window);
 
         public bool TryGetTitle(nint window, out string title)
         {

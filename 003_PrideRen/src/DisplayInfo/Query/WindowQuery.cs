@@ -9,24 +9,24 @@ internal interface IWindowQuery
     IReadOnlyList<WindowRecord> GetMonitors();
     bool TryGetPlacement(string deviceName, out WindowPlacementRect placement);
     /// <summary>Sets the thread's DPI awareness context and returns the previous one, or zero.</summary>
-    nint GetParent(nint window);
+    nint SetThreadDpiAwarenessContext(nint context);
     bool IsVisible(nint window);
     /// <summary>The window's ancestor of the given kind (2 = root).</summary>
-    nint GetWindowLong(nint window, uint command);
+    nint GetAncestor(nint window, uint command);
     /// <summary>The window's owner, or zero.</summary>
-    nint GetClassName(nint window);
+    nint GetOwner(nint window);
     /// <summary>The window style.</summary>
-    long GetWindowTextLength(nint window);
-    /// <summary>The extended window style.</summary>
     long GetStyle(nint window);
+    /// <summary>The extended window style.</summary>
+    long GetExtendedStyle(nint window);
     /// <summary>True for a window that stopped responding.</summary>
-    bool IsMinimized(nint window);
+    bool IsHung(nint window);
     /// <summary>True when DWM cloaks the window.</summary>
-    bool TryIsTopMost(nint window, out bool value);
+    bool TryIsCloaked(nint window, out bool value);
     /// <summary>True for a minimized window.</summary>
-    bool IsMaximized(nint window);
+    bool IsMinimized(nint window);
     /// <summary>True for a maximized window.</summary>
-    bool IsEnabled(nint window);
+    bool IsMaximized(nint window);
     bool TryGetTitle(nint window, out string title);
     bool TryGetBounds(nint window, out WindowPlacementRect bounds);
     bool TryGetPlacementData(nint window, out WindowPlacementData placement, out int error);

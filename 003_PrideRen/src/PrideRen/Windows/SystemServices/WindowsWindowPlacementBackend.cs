@@ -290,7 +290,7 @@ public sealed class WindowsWindowPlacementBackend : IWindowPlacementBackend
 
             // When both checks are false there is nothing to restore. This returns Success without
             // reading or writing the placement.
-            if (!_placementApi.IsMaximized(window.Handle) && !_placementApi.IsEnabled(window.Handle))
+            if (!_placementApi.IsMinimized(window.Handle) && !_placementApi.IsMaximized(window.Handle))
             {
                 return Success(StringTable.GetString47());
             }
@@ -336,7 +336,7 @@ public sealed class WindowsWindowPlacementBackend : IWindowPlacementBackend
 
             // A window still minimized at this point returns without ShowWindow. With no recorded
             // set error, FromLastError makes this Failed and never Skipped.
-            if (_placementApi.IsMinimized(window.Handle))
+            if (_placementApi.IsHung(window.Handle))
             {
                 return FromLastError(StringTable.GetString52(), setPlacementError);
             }
@@ -613,22 +613,22 @@ public sealed class WindowsWindowPlacementBackend : IWindowPlacementBackend
         applicationUserModelId = null;
 
         // A handle qualifies only if all of these hold: it is non-zero and visible, it is neither
-        // the shell nor the desktop window, GetWindowLong with 2u returns the handle itself,
-        // GetClassName returns zero, IsValidWindow is true and IsMinimized is false.
+        // the shell nor the desktop window, GetAncestor with 2u returns the handle itself,
+        // GetOwner returns zero, IsValidWindow is true and IsHung is false.
         if (windowHandle == IntPtr.Zero
             || !_placementApi.IsVisible(windowHandle)
             || windowHandle == _nativeMethods.GetShellWindow()
             || windowHandle == _nativeMethods.GetDesktopWindow()
-            || _placementApi.GetWindowLong(windowHandle, 2u) != windowHandle
-            || _placementApi.GetClassName(windowHandle) != IntPtr.Zero
+            || _placementApi.GetAncestor(windowHandle, 2u) != windowHandle
+            || _placementApi.GetOwner(windowHandle) != IntPtr.Zero
             || !_nativeMethods.IsValidWindow(windowHandle)
-            || _placementApi.IsMinimized(windowHandle))
+            || _placementApi.IsHung(windowHandle))
         {
             return false;
         }
 
-        var exStyle = _placementApi.GetStyle(windowHandle);
-        var style = _placementApi.GetWindowTextLength(windowHandle);
+        var exStyle = _placementApi.GetExtendedStyle(windowHandle);
+        var style = _placementApi.GetStyle(windowHandle);
         // Any one of these bits set rejects the window.
         if ((style & 0x40000000L) != 0
             || (exStyle & 0x00000080L) != 0
@@ -638,7 +638,7 @@ public sealed class WindowsWindowPlacementBackend : IWindowPlacementBackend
         }
 
         // A failed read is treated the same as a true result: the window is rejected.
-        if (!_placementApi.TryIsTopMost(windowHandle, out var overlapped) || overlapped)
+        if (!_placementApi.TryIsCloaked(windowHandle, out var cloaked) || cloaked)
         {
             return false;
         }
@@ -662,8 +662,8 @@ public sealed class WindowsWindowPlacementBackend : IWindowPlacementBackend
             return false;
         }
 
-        isMinimized = _placementApi.IsMaximized(windowHandle);
-        isMaximized = _placementApi.IsEnabled(windowHandle);
+        isMinimized = _placementApi.IsMinimized(windowHandle);
+        isMaximized = _placementApi.IsMaximized(windowHandle);
         // A missing title or missing bounds does not reject the window. The value just stays null.
         if (_placementApi.TryGetTitle(windowHandle, out var windowTitle))
         {
@@ -680,7 +680,7 @@ public sealed class WindowsWindowPlacementBackend : IWindowPlacementBackend
 
     private IntPtr EnterPerMonitorAwareV2Context(out bool success)
     {
-        var context = _placementApi.GetParent(new IntPtr(DpiAwarenessContextPerMonitorAwareV2));
+        var context = _placementApi.SetThreadDpiAwarenessContext(new IntPtr(DpiAwarenessContextPerMonitorAwareV2));
         if (context == IntPtr.Zero)
         {
             success = false;
@@ -697,7 +697,7 @@ public sealed class WindowsWindowPlacementBackend : IWindowPlacementBackend
     /// </summary>
     private void RestoreContext(IntPtr previousContext)
     {
-        _placementApi.GetParent(previousContext);
+        _placementApi.SetThreadDpiAwarenessContext(previousContext);
     }
 
     /// <summary>
