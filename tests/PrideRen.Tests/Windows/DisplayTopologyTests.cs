@@ -15,11 +15,11 @@ public class DisplayTopologyTests
     private sealed class FakeDisplayConfig(DisplayConfiguration topology) : IDeviceEnumerator
     {
         public List<(DisplayPath[] Paths, OverlayBlock[]? Modes, uint Flags)> Applied { get; } = [];
-        public DisplayConfiguration FindDevice(uint deviceId) => topology with { Paths = [.. topology.Paths], Modes = [.. topology.Modes] };
-        public NamedRecord? FindDeviceInfo(DisplayPath path) => new NamedRecord { Name = $@"\\.\DISPLAY{path.SourceInfo.Id + 1}" };
-        public ExtendedRecord? FindDeviceRecord(DisplayPath path) => new ExtendedRecord { Name = $"Screen {path.TargetInfo.Id}", Description = DevicePath(path.TargetInfo.Id) };
-        public int QueryDevices(DisplayPath[] paths, OverlayBlock[] modes, uint flags) { Applied.Add((paths, modes, flags)); return 0; }
-        public int QueryDeviceList(DisplayPath[] paths, uint flags) { Applied.Add((paths, null, flags)); return 0; }
+        public DisplayConfiguration QueryDisplayConfig(uint flags) => topology with { Paths = [.. topology.Paths], Modes = [.. topology.Modes] };
+        public NamedRecord? GetSourceName(DisplayPath path) => new NamedRecord { Name = $@"\\.\DISPLAY{path.SourceInfo.Id + 1}" };
+        public ExtendedRecord? GetTargetName(DisplayPath path) => new ExtendedRecord { Name = $"Screen {path.TargetInfo.Id}", Description = DevicePath(path.TargetInfo.Id) };
+        public int SetDisplayConfig(DisplayPath[] paths, OverlayBlock[] modes, uint flags) { Applied.Add((paths, modes, flags)); return 0; }
+        public int SetDisplayConfig(DisplayPath[] paths, uint flags) { Applied.Add((paths, null, flags)); return 0; }
     }
 
     private static string DevicePath(uint targetId) => $@"\\?\DISPLAY#ABC{targetId}#1&2&UID{targetId}#{{e6f07b5f}}";

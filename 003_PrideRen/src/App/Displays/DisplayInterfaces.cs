@@ -37,15 +37,15 @@ namespace App.Displays
 
     internal interface IDeviceEnumerator
     {
-        DisplayConfiguration FindDevice(uint deviceId);
-        NamedRecord? FindDeviceInfo(DisplayPath path);
-        ExtendedRecord? FindDeviceRecord(DisplayPath path);
+        DisplayConfiguration QueryDisplayConfig(uint flags);
+        NamedRecord? GetSourceName(DisplayPath path);
+        ExtendedRecord? GetTargetName(DisplayPath path);
         /// <summary>
         /// The paths and modes arrays are allocated by the caller and filled by the callee, and the
         /// int result is a status code rather than a count.
         /// </summary>
-        int QueryDevices(DisplayPath[] paths, OverlayBlock[] modes, uint flags);
-        int QueryDeviceList(DisplayPath[] paths, uint flags);
+        int SetDisplayConfig(DisplayPath[] paths, OverlayBlock[] modes, uint flags);
+        int SetDisplayConfig(DisplayPath[] paths, uint flags);
     }
 
     internal interface IScheduler

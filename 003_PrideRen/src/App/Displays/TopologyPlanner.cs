@@ -11,7 +11,7 @@ internal static class TopologyPlanner
         // Paths with no device record or a blank description are dropped before grouping, so such
         // displays never appear as groups.
         var rows =
-            (from location in snapshot.Paths.Select((path, index) => (Path: path, Index: index, Record: devices.FindDeviceRecord(path)))
+            (from location in snapshot.Paths.Select((path, index) => (Path: path, Index: index, Record: devices.GetTargetName(path)))
              where location.Record.HasValue && !string.IsNullOrWhiteSpace(location.Record.Value.Description)
              select location).ToArray();
         // One group per DisplayKey collects all of that display's path indices. It is active if

@@ -8,7 +8,7 @@ namespace DisplayInfo.Query;
 
 internal sealed class DisplayConfigProvider : IDeviceEnumerator
 {
-  public DisplayConfiguration FindDevice(uint flags)
+  public DisplayConfiguration QueryDisplayConfig(uint flags)
   {
     // Counts can change between the size query and the data query, so a fresh size query runs on
     // each attempt.
@@ -30,7 +30,7 @@ internal sealed class DisplayConfigProvider : IDeviceEnumerator
     throw new Win32Exception(122, StringTable.GetString354());
   }
 
-  public NamedRecord? FindDeviceInfo(DisplayPath path)
+  public NamedRecord? GetSourceName(DisplayPath path)
   {
     var info = new NamedRecord
     {
@@ -44,7 +44,7 @@ internal sealed class DisplayConfigProvider : IDeviceEnumerator
     };
     return NativeMethods.DisplayConfigGetDeviceInfo(ref info) == 0 ? info : null;
   }
-  public ExtendedRecord? FindDeviceRecord(DisplayPath path)
+  public ExtendedRecord? GetTargetName(DisplayPath path)
   {
     var info = new ExtendedRecord
     {
@@ -61,8 +61,8 @@ internal sealed class DisplayConfigProvider : IDeviceEnumerator
   /// <summary>
   /// A null mode array is passed with a count of zero.
   /// </summary>
-  public int QueryDevices(DisplayPath[] paths, OverlayBlock[]? modes, uint flags) => NativeMethods.SetDisplayConfig((uint)paths.Length, paths, (uint)(modes?.Length ?? 0), modes, flags);
-  public int QueryDeviceList(DisplayPath[] paths, uint flags)
+  public int SetDisplayConfig(DisplayPath[] paths, OverlayBlock[]? modes, uint flags) => NativeMethods.SetDisplayConfig((uint)paths.Length, paths, (uint)(modes?.Length ?? 0), modes, flags);
+  public int SetDisplayConfig(DisplayPath[] paths, uint flags)
   {
     ValidateFlags(flags);
     // This applies the paths without modes, and only after the flag check.

@@ -51,11 +51,11 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
             cancellationToken.ThrowIfCancellationRequested();
             // The BuildApplyFlags(false) call must return 0 before the BuildApplyFlags(true) call
             // runs; a nonzero code stops here as Interrupted.
-            int rollback = _native.QueryDevices(paths, modes, DisplayConfig.BuildApplyFlags(false));
+            int rollback = _native.SetDisplayConfig(paths, modes, DisplayConfig.BuildApplyFlags(false));
             if (rollback != 0) return Interrupted(target, "Capture rollback", rollback);
 
             cancellationToken.ThrowIfCancellationRequested();
-            int primary = _native.QueryDevices(paths, modes, DisplayConfig.BuildApplyFlags(true));
+            int primary = _native.SetDisplayConfig(paths, modes, DisplayConfig.BuildApplyFlags(true));
             return primary == 0
                 ? new(target.Identity.StableId, MonitorOperationStatus.Success, $"{target.Identity.FriendlyName} is now primary")
                 : Interrupted(target, "Primary switch", primary);
@@ -74,9 +74,9 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
         IDeviceEnumerator native = new DisplayConfigProvider();
         if (!TryCaptureVerifiedTopology(native, routeKey, out var paths, out var modes, out var reason))
             throw new InvalidOperationException(reason);
-        int rollback = native.QueryDevices(paths, modes, DisplayConfig.BuildApplyFlags(false));
+        int rollback = native.SetDisplayConfig(paths, modes, DisplayConfig.BuildApplyFlags(false));
         if (rollback != 0) return rollback;
-        return native.QueryDevices(paths, modes, DisplayConfig.BuildApplyFlags(true));
+        return native.SetDisplayConfig(paths, modes, DisplayConfig.BuildApplyFlags(true));
     }
 
     /// <summary>
@@ -86,7 +86,7 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
     private static bool TryCaptureVerifiedTopology(IDeviceEnumerator native, string routeKey,
         out DisplayPath[] paths, out OverlayBlock[] modes, out string failureReason)
     {
-        var topology = native.FindDevice(18u);
+        var topology = native.QueryDisplayConfig(18u);
         paths = topology.Paths;
         modes = topology.Modes;
         if (!TryFindRoute(native, paths, routeKey, out var adapterId, out var sourceId))
@@ -106,13 +106,12 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
     {
         foreach (var candidate in paths)
         {
-            var frozen = candidate;
-            var targetName = native.FindDeviceInfo(frozen);
-            if (targetName.HasValue &&
-                string.Equals(targetName.Value.Name, routeKey, StringComparison.OrdinalIgnoreCase))
+            var sourceName = native.GetSourceName(candidate);
+            if (sourceName.HasValue &&
+                string.Equals(sourceName.Value.Name, routeKey, StringComparison.OrdinalIgnoreCase))
             {
-                adapterId = frozen.SourceInfo.AdapterId;
-                sourceId = frozen.SourceInfo.Id;
+                adapterId = candidate.SourceInfo.AdapterId;
+                sourceId = candidate.SourceInfo.Id;
                 return true;
             }
         }

@@ -55,7 +55,7 @@ public sealed class WindowsDisplayTopologyService : IWindowsDisplayTopologyServi
         {
             try
             {
-                return api.FindDevice(QueryAllPathsVirtualRefreshAware);
+                return api.QueryDisplayConfig(QueryAllPathsVirtualRefreshAware);
             }
             catch (Win32Exception exception) when (exception.NativeErrorCode == ErrorInvalidParameter)
             {
@@ -64,7 +64,7 @@ public sealed class WindowsDisplayTopologyService : IWindowsDisplayTopologyServi
             }
         }
 
-        return api.FindDevice(QueryAllPathsVirtualModeAware);
+        return api.QueryDisplayConfig(QueryAllPathsVirtualModeAware);
     }
 
     public Task<WindowsDisplayTopologyInventory> GetInventoryAsync(
@@ -187,9 +187,9 @@ public sealed class WindowsDisplayTopologyService : IWindowsDisplayTopologyServi
         uint flags = BuildFlags(edit, apply);
         // Mode array is only sent for non-virtual edits.
         if (!edit.UsesVirtualTopology)
-            return api.QueryDevices(edit.Paths, edit.Modes, flags);
+            return api.SetDisplayConfig(edit.Paths, edit.Modes, flags);
 
-        return api.QueryDeviceList(edit.Paths, flags);
+        return api.SetDisplayConfig(edit.Paths, flags);
     }
 
     /// <summary>
