@@ -6,12 +6,12 @@ namespace App.Displays;
 
 internal sealed class DisplayPathBuffer : IDisposable
 {
-    private O[]? _paths;
-    private readonly O _path;
+    private PHYSICAL_MONITOR[]? _paths;
+    private readonly PHYSICAL_MONITOR _path;
 
-    public O Path => _path;
+    public PHYSICAL_MONITOR Monitor => _path;
 
-    private DisplayPathBuffer(O[] paths, int index)
+    private DisplayPathBuffer(PHYSICAL_MONITOR[] paths, int index)
     {
         _paths = paths;
         _path = paths[index];
@@ -23,7 +23,7 @@ internal sealed class DisplayPathBuffer : IDisposable
     /// </summary>
     public static DisplayPathBuffer Open(nint handle, int index)
     {
-        if (!NativeDisplayApi.a(handle, out var count))
+        if (!NativeDisplayApi.GetNumberOfPhysicalMonitorsFromHMONITOR(handle, out var count))
         {
             throw new Win32Exception(Marshal.GetLastWin32Error(), StringDecoder.DecodedString146());
         }
@@ -33,15 +33,15 @@ internal sealed class DisplayPathBuffer : IDisposable
             throw new InvalidOperationException(StringDecoder.DecodedString147());
         }
 
-        O[] paths = new O[(int)count];
+        PHYSICAL_MONITOR[] paths = new PHYSICAL_MONITOR[(int)count];
         // On failure, entries already holding a nonzero handle go to the release call Dispose
         // uses, so none stay open.
-        if (!NativeDisplayApi.A(handle, count, paths))
+        if (!NativeDisplayApi.GetPhysicalMonitorsFromHMONITOR(handle, count, paths))
         {
-            O[] opened = paths.Where(static (path) => (nuint)path.A > 0).ToArray();
+            PHYSICAL_MONITOR[] opened = paths.Where(static (path) => (nuint)path.Handle > 0).ToArray();
             if (opened.Length != 0)
             {
-                NativeDisplayApi.A((uint)opened.Length, opened);
+                NativeDisplayApi.DestroyPhysicalMonitors((uint)opened.Length, opened);
             }
 
             throw new Win32Exception(Marshal.GetLastWin32Error(), StringDecoder.DecodedString148());
@@ -50,16 +50,16 @@ internal sealed class DisplayPathBuffer : IDisposable
         return new DisplayPathBuffer(paths, index);
     }
 
-    public string? ReadDeviceName()
+    public string? ReadCapabilities()
     {
         for (int attempt = 0; attempt < 3; attempt++)
         {
             // Up to three tries, 60 ms apart; a length of zero or above 1,048,576 bytes counts as
             // a failure. Text ends at the first zero byte, or spans the whole buffer.
-            if (NativeDisplayApi.B(Path.A, out uint length) && length > 0 && length <= 1048576)
+            if (NativeDisplayApi.GetCapabilitiesStringLength(Monitor.Handle, out uint length) && length > 0 && length <= 1048576)
             {
                 byte[] buffer = new byte[(int)length];
-                if (NativeDisplayApi.A(Path.A, buffer, length))
+                if (NativeDisplayApi.CapabilitiesRequestAndCapabilitiesReply(Monitor.Handle, buffer, length))
                 {
                     int terminator = Array.IndexOf(buffer, (byte)0);
                     return System.Text.Encoding.ASCII.GetString(buffer, 0, terminator < 0 ? buffer.Length : terminator);
@@ -75,14 +75,14 @@ internal sealed class DisplayPathBuffer : IDisposable
         return null;
     }
 
-    public (uint Index, uint TotalModes) QueryDeviceInfo(byte code)
+    public (uint Current, uint Maximum) GetVcpFeature(byte code)
     {
         Win32Exception? lastError = null;
         for (int attempt = 0; attempt < 3; attempt++)
         {
-            if (NativeDisplayApi.A(Path.A, code, out var _, out var index, out var totalModes))
+            if (NativeDisplayApi.GetVCPFeatureAndVCPFeatureReply(Monitor.Handle, code, out var _, out var current, out var maximum))
             {
-                return (index, totalModes);
+                return (current, maximum);
             }
 
             int error = Marshal.GetLastWin32Error();
@@ -97,9 +97,9 @@ internal sealed class DisplayPathBuffer : IDisposable
         throw lastError!;
     }
 
-    public void SetDeviceInfo(byte code, uint value)
+    public void SetVcpFeature(byte code, uint value)
     {
-        if (!NativeDisplayApi.A(Path.A, code, value))
+        if (!NativeDisplayApi.SetVCPFeature(Monitor.Handle, code, value))
         {
             int error = Marshal.GetLastWin32Error();
             throw new Win32Exception(error, StringDecoder.DecodedString152() + code.ToString(StringDecoder.DecodedString150()) + StringDecoder.DecodedString151());
@@ -109,10 +109,10 @@ internal sealed class DisplayPathBuffer : IDisposable
     public void Dispose()
     {
         // The exchange makes a second Dispose a no-op instead of releasing the handles twice.
-        O[]? paths = System.Threading.Interlocked.Exchange(ref _paths, null);
+        PHYSICAL_MONITOR[]? paths = System.Threading.Interlocked.Exchange(ref _paths, null);
         if (paths is { Length: > 0 })
         {
-            NativeDisplayApi.A((uint)paths.Length, paths);
+            NativeDisplayApi.DestroyPhysicalMonitors((uint)paths.Length, paths);
         }
     }
 }

@@ -4,10 +4,10 @@ namespace App.Displays
 {
     internal struct IntQuad
     {
-        public int FirstValue;
-        public int SecondValue;
-        public int ThirdValue;
-        public int FourthValue;
+        public int Left;
+        public int Top;
+        public int Right;
+        public int Bottom;
     }
 
     internal struct UintIntPair

@@ -9,7 +9,7 @@ namespace App.Displays;
 internal static class NativeDisplayApi
 {
     /// <summary>HWND_BROADCAST.</summary>
-    internal static readonly nint aem = 0xFFFF;
+    internal static readonly nint HWND_BROADCAST = 0xFFFF;
 
     internal const uint ENUM_CURRENT_SETTINGS = unchecked((uint)-1);
     internal const int DM_PELSWIDTH = 0x00080000;
@@ -30,55 +30,55 @@ internal static class NativeDisplayApi
     /// <summary>GetNumberOfPhysicalMonitorsFromHMONITOR.</summary>
     [DllImport("dxva2.dll", EntryPoint = "GetNumberOfPhysicalMonitorsFromHMONITOR", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    internal static extern bool a(nint monitor, out uint count);
+    internal static extern bool GetNumberOfPhysicalMonitorsFromHMONITOR(nint monitor, out uint count);
 
     /// <summary>GetPhysicalMonitorsFromHMONITOR.</summary>
     [DllImport("dxva2.dll", EntryPoint = "GetPhysicalMonitorsFromHMONITOR", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    internal static extern bool A(nint monitor, uint count, [Out] O[] physicalMonitors);
+    internal static extern bool GetPhysicalMonitorsFromHMONITOR(nint monitor, uint count, [Out] PHYSICAL_MONITOR[] physicalMonitors);
 
     /// <summary>DestroyPhysicalMonitors.</summary>
     [DllImport("dxva2.dll", EntryPoint = "DestroyPhysicalMonitors", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    internal static extern bool A(uint count, O[] physicalMonitors);
+    internal static extern bool DestroyPhysicalMonitors(uint count, PHYSICAL_MONITOR[] physicalMonitors);
 
     /// <summary>GetCapabilitiesStringLength.</summary>
     [DllImport("dxva2.dll", EntryPoint = "GetCapabilitiesStringLength", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    internal static extern bool B(nint physicalMonitor, out uint length);
+    internal static extern bool GetCapabilitiesStringLength(nint physicalMonitor, out uint length);
 
     /// <summary>CapabilitiesRequestAndCapabilitiesReply: fills an ASCII capabilities string.</summary>
     [DllImport("dxva2.dll", EntryPoint = "CapabilitiesRequestAndCapabilitiesReply", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    internal static extern bool A(nint physicalMonitor, [Out] byte[] capabilities, uint length);
+    internal static extern bool CapabilitiesRequestAndCapabilitiesReply(nint physicalMonitor, [Out] byte[] capabilities, uint length);
 
     /// <summary>GetVCPFeatureAndVCPFeatureReply: code type, current and maximum value.</summary>
     [DllImport("dxva2.dll", EntryPoint = "GetVCPFeatureAndVCPFeatureReply", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    internal static extern bool A(nint physicalMonitor, byte code, out uint codeType, out uint currentValue, out uint maximumValue);
+    internal static extern bool GetVCPFeatureAndVCPFeatureReply(nint physicalMonitor, byte code, out uint codeType, out uint currentValue, out uint maximumValue);
 
     /// <summary>SetVCPFeature.</summary>
     [DllImport("dxva2.dll", EntryPoint = "SetVCPFeature", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    internal static extern bool A(nint physicalMonitor, byte code, uint value);
+    internal static extern bool SetVCPFeature(nint physicalMonitor, byte code, uint value);
 
     /// <summary>GetMonitorInfoW with a MONITORINFOEXW.</summary>
     [DllImport("user32.dll", EntryPoint = "GetMonitorInfoW", CharSet = CharSet.Unicode, SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    internal static extern bool A(nint monitor, ref MonitorInfoEx info);
+    internal static extern bool GetMonitorInfo(nint monitor, ref MonitorInfoEx info);
 
     /// <summary>EnumDisplayMonitors.</summary>
     [DllImport("user32.dll", EntryPoint = "EnumDisplayMonitors", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    internal static extern bool A(nint hdc, nint clip, MonitorEnumProc callback, nint data);
+    internal static extern bool EnumDisplayMonitors(nint hdc, nint clip, MonitorEnumProc callback, nint data);
 
     /// <summary>SetThreadExecutionState; returns the previous state, or 0 on failure.</summary>
     [DllImport("kernel32.dll", EntryPoint = "SetThreadExecutionState")]
-    internal static extern uint A(uint state);
+    internal static extern uint SetThreadExecutionState(uint state);
 
     /// <summary>SendMessageTimeoutW.</summary>
     [DllImport("user32.dll", EntryPoint = "SendMessageTimeoutW", CharSet = CharSet.Unicode, SetLastError = true)]
-    internal static extern nint A(nint window, uint message, nuint wParam, nint lParam, uint flags, uint timeout, out nint result);
+    internal static extern nint SendMessageTimeout(nint window, uint message, nuint wParam, nint lParam, uint flags, uint timeout, out nint result);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.Bool)]
@@ -88,26 +88,23 @@ internal static class NativeDisplayApi
     internal static extern int ChangeDisplaySettingsEx(string? deviceName, ref DeviceModeInfo mode, nint window, uint flags, nint parameter);
 }
 
-/// <summary>PHYSICAL_MONITOR: A is the physical monitor handle, aeu its description.</summary>
+/// <summary>PHYSICAL_MONITOR.</summary>
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
-internal struct O
+internal struct PHYSICAL_MONITOR
 {
-    public nint A;
+    public nint Handle;
     [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
-    public string aeu;
+    public string Description;
 }
 
-/// <summary>
-/// MONITORINFOEXW: A is the size, aer the monitor rectangle, aes the flags (1 = primary) and aet
-/// the GDI device name.
-/// </summary>
+/// <summary>MONITORINFOEXW: Flags 1 marks the primary monitor.</summary>
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 internal struct MonitorInfoEx
 {
-    public uint A;
-    public IntQuad aer;
+    public uint Size;
+    public IntQuad Monitor;
     public IntQuad WorkArea;
-    public uint aes;
+    public uint Flags;
     [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
-    public string aet;
+    public string DeviceName;
 }

@@ -12,14 +12,14 @@ namespace Brightness.Backends;
 internal static class NativeMethods
 {
     internal const uint EnumCurrentSettings = NativeDisplayApi.ENUM_CURRENT_SETTINGS;
-    internal static readonly nint HwndBroadcast = NativeDisplayApi.aem;
+    internal static readonly nint HwndBroadcast = NativeDisplayApi.HWND_BROADCAST;
 
     internal delegate bool WindowEnumProc(nint monitor, nint hdc, ref RectInt bounds, nint data);
 
-    internal static uint SetThreadExecutionState(uint state) => NativeDisplayApi.A(state);
+    internal static uint SetThreadExecutionState(uint state) => NativeDisplayApi.SetThreadExecutionState(state);
 
     internal static nint SendMessageTimeout(nint window, uint message, nuint wParam, nint lParam, uint flags, uint timeout, out nint result)
-        => NativeDisplayApi.A(window, message, wParam, lParam, flags, timeout, out result);
+        => NativeDisplayApi.SendMessageTimeout(window, message, wParam, lParam, flags, timeout, out result);
 
     internal static bool EnumDisplaySettingsEx(string? deviceName, uint modeNumber, ref DeviceModeInfo mode, uint flags)
         => NativeDisplayApi.EnumDisplaySettingsEx(deviceName, modeNumber, ref mode, flags);

@@ -25,11 +25,11 @@ public sealed partial class MonitorControlService
             var raw = value;
             if (asPercentage)
             {
-                var (_, maximum) = buffer.QueryDeviceInfo(code);
+                var (_, maximum) = buffer.GetVcpFeature(code);
                 raw = FromPercent(value, maximum) ?? throw new DdcCommandException($"VCP {code:X2} reports no range.");
             }
 
-            buffer.SetDeviceInfo(code, raw);
+            buffer.SetVcpFeature(code, raw);
             return (uint?)raw;
         }, cancellationToken);
         return written is { } raw
@@ -49,7 +49,7 @@ public sealed partial class MonitorControlService
     {
         var (result, reading) = await RunCommandAsync(monitorId, $"get VCP {code:X2}", singleAttempt, buffer =>
         {
-            var (current, maximum) = buffer.QueryDeviceInfo(code);
+            var (current, maximum) = buffer.GetVcpFeature(code);
             return ((uint Current, uint Maximum)?)(current, maximum);
         }, cancellationToken);
         if (reading is not { } value)

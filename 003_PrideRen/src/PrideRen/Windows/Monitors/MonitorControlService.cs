@@ -127,7 +127,7 @@ public sealed partial class MonitorControlService : IMonitorControlService
                 if (display.Item1 == 0)
                     return;
                 using var buffer = DisplayPathBuffer.Open(display.Item1, snapshot.PhysicalIndex);
-                buffer.SetDeviceInfo(0xD6, 1u);
+                buffer.SetVcpFeature(0xD6, 1u);
             }, TimeSpan.FromMilliseconds(1200), cancellationToken);
             _log.Information(StringDecoder.DecodedString0(), StringDecoder.DecodedString367() + monitorId + StringDecoder.DecodedString208());
         }

@@ -98,20 +98,20 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
         {
             var info = new MonitorInfoEx
             {
-                A = (uint)Marshal.SizeOf<MonitorInfoEx>(),
-                aet = string.Empty
+                Size = (uint)Marshal.SizeOf<MonitorInfoEx>(),
+                DeviceName = string.Empty
             };
-            if (NativeDisplayApi.A(monitor, ref info))
+            if (NativeDisplayApi.GetMonitorInfo(monitor, ref info))
             {
-                displays.Add((monitor, info.aet,
-                    new DisplayBounds(info.aer.FirstValue, info.aer.SecondValue, info.aer.ThirdValue, info.aer.FourthValue),
-                    (info.aes & 1u) != 0u));
+                displays.Add((monitor, info.DeviceName,
+                    new DisplayBounds(info.Monitor.Left, info.Monitor.Top, info.Monitor.Right, info.Monitor.Bottom),
+                    (info.Flags & 1u) != 0u));
             }
             // Returning true keeps enumeration going; a display whose info cannot be read is
             // skipped, not fatal.
             return true;
         };
-        if (!NativeDisplayApi.A(0, 0, callback, 0))
+        if (!NativeDisplayApi.EnumDisplayMonitors(0, 0, callback, 0))
             throw new Win32Exception(Marshal.GetLastWin32Error(), StringDecoder.DecodedString253());
         GC.KeepAlive(callback);
         return displays;
@@ -145,7 +145,7 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
             // If Windows reports no physical monitors for this display, it still gets an
             // unavailable snapshot. Its route is also recorded so the route set stays stable and
             // does not trigger a full refresh on every scan.
-            if (!NativeDisplayApi.a(device.Handle, out var count) || count == 0)
+            if (!NativeDisplayApi.GetNumberOfPhysicalMonitorsFromHMONITOR(device.Handle, out var count) || count == 0)
             {
                 currentSucceededRoutes.Add(Pending(device.DeviceName, 0));
                 pending.Add(UnavailableSnapshot(device.DeviceName, route, StringDecoder.DecodedString386(), 0, device.Bounds, device.IsPrimary));
@@ -326,7 +326,7 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
 
         var resolvedName = MonitorFriendlyNameResolver.Choose(
             target.Route?.GetPath(),
-            externalRoute.Path.aeu,
+            externalRoute.Monitor.Description,
             target.Route?.GetVendor(),
             target.Route?.GetModel(),
             target.DeviceName);
@@ -410,7 +410,7 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
 
     private MonitorSnapshot ReadExternalSnapshot(DisplayPathBuffer externalRoute, MonitorTarget target, MonitorIdentity identity)
     {
-        var capabilitiesText = TimeNative(target, StringDecoder.DecodedString259(), externalRoute.ReadDeviceName);
+        var capabilitiesText = TimeNative(target, StringDecoder.DecodedString259(), externalRoute.ReadCapabilities);
         var inputs = CapabilitiesParser.ParseInputSources(capabilitiesText);
         var inputResolution = MonitorInputSourceResolver.Resolve(target.Route?.GetVendor(), target.Route?.GetModel(), inputs);
         inputs = inputResolution.Inputs;
@@ -522,7 +522,7 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
             // exceptions propagate to the per-monitor handler in DetectCoreAsync.
             supported = true;
             var op = $"{StringDecoder.DecodedString182()}{feature:X2}";
-            var result = TimeNative(target, op, () => session.QueryDeviceInfo(feature));
+            var result = TimeNative(target, op, () => session.GetVcpFeature(feature));
             return result.Item1;
         }
         catch (Win32Exception)
@@ -537,7 +537,7 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
         try
         {
             var op = $"{StringDecoder.DecodedString182()}{feature:X2}";
-            var result = TimeNative(target, op, () => session.QueryDeviceInfo(feature));
+            var result = TimeNative(target, op, () => session.GetVcpFeature(feature));
             value = result.Item1;
             maximum = result.Item2;
             return maximum != 0;

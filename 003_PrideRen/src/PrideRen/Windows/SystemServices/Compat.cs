@@ -48,8 +48,8 @@ namespace App.Displays
         public static void LogSystemState(PrideRen.Core.Abstractions.ILocalLog log)
         {
             // The previous state is kept only so it can be logged next to the broadcast outcome.
-            var previousState = NativeDisplayApi.A(2u);
-            var broadcastResult = NativeDisplayApi.A(NativeDisplayApi.aem, 0x112u, (nuint)0xF170, new System.IntPtr(-1), 2u, 500u, out var messageResult);
+            var previousState = NativeDisplayApi.SetThreadExecutionState(2u);
+            var broadcastResult = NativeDisplayApi.SendMessageTimeout(NativeDisplayApi.HWND_BROADCAST, 0x112u, (nuint)0xF170, new System.IntPtr(-1), 2u, 500u, out var messageResult);
             log.Information(StringDecoder.DecodedString0(), $"{StringDecoder.DecodedString1()}{previousState.ToString(StringDecoder.DecodedString2())}{StringDecoder.DecodedString3()}{(broadcastResult == 0 ? StringDecoder.DecodedString5() : StringDecoder.DecodedString4())}{StringDecoder.DecodedString6()}");
         }
     }
