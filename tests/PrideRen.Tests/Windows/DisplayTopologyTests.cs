@@ -27,9 +27,9 @@ public class DisplayTopologyTests
     private static DisplayPath Path(uint sourceId, uint targetId, uint flags, uint sourceMode, uint targetMode, bool available = true)
     {
         var path = new DisplayPath { Flags = flags };
-        path.SourceInfo.AdapterId = new UintIntPair { Flags = 7 };
+        path.SourceInfo.AdapterId = new LUID { LowPart = 7 };
         path.SourceInfo.Id = sourceId;
-        path.TargetInfo.AdapterId = new UintIntPair { Flags = 7 };
+        path.TargetInfo.AdapterId = new LUID { LowPart = 7 };
         path.TargetInfo.Id = targetId;
         path.TargetInfo.TargetAvailable = available;
         path.SetModeIndices(sourceMode, targetMode, uint.MaxValue);
@@ -38,12 +38,12 @@ public class DisplayTopologyTests
 
     private static OverlayBlock SourceMode(uint sourceId, int x)
     {
-        var mode = new OverlayBlock { Tag = 1, Length = sourceId, Primary = new UintIntPair { Flags = 7 } };
+        var mode = new OverlayBlock { Tag = 1, Length = sourceId, Primary = new LUID { LowPart = 7 } };
         mode.Secondary.Position.X = x;
         return mode;
     }
 
-    private static OverlayBlock TargetMode(uint targetId) => new() { Tag = 2, Length = targetId, Primary = new UintIntPair { Flags = 7 } };
+    private static OverlayBlock TargetMode(uint targetId) => new() { Tag = 2, Length = targetId, Primary = new LUID { LowPart = 7 } };
 
     /// <summary>Screen 10 (primary, at the origin) and screen 11 to its right are on; screen 12 is off.</summary>
     private static DisplayConfiguration TwoActiveOneOff() => new(

@@ -23,7 +23,7 @@ internal static class DisplayConfig
     /// Moves every mode tagged 1 by the target's offset so the target lands at the origin. Example:
     /// target at (1920, 0) and another at (0, 0) become (0, 0) and (-1920, 0).
     /// </summary>
-    internal static bool TrySetPrimarySource(OverlayBlock[] modes, UintIntPair adapterId, uint sourceId, out string failureReason)
+    internal static bool TrySetPrimarySource(OverlayBlock[] modes, LUID adapterId, uint sourceId, out string failureReason)
     {
         int sourceIndex = Array.FindIndex(modes, mode =>
             mode.Tag == 1 && mode.Length == sourceId && AdapterMatches(mode.Primary, adapterId));
@@ -49,8 +49,8 @@ internal static class DisplayConfig
         return true;
     }
 
-    private static bool AdapterMatches(UintIntPair left, UintIntPair right)
+    private static bool AdapterMatches(LUID left, LUID right)
     {
-        return left.Flags == right.Flags && left.Count == right.Count;
+        return left.LowPart == right.LowPart && left.HighPart == right.HighPart;
     }
 }

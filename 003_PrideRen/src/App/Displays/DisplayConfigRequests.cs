@@ -64,7 +64,7 @@ internal struct DisplayPath
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 internal struct NamedRecord
 {
-    public HeaderRecord Header;
+    public DISPLAYCONFIG_DEVICE_INFO_HEADER Header;
     [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
     public string Name;
 }
@@ -72,7 +72,7 @@ internal struct NamedRecord
 /// <summary>DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO_2; Flags holds the bit fields.</summary>
 internal struct GammaSlot
 {
-    public HeaderRecord Record;
+    public DISPLAYCONFIG_DEVICE_INFO_HEADER Record;
     public uint Flags;
     public uint ColorEncoding;
     public uint BitsPerColorChannel;
@@ -82,14 +82,14 @@ internal struct GammaSlot
 /// <summary>DISPLAYCONFIG_SET_HDR_STATE; bit 0 of Flags enables HDR.</summary>
 internal struct ProbeEntry
 {
-    public HeaderRecord Record;
+    public DISPLAYCONFIG_DEVICE_INFO_HEADER Record;
     public uint Flags;
 }
 
 /// <summary>DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO.</summary>
 internal struct DISPLAYCONFIG_GET_ADVANCED_COLOR_STATE
 {
-    public HeaderRecord Header;
+    public DISPLAYCONFIG_DEVICE_INFO_HEADER Header;
     public uint Value;
     public uint ColorEncoding;
     public uint BitsPerColorChannel;

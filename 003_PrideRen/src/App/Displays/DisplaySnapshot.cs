@@ -15,9 +15,9 @@ internal sealed record DisplaySnapshot(
     string SerialNumber,
     double? RefreshRateHertz,
     ConnectorTechnology Connector,
-    UintIntPair SourceAdapter,
+    LUID SourceAdapter,
     uint SourceId,
-    UintIntPair TargetAdapter,
+    LUID TargetAdapter,
     uint TargetId,
     DisplayScaleState? DisplayScale,
     RefreshRateState? RefreshRates,
@@ -40,8 +40,8 @@ internal sealed record DisplaySnapshot(
     public ConnectorTechnology GetConnector() => Connector;
     /// <summary>True for a built-in panel, which discovery reads through firmware, not DDC/CI.</summary>
     public bool GetIsPrimary() => IsInternalPanel;
-    public UintIntPair GetCurrent() => SourceAdapter;
+    public LUID GetCurrent() => SourceAdapter;
     public uint GetCurrentIndex() => SourceId;
-    public UintIntPair GetPreferred() => TargetAdapter;
+    public LUID GetPreferred() => TargetAdapter;
     public uint GetPreferredIndex() => TargetId;
 }

@@ -10,10 +10,10 @@ namespace App.Displays
         public int Bottom;
     }
 
-    internal struct UintIntPair
+    internal struct LUID
     {
-        public uint Flags;
-        public int Count;
+        public uint LowPart;
+        public int HighPart;
     }
 
     internal struct TripleRecord
@@ -68,23 +68,20 @@ namespace App.Displays
         [FieldOffset(4)]
         public uint Length;
         [FieldOffset(8)]
-        public UintIntPair Primary;
+        public LUID Primary;
         [FieldOffset(16)]
         public TripleRecord Secondary;
         [FieldOffset(16)]
         public RecordHolder Alternate;
     }
 
-    /// <summary>
-    /// DISPLAYCONFIG_DEVICE_INFO_HEADER: Name is the request type, Kind the size of the whole
-    /// request, Size the adapter id and Timestamp the source or target id.
-    /// </summary>
-    internal struct HeaderRecord
+    /// <summary>DISPLAYCONFIG_DEVICE_INFO_HEADER: Size is the size of the whole request.</summary>
+    internal struct DISPLAYCONFIG_DEVICE_INFO_HEADER
     {
-        public WindowFlags Name;
-        public uint Kind;
-        public UintIntPair Size;
-        public uint Timestamp;
+        public DISPLAYCONFIG_DEVICE_INFO_TYPE Type;
+        public uint Size;
+        public LUID AdapterId;
+        public uint Id;
     }
 
     /// <summary>
@@ -94,7 +91,7 @@ namespace App.Displays
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     internal struct ExtendedRecord
     {
-        public HeaderRecord Header;
+        public DISPLAYCONFIG_DEVICE_INFO_HEADER Header;
         public uint Id;
         public uint Index;
         public ushort Major;
@@ -108,13 +105,13 @@ namespace App.Displays
 
     internal struct NamedItem
     {
-        public HeaderRecord Record;
+        public DISPLAYCONFIG_DEVICE_INFO_HEADER Record;
         public int Count;
     }
 
     internal struct ScanEntry
     {
-        public HeaderRecord Record;
+        public DISPLAYCONFIG_DEVICE_INFO_HEADER Record;
         public uint Flags;
     }
 
@@ -158,7 +155,7 @@ namespace App.Displays
 
     internal struct RecordWithUnion
     {
-        public UintIntPair AdapterId;
+        public LUID AdapterId;
         public uint Id;
         public DwordWordUnion ModeInfo;
         public uint Size;
@@ -166,7 +163,7 @@ namespace App.Displays
 
     internal struct ExtendedBlock
     {
-        public UintIntPair AdapterId;
+        public LUID AdapterId;
         public uint Id;
         public UintWordUnion ModeInfo;
         public uint OutputTechnology;
@@ -184,24 +181,24 @@ namespace App.Displays
     }
 
     /// <summary>
-    /// Device-info request types. NegativeFirst and NegativeSecond equal -3 and -4 when read as a
+    /// Device-info request types. GetDpiScale and SetDpiScale equal -3 and -4 when read as a
     /// signed 32-bit value, since the enum is uint-backed.
     /// </summary>
-    internal enum WindowFlags : uint
+    internal enum DISPLAYCONFIG_DEVICE_INFO_TYPE : uint
     {
-        Visible = 1u,
-        Enabled = 2u,
-        Minimized = 9u,
-        Maximized = 10u,
-        Topmost = 15u,
-        Toolwindow = 16u,
-        NegativeFirst = 4294967293u,
-        NegativeSecond = 4294967292u,
+        GetSourceName = 1u,
+        GetTargetName = 2u,
+        GetAdvancedColorInfo = 9u,
+        SetAdvancedColorState = 10u,
+        GetAdvancedColorInfo2 = 15u,
+        SetHdrState = 16u,
+        GetDpiScale = 4294967293u,
+        SetDpiScale = 4294967292u,
     }
 
     internal struct ConfigRecord
     {
-        public HeaderRecord Header;
+        public DISPLAYCONFIG_DEVICE_INFO_HEADER Header;
         public int Width;
         public int Height;
         public int Depth;

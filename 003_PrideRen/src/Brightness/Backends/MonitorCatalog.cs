@@ -34,7 +34,7 @@ internal static class MonitorCatalog
       var sourceName = new NamedRecord
       {
         Header = InitializeHeader(
-          WindowFlags.Visible,
+          DISPLAYCONFIG_DEVICE_INFO_TYPE.GetSourceName,
           path.SourceInfo.AdapterId,
           path.SourceInfo.Id,
           Marshal.SizeOf<NamedRecord>())
@@ -42,7 +42,7 @@ internal static class MonitorCatalog
       var targetName = new ExtendedRecord
       {
         Header = InitializeHeader(
-          WindowFlags.Enabled,
+          DISPLAYCONFIG_DEVICE_INFO_TYPE.GetTargetName,
           path.TargetInfo.AdapterId,
           path.TargetInfo.Id,
           Marshal.SizeOf<ExtendedRecord>())
@@ -77,20 +77,17 @@ internal static class MonitorCatalog
     return monitors.Where(static monitor => !monitor.IsInternalPanel).OrderBy(static monitor => monitor.DevicePath, StringComparer.OrdinalIgnoreCase).FirstOrDefault() ?? monitors.OrderBy(static monitor => monitor.DevicePath, StringComparer.OrdinalIgnoreCase).First();
   }
 
-  /// <summary>
-  /// Name takes the request type, Kind the full record size the API checks, Size the adapter id and
-  /// Timestamp the source or target id.
-  /// </summary>
-  private static HeaderRecord InitializeHeader(
-    WindowFlags type,
-    UintIntPair id,
-    uint targetId,
+  /// <summary>Size takes the full record size the API checks.</summary>
+  private static DISPLAYCONFIG_DEVICE_INFO_HEADER InitializeHeader(
+    DISPLAYCONFIG_DEVICE_INFO_TYPE type,
+    LUID adapterId,
+    uint id,
     int size) => new()
     {
-      Name = type,
-      Kind = (uint)size,
-      Size = id,
-      Timestamp = targetId
+      Type = type,
+      Size = (uint)size,
+      AdapterId = adapterId,
+      Id = id
     };
 
   private static MonitorIdentity? QueryFriendlyName(string devicePath)

@@ -8,5 +8,5 @@ namespace Brightness.Backends;
 /// </summary>
 internal readonly record struct DisplayIdentity(uint LowPart, int HighPart, uint SourceId)
 {
-  public static DisplayIdentity FromPath(DisplayPath path) => new(path.SourceInfo.AdapterId.Flags, path.SourceInfo.AdapterId.Count, path.SourceInfo.Id);
+  public static DisplayIdentity FromPath(DisplayPath path) => new(path.SourceInfo.AdapterId.LowPart, path.SourceInfo.AdapterId.HighPart, path.SourceInfo.Id);
 }

@@ -8,5 +8,5 @@ namespace Brightness.Backends;
 /// </summary>
 internal readonly record struct DisplayKey(uint LowPart, int HighPart, uint TargetId)
 {
-  public static DisplayKey FromPath(DisplayPath path) => new(path.TargetInfo.AdapterId.Flags, path.TargetInfo.AdapterId.Count, path.TargetInfo.Id);
+  public static DisplayKey FromPath(DisplayPath path) => new(path.TargetInfo.AdapterId.LowPart, path.TargetInfo.AdapterId.HighPart, path.TargetInfo.Id);
 }

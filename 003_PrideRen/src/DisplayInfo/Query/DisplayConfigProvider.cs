@@ -34,12 +34,12 @@ internal sealed class DisplayConfigProvider : IDeviceEnumerator
   {
     var info = new NamedRecord
     {
-      Header = new HeaderRecord
+      Header = new DISPLAYCONFIG_DEVICE_INFO_HEADER
       {
-        Name = WindowFlags.Visible,
-        Kind = (uint)Marshal.SizeOf<NamedRecord>(),
-        Size = path.SourceInfo.AdapterId,
-        Timestamp = path.SourceInfo.Id
+        Type = DISPLAYCONFIG_DEVICE_INFO_TYPE.GetSourceName,
+        Size = (uint)Marshal.SizeOf<NamedRecord>(),
+        AdapterId = path.SourceInfo.AdapterId,
+        Id = path.SourceInfo.Id
       }
     };
     return NativeMethods.DisplayConfigGetDeviceInfo(ref info) == 0 ? info : null;
@@ -48,12 +48,12 @@ internal sealed class DisplayConfigProvider : IDeviceEnumerator
   {
     var info = new ExtendedRecord
     {
-      Header = new HeaderRecord
+      Header = new DISPLAYCONFIG_DEVICE_INFO_HEADER
       {
-        Name = WindowFlags.Enabled,
-        Kind = (uint)Marshal.SizeOf<ExtendedRecord>(),
-        Size = path.TargetInfo.AdapterId,
-        Timestamp = path.TargetInfo.Id
+        Type = DISPLAYCONFIG_DEVICE_INFO_TYPE.GetTargetName,
+        Size = (uint)Marshal.SizeOf<ExtendedRecord>(),
+        AdapterId = path.TargetInfo.AdapterId,
+        Id = path.TargetInfo.Id
       }
     };
     return NativeMethods.DisplayConfigGetDeviceInfo(ref info) == 0 ? info : null;

@@ -69,7 +69,7 @@ public sealed class DisplayScaleService : IDisplayScaleService
     /// <summary>
     /// Returns null when the native call fails or the reported range does not fit the scale table.
     /// </summary>
-    internal static DisplayScaleState? QueryScaleState(UintIntPair targetAdapterId, uint targetId)
+    internal static DisplayScaleState? QueryScaleState(LUID targetAdapterId, uint targetId)
     {
         var request = new ExtendedEntry
         {
@@ -93,7 +93,7 @@ public sealed class DisplayScaleService : IDisplayScaleService
 
     private static EntryHeader CreateHeader(
         ResultCode kind,
-        UintIntPair targetAdapterId,
+        LUID targetAdapterId,
         uint targetId,
         int packetSize)
     {

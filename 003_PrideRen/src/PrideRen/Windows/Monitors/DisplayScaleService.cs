@@ -58,7 +58,7 @@ public sealed class DisplayScaleService : IDisplayScaleService
                 NamedItem setRequest = new()
                 {
                     Record = CreateConfigHeader(
-                        WindowFlags.NegativeSecond,
+                        DISPLAYCONFIG_DEVICE_INFO_TYPE.SetDpiScale,
                         path.SourceAdapter,
                         path.SourceId,
                         Marshal.SizeOf<NamedItem>()),
@@ -87,12 +87,12 @@ public sealed class DisplayScaleService : IDisplayScaleService
     /// Any non-zero native result gives null. The request's Width, Height and Depth are passed as
     /// the minimum, current and maximum steps.
     /// </summary>
-    internal static DisplayScaleState? QueryScaleState(UintIntPair adapter, uint sourceId)
+    internal static DisplayScaleState? QueryScaleState(LUID adapter, uint sourceId)
     {
         ConfigRecord request = new()
         {
             Header = CreateConfigHeader(
-                WindowFlags.NegativeFirst,
+                DISPLAYCONFIG_DEVICE_INFO_TYPE.GetDpiScale,
                 adapter,
                 sourceId,
                 Marshal.SizeOf<ConfigRecord>()),
@@ -109,19 +109,19 @@ public sealed class DisplayScaleService : IDisplayScaleService
     }
 
     /// <summary>
-    /// Kind receives the byte size of the whole request, so callers pass Marshal.SizeOf of the
+    /// Size receives the byte size of the whole request, so callers pass Marshal.SizeOf of the
     /// outer struct rather than the header.
     /// </summary>
-    private static HeaderRecord CreateConfigHeader(
-        WindowFlags type,
-        UintIntPair adapter,
+    private static DISPLAYCONFIG_DEVICE_INFO_HEADER CreateConfigHeader(
+        DISPLAYCONFIG_DEVICE_INFO_TYPE type,
+        LUID adapter,
         uint sourceId,
         int size) =>
         new()
         {
-            Name = type,
-            Kind = (uint)size,
-            Size = adapter,
-            Timestamp = sourceId
+            Type = type,
+            Size = (uint)size,
+            AdapterId = adapter,
+            Id = sourceId
         };
 }

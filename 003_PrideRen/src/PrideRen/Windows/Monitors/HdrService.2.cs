@@ -78,7 +78,7 @@ public sealed class HdrService : IHdrService
         }, cancellationToken);
     }
 
-    internal static HdrState? QueryHdrState(UintIntPair targetAdapterId, uint targetId)
+    internal static HdrState? QueryHdrState(LUID targetAdapterId, uint targetId)
     {
         var request = new AdvancedColorEntry
         {
@@ -102,7 +102,7 @@ public sealed class HdrService : IHdrService
     /// </summary>
     private static EntryHeader CreateHeader(
         ResultCode kind,
-        UintIntPair targetAdapterId,
+        LUID targetAdapterId,
         uint targetId,
         int packetSize)
     {

@@ -64,7 +64,7 @@ public sealed class HdrService : IHdrService
                     ProbeEntry request = new()
                     {
                         Record = CreateConfigHeader(
-                            WindowFlags.Toolwindow,
+                            DISPLAYCONFIG_DEVICE_INFO_TYPE.SetHdrState,
                             path.TargetAdapter,
                             path.TargetId,
                             Marshal.SizeOf<ProbeEntry>()),
@@ -77,7 +77,7 @@ public sealed class HdrService : IHdrService
                     ScanEntry request = new()
                     {
                         Record = CreateConfigHeader(
-                            WindowFlags.Maximized,
+                            DISPLAYCONFIG_DEVICE_INFO_TYPE.SetAdvancedColorState,
                             path.TargetAdapter,
                             path.TargetId,
                             Marshal.SizeOf<ScanEntry>()),
@@ -105,7 +105,7 @@ public sealed class HdrService : IHdrService
             cancellationToken);
 
     internal static HdrState? QueryHdrState(
-        UintIntPair adapter,
+        LUID adapter,
         uint sourceId,
         out bool isHdrOutput)
     {
@@ -122,7 +122,7 @@ public sealed class HdrService : IHdrService
         DISPLAYCONFIG_GET_ADVANCED_COLOR_STATE request = new()
         {
             Header = CreateConfigHeader(
-                WindowFlags.Minimized,
+                DISPLAYCONFIG_DEVICE_INFO_TYPE.GetAdvancedColorInfo,
                 adapter,
                 sourceId,
                 Marshal.SizeOf<DISPLAYCONFIG_GET_ADVANCED_COLOR_STATE>())
@@ -148,12 +148,12 @@ public sealed class HdrService : IHdrService
             IsEnabled: (flags & 32u) != 0,
             IsForceDisabled: (flags & 8u) != 0);
 
-    private static HdrState? CreateHdrState(UintIntPair adapter, uint sourceId)
+    private static HdrState? CreateHdrState(LUID adapter, uint sourceId)
     {
         var request = new GammaSlot
         {
             Record = CreateConfigHeader(
-                WindowFlags.Topmost,
+                DISPLAYCONFIG_DEVICE_INFO_TYPE.GetAdvancedColorInfo2,
                 adapter,
                 sourceId,
                 Marshal.SizeOf<GammaSlot>())
@@ -181,16 +181,16 @@ public sealed class HdrService : IHdrService
             string.Equals(display.RouteKey, target.RouteKey, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static HeaderRecord CreateConfigHeader(
-        WindowFlags type,
-        UintIntPair adapter,
+    private static DISPLAYCONFIG_DEVICE_INFO_HEADER CreateConfigHeader(
+        DISPLAYCONFIG_DEVICE_INFO_TYPE type,
+        LUID adapter,
         uint sourceId,
         int size) =>
         new()
         {
-            Name = type,
-            Kind = (uint)size,
-            Size = adapter,
-            Timestamp = sourceId
+            Type = type,
+            Size = (uint)size,
+            AdapterId = adapter,
+            Id = sourceId
         };
 }

@@ -102,7 +102,7 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
     /// zero.
     /// </summary>
     private static bool TryFindRoute(IDeviceEnumerator native, IReadOnlyList<DisplayPath> paths,
-        string routeKey, out UintIntPair adapterId, out uint sourceId)
+        string routeKey, out LUID adapterId, out uint sourceId)
     {
         foreach (var candidate in paths)
         {
