@@ -14,11 +14,11 @@ public class DisplayTopologyTests
     /// <summary>A CCD layer over fixed paths: records every apply, answers target names by target id.</summary>
     private sealed class FakeDisplayConfig(DisplayConfiguration topology) : IDeviceEnumerator
     {
-        public List<(DisplayPath[] Paths, OverlayBlock[]? Modes, uint Flags)> Applied { get; } = [];
+        public List<(DisplayPath[] Paths, DISPLAYCONFIG_MODE_INFO[]? Modes, uint Flags)> Applied { get; } = [];
         public DisplayConfiguration QueryDisplayConfig(uint flags) => topology with { Paths = [.. topology.Paths], Modes = [.. topology.Modes] };
         public NamedRecord? GetSourceName(DisplayPath path) => new NamedRecord { Name = $@"\\.\DISPLAY{path.SourceInfo.Id + 1}" };
         public ExtendedRecord? GetTargetName(DisplayPath path) => new ExtendedRecord { Name = $"Screen {path.TargetInfo.Id}", Description = DevicePath(path.TargetInfo.Id) };
-        public int SetDisplayConfig(DisplayPath[] paths, OverlayBlock[] modes, uint flags) { Applied.Add((paths, modes, flags)); return 0; }
+        public int SetDisplayConfig(DisplayPath[] paths, DISPLAYCONFIG_MODE_INFO[] modes, uint flags) { Applied.Add((paths, modes, flags)); return 0; }
         public int SetDisplayConfig(DisplayPath[] paths, uint flags) { Applied.Add((paths, null, flags)); return 0; }
     }
 
@@ -36,14 +36,14 @@ public class DisplayTopologyTests
         return path;
     }
 
-    private static OverlayBlock SourceMode(uint sourceId, int x)
+    private static DISPLAYCONFIG_MODE_INFO SourceMode(uint sourceId, int x)
     {
-        var mode = new OverlayBlock { Tag = 1, Length = sourceId, Primary = new LUID { LowPart = 7 } };
-        mode.Secondary.Position.X = x;
+        var mode = new DISPLAYCONFIG_MODE_INFO { InfoType = 1, Id = sourceId, AdapterId = new LUID { LowPart = 7 } };
+        mode.SourceMode.Position.X = x;
         return mode;
     }
 
-    private static OverlayBlock TargetMode(uint targetId) => new() { Tag = 2, Length = targetId, Primary = new LUID { LowPart = 7 } };
+    private static DISPLAYCONFIG_MODE_INFO TargetMode(uint targetId) => new() { InfoType = 2, Id = targetId, AdapterId = new LUID { LowPart = 7 } };
 
     /// <summary>Screen 10 (primary, at the origin) and screen 11 to its right are on; screen 12 is off.</summary>
     private static DisplayConfiguration TwoActiveOneOff() => new(
@@ -72,7 +72,7 @@ public class DisplayTopologyTests
         var (paths, modes, _) = api.Applied[1];
         Assert.Equal(11u, Assert.Single(paths).TargetInfo.Id);
         Assert.Equal((0u, 1u), (paths[0].SourceModeIndex, paths[0].TargetModeIndex));
-        Assert.Equal(0, modes![0].Secondary.Position.X);
+        Assert.Equal(0, modes![0].SourceMode.Position.X);
         Assert.Equal(2, modes.Length);
     }
 
@@ -146,7 +146,7 @@ public class DisplayTopologyTests
         Assert.True(result.IsSuccess);
         Assert.Equal([0x40u, 0x80u], api.Applied.Select(call => call.Flags & 0xC0));
         var modes = api.Applied[1].Modes!;
-        Assert.Equal((-1920, 0), (modes[0].Secondary.Position.X, modes[2].Secondary.Position.X));
+        Assert.Equal((-1920, 0), (modes[0].SourceMode.Position.X, modes[2].SourceMode.Position.X));
     }
 
     [Theory]

@@ -9,7 +9,7 @@ namespace App.Displays;
 internal sealed record TopologyOutcome(
     bool Success,
     DisplayPath[] Paths,
-    OverlayBlock[] Modes,
+    DISPLAYCONFIG_MODE_INFO[] Modes,
     IReadOnlyList<string> AppliedMonitorIds,
     IReadOnlyList<MonitorOperationResult> OperationResults,
     IReadOnlyList<string> ExpectedActiveMonitorIds,

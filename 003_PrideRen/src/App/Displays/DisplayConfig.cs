@@ -20,13 +20,13 @@ internal static class DisplayConfig
     }
 
     /// <summary>
-    /// Moves every mode tagged 1 by the target's offset so the target lands at the origin. Example:
+    /// Moves every source mode by the target's offset so the target lands at the origin. Example:
     /// target at (1920, 0) and another at (0, 0) become (0, 0) and (-1920, 0).
     /// </summary>
-    internal static bool TrySetPrimarySource(OverlayBlock[] modes, LUID adapterId, uint sourceId, out string failureReason)
+    internal static bool TrySetPrimarySource(DISPLAYCONFIG_MODE_INFO[] modes, LUID adapterId, uint sourceId, out string failureReason)
     {
         int sourceIndex = Array.FindIndex(modes, mode =>
-            mode.Tag == 1 && mode.Length == sourceId && AdapterMatches(mode.Primary, adapterId));
+            mode.InfoType == 1 && mode.Id == sourceId && AdapterMatches(mode.AdapterId, adapterId));
         if (sourceIndex < 0)
         {
             failureReason = StringDecoder.DecodedString159();
@@ -34,14 +34,14 @@ internal static class DisplayConfig
         }
 
         // Offsets are read before the loop, because the loop also zeroes the target's own entry.
-        int offsetX = modes[sourceIndex].Secondary.Position.X;
-        int offsetY = modes[sourceIndex].Secondary.Position.Y;
+        int offsetX = modes[sourceIndex].SourceMode.Position.X;
+        int offsetY = modes[sourceIndex].SourceMode.Position.Y;
         for (int i = 0; i < modes.Length; i++)
         {
-            if (modes[i].Tag == 1)
+            if (modes[i].InfoType == 1)
             {
-                modes[i].Secondary.Position.X -= offsetX;
-                modes[i].Secondary.Position.Y -= offsetY;
+                modes[i].SourceMode.Position.X -= offsetX;
+                modes[i].SourceMode.Position.Y -= offsetY;
             }
         }
 

@@ -14,8 +14,8 @@ internal struct DisplayPath
     private const uint PathSupportVirtualMode = 0x8;
     private const ushort NoIndex = ushort.MaxValue;
 
-    public RecordWithUnion SourceInfo;
-    public ExtendedBlock TargetInfo;
+    public DISPLAYCONFIG_PATH_SOURCE_INFO SourceInfo;
+    public DISPLAYCONFIG_PATH_TARGET_INFO TargetInfo;
     public uint Flags;
 
     public readonly bool IsActive => (Flags & PathActive) != 0;
@@ -47,7 +47,7 @@ internal struct DisplayPath
     /// is not sent with a supplied topology, so modes is not read), and on virtual-mode paths the
     /// given clone group, or none.
     /// </summary>
-    public void AssignCloneGroup(ushort? cloneGroup, OverlayBlock[] modes)
+    public void AssignCloneGroup(ushort? cloneGroup, DISPLAYCONFIG_MODE_INFO[] modes)
     {
         Flags |= PathActive;
         SetModeIndices(uint.MaxValue, uint.MaxValue, uint.MaxValue);

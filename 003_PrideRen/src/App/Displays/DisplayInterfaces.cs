@@ -44,7 +44,7 @@ namespace App.Displays
         /// The paths and modes arrays are allocated by the caller and filled by the callee, and the
         /// int result is a status code rather than a count.
         /// </summary>
-        int SetDisplayConfig(DisplayPath[] paths, OverlayBlock[] modes, uint flags);
+        int SetDisplayConfig(DisplayPath[] paths, DISPLAYCONFIG_MODE_INFO[] modes, uint flags);
         int SetDisplayConfig(DisplayPath[] paths, uint flags);
     }
 

@@ -16,23 +16,23 @@ namespace App.Displays
         public int HighPart;
     }
 
-    internal struct TripleRecord
+    internal struct DISPLAYCONFIG_SOURCE_MODE
     {
-        public uint Kind;
-        public uint Size;
-        public uint Offset;
+        public uint Width;
+        public uint Height;
+        public uint PixelFormat;
         public IntPair Position;
     }
 
-    internal struct UintPair
+    internal struct DISPLAYCONFIG_2DREGION
     {
-        public uint Low;
-        public uint High;
+        public uint Cx;
+        public uint Cy;
     }
 
-    internal struct RecordHolder
+    internal struct DISPLAYCONFIG_TARGET_MODE
     {
-        public LargeInfoBlock Info;
+        public DISPLAYCONFIG_VIDEO_SIGNAL_INFO TargetVideoSignalInfo;
     }
 
     /// <summary>
@@ -50,29 +50,29 @@ namespace App.Displays
         public ushort HighWord;
     }
 
-    internal struct ValuePair
+    internal struct DISPLAYCONFIG_RATIONAL
     {
         public uint Numerator;
         public uint Denominator;
     }
 
     /// <summary>
-    /// Secondary and Alternate share offset 16, so writing one overwrites the other, and only the
-    /// field that Tag selects is meaningful.
+    /// SourceMode and TargetMode share offset 16, so writing one overwrites the other, and only the
+    /// field that InfoType selects is meaningful.
     /// </summary>
     [StructLayout(LayoutKind.Explicit, Size = 64)]
-    internal struct OverlayBlock
+    internal struct DISPLAYCONFIG_MODE_INFO
     {
         [FieldOffset(0)]
-        public uint Tag;
+        public uint InfoType;
         [FieldOffset(4)]
-        public uint Length;
+        public uint Id;
         [FieldOffset(8)]
-        public LUID Primary;
+        public LUID AdapterId;
         [FieldOffset(16)]
-        public TripleRecord Secondary;
+        public DISPLAYCONFIG_SOURCE_MODE SourceMode;
         [FieldOffset(16)]
-        public RecordHolder Alternate;
+        public DISPLAYCONFIG_TARGET_MODE TargetMode;
     }
 
     /// <summary>DISPLAYCONFIG_DEVICE_INFO_HEADER: Size is the size of the whole request.</summary>
@@ -142,42 +142,42 @@ namespace App.Displays
         public ushort HighWord;
     }
 
-    internal struct LargeInfoBlock
+    internal struct DISPLAYCONFIG_VIDEO_SIGNAL_INFO
     {
-        public ulong Identifier;
-        public ValuePair Primary;
-        public ValuePair Secondary;
-        public UintPair Range;
-        public UintPair Extent;
-        public uint Flags;
-        public uint Count;
+        public ulong PixelRate;
+        public DISPLAYCONFIG_RATIONAL HSyncFreq;
+        public DISPLAYCONFIG_RATIONAL VSyncFreq;
+        public DISPLAYCONFIG_2DREGION ActiveSize;
+        public DISPLAYCONFIG_2DREGION TotalSize;
+        public uint VideoStandard;
+        public uint ScanLineOrdering;
     }
 
-    internal struct RecordWithUnion
+    internal struct DISPLAYCONFIG_PATH_SOURCE_INFO
     {
         public LUID AdapterId;
         public uint Id;
         public DwordWordUnion ModeInfo;
-        public uint Size;
+        public uint StatusFlags;
     }
 
-    internal struct ExtendedBlock
+    internal struct DISPLAYCONFIG_PATH_TARGET_INFO
     {
         public LUID AdapterId;
         public uint Id;
         public UintWordUnion ModeInfo;
         public uint OutputTechnology;
-        public uint Offset;
-        public uint Capacity;
-        public ValuePair RefreshRate;
-        public uint Counter;
+        public uint Rotation;
+        public uint Scaling;
+        public DISPLAYCONFIG_RATIONAL RefreshRate;
+        public uint ScanLineOrdering;
         /// <summary>
         /// This is marshalled as a 4-byte Win32 BOOL, so the struct size matches the native layout
         /// rather than a 1-byte managed bool.
         /// </summary>
         [MarshalAs(UnmanagedType.Bool)]
         public bool TargetAvailable;
-        public uint Extra;
+        public uint StatusFlags;
     }
 
     /// <summary>

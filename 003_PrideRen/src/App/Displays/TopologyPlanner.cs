@@ -370,7 +370,7 @@ internal static class TopologyPlanner
             .ToArray();
         // No mode array is returned here, unlike the disable case. The final flag is true for
         // every result from this method, failures included.
-        return new TopologyOutcome(true, chosenPaths, Array.Empty<OverlayBlock>(), changedIds, warnings, retainedIds, primaryId, false, true);
+        return new TopologyOutcome(true, chosenPaths, Array.Empty<DISPLAYCONFIG_MODE_INFO>(), changedIds, warnings, retainedIds, primaryId, false, true);
     }
 
     private static bool TryAllocateCloneGroup(HashSet<ushort> usedCloneGroups, out ushort cloneGroup)
@@ -435,7 +435,7 @@ internal static class TopologyPlanner
     /// each path's source, target and desktop indices to match. uint.MaxValue means "no mode" and
     /// stays unchanged. An index past the end of the mode array fails the whole call.
     /// </summary>
-    private static bool TryCompactModes(DisplayPath[] paths, OverlayBlock[] modes, out OverlayBlock[] compactedModes, out string error)
+    private static bool TryCompactModes(DisplayPath[] paths, DISPLAYCONFIG_MODE_INFO[] modes, out DISPLAYCONFIG_MODE_INFO[] compactedModes, out string error)
     {
         var usedIndices = new List<uint>();
         foreach (var path in paths)
@@ -448,7 +448,7 @@ internal static class TopologyPlanner
                 }
                 if (index >= modes.Length)
                 {
-                    compactedModes = Array.Empty<OverlayBlock>();
+                    compactedModes = Array.Empty<DISPLAYCONFIG_MODE_INFO>();
                     error = StringDecoder.DecodedString137();
                     return false;
                 }
@@ -485,12 +485,12 @@ internal static class TopologyPlanner
     /// A path counts as primary when its source mode entry has tag 1 and sits at desktop position
     /// (0, 0). A missing or out-of-range index returns false instead of throwing.
     /// </summary>
-    private static bool IsPrimaryAtOrigin(DisplayPath path, IReadOnlyList<OverlayBlock> modes)
+    private static bool IsPrimaryAtOrigin(DisplayPath path, IReadOnlyList<DISPLAYCONFIG_MODE_INFO> modes)
     {
         var index = path.SourceModeIndex;
-        if (index != uint.MaxValue && index < modes.Count && modes[(int)index].Tag == 1u)
+        if (index != uint.MaxValue && index < modes.Count && modes[(int)index].InfoType == 1u)
         {
-            var position = modes[(int)index].Secondary.Position;
+            var position = modes[(int)index].SourceMode.Position;
             return position.X == 0 && position.Y == 0;
         }
         return false;
@@ -507,12 +507,12 @@ internal static class TopologyPlanner
 
     internal static TopologyOutcome CreateFailure(IReadOnlyList<MonitorOperationResult> results)
     {
-        return new TopologyOutcome(false, Array.Empty<DisplayPath>(), Array.Empty<OverlayBlock>(), Array.Empty<string>(), results, Array.Empty<string>(), null, false, false);
+        return new TopologyOutcome(false, Array.Empty<DisplayPath>(), Array.Empty<DISPLAYCONFIG_MODE_INFO>(), Array.Empty<string>(), results, Array.Empty<string>(), null, false, false);
     }
 
     internal static TopologyOutcome CreateFlaggedFailure(IReadOnlyList<MonitorOperationResult> results)
     {
-        return new TopologyOutcome(false, Array.Empty<DisplayPath>(), Array.Empty<OverlayBlock>(), Array.Empty<string>(), results, Array.Empty<string>(), null, false, true);
+        return new TopologyOutcome(false, Array.Empty<DisplayPath>(), Array.Empty<DISPLAYCONFIG_MODE_INFO>(), Array.Empty<string>(), results, Array.Empty<string>(), null, false, true);
     }
 
     private sealed record MonitorMatch(DisplayGroup? Target, bool IsConflicted);

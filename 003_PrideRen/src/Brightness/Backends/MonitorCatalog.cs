@@ -22,7 +22,7 @@ internal static class MonitorCatalog
     if (native != 0) return [];
 
     var paths = new DisplayPath[(int)pathCount];
-    var modes = new OverlayBlock[(int)modeInfoCount];
+    var modes = new DISPLAYCONFIG_MODE_INFO[(int)modeInfoCount];
     native = NativeMethods.QueryDisplayConfig(2u, ref pathCount, paths, ref modeInfoCount, modes, nint.Zero);
     if (native != 0) return [];
 

@@ -29,7 +29,7 @@ internal static class NativeMethods
     internal static extern int GetMonitorAndModeCounts(uint flags, out uint pathCount, out uint modeCount);
 
     [DllImport("user32.dll")]
-    internal static extern int QueryDisplayConfig(uint flags, ref uint pathCount, [Out] DisplayPath[] paths, ref uint modeCount, [Out] OverlayBlock[] modes, nint currentTopologyId);
+    internal static extern int QueryDisplayConfig(uint flags, ref uint pathCount, [Out] DisplayPath[] paths, ref uint modeCount, [Out] DISPLAYCONFIG_MODE_INFO[] modes, nint currentTopologyId);
 
     [DllImport("user32.dll")]
     internal static extern int DisplayConfigGetDeviceInfo(ref NamedRecord request);
@@ -38,7 +38,7 @@ internal static class NativeMethods
     internal static extern int DisplayConfigGetDeviceInfo(ref ExtendedRecord request);
 
     [DllImport("user32.dll")]
-    internal static extern int SetDisplayConfig(uint pathCount, DisplayPath[] paths, uint modeCount, OverlayBlock[]? modes, uint flags);
+    internal static extern int SetDisplayConfig(uint pathCount, DisplayPath[] paths, uint modeCount, DISPLAYCONFIG_MODE_INFO[]? modes, uint flags);
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]

@@ -18,7 +18,7 @@ internal sealed class DisplayConfigProvider : IDeviceEnumerator
       if (native != 0) throw new Win32Exception(native, StringTable.GetString352());
 
       var paths = new DisplayPath[(int)pathCount];
-      var modes = new OverlayBlock[(int)modeCount];
+      var modes = new DISPLAYCONFIG_MODE_INFO[(int)modeCount];
       var queryNative = NativeMethods.QueryDisplayConfig(flags, ref pathCount, paths, ref modeCount, modes, nint.Zero);
       // 122 is ERROR_INSUFFICIENT_BUFFER, meaning the buffers became too small, so the sizes are
       // queried again.
@@ -61,7 +61,7 @@ internal sealed class DisplayConfigProvider : IDeviceEnumerator
   /// <summary>
   /// A null mode array is passed with a count of zero.
   /// </summary>
-  public int SetDisplayConfig(DisplayPath[] paths, OverlayBlock[]? modes, uint flags) => NativeMethods.SetDisplayConfig((uint)paths.Length, paths, (uint)(modes?.Length ?? 0), modes, flags);
+  public int SetDisplayConfig(DisplayPath[] paths, DISPLAYCONFIG_MODE_INFO[]? modes, uint flags) => NativeMethods.SetDisplayConfig((uint)paths.Length, paths, (uint)(modes?.Length ?? 0), modes, flags);
   public int SetDisplayConfig(DisplayPath[] paths, uint flags)
   {
     ValidateFlags(flags);

@@ -84,7 +84,7 @@ public sealed class PrimaryDisplayService : IPrimaryDisplayService
     /// not applied.
     /// </summary>
     private static bool TryCaptureVerifiedTopology(IDeviceEnumerator native, string routeKey,
-        out DisplayPath[] paths, out OverlayBlock[] modes, out string failureReason)
+        out DisplayPath[] paths, out DISPLAYCONFIG_MODE_INFO[] modes, out string failureReason)
     {
         var topology = native.QueryDisplayConfig(18u);
         paths = topology.Paths;
