@@ -16,8 +16,8 @@ public class DisplayTopologyTests
     {
         public List<(DisplayPath[] Paths, DISPLAYCONFIG_MODE_INFO[]? Modes, uint Flags)> Applied { get; } = [];
         public DisplayConfiguration QueryDisplayConfig(uint flags) => topology with { Paths = [.. topology.Paths], Modes = [.. topology.Modes] };
-        public NamedRecord? GetSourceName(DisplayPath path) => new NamedRecord { Name = $@"\\.\DISPLAY{path.SourceInfo.Id + 1}" };
-        public ExtendedRecord? GetTargetName(DisplayPath path) => new ExtendedRecord { Name = $"Screen {path.TargetInfo.Id}", Description = DevicePath(path.TargetInfo.Id) };
+        public DISPLAYCONFIG_SOURCE_DEVICE_NAME? GetSourceName(DisplayPath path) => new DISPLAYCONFIG_SOURCE_DEVICE_NAME { Name = $@"\\.\DISPLAY{path.SourceInfo.Id + 1}" };
+        public DISPLAYCONFIG_TARGET_DEVICE_NAME? GetTargetName(DisplayPath path) => new DISPLAYCONFIG_TARGET_DEVICE_NAME { MonitorFriendlyDeviceName = $"Screen {path.TargetInfo.Id}", MonitorDevicePath = DevicePath(path.TargetInfo.Id) };
         public int SetDisplayConfig(DisplayPath[] paths, DISPLAYCONFIG_MODE_INFO[] modes, uint flags) { Applied.Add((paths, modes, flags)); return 0; }
         public int SetDisplayConfig(DisplayPath[] paths, uint flags) { Applied.Add((paths, null, flags)); return 0; }
     }

@@ -62,7 +62,7 @@ internal struct DisplayPath
 
 /// <summary>DISPLAYCONFIG_SOURCE_DEVICE_NAME: Name is the GDI device name, e.g. \\.\DISPLAY1.</summary>
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-internal struct NamedRecord
+internal struct DISPLAYCONFIG_SOURCE_DEVICE_NAME
 {
     public DISPLAYCONFIG_DEVICE_INFO_HEADER Header;
     [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
@@ -70,9 +70,9 @@ internal struct NamedRecord
 }
 
 /// <summary>DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO_2; Flags holds the bit fields.</summary>
-internal struct GammaSlot
+internal struct DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO_2
 {
-    public DISPLAYCONFIG_DEVICE_INFO_HEADER Record;
+    public DISPLAYCONFIG_DEVICE_INFO_HEADER Header;
     public uint Flags;
     public uint ColorEncoding;
     public uint BitsPerColorChannel;
@@ -80,14 +80,14 @@ internal struct GammaSlot
 }
 
 /// <summary>DISPLAYCONFIG_SET_HDR_STATE; bit 0 of Flags enables HDR.</summary>
-internal struct ProbeEntry
+internal struct DISPLAYCONFIG_SET_HDR_STATE
 {
-    public DISPLAYCONFIG_DEVICE_INFO_HEADER Record;
+    public DISPLAYCONFIG_DEVICE_INFO_HEADER Header;
     public uint Flags;
 }
 
 /// <summary>DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO.</summary>
-internal struct DISPLAYCONFIG_GET_ADVANCED_COLOR_STATE
+internal struct DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO
 {
     public DISPLAYCONFIG_DEVICE_INFO_HEADER Header;
     public uint Value;

@@ -38,8 +38,8 @@ namespace App.Displays
     internal interface IDeviceEnumerator
     {
         DisplayConfiguration QueryDisplayConfig(uint flags);
-        NamedRecord? GetSourceName(DisplayPath path);
-        ExtendedRecord? GetTargetName(DisplayPath path);
+        DISPLAYCONFIG_SOURCE_DEVICE_NAME? GetSourceName(DisplayPath path);
+        DISPLAYCONFIG_TARGET_DEVICE_NAME? GetTargetName(DisplayPath path);
         /// <summary>
         /// The paths and modes arrays are allocated by the caller and filled by the callee, and the
         /// int result is a status code rather than a count.

@@ -85,33 +85,33 @@ namespace App.Displays
     }
 
     /// <summary>
-    /// Unicode marshalling makes Name take 128 bytes and Description 256 bytes; longer managed
-    /// strings are truncated when marshalled.
+    /// Unicode marshalling makes MonitorFriendlyDeviceName take 128 bytes and MonitorDevicePath
+    /// 256 bytes; longer managed strings are truncated when marshalled.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    internal struct ExtendedRecord
+    internal struct DISPLAYCONFIG_TARGET_DEVICE_NAME
     {
         public DISPLAYCONFIG_DEVICE_INFO_HEADER Header;
-        public uint Id;
-        public uint Index;
-        public ushort Major;
-        public ushort Minor;
-        public uint Reserved;
+        public uint Flags;
+        public uint OutputTechnology;
+        public ushort EdidManufactureId;
+        public ushort EdidProductCodeId;
+        public uint ConnectorInstance;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
-        public string Name;
+        public string MonitorFriendlyDeviceName;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
-        public string Description;
+        public string MonitorDevicePath;
     }
 
-    internal struct NamedItem
+    internal struct DpiScaleSetRequest
     {
-        public DISPLAYCONFIG_DEVICE_INFO_HEADER Record;
-        public int Count;
+        public DISPLAYCONFIG_DEVICE_INFO_HEADER Header;
+        public int RelativeStep;
     }
 
-    internal struct ScanEntry
+    internal struct DISPLAYCONFIG_SET_ADVANCED_COLOR_STATE
     {
-        public DISPLAYCONFIG_DEVICE_INFO_HEADER Record;
+        public DISPLAYCONFIG_DEVICE_INFO_HEADER Header;
         public uint Flags;
     }
 
@@ -196,12 +196,12 @@ namespace App.Displays
         SetDpiScale = 4294967292u,
     }
 
-    internal struct ConfigRecord
+    internal struct DpiScaleGetRequest
     {
         public DISPLAYCONFIG_DEVICE_INFO_HEADER Header;
-        public int Width;
-        public int Height;
-        public int Depth;
+        public int MinimumStep;
+        public int CurrentStep;
+        public int MaximumStep;
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ internal static class TopologyPlanner
         // displays never appear as groups.
         var rows =
             (from location in snapshot.Paths.Select((path, index) => (Path: path, Index: index, Record: devices.GetTargetName(path)))
-             where location.Record.HasValue && !string.IsNullOrWhiteSpace(location.Record.Value.Description)
+             where location.Record.HasValue && !string.IsNullOrWhiteSpace(location.Record.Value.MonitorDevicePath)
              select location).ToArray();
         // One group per DisplayKey collects all of that display's path indices. It is active if
         // any path is active, and available if any path is active or has its target available.
@@ -23,8 +23,8 @@ internal static class TopologyPlanner
                 var first = group.First();
                 return new DisplayGroup(
                     group.Key,
-                    first.Record!.Value.Description,
-                    first.Record.Value.Name,
+                    first.Record!.Value.MonitorDevicePath,
+                    first.Record.Value.MonitorFriendlyDeviceName,
                     group.Select(row => row.Index).ToArray(),
                     group.Any(row => row.Path.IsActive),
                     group.Any(row => row.Path.IsActive || row.Path.TargetInfo.TargetAvailable));

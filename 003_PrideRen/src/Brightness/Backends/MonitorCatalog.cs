@@ -31,29 +31,29 @@ internal static class MonitorCatalog
     // read.
     foreach (var path in paths.Take((int)pathCount))
     {
-      var sourceName = new NamedRecord
+      var sourceName = new DISPLAYCONFIG_SOURCE_DEVICE_NAME
       {
         Header = InitializeHeader(
           DISPLAYCONFIG_DEVICE_INFO_TYPE.GetSourceName,
           path.SourceInfo.AdapterId,
           path.SourceInfo.Id,
-          Marshal.SizeOf<NamedRecord>())
+          Marshal.SizeOf<DISPLAYCONFIG_SOURCE_DEVICE_NAME>())
       };
-      var targetName = new ExtendedRecord
+      var targetName = new DISPLAYCONFIG_TARGET_DEVICE_NAME
       {
         Header = InitializeHeader(
           DISPLAYCONFIG_DEVICE_INFO_TYPE.GetTargetName,
           path.TargetInfo.AdapterId,
           path.TargetInfo.Id,
-          Marshal.SizeOf<ExtendedRecord>())
+          Marshal.SizeOf<DISPLAYCONFIG_TARGET_DEVICE_NAME>())
       };
 
       // A path whose source or target lookup fails is skipped, not treated as an error.
       if (NativeMethods.DisplayConfigGetDeviceInfo(ref sourceName) != 0 ||
           NativeMethods.DisplayConfigGetDeviceInfo(ref targetName) != 0) continue;
 
-      var identity = QueryFriendlyName(targetName.Description);
-      var deviceName = !string.IsNullOrWhiteSpace(identity?.ModelName) ? identity.ModelName! : targetName.Name;
+      var identity = QueryFriendlyName(targetName.MonitorDevicePath);
+      var deviceName = !string.IsNullOrWhiteSpace(identity?.ModelName) ? identity.ModelName! : targetName.MonitorFriendlyDeviceName;
       var hdr = HdrService.QueryHdrState(path.TargetInfo.AdapterId, path.TargetInfo.Id, out var hdrCached);
       // A fresh, uncached HDR report is downgraded to unsupported unless the EDID confirms HDR;
       // cached results pass through unchanged.
@@ -61,7 +61,7 @@ internal static class MonitorCatalog
       var sourceMode = DisplayModeQuery.ReadDisplayModes(sourceName.Name);
       // Refresh is computed only when both parts are positive, e.g. 143999/1000 gives 143.999 Hz.
       // Fields the EDID cannot supply fall back to the target record.
-      monitors.Add(new(sourceName.Name, targetName.Description, deviceName, identity?.ManufacturerId ?? ParseManufacturer(targetName.Major), identity?.ProductCode ?? targetName.Minor.ToString(StringTable.GetString102()), identity?.SerialNumber ?? string.Empty, path.TargetInfo.RefreshRate.Denominator > 0 && path.TargetInfo.RefreshRate.Numerator > 0 ? (double)path.TargetInfo.RefreshRate.Numerator / path.TargetInfo.RefreshRate.Denominator : null, DescribeTechnologyKind(path.TargetInfo.OutputTechnology), path.SourceInfo.AdapterId, path.SourceInfo.Id, path.TargetInfo.AdapterId, path.TargetInfo.Id, DisplayScaleService.QueryScaleState(path.SourceInfo.AdapterId, path.SourceInfo.Id), sourceMode is null ? null : DisplayModeQuery.BuildRefreshRateState(sourceMode), sourceMode is null ? null : DisplayModeQuery.BuildResolutionState(sourceMode), hdrCurrent, IsInternalPanel(path.TargetInfo.OutputTechnology), sourceMode));
+      monitors.Add(new(sourceName.Name, targetName.MonitorDevicePath, deviceName, identity?.ManufacturerId ?? ParseManufacturer(targetName.EdidManufactureId), identity?.ProductCode ?? targetName.EdidProductCodeId.ToString(StringTable.GetString102()), identity?.SerialNumber ?? string.Empty, path.TargetInfo.RefreshRate.Denominator > 0 && path.TargetInfo.RefreshRate.Numerator > 0 ? (double)path.TargetInfo.RefreshRate.Numerator / path.TargetInfo.RefreshRate.Denominator : null, DescribeTechnologyKind(path.TargetInfo.OutputTechnology), path.SourceInfo.AdapterId, path.SourceInfo.Id, path.TargetInfo.AdapterId, path.TargetInfo.Id, DisplayScaleService.QueryScaleState(path.SourceInfo.AdapterId, path.SourceInfo.Id), sourceMode is null ? null : DisplayModeQuery.BuildRefreshRateState(sourceMode), sourceMode is null ? null : DisplayModeQuery.BuildResolutionState(sourceMode), hdrCurrent, IsInternalPanel(path.TargetInfo.OutputTechnology), sourceMode));
     }
 
     return monitors;

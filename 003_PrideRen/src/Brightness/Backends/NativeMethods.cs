@@ -32,10 +32,10 @@ internal static class NativeMethods
     internal static extern int QueryDisplayConfig(uint flags, ref uint pathCount, [Out] DisplayPath[] paths, ref uint modeCount, [Out] DISPLAYCONFIG_MODE_INFO[] modes, nint currentTopologyId);
 
     [DllImport("user32.dll")]
-    internal static extern int DisplayConfigGetDeviceInfo(ref NamedRecord request);
+    internal static extern int DisplayConfigGetDeviceInfo(ref DISPLAYCONFIG_SOURCE_DEVICE_NAME request);
 
     [DllImport("user32.dll")]
-    internal static extern int DisplayConfigGetDeviceInfo(ref ExtendedRecord request);
+    internal static extern int DisplayConfigGetDeviceInfo(ref DISPLAYCONFIG_TARGET_DEVICE_NAME request);
 
     [DllImport("user32.dll")]
     internal static extern int SetDisplayConfig(uint pathCount, DisplayPath[] paths, uint modeCount, DISPLAYCONFIG_MODE_INFO[]? modes, uint flags);

@@ -30,28 +30,28 @@ internal sealed class DisplayConfigProvider : IDeviceEnumerator
     throw new Win32Exception(122, StringTable.GetString354());
   }
 
-  public NamedRecord? GetSourceName(DisplayPath path)
+  public DISPLAYCONFIG_SOURCE_DEVICE_NAME? GetSourceName(DisplayPath path)
   {
-    var info = new NamedRecord
+    var info = new DISPLAYCONFIG_SOURCE_DEVICE_NAME
     {
       Header = new DISPLAYCONFIG_DEVICE_INFO_HEADER
       {
         Type = DISPLAYCONFIG_DEVICE_INFO_TYPE.GetSourceName,
-        Size = (uint)Marshal.SizeOf<NamedRecord>(),
+        Size = (uint)Marshal.SizeOf<DISPLAYCONFIG_SOURCE_DEVICE_NAME>(),
         AdapterId = path.SourceInfo.AdapterId,
         Id = path.SourceInfo.Id
       }
     };
     return NativeMethods.DisplayConfigGetDeviceInfo(ref info) == 0 ? info : null;
   }
-  public ExtendedRecord? GetTargetName(DisplayPath path)
+  public DISPLAYCONFIG_TARGET_DEVICE_NAME? GetTargetName(DisplayPath path)
   {
-    var info = new ExtendedRecord
+    var info = new DISPLAYCONFIG_TARGET_DEVICE_NAME
     {
       Header = new DISPLAYCONFIG_DEVICE_INFO_HEADER
       {
         Type = DISPLAYCONFIG_DEVICE_INFO_TYPE.GetTargetName,
-        Size = (uint)Marshal.SizeOf<ExtendedRecord>(),
+        Size = (uint)Marshal.SizeOf<DISPLAYCONFIG_TARGET_DEVICE_NAME>(),
         AdapterId = path.TargetInfo.AdapterId,
         Id = path.TargetInfo.Id
       }

@@ -9,22 +9,22 @@ namespace DisplayInfo.Query;
 internal static class DisplayNative
 {
     [DllImport("user32.dll")]
-    internal static extern int DisplayConfigGetDeviceInfo(ref ConfigRecord request);
+    internal static extern int DisplayConfigGetDeviceInfo(ref DpiScaleGetRequest request);
 
     [DllImport("user32.dll")]
-    internal static extern int DisplayConfigGetDeviceInfo(ref GammaSlot request);
+    internal static extern int DisplayConfigGetDeviceInfo(ref DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO_2 request);
 
     [DllImport("user32.dll")]
-    internal static extern int DisplayConfigGetDeviceInfo(ref DISPLAYCONFIG_GET_ADVANCED_COLOR_STATE request);
+    internal static extern int DisplayConfigGetDeviceInfo(ref DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO request);
 
     [DllImport("user32.dll")]
-    internal static extern int DisplayConfigSetDeviceInfo(ref NamedItem request);
+    internal static extern int DisplayConfigSetDeviceInfo(ref DpiScaleSetRequest request);
 
     [DllImport("user32.dll")]
-    internal static extern int DisplayConfigSetDeviceInfo(ref ProbeEntry request);
+    internal static extern int DisplayConfigSetDeviceInfo(ref DISPLAYCONFIG_SET_HDR_STATE request);
 
     [DllImport("user32.dll")]
-    internal static extern int DisplayConfigSetDeviceInfo(ref ScanEntry request);
+    internal static extern int DisplayConfigSetDeviceInfo(ref DISPLAYCONFIG_SET_ADVANCED_COLOR_STATE request);
 
     [DllImport("user32.dll", EntryPoint = "ChangeDisplaySettingsExW", CharSet = CharSet.Unicode)]
     internal static extern int ChangeDisplaySettingsEx(string? deviceName, ref DeviceModeInfo mode, nint window, uint flags, nint parameter);

@@ -55,14 +55,14 @@ public sealed class DisplayScaleService : IDisplayScaleService
 
                 // The request carries a step offset from the recommended scale, not a percentage.
                 // For example, 125% with a recommended 150% is sent as -1.
-                NamedItem setRequest = new()
+                DpiScaleSetRequest setRequest = new()
                 {
-                    Record = CreateConfigHeader(
+                    Header = CreateConfigHeader(
                         DISPLAYCONFIG_DEVICE_INFO_TYPE.SetDpiScale,
                         path.SourceAdapter,
                         path.SourceId,
-                        Marshal.SizeOf<NamedItem>()),
-                    Count = relativeStep
+                        Marshal.SizeOf<DpiScaleSetRequest>()),
+                    RelativeStep = relativeStep
                 };
                 // Non-zero is reported as Failed with the raw code; success is not verified by
                 // querying again.
@@ -84,18 +84,17 @@ public sealed class DisplayScaleService : IDisplayScaleService
     }
 
     /// <summary>
-    /// Any non-zero native result gives null. The request's Width, Height and Depth are passed as
-    /// the minimum, current and maximum steps.
+    /// Any non-zero native result gives null.
     /// </summary>
     internal static DisplayScaleState? QueryScaleState(LUID adapter, uint sourceId)
     {
-        ConfigRecord request = new()
+        DpiScaleGetRequest request = new()
         {
             Header = CreateConfigHeader(
                 DISPLAYCONFIG_DEVICE_INFO_TYPE.GetDpiScale,
                 adapter,
                 sourceId,
-                Marshal.SizeOf<ConfigRecord>()),
+                Marshal.SizeOf<DpiScaleGetRequest>()),
         };
         if (DisplayNative.DisplayConfigGetDeviceInfo(ref request) != 0)
         {
@@ -103,9 +102,9 @@ public sealed class DisplayScaleService : IDisplayScaleService
         }
 
         return ScaleTable.BuildScaleState(
-            request.Width,
-            request.Height,
-            request.Depth);
+            request.MinimumStep,
+            request.CurrentStep,
+            request.MaximumStep);
     }
 
     /// <summary>

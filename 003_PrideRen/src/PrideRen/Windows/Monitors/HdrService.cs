@@ -58,29 +58,30 @@ public sealed class HdrService : IHdrService
 
                 int result;
                 // The same query that QueryHdrState tries first decides which set request is used.
-                // When it succeeds, ProbeEntry is sent; otherwise ScanEntry is sent.
+                // When it succeeds, DISPLAYCONFIG_SET_HDR_STATE is sent; otherwise
+                // DISPLAYCONFIG_SET_ADVANCED_COLOR_STATE is sent.
                 if (CreateHdrState(path.TargetAdapter, path.TargetId) is not null)
                 {
-                    ProbeEntry request = new()
+                    DISPLAYCONFIG_SET_HDR_STATE request = new()
                     {
-                        Record = CreateConfigHeader(
+                        Header = CreateConfigHeader(
                             DISPLAYCONFIG_DEVICE_INFO_TYPE.SetHdrState,
                             path.TargetAdapter,
                             path.TargetId,
-                            Marshal.SizeOf<ProbeEntry>()),
+                            Marshal.SizeOf<DISPLAYCONFIG_SET_HDR_STATE>()),
                         Flags = enabled ? 1u : 0u
                     };
                     result = DisplayNative.DisplayConfigSetDeviceInfo(ref request);
                 }
                 else
                 {
-                    ScanEntry request = new()
+                    DISPLAYCONFIG_SET_ADVANCED_COLOR_STATE request = new()
                     {
-                        Record = CreateConfigHeader(
+                        Header = CreateConfigHeader(
                             DISPLAYCONFIG_DEVICE_INFO_TYPE.SetAdvancedColorState,
                             path.TargetAdapter,
                             path.TargetId,
-                            Marshal.SizeOf<ScanEntry>()),
+                            Marshal.SizeOf<DISPLAYCONFIG_SET_ADVANCED_COLOR_STATE>()),
                         Flags = enabled ? 1u : 0u
                     };
                     result = DisplayNative.DisplayConfigSetDeviceInfo(ref request);
@@ -109,8 +110,8 @@ public sealed class HdrService : IHdrService
         uint sourceId,
         out bool isHdrOutput)
     {
-        // The GammaSlot query is tried first and sets isHdrOutput. Only if it fails does the
-        // advanced-color query run, and that query's failure returns null.
+        // The DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO_2 query is tried first and sets isHdrOutput.
+        // Only if it fails does the advanced-color query run, and that query's failure returns null.
         HdrState? state = CreateHdrState(adapter, sourceId);
         if (state is not null)
         {
@@ -119,13 +120,13 @@ public sealed class HdrService : IHdrService
         }
 
         isHdrOutput = false;
-        DISPLAYCONFIG_GET_ADVANCED_COLOR_STATE request = new()
+        DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO request = new()
         {
             Header = CreateConfigHeader(
                 DISPLAYCONFIG_DEVICE_INFO_TYPE.GetAdvancedColorInfo,
                 adapter,
                 sourceId,
-                Marshal.SizeOf<DISPLAYCONFIG_GET_ADVANCED_COLOR_STATE>())
+                Marshal.SizeOf<DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO>())
         };
         if (DisplayNative.DisplayConfigGetDeviceInfo(ref request) != 0)
         {
@@ -150,13 +151,13 @@ public sealed class HdrService : IHdrService
 
     private static HdrState? CreateHdrState(LUID adapter, uint sourceId)
     {
-        var request = new GammaSlot
+        var request = new DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO_2
         {
-            Record = CreateConfigHeader(
+            Header = CreateConfigHeader(
                 DISPLAYCONFIG_DEVICE_INFO_TYPE.GetAdvancedColorInfo2,
                 adapter,
                 sourceId,
-                Marshal.SizeOf<GammaSlot>())
+                Marshal.SizeOf<DISPLAYCONFIG_GET_ADVANCED_COLOR_INFO_2>())
         };
         return DisplayNative.DisplayConfigGetDeviceInfo(ref request) == 0
             ? DecodeHdrState(request.Flags)
