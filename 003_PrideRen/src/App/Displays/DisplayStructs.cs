@@ -213,38 +213,35 @@ namespace App.Displays
     {
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
         public string DeviceName;
-        public short Major;
-        public short Minor;
+        public short SpecVersion;
+        public short DriverVersion;
         public short Size;
-        public short Revision;
+        public short DriverExtra;
         public int Fields;
         public int PositionX;
         public int PositionY;
-        public int Reserved4;
-        public int Flags;
-        public short Kind;
-        public short Subkind;
-        public short Level;
-        public short Sublevel;
-        public short Mode;
+        public int DisplayOrientation;
+        public int DisplayFixedOutput;
+        public short Color;
+        public short Duplex;
+        public short YResolution;
+        public short TTOption;
+        public short Collate;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
-        public string Description;
-        /// <summary>
-        /// Priority is a short followed by int fields, so two padding bytes come before Capacity.
-        /// </summary>
-        public short Priority;
-        public int Capacity;
+        public string FormName;
+        public short LogPixels;
+        public int BitsPerPel;
         public int PelsWidth;
         public int PelsHeight;
-        public int Length;
+        public int DisplayFlags;
         public int DisplayFrequency;
-        public int Width;
-        public int Height;
-        public int Depth;
-        public int Pitch;
-        public int Rows;
-        public int Columns;
-        public int Count;
-        public int Total;
+        public int ICMMethod;
+        public int ICMIntent;
+        public int MediaType;
+        public int DitherType;
+        public int Reserved1;
+        public int Reserved2;
+        public int PanningWidth;
+        public int PanningHeight;
     }
 }
