@@ -30,18 +30,18 @@ internal sealed record DisplaySnapshot(
     public string DisplayPath => DevicePath;
 
     public string GetName() => DeviceName;
-    public string GetId() => DevicePath;
-    public string GetPath() => FriendlyName;
+    public string GetDevicePath() => DevicePath;
+    public string GetFriendlyName() => FriendlyName;
     public string GetVendor() => Manufacturer;
     public string GetModel() => ProductCode;
-    public string GetDescription() => SerialNumber;
+    public string GetSerialNumber() => SerialNumber;
     /// <summary>The catalog reads no physical size, so there is no diagonal to report.</summary>
     public double? GetDiagonalInches() => null;
     public ConnectorTechnology GetConnector() => Connector;
     /// <summary>True for a built-in panel, which discovery reads through firmware, not DDC/CI.</summary>
-    public bool GetIsPrimary() => IsInternalPanel;
-    public LUID GetCurrent() => SourceAdapter;
-    public uint GetCurrentIndex() => SourceId;
-    public LUID GetPreferred() => TargetAdapter;
-    public uint GetPreferredIndex() => TargetId;
+    public bool GetIsInternalPanel() => IsInternalPanel;
+    public LUID GetSourceAdapter() => SourceAdapter;
+    public uint GetSourceId() => SourceId;
+    public LUID GetTargetAdapter() => TargetAdapter;
+    public uint GetTargetId() => TargetId;
 }

@@ -9,7 +9,7 @@ namespace DisplayInfo.Query
     {
         public IReadOnlyList<WindowRecord> GetMonitors()
         {
-            return MonitorCatalog.EnumerateMonitors().Select(display => new WindowRecord(display.GetName(), display.GetId())).ToArray();
+            return MonitorCatalog.EnumerateMonitors().Select(display => new WindowRecord(display.GetName(), display.GetDevicePath())).ToArray();
         }
 
         /// <summary>

@@ -133,10 +133,10 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
         {
             cancellationToken.ThrowIfCancellationRequested();
             gdiRoutes.TryGetValue(device.DeviceName, out var route);
-            // A route reporting GetIsPrimary() is treated as the built-in panel. It is always
+            // A route reporting GetIsInternalPanel() is the built-in panel. It is always
             // probed as one target at index 0 through the firmware brightness service and is never
             // asked for DDC/CI physical monitors.
-            if (route?.GetIsPrimary() == true)
+            if (route?.GetIsInternalPanel() == true)
             {
                 currentSucceededRoutes.Add(Pending(device.DeviceName, 0));
                 physicals.Add(new MonitorTarget(device.Handle, device.DeviceName, route, 0, device.Bounds, device.IsPrimary, true));
@@ -318,14 +318,14 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
     {
         if (target.IsInternal)
         {
-            var internalIdentity = CreateMonitorIdentity(target.DeviceName, target.Route, target.Route?.GetPath(), target.PhysicalIndex);
+            var internalIdentity = CreateMonitorIdentity(target.DeviceName, target.Route, target.Route?.GetFriendlyName(), target.PhysicalIndex);
             return ReadInternalSnapshot(target, internalIdentity, cached);
         }
 
         using var externalRoute = DisplayPathBuffer.Open(target.MonitorHandle, target.PhysicalIndex);
 
         var resolvedName = MonitorFriendlyNameResolver.Choose(
-            target.Route?.GetPath(),
+            target.Route?.GetFriendlyName(),
             externalRoute.Monitor.Description,
             target.Route?.GetVendor(),
             target.Route?.GetModel(),
@@ -583,11 +583,11 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
     private static MonitorSnapshot UnavailableSnapshot(string routeKey, global::App.Displays.DisplaySnapshot? route, string diagnostic, int physicalIndex = 0, DisplayBounds? bounds = null, bool isPrimary = false)
     {
         return new MonitorSnapshot(
-            CreateMonitorIdentity(routeKey, route, route?.GetPath(), physicalIndex),
+            CreateMonitorIdentity(routeKey, route, route?.GetFriendlyName(), physicalIndex),
             new MonitorCapabilities(false, false, false, Array.Empty<InputSource>(), null, diagnostic, false, false),
             null, null, routeKey, physicalIndex, bounds, route?.GetDiagonalInches(),
             false, route?.GetConnector() ?? ConnectorTechnology.Unknown, isPrimary,
-            null, null, null, MonitorBrightnessBackend.Unsupported, route?.GetIsPrimary() ?? false, null, false);
+            null, null, null, MonitorBrightnessBackend.Unsupported, route?.GetIsInternalPanel() ?? false, null, false);
     }
 
     private static MonitorIdentity CreateMonitorIdentity(string routeKey, global::App.Displays.DisplaySnapshot? route, string? physicalName, int physicalIndex)
@@ -597,15 +597,15 @@ public sealed partial class WindowsMonitorDiscoveryService : IMonitorDiscoverySe
         var hardwareStableId = $"{routeKey}|{physicalIndex}|{physicalName}";
         var stableId = MonitorIdentityBuilder.BuildStableId(
             route?.GetVendor(), route?.GetModel(),
-            route?.GetDescription(), route?.GetId(),
+            route?.GetSerialNumber(), route?.GetDevicePath(),
             hardwareStableId,
             null);
         return new MonitorIdentity(
             stableId,
             route?.GetVendor() ?? string.Empty,
             route?.GetModel() ?? string.Empty,
-            route?.GetDescription() ?? string.Empty,
-            route?.GetId() ?? string.Empty,
+            route?.GetSerialNumber() ?? string.Empty,
+            route?.GetDevicePath() ?? string.Empty,
             hardwareStableId,
             string.IsNullOrWhiteSpace(physicalName) ? routeKey : physicalName,
             null);
