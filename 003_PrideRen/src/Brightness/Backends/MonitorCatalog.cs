@@ -17,7 +17,7 @@ internal static class MonitorCatalog
 
   internal static IReadOnlyList<DisplaySnapshot> EnumerateMonitors()
   {
-    var native = NativeMethods.GetMonitorAndModeCounts(2u, out var pathCount, out var modeInfoCount);
+    var native = NativeMethods.GetDisplayConfigBufferSizes(2u, out var pathCount, out var modeInfoCount);
     // Any query failure yields an empty list rather than an exception, and there is no retry here.
     if (native != 0) return [];
 

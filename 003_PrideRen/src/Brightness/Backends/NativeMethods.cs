@@ -14,7 +14,7 @@ internal static class NativeMethods
     internal const uint EnumCurrentSettings = NativeDisplayApi.ENUM_CURRENT_SETTINGS;
     internal static readonly nint HwndBroadcast = NativeDisplayApi.HWND_BROADCAST;
 
-    internal delegate bool WindowEnumProc(nint monitor, nint hdc, ref RectInt bounds, nint data);
+    internal delegate bool MonitorEnumProc(nint monitor, nint hdc, ref RectInt bounds, nint data);
 
     internal static uint SetThreadExecutionState(uint state) => NativeDisplayApi.SetThreadExecutionState(state);
 
@@ -26,7 +26,7 @@ internal static class NativeMethods
 
     /// <summary>GetDisplayConfigBufferSizes: path and mode counts for QueryDisplayConfig.</summary>
     [DllImport("user32.dll", EntryPoint = "GetDisplayConfigBufferSizes")]
-    internal static extern int GetMonitorAndModeCounts(uint flags, out uint pathCount, out uint modeCount);
+    internal static extern int GetDisplayConfigBufferSizes(uint flags, out uint pathCount, out uint modeCount);
 
     [DllImport("user32.dll")]
     internal static extern int QueryDisplayConfig(uint flags, ref uint pathCount, [Out] DisplayPath[] paths, ref uint modeCount, [Out] DISPLAYCONFIG_MODE_INFO[] modes, nint currentTopologyId);
@@ -42,7 +42,7 @@ internal static class NativeMethods
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    internal static extern bool EnumDisplayMonitors(nint hdc, nint clip, WindowEnumProc callback, nint data);
+    internal static extern bool EnumDisplayMonitors(nint hdc, nint clip, MonitorEnumProc callback, nint data);
 
     [DllImport("user32.dll", EntryPoint = "GetMonitorInfoW", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.Bool)]

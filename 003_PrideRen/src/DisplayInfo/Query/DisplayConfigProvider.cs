@@ -14,7 +14,7 @@ internal sealed class DisplayConfigProvider : IDeviceEnumerator
     // each attempt.
     for (var attempted = 0; attempted < 3; attempted++)
     {
-      var native = NativeMethods.GetMonitorAndModeCounts(flags, out var pathCount, out var modeCount);
+      var native = NativeMethods.GetDisplayConfigBufferSizes(flags, out var pathCount, out var modeCount);
       if (native != 0) throw new Win32Exception(native, StringTable.GetString352());
 
       var paths = new DisplayPath[(int)pathCount];

@@ -23,7 +23,7 @@ namespace DisplayInfo.Query
             // EnumDisplayMonitors calls this callback synchronously, so the captured locals are
             // set before it returns. Returning true moves on to the next monitor; false stops at
             // the first match.
-            NativeMethods.WindowEnumProc callback = (nint monitor, nint deviceContext, ref RectInt bounds, nint data) =>
+            NativeMethods.MonitorEnumProc callback = (nint monitor, nint deviceContext, ref RectInt bounds, nint data) =>
             {
                 // The size field must be set before GetMonitorInfo fills the structure.
                 var entry = new MonitorDeviceEntry { Cb = (uint)System.Runtime.InteropServices.Marshal.SizeOf<MonitorDeviceEntry>() };
