@@ -37,7 +37,7 @@ internal static class AdlInterop
     internal delegate int ReleaseFunction(nint instance);
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-    internal delegate int GetSystemFunction(nint instance, out nint displayServices);
+    internal delegate int GetDisplayServicesFunction(nint instance, out nint displayServices);
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     internal delegate int GetListFunction(nint instance, out nint list);
@@ -74,19 +74,17 @@ internal static class AdlInterop
         public int Step;
     }
 
-    /// <summary>IADLXSystem: GetSystem is GetDisplaysServices.</summary>
-    internal struct HelperVtable
+    /// <summary>IADLXSystem.</summary>
+    internal struct SystemVtable
     {
         public nint GetHybridGraphicsType;
         public nint GetGPUs;
         public nint QueryInterface;
-        public nint GetSystem;
+        public nint GetDisplaysServices;
     }
 
-    /// <summary>
-    /// IADLXDisplayServices: GetDisplays, and GetSaturationControl is GetCustomColor.
-    /// </summary>
-    internal struct SystemVtable
+    /// <summary>IADLXDisplayServices.</summary>
+    internal struct DisplayServicesVtable
     {
         public nint Acquire;
         public nint Release;
@@ -104,7 +102,7 @@ internal static class AdlInterop
         public nint GetIntegerScaling;
         public nint GetColorDepth;
         public nint GetPixelFormat;
-        public nint GetSaturationControl;
+        public nint GetCustomColor;
     }
 
     /// <summary>IADLXDisplayList.</summary>
@@ -120,7 +118,7 @@ internal static class AdlInterop
         public nint At;
     }
 
-    /// <summary>IADLXDisplay: GetEdid is EDID.</summary>
+    /// <summary>IADLXDisplay.</summary>
     internal struct DisplayVtable
     {
         public nint Acquire;
@@ -130,7 +128,7 @@ internal static class AdlInterop
         public nint DisplayType;
         public nint ConnectorType;
         public nint Name;
-        public nint GetEdid;
+        public nint EDID;
     }
 
     /// <summary>IADLXDisplayCustomColor, its saturation entries.</summary>

@@ -233,7 +233,7 @@ public sealed class AmdSaturationProvider : IGpuColorProvider
                 continue;
 
             var candidate = new DisplayHandle(item);
-            if (AdlInterop.GetDelegate<AdlInterop.GetEdidFunction>(candidate.GetTable().GetEdid)(
+            if (AdlInterop.GetDelegate<AdlInterop.GetEdidFunction>(candidate.GetTable().EDID)(
                     candidate.GetHandle(),
                     out var edidText
                 ) == 0 && edidText != IntPtr.Zero)
@@ -257,12 +257,12 @@ public sealed class AmdSaturationProvider : IGpuColorProvider
     }
 
     /// <summary>
-    /// Asks the adapter's system object for the saturation control of one display. Returns Invalid
-    /// when the status is non-zero or the pointer is null.
+    /// Asks the display services for the custom colour (saturation) control of one display.
+    /// Returns Invalid when the status is non-zero or the pointer is null.
     /// </summary>
     private static PathHandle OpenSaturationControl(ProbeResult loaded, DisplayHandle display)
     {
-        if (AdlInterop.GetDelegate<AdlInterop.GetColorControlFunction>(loaded.GetAdapterApi().GetSaturationControl)(
+        if (AdlInterop.GetDelegate<AdlInterop.GetColorControlFunction>(loaded.GetAdapterApi().GetCustomColor)(
                 loaded.GetAdapterHandle(),
                 display.GetHandle(),
                 out var control
@@ -310,8 +310,8 @@ public sealed class AmdSaturationProvider : IGpuColorProvider
         string.Equals(identity.SerialNumber, target.Identity.SerialNumber, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Loads the library, calls its initialize export with a fixed constant to get a helper object,
-    /// and then asks the helper for the system object. That object's table becomes the adapter API
+    /// Loads the library, calls its initialize export with a fixed constant to get the system object,
+    /// and then asks it for the display services. That object's table becomes the adapter API
     /// used by FindDisplay and OpenSaturationControl.
     /// </summary>
     private static ProbeResult Initialize()
@@ -328,22 +328,22 @@ public sealed class AmdSaturationProvider : IGpuColorProvider
 
             var status = AdlInterop.GetDelegate<AdlInterop.InitializeFunction>(initialize)(
                 281496451547260UL,
-                out var helper
+                out var system
             );
-            if (status != 0 || helper == IntPtr.Zero)
+            if (status != 0 || system == IntPtr.Zero)
                 return ProbeResult.FromError(StringTable.GetString299() + status + StringTable.GetString6());
 
-            // The helper exposes its functions only through its table, so the table is read from
-            // the helper pointer before GetSystem is called on it.
-            if (AdlInterop.GetDelegate<AdlInterop.GetSystemFunction>(
-                    AdlInterop.ReadVtable<AdlInterop.HelperVtable>(helper).GetSystem
-                )(helper, out var system) != 0 || system == IntPtr.Zero)
+            // The system exposes its functions only through its table, so the table is read from
+            // the system pointer before GetDisplaysServices is called on it.
+            if (AdlInterop.GetDelegate<AdlInterop.GetDisplayServicesFunction>(
+                    AdlInterop.ReadVtable<AdlInterop.SystemVtable>(system).GetDisplaysServices
+                )(system, out var displayServices) != 0 || displayServices == IntPtr.Zero)
             {
                 return ProbeResult.FromError(StringTable.GetString300());
             }
 
-            var api = AdlInterop.ReadVtable<AdlInterop.SystemVtable>(system);
-            return ProbeResult.FromAdapter(system, api);
+            var api = AdlInterop.ReadVtable<AdlInterop.DisplayServicesVtable>(displayServices);
+            return ProbeResult.FromAdapter(displayServices, api);
         }
         catch (Exception exception) when (
             exception is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException
@@ -362,7 +362,7 @@ public sealed class AmdSaturationProvider : IGpuColorProvider
     {
         private string? errorMessage;
         private nint adapterHandle;
-        private AdlInterop.SystemVtable adapterApi;
+        private AdlInterop.DisplayServicesVtable adapterApi;
 
         public required bool IsSupported { get; init; }
 
@@ -370,12 +370,12 @@ public sealed class AmdSaturationProvider : IGpuColorProvider
 
         public nint GetAdapterHandle() => adapterHandle;
 
-        public AdlInterop.SystemVtable GetAdapterApi() => adapterApi;
+        public AdlInterop.DisplayServicesVtable GetAdapterApi() => adapterApi;
 
         public static ProbeResult FromError(string message) =>
             new() { IsSupported = false, errorMessage = message };
 
-        public static ProbeResult FromAdapter(nint handle, AdlInterop.SystemVtable api) =>
+        public static ProbeResult FromAdapter(nint handle, AdlInterop.DisplayServicesVtable api) =>
             new() { IsSupported = true, adapterHandle = handle, adapterApi = api };
     }
 
