@@ -9,12 +9,12 @@ namespace Buffers
     internal static class KernelImports
     {
         internal const int ProtocolVersion = 2;
-        internal const uint HashPrime = 22079528u;
-        internal const uint HashOffset = 3853292063u;
-        internal const uint HashMixA = 3131752396u;
-        internal const uint HashMixB = 901943604u;
-        internal const uint HashMixC = 1082515013u;
-        internal const uint HashMixD = 388237748u;
+        internal const uint InitializeId = 22079528u;
+        internal const uint EnumPhysicalGpusId = 3853292063u;
+        internal const uint ReadGpuValueId = 3131752396u;
+        internal const uint FindDisplayId = 901943604u;
+        internal const uint GetColorDataId = 1082515013u;
+        internal const uint SetColorDataId = 388237748u;
 
         /// <summary>
         /// The ANSI entry point narrows the file name to the system code page, so characters
@@ -54,10 +54,10 @@ namespace Buffers
         /// </summary>
         internal struct NativeRecord
         {
-            public uint Id;
-            public int Kind;
-            public int Offset;
-            public int Length;
+            public uint Version;
+            public int CurrentLevel;
+            public int MinimumLevel;
+            public int MaximumLevel;
         }
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]

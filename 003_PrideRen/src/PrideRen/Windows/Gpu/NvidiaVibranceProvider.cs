@@ -35,15 +35,14 @@ public sealed class NvidiaVibranceProvider : IGpuColorProvider
 
             // The record's version field packs the structure size in the low 16 bits and version 1
             // in the high bits; the driver rejects a record whose size or version does not match.
-            var status = new KernelImports.NativeRecord { Id = (uint)(Marshal.SizeOf<KernelImports.NativeRecord>() | (1 << 16)) };
+            var status = new KernelImports.NativeRecord { Version = (uint)(Marshal.SizeOf<KernelImports.NativeRecord>() | (1 << 16)) };
             var result = loader.GetGetColor()(displayHandle, 0, ref status);
             if (result != 0)
             {
                 return new GpuColorCapability(false, StringDecoder.DecodedString402(), null, null, null, $"{StringDecoder.DecodedString403()}{result}{StringDecoder.DecodedString404()}");
             }
 
-            // Kind, Offset and Length are reported as the current, minimum and maximum levels.
-            return new GpuColorCapability(true, StringDecoder.DecodedString402(), status.Kind, status.Offset, status.Length);
+            return new GpuColorCapability(true, StringDecoder.DecodedString402(), status.CurrentLevel, status.MinimumLevel, status.MaximumLevel);
         }, cancellationToken);
     }
 
@@ -63,7 +62,7 @@ public sealed class NvidiaVibranceProvider : IGpuColorProvider
                 return new MonitorOperationResult(target.Identity.StableId, MonitorOperationStatus.Unavailable, failureReason);
             }
 
-            var status = new KernelImports.NativeRecord { Id = (uint)(Marshal.SizeOf<KernelImports.NativeRecord>() | (1 << 16)) };
+            var status = new KernelImports.NativeRecord { Version = (uint)(Marshal.SizeOf<KernelImports.NativeRecord>() | (1 << 16)) };
             var getResult = loader.GetGetColor()(displayHandle, 0, ref status);
             if (getResult != 0)
             {
@@ -72,7 +71,7 @@ public sealed class NvidiaVibranceProvider : IGpuColorProvider
 
             // The range comes from a fresh read, so an empty or inverted range reports Unavailable
             // instead of writing a value.
-            if (!PercentMapper.MapPercentToRange(status.Offset, status.Length, percentage, out var rawLevel))
+            if (!PercentMapper.MapPercentToRange(status.MinimumLevel, status.MaximumLevel, percentage, out var rawLevel))
             {
                 return new MonitorOperationResult(target.Identity.StableId, MonitorOperationStatus.Unavailable, StringDecoder.DecodedString407());
             }
@@ -123,12 +122,12 @@ public sealed class NvidiaVibranceProvider : IGpuColorProvider
             var queryInterface = Marshal.GetDelegateForFunctionPointer<KernelImports.ModuleFunctionDelegate>(getProcAddress);
             // Functions are looked up by numeric interface identifiers rather than by exported
             // name; a zero result means that function is absent in this driver.
-            var initialize = GetFunction<KernelImports.InitializeDelegate>(queryInterface, 22079528u);
-            var enumPhysicalGpus = GetFunction<KernelImports.EnumerateDelegate>(queryInterface, 3853292063u);
-            var readGpuValue = GetFunction<KernelImports.ReadValueDelegate>(queryInterface, 3131752396u);
-            var findDisplay = GetFunction<KernelImports.OpenModuleDelegate>(queryInterface, 901943604u);
-            var getColorData = GetFunction<KernelImports.QueryInfoDelegate>(queryInterface, 1082515013u);
-            var setColorData = GetFunction<KernelImports.WriteDelegate>(queryInterface, 388237748u);
+            var initialize = GetFunction<KernelImports.InitializeDelegate>(queryInterface, KernelImports.InitializeId);
+            var enumPhysicalGpus = GetFunction<KernelImports.EnumerateDelegate>(queryInterface, KernelImports.EnumPhysicalGpusId);
+            var readGpuValue = GetFunction<KernelImports.ReadValueDelegate>(queryInterface, KernelImports.ReadGpuValueId);
+            var findDisplay = GetFunction<KernelImports.OpenModuleDelegate>(queryInterface, KernelImports.FindDisplayId);
+            var getColorData = GetFunction<KernelImports.QueryInfoDelegate>(queryInterface, KernelImports.GetColorDataId);
+            var setColorData = GetFunction<KernelImports.WriteDelegate>(queryInterface, KernelImports.SetColorDataId);
 
             if (initialize is null
                 || enumPhysicalGpus is null
