@@ -14,9 +14,9 @@ namespace PrideRen.App.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject, ISliderInteractionTarget
 {
-    private sealed partial class PresetApplyContext2
+    private sealed partial class BringBackDisplayContext
     {
-        internal async Task<PresetApplicationResult> ApplyPresetAsync4()
+        internal async Task<PresetApplicationResult> BringBackDisplayAsync()
         {
             Owner.IsApplyingWindowsTopology = true;
             try
@@ -146,13 +146,13 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         }
     }
 
-    private sealed class PresetApplyRunner
+    private sealed class TopologyMutationRunner
     {
         public MainViewModel Owner;
         public IReadOnlyList<string> monitorIds;
         public IReadOnlyList<string> fallbackMonitorIds;
 
-        internal async Task<PresetApplicationResult> ApplyPresetAsync2()
+        internal async Task<PresetApplicationResult> ApplyTopologyMutationAsync()
         {
             Owner.IsApplyingWindowsTopology = true;
             try

@@ -217,7 +217,7 @@ public sealed partial class MainViewModel : ObservableObject, Behaviors.ISliderI
         public Preset Preset;
         public WriteOrigin Origin;
         public object State;
-        public Task<PresetApplicationResult> ApplyPresetAsync3() => Owner.ApplyPresetWithResultAsync(Preset, Origin);
+        public Task<PresetApplicationResult> ApplyPresetWithResultAsync() => Owner.ApplyPresetWithResultAsync(Preset, Origin);
         public Task<PresetApplyOutcome> ApplyPresetWithContextAsync(SerialTaskQueue.WorkToken token) => Owner.ApplyPresetWithOriginAsync(Preset, Origin, State, token);
     }
 

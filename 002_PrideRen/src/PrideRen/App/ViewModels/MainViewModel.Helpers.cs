@@ -86,7 +86,7 @@ public sealed partial class MainViewModel
     }
 
     /// <summary>Turns a display back on after its monitor was sent to another PC, and switches the monitor back to the input it showed here.</summary>
-    private sealed partial class PresetApplyContext2
+    private sealed partial class BringBackDisplayContext
     {
         public MainViewModel Owner = null!;
         public string MonitorId = string.Empty;
@@ -375,13 +375,13 @@ public sealed partial class MainViewModel
 
     /// <summary>Lists the inactive displays; a display turned off here and its monitor sent to another PC can be brought back.</summary>
     public Task EnableWindowsDisplayAsync(string monitorId)
-        => debounceGate.Enqueue(new PresetApplyRunner { Owner = this, monitorIds = [monitorId], fallbackMonitorIds = [] }.ApplyPresetAsync2);
+        => debounceGate.Enqueue(new TopologyMutationRunner { Owner = this, monitorIds = [monitorId], fallbackMonitorIds = [] }.ApplyTopologyMutationAsync);
 
     public Task DisableWindowsDisplayAsync(MonitorItemViewModel monitor)
-        => debounceGate.Enqueue(new PresetApplyRunner { Owner = this, monitorIds = [], fallbackMonitorIds = [monitor.Id] }.ApplyPresetAsync2);
+        => debounceGate.Enqueue(new TopologyMutationRunner { Owner = this, monitorIds = [], fallbackMonitorIds = [monitor.Id] }.ApplyTopologyMutationAsync);
 
     public Task BringBackDisplayFromOtherPcAsync(string monitorId, byte returnInputCode)
-        => debounceGate.Enqueue(new PresetApplyContext2 { Owner = this, MonitorId = monitorId, ReturnInputCode = returnInputCode }.ApplyPresetAsync4);
+        => debounceGate.Enqueue(new BringBackDisplayContext { Owner = this, MonitorId = monitorId, ReturnInputCode = returnInputCode }.BringBackDisplayAsync);
 
     /// <summary>Switches the monitor to another PC's input and turns its display off here.</summary>
     public Task SendToOtherPcAsync(MonitorItemViewModel monitor, InputSource input)
@@ -826,7 +826,7 @@ public sealed partial class MainViewModel
         var dispatcher = System.Windows.Application.Current?.Dispatcher;
         if (dispatcher is not null && !dispatcher.CheckAccess())
         {
-            return dispatcher.InvokeAsync(closure.ApplyPresetAsync3).Task.Unwrap();
+            return dispatcher.InvokeAsync(closure.ApplyPresetWithResultAsync).Task.Unwrap();
         }
 
         return NotifyPresetAppliedAsync(debounceGate.Enqueue<PresetApplyOutcome>(closure.ApplyPresetWithContextAsync), closure.State);
