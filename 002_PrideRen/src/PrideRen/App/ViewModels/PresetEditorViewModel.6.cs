@@ -186,11 +186,6 @@ public sealed partial class PresetEditorViewModel : ObservableObject
 		return Model.Assignments.Count > 0;
 	}
 
-	private bool HasAssignments2()
-	{
-		return Assignments.Count > 0;
-	}
-
 	private void ToggleHiddenOnHome()
 	{
 		IsHiddenOnHome = !IsHiddenOnHome;

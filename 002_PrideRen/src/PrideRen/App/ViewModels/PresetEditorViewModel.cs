@@ -258,7 +258,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         // checks read them.
         captureAllCommand = new RelayCommand(CaptureInitialState, HasViewAssignments);
         updateExistingAssignmentsCommand = new RelayCommand(CaptureLiveValues, HasModelAssignments);
-        captureDefaultCommand = new RelayCommand(UpdateLiveState, HasAssignments2);
+        captureDefaultCommand = new RelayCommand(UpdateLiveState, HasViewAssignments);
         refreshEmptyStateAddOptionsCommand = new RelayCommand(RefreshAllTargetOptions, null);
         toggleHomeVisibilityCommand = new RelayCommand(ToggleHiddenOnHome, null);
 
