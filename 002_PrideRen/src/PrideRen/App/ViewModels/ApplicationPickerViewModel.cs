@@ -371,7 +371,7 @@ public sealed class ApplicationPickerViewModel : ObservableObject
         }
 
         // The display name falls back to the executable name, so it is never empty.
-        string displayName = described?.DisplayName is { Length: > 0 } described2 ? described2 : executableName;
+        string displayName = described?.DisplayName is { Length: > 0 } describedDisplayName ? describedDisplayName : executableName;
         ApplicationAutomationTrigger trigger = new()
         {
             MatchMode = requiresExactPath
