@@ -25,11 +25,11 @@ public partial class App : Application
     {
         // The field is read once into a local, so the handler always receives the instance that
         // passed the null check.
-        var sync = layoutSync;
+        var sync = applicationLayerCoordinator;
         if (sync is null)
             return;
 
-        var completed = await blv.Read(() => handler(sync)).ConfigureAwait(false);
+        var completed = await sessionSwitchGate.Read(() => handler(sync)).ConfigureAwait(false);
         // A false result means the wrapped handler did not complete; only then is the switch
         // reason logged.
         if (!completed)

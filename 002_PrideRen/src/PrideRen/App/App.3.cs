@@ -32,13 +32,13 @@ public partial class App : Application
 {
     private async Task HandleLaunchArgsAsync(string[] arguments, StorageLayout context)
     {
-        TrayController = new SingleInstanceGuard(context.IsIsolatedRequested);
+        singleInstanceGuard = new SingleInstanceGuard(context.IsIsolatedRequested);
         // Only one instance may own the tray. If the claim fails, this launch's command goes to
         // the running instance over its pipe, waiting at most 1500 ms, and this process shuts down
         // before building anything else.
-        if (!TrayController.IsFirstInstance)
+        if (!singleInstanceGuard.IsFirstInstance)
         {
-            await SingleInstanceGuard.TrySendAsync(ResolveCommand(arguments), TrayController.PipeName, 1500);
+            await SingleInstanceGuard.TrySendAsync(ResolveCommand(arguments), singleInstanceGuard.PipeName, 1500);
             Shutdown();
             return;
         }
@@ -74,13 +74,13 @@ public partial class App : Application
                 osdOverlay?.ShowPresetOsd(Localizer.Get(nameof(FocusOsdNotice)), notice.FocusedDisplayName ?? string.Empty, notice.Status, null);
         }
         (string Title, Func<Task> GetDiagnostics)? GetActiveLayerAction() =>
-            layoutSync is { } sync && applicationLayerController?.ActiveLayerId is { } layerId
+            applicationLayerCoordinator is { } sync && applicationLayerController?.ActiveLayerId is { } layerId
                 ? (layerId.ToString(), sync.SuspendAndAbandonAsync)
                 : null;
         void ClearActiveLayer()
         {
             appSettings!.PreventSystemSleep = false;
-            _ = themeRefresher?.RunExclusive();
+            _ = sleepPreventionScheduler?.RunExclusive();
         }
         Task RunQuickActionAsync() => mainViewModel?.ToggleFocusAsync(null) ?? Task.CompletedTask;
         Task RunSecondaryQuickActionAsync()
@@ -92,7 +92,7 @@ public partial class App : Application
         void TogglePreventSleep()
         {
             appSettings!.PreventSystemSleep = !appSettings.PreventSystemSleep;
-            _ = themeRefresher?.RunExclusive();
+            _ = sleepPreventionScheduler?.RunExclusive();
         }
         Task ResetSettingsAsync() => ResetSettingsFromTrayAsync();
         void HandleRemoteCommand(string command) => Dispatcher.BeginInvoke(() => DispatchCommand(command));
@@ -101,7 +101,7 @@ public partial class App : Application
         void OnPrimaryDisplayChanged(string deviceName)
         {
             LogInformation(deviceName);
-            updateScheduler?.RequestRefresh();
+            displayChangeDebouncer?.RequestRefresh();
         }
         Task BeforeSessionSwitchAsync(SessionSwitchReason reason) =>
             reason == SessionSwitchReason.SessionLock ? RunLayoutSyncAfterSessionSwitchAsync(sync => sync.SuspendAsync(), reason) : Task.CompletedTask;
@@ -112,8 +112,8 @@ public partial class App : Application
         // All writes go through the sequencing wrapper held in this.settingsStore.
         // LastLoadDiagnostics is read from the inner JSON store, because only that object exposes
         // it.
-        ActivationHandler = new SequencedSettingsStore(settingsStore, LogSettingsWriteFailure);
-        this.settingsStore = ActivationHandler;
+        sequencedSettingsStore = new SequencedSettingsStore(settingsStore, LogSettingsWriteFailure);
+        this.settingsStore = sequencedSettingsStore;
 
         RegistryStartupService registryStartupService = new RegistryStartupService();
         if (context.ShouldMigrateLegacyStartup)
@@ -203,9 +203,9 @@ public partial class App : Application
         {
             preventSleepService = new PreventSleepService();
         }
-        displayWatcher = new SleepBlocker(preventSleepService, localLog);
-        themeRefresher = new SleepPreventionScheduler(displayWatcher, appSettings, SaveSettingsAsync, RefreshAfterSleepPreventionChanged, null, localLog);
-        await themeRefresher.RunExclusive();
+        sleepBlocker = new SleepBlocker(preventSleepService, localLog);
+        sleepPreventionScheduler = new SleepPreventionScheduler(sleepBlocker, appSettings, SaveSettingsAsync, RefreshAfterSleepPreventionChanged, null, localLog);
+        await sleepPreventionScheduler.RunExclusive();
 
         // This argument is accepted only with isFirstRun. It switches on every optional control in
         // the loaded settings.
@@ -414,20 +414,20 @@ public partial class App : Application
         mainViewModel.LiveRefreshCompleted += CompleteMonitorRefresh;
 
         applicationProcessProvider = new WindowsApplicationProcessProvider();
-        launchGate = new MonitorSnapshotProvider(mainViewModel, Dispatcher);
+        monitorSnapshotProvider = new MonitorSnapshotProvider(mainViewModel, Dispatcher);
         StateLayerIo stateLayerIo = new StateLayerIo(monitorControlService, hdrService, gpuColorProvider, new StateLayerWriteAdapter(mainViewModel));
         stateLayerCoordinator = new StateLayerCoordinator(stateLayerIo, writeJournal, null);
         mainViewModel.SetStateLayerCoordinator(stateLayerCoordinator);
 
         // Per-application layer automation is created only when AllFlagsClear accepts all four
-        // flags. Otherwise applicationLayerController and layoutSync are not assigned here.
+        // flags. Otherwise applicationLayerController and applicationLayerCoordinator are not assigned here.
         if (AllFlagsClear(isFirstRun, isSaved, isRefreshing, hasSettings))
         {
             ApplicationLayerConfigurationProvider configProvider = new ApplicationLayerConfigurationProvider(appSettings, Dispatcher);
-            ApplicationLayerController controller = new ApplicationLayerController(stateLayerCoordinator, launchGate);
+            ApplicationLayerController controller = new ApplicationLayerController(stateLayerCoordinator, monitorSnapshotProvider);
             applicationLayerController = controller;
             ApplicationLayerRuntime runtime = new ApplicationLayerRuntime(configProvider, applicationProcessProvider, controller);
-            layoutSync = new ApplicationLayerCoordinator(mainViewModel, configProvider, controller, runtime, new WindowsForegroundEventSource(new UiThreadDispatcher(Dispatcher)), Dispatcher, localLog);
+            applicationLayerCoordinator = new ApplicationLayerCoordinator(mainViewModel, configProvider, controller, runtime, new WindowsForegroundEventSource(new UiThreadDispatcher(Dispatcher)), Dispatcher, localLog);
         }
 
         // Cached snapshots are restored only on a real, non-isolation-argument run. The discovery
@@ -454,9 +454,9 @@ public partial class App : Application
         mainViewModel.FocusOsdRequested += ShowFocusOsd;
         mainViewModel.ConfigureActiveLayerHooks(() => OpenSettingsSection(SettingsSection.Automations), ShowDiagnosticLog, GetActiveLayerAction, ClearActiveLayer, GetCursorMonitorId);
 
-        commandRouter = new NotificationAreaController();
-        windowHost = new HotkeyManager(flyoutWindow, appSettings, AdjustBrightnessAsync, ToggleFlyout, ApplyPresetByGuidAsync, RunQuickActionAsync, RunSecondaryQuickActionAsync);
-        HotKeyManager = new HotKeyManager(
+        identifyOverlay = new NotificationAreaController();
+        hotkeyManager = new HotkeyManager(flyoutWindow, appSettings, AdjustBrightnessAsync, ToggleFlyout, ApplyPresetByGuidAsync, RunQuickActionAsync, RunSecondaryQuickActionAsync);
+        trayIcon = new HotKeyManager(
             flyoutWindow,
             PrepareFlyoutNearTray,
             OpenSettings,
@@ -478,7 +478,7 @@ public partial class App : Application
         GetFlyoutHandle(flyoutWindow);
         // Listening starts only after the flyout and hotkeys exist, so a forwarded command finds
         // them built.
-        TrayController.LineReceived += HandleRemoteCommand;
+        singleInstanceGuard.LineReceived += HandleRemoteCommand;
 
         // Everything up to the return below is the normal interactive start. The code after this
         // block runs only when an isolation argument is present and drives scripted test and
@@ -504,13 +504,13 @@ public partial class App : Application
                 // Automation, update checks and the refresh loop run only when isFirstRun is not
                 // set. Network calls also require both the context and the matching setting, and
                 // they are not awaited.
-                PendingCommand = System.Windows.Forms.Screen.PrimaryScreen?.DeviceName;
-                updateScheduler = new DisplayChangeDebouncer(TimeSpan.FromSeconds(3), RefreshOnDisplayChangeAsync, LogInformation, LogFailure, null, null);
-                autoUpdater = new DeviceNameWatcher(() => System.Windows.Forms.Screen.PrimaryScreen?.DeviceName, OnPrimaryDisplayChanged, null, null, LogFailure);
+                primaryDisplayDeviceName = System.Windows.Forms.Screen.PrimaryScreen?.DeviceName;
+                displayChangeDebouncer = new DisplayChangeDebouncer(TimeSpan.FromSeconds(3), RefreshOnDisplayChangeAsync, LogInformation, LogFailure, null, null);
+                primaryDisplayWatcher = new DeviceNameWatcher(() => System.Windows.Forms.Screen.PrimaryScreen?.DeviceName, OnPrimaryDisplayChanged, null, null, LogFailure);
                 SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
-                idleWatcher = new PresetCommandHandler(appSettings, new PresetCommandRouter(), ApplyPresetOnUiAsync, localLog);
-                sessionTracker = new SessionSwitchHandler(appSettings, new SessionSwitchListener(), ApplyPresetOnUiAsync, localLog, BeforeSessionSwitchAsync, AfterSessionSwitchAsync);
-                telemetryClient = new ChillModeScheduler(appSettings, new PowerModeListener(), RefreshAfterResumeAsync, ApplyPresetOnUiAsync, localLog, SuspendLayersForResumeAsync, ResumeLayersAfterResumeAsync);
+                powerAutomation = new PresetCommandHandler(appSettings, new PresetCommandRouter(), ApplyPresetOnUiAsync, localLog);
+                sessionSwitchHandler = new SessionSwitchHandler(appSettings, new SessionSwitchListener(), ApplyPresetOnUiAsync, localLog, BeforeSessionSwitchAsync, AfterSessionSwitchAsync);
+                resumeAutomation = new ChillModeScheduler(appSettings, new PowerModeListener(), RefreshAfterResumeAsync, ApplyPresetOnUiAsync, localLog, SuspendLayersForResumeAsync, ResumeLayersAfterResumeAsync);
                 _ = PeriodicallyRefreshMonitorsAsync(shutdownCts.Token);
                 if (context.AllowsNetworkFeatures && appSettings.CheckForUpdatesAutomatically)
                 {

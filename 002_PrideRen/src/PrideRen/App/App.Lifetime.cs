@@ -40,13 +40,13 @@ public partial class App
     {
         // Layers are abandoned here only when exit did not come through the quit sequence.
         if (!isExiting)
-            _ = layoutSync?.AbandonAsync();
+            _ = applicationLayerCoordinator?.AbandonAsync();
 
-        autoUpdater?.Dispose();
+        primaryDisplayWatcher?.Dispose();
         // SystemEvents events are static. Unsubscribing stops callbacks into a tearing-down app.
         SystemEvents.UserPreferenceChanged -= OnUserPreferenceChanged;
         SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
-        updateScheduler?.Dispose();
+        displayChangeDebouncer?.Dispose();
         // Cancel comes before Dispose, because a disposed source cannot be cancelled.
         shutdownCts.Cancel();
         shutdownCts.Dispose();
@@ -58,22 +58,22 @@ public partial class App
         }
 
         // Exactly one of the scheduler or the bare blocker is disposed here.
-        if (themeRefresher != null)
-            themeRefresher.Dispose();
+        if (sleepPreventionScheduler != null)
+            sleepPreventionScheduler.Dispose();
         else
-            displayWatcher?.Dispose();
+            sleepBlocker?.Dispose();
 
-        idleWatcher?.Dispose();
-        sessionTracker?.Dispose();
-        telemetryClient?.Dispose();
-        layoutSync?.Dispose();
-        activationListener?.Dispose();
-        windowHost?.Dispose();
-        HotKeyManager?.Dispose();
+        powerAutomation?.Dispose();
+        sessionSwitchHandler?.Dispose();
+        resumeAutomation?.Dispose();
+        applicationLayerCoordinator?.Dispose();
+        brightnessScheduler?.Dispose();
+        hotkeyManager?.Dispose();
+        trayIcon?.Dispose();
         osdOverlay?.Dispose();
-        commandRouter?.Dispose();
+        identifyOverlay?.Dispose();
         // The single-instance guard is released after the other services are disposed.
-        TrayController?.Dispose();
+        singleInstanceGuard?.Dispose();
         base.OnExit(e);
     }
 
@@ -95,7 +95,7 @@ public partial class App
     {
         // SystemEvents raises this off the UI thread; the debouncer merges a burst of changes into
         // one refresh.
-        Dispatcher.BeginInvoke(() => updateScheduler?.RequestRefresh());
+        Dispatcher.BeginInvoke(() => displayChangeDebouncer?.RequestRefresh());
     }
 
     private void OnSettingsWindowVisibilityChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -120,7 +120,7 @@ public partial class App
     private void IdentifyDisplays()
     {
         if (mainViewModel is not null)
-            commandRouter?.ShowIdentify(mainViewModel.Monitors);
+            identifyOverlay?.ShowIdentify(mainViewModel.Monitors);
     }
 
     /// <summary>
@@ -129,9 +129,9 @@ public partial class App
     /// </summary>
     private BrightnessScheduler CreateBrightnessScheduler(bool wasRunning)
     {
-        activationListener?.Dispose();
-        return activationListener = new BrightnessScheduler(appSettings!, monitorControlService!, GetMonitorGroups,
-            RefreshAfterScheduleAsync, localLog!, stateLayerCoordinator!, launchGate!.GetSnapshots,
+        brightnessScheduler?.Dispose();
+        return brightnessScheduler = new BrightnessScheduler(appSettings!, monitorControlService!, GetMonitorGroups,
+            RefreshAfterScheduleAsync, localLog!, stateLayerCoordinator!, monitorSnapshotProvider!.GetSnapshots,
             SetAutomationIndicator, null, null, null, null, wasRunning, null);
     }
 
@@ -162,14 +162,14 @@ public partial class App
 
     private async Task SuspendLayersForResumeAsync()
     {
-        await (layoutSync?.SuspendAsync() ?? Task.CompletedTask);
-        await (activationListener?.StopAsync() ?? Task.CompletedTask);
+        await (applicationLayerCoordinator?.SuspendAsync() ?? Task.CompletedTask);
+        await (brightnessScheduler?.StopAsync() ?? Task.CompletedTask);
     }
 
     private async Task ResumeLayersAfterResumeAsync()
     {
-        await (activationListener?.ResumeAsync() ?? Task.CompletedTask);
-        await (layoutSync?.ResumeAsync() ?? Task.CompletedTask);
+        await (brightnessScheduler?.ResumeAsync() ?? Task.CompletedTask);
+        await (applicationLayerCoordinator?.ResumeAsync() ?? Task.CompletedTask);
     }
 
     /// <summary>The tray's reset runs the settings window's own reset, with its confirmation.</summary>
@@ -184,7 +184,7 @@ public partial class App
     private void BeginShutdown()
     {
         startupCancelled = true;
-        _ = blv.RunExclusive(shutdownCts.Cancel);
+        _ = sessionSwitchGate.RunExclusive(shutdownCts.Cancel);
     }
 
     private Task CloseWindowsAsync()
@@ -192,8 +192,8 @@ public partial class App
         flyoutWindow?.CloseForExit();
         settingsWindow?.CloseForExit();
         osdOverlay?.Dispose();
-        commandRouter?.Dispose();
-        HotKeyManager?.Dispose();
+        identifyOverlay?.Dispose();
+        trayIcon?.Dispose();
         return Task.CompletedTask;
     }
 

@@ -26,44 +26,44 @@ namespace PrideRen.App;
 
 public partial class App : global::System.Windows.Application
 {
-    private SingleInstanceGuard? TrayController;
-    private string? PendingCommand;
-    private HotKeyManager? HotKeyManager;
+    private SingleInstanceGuard? singleInstanceGuard;
+    private string? primaryDisplayDeviceName;
+    private HotKeyManager? trayIcon;
     private FlyoutWindow? flyoutWindow;
     private SettingsWindow? settingsWindow;
     private MainViewModel? mainViewModel;
     private AppSettings? appSettings;
     private ISettingsStore? settingsStore;
-    private SequencedSettingsStore? ActivationHandler;
+    private SequencedSettingsStore? sequencedSettingsStore;
     private IMonitorControlService? monitorControlService;
     private ChillBrightnessControlService? chillBrightnessControl;
     private IStartupService? startupService;
     private ILocalLog? localLog;
     private JsonMonitorSnapshotCache? monitorSnapshotCache;
-    private HotkeyManager? windowHost;
+    private HotkeyManager? hotkeyManager;
     private OsdPresenter? osdOverlay;
-    private NotificationAreaController? commandRouter;
-    private SleepBlocker? displayWatcher;
-    private SleepPreventionScheduler? themeRefresher;
-    private PresetCommandHandler? idleWatcher;
-    private SessionSwitchHandler? sessionTracker;
-    private ChillModeScheduler? telemetryClient;
-    private ApplicationLayerCoordinator? layoutSync;
+    private NotificationAreaController? identifyOverlay;
+    private SleepBlocker? sleepBlocker;
+    private SleepPreventionScheduler? sleepPreventionScheduler;
+    private PresetCommandHandler? powerAutomation;
+    private SessionSwitchHandler? sessionSwitchHandler;
+    private ChillModeScheduler? resumeAutomation;
+    private ApplicationLayerCoordinator? applicationLayerCoordinator;
     private StateLayerCoordinator? stateLayerCoordinator;
-    private MonitorSnapshotProvider? launchGate;
+    private MonitorSnapshotProvider? monitorSnapshotProvider;
     private IApplicationProcessProvider? applicationProcessProvider;
     private IApplicationLayerController? applicationLayerController;
     private Task? initializationTask;
     private bool isExiting;
-    private DisplayChangeDebouncer? updateScheduler;
-    private DeviceNameWatcher? autoUpdater;
-    private BrightnessScheduler? activationListener;
+    private DisplayChangeDebouncer? displayChangeDebouncer;
+    private DeviceNameWatcher? primaryDisplayWatcher;
+    private BrightnessScheduler? brightnessScheduler;
     private string? selectedSettingsTarget;
     private bool startupCancelled;
     private readonly IWriteJournal writeJournal = new InMemoryWriteJournal();
     private readonly RunOnceGate snapshotStore = new();
     private readonly RefreshReporter refreshReporter = new();
-    private readonly ExclusiveGate blv = new();
+    private readonly ExclusiveGate sessionSwitchGate = new();
     private readonly CancellationTokenSource shutdownCts = new();
     private readonly TaskCompletionSource initialRefreshReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly Dictionary<string, AutomationIndicator> automationIndicators = new(StringComparer.OrdinalIgnoreCase);
@@ -488,7 +488,7 @@ public partial class App : global::System.Windows.Application
             () => mainViewModel.Monitors.Select(monitor => monitor.Id).ToArray(),
             monitorId => chillBrightnessControl is not null && chillBrightnessControl.TryGetCapturedBrightness(monitorId, out var baseline) ? baseline : null,
             new Func<Preset, Task>(ApplyPresetOnUiAsync),
-            () => windowHost?.DeferredGestures ?? Array.Empty<string>(),
+            () => hotkeyManager?.DeferredGestures ?? Array.Empty<string>(),
             new Func<IReadOnlyList<CapturedWindowPlacement>>(CaptureWindowPlacements));
 
         // ApplyAutomationIndicator only reaches the view model that is current at that time.
@@ -581,11 +581,11 @@ public partial class App : global::System.Windows.Application
             return;
 
         ThemeManager.ApplyTheme(appSettings.Theme);
-        themeRefresher?.RunExclusive();
+        sleepPreventionScheduler?.RunExclusive();
         mainViewModel.ReloadSettings();
         mainViewModel.RefreshLocalization();
-        windowHost?.RegisterAll();
-        layoutSync?.Reevaluate();
+        hotkeyManager?.RegisterAll();
+        applicationLayerCoordinator?.Reevaluate();
     }
 
     private void CompleteMonitorRefresh(MonitorRefreshCompletion completion)

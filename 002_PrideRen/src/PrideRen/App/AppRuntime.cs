@@ -95,7 +95,7 @@ public partial class App : Application
     {
         // Listener stop starts first so it runs alongside the theme and monitor stops, and is
         // awaited only after them.
-        Task listenerTask = activationListener?.StopAsync() ?? Task.CompletedTask;
+        Task listenerTask = brightnessScheduler?.StopAsync() ?? Task.CompletedTask;
         try
         {
             try
@@ -103,7 +103,7 @@ public partial class App : Application
                 BeginShutdown();
                 // Both stops start before either is awaited, so they run concurrently; either may
                 // be null if never created.
-                Task? themeTask = themeRefresher?.Stop();
+                Task? themeTask = sleepPreventionScheduler?.Stop();
                 Task? monitorTask = mainViewModel?.StopAsync();
                 if (themeTask != null)
                 {
@@ -116,9 +116,9 @@ public partial class App : Application
                 await AwaitBackgroundTaskAsync(listenerTask, localLog);
                 try
                 {
-                    if (layoutSync != null)
+                    if (applicationLayerCoordinator != null)
                     {
-                        await layoutSync.AbandonAsync();
+                        await applicationLayerCoordinator.AbandonAsync();
                         // isExiting is set only when the layers were abandoned.
                         isExiting = true;
                     }
@@ -152,9 +152,9 @@ public partial class App : Application
                 {
                     localLog?.Error(UiStrings.ShutdownCategory(), UiStrings.WindowCloseFailedMessage(), ex3);
                 }
-                if (ActivationHandler != null && appSettings != null)
+                if (sequencedSettingsStore != null && appSettings != null)
                 {
-                    await FlushSettingsWithTimeoutAsync(ActivationHandler, appSettings, localLog);
+                    await FlushSettingsWithTimeoutAsync(sequencedSettingsStore, appSettings, localLog);
                 }
             }
             catch (Exception ex4)
@@ -221,7 +221,7 @@ public partial class App : Application
     /// </summary>
     private async Task ConfigureStartupAsync(StorageLayout options, bool forceRefresh)
     {
-        if (mainViewModel == null || appSettings == null || monitorControlService == null || localLog == null || stateLayerCoordinator == null || launchGate == null)
+        if (mainViewModel == null || appSettings == null || monitorControlService == null || localLog == null || stateLayerCoordinator == null || monitorSnapshotProvider == null)
         {
             return;
         }
@@ -241,7 +241,7 @@ public partial class App : Application
             return;
         }
         _ = scheduler.StartAsync();
-        layoutSync?.Activate();
+        applicationLayerCoordinator?.Activate();
         await StartupPresetApplier.ApplyStartupPreset(appSettings, ApplyPresetOnUiAsync,
             exception => localLog.Error(UiStrings.StartupProfileCategory(), exception.Message, exception));
     }
