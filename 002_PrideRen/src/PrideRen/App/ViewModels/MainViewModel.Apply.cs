@@ -14,14 +14,14 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
     private async Task FlushBrightnessSyncAsync(bool reportSummary)
     {
         StopFocusFollow();
-        if (!updateCheckStarted && brightnessByMonitor.Count == 0)
+        if (!isFocusActive && brightnessByMonitor.Count == 0)
         {
             return;
         }
 
         // While this is set, FollowFocusedMonitorAsync returns early, so focus following cannot
         // run in the middle of a flush. The finally block always clears it.
-        isOsdVisible = true;
+        isFocusWriting = true;
         RaiseFocusStateChanged();
         try
         {
@@ -33,7 +33,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 // during a write, enumerating it live would throw.
                 foreach (var entry in brightnessByMonitor.ToArray())
                 {
-                    if (string.Equals(entry.Key, lastStatusKey, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(entry.Key, focusedMonitorId, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -69,12 +69,12 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             // State is reset only after every entry has been tried. If a write throws, the pending
             // values are kept.
             brightnessByMonitor.Clear();
-            updateCheckStarted = false;
-            isCoordinatorBusy  = false;
-            lastStatusKey      = null;
-            presetFilter       = null;
-            selectedPresetKey  = null;
-            nextUpdateCheckAt  = null;
+            isFocusActive       = false;
+            isFocusForced       = false;
+            focusedMonitorId    = null;
+            focusedMonitorName  = null;
+            focusCandidateId    = null;
+            focusCandidateSince = null;
             SetStatus(global::AppLocalization.Localizer.Get(global::Resources.UiStrings.Ko(), succeeded), true, failed > 0);
             if (reportSummary)
             {
@@ -83,7 +83,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         }
         finally
         {
-            isOsdVisible = false;
+            isFocusWriting = false;
             RaiseFocusStateChanged();
         }
     }
@@ -112,17 +112,17 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
     {
         // Follows the monitor only once the cursor has stayed on it for at least FocusFollowDwell. For example,
         // with a 500 ms dwell, calls at 0, 300 and 600 ms fire on the third.
-        if (!updateCheckStarted || isOsdVisible || isCoordinatorBusy || !Settings.FocusFollowCursor || labelProvider == null)
+        if (!isFocusActive || isFocusWriting || isFocusForced || !Settings.FocusFollowCursor || cursorMonitorIdProvider == null)
         {
             return;
         }
 
-        var monitorId = labelProvider();
+        var monitorId = cursorMonitorIdProvider();
         // No monitor, or the excluded one, restarts the dwell.
-        if (string.IsNullOrWhiteSpace(monitorId) || string.Equals(monitorId, lastStatusKey, StringComparison.OrdinalIgnoreCase))
+        if (string.IsNullOrWhiteSpace(monitorId) || string.Equals(monitorId, focusedMonitorId, StringComparison.OrdinalIgnoreCase))
         {
-            selectedPresetKey = null;
-            nextUpdateCheckAt = null;
+            focusCandidateId = null;
+            focusCandidateSince = null;
             return;
         }
 
@@ -135,21 +135,21 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
         var timestamp = now ?? DateTimeOffset.UtcNow;
         // On the first sighting of a new monitor, only the start time is recorded.
-        if (!string.Equals(selectedPresetKey, monitor.Id, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(focusCandidateId, monitor.Id, StringComparison.OrdinalIgnoreCase))
         {
-            selectedPresetKey = monitor.Id;
-            nextUpdateCheckAt = timestamp;
+            focusCandidateId = monitor.Id;
+            focusCandidateSince = timestamp;
             return;
         }
 
-        if (nextUpdateCheckAt is not { } focusedSince || !(timestamp - focusedSince >= FocusFollowDwell))
+        if (focusCandidateSince is not { } focusedSince || !(timestamp - focusedSince >= FocusFollowDwell))
         {
             return;
         }
 
         // Cleared before awaiting, so the next dwell starts fresh.
-        selectedPresetKey = null;
-        nextUpdateCheckAt = null;
+        focusCandidateId = null;
+        focusCandidateSince = null;
         await ApplyFocusBrightnessAsync(monitor.Id);
     }
 

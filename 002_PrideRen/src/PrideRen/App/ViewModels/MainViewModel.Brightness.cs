@@ -18,16 +18,16 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
     /// Dims every adjustable display except the focused one to the focus ceiling, remembering prior
     /// levels so they can be restored later.
     /// </summary>
-    public async Task ApplyFocusBrightnessAsync(string? requestedPresetName, bool isForced)
+    public async Task ApplyFocusBrightnessAsync(string? requestedMonitorId, bool isForced)
     {
         // With fewer than two displays there is nothing besides the focus to dim.
         var candidates = Monitors.Where(DelegateCache.DelegateFactory.IsAdjustableWhilePowered).ToArray();
         if (candidates.Length < 2)
             return;
 
-        // An explicit name wins over the label provider; an unknown or blank id falls back to the
+        // An explicit id wins over the cursor's monitor; an unknown or blank id falls back to the
         // primary display, then to the first candidate.
-        var focusId = requestedPresetName ?? labelProvider?.Invoke();
+        var focusId = requestedMonitorId ?? cursorMonitorIdProvider?.Invoke();
         var focusMonitor = (!string.IsNullOrWhiteSpace(focusId)
                 ? candidates.FirstOrDefault(monitor => string.Equals(monitor.Id, focusId, StringComparison.OrdinalIgnoreCase))
                 : null)
@@ -38,7 +38,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             return;
 
         // The finally block always clears this flag, even if a write throws.
-        isOsdVisible = true;
+        isFocusWriting = true;
         RaiseFocusStateChanged();
         try
         {
@@ -101,12 +101,12 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
                 foreach (var entry in previousBrightness)
                     brightnessByMonitor[entry.Key] = entry.Value;
 
-                updateCheckStarted = true;
-                isCoordinatorBusy = isForced;
-                lastStatusKey = focusMonitor.Id;
-                presetFilter = focusMonitor.Name;
-                selectedPresetKey = null;
-                nextUpdateCheckAt = null;
+                isFocusActive = true;
+                isFocusForced = isForced;
+                focusedMonitorId = focusMonitor.Id;
+                focusedMonitorName = focusMonitor.Name;
+                focusCandidateId = null;
+                focusCandidateSince = null;
                 IsBrightnessSyncEnabled = false;
                 SetStatus(
                     Localizer.Format(UiStrings.FocusBrightnessApplied(), focusMonitor.Name, appliedCount, ceiling),
@@ -131,7 +131,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         }
         finally
         {
-            isOsdVisible = false;
+            isFocusWriting = false;
             RaiseFocusStateChanged();
         }
     }

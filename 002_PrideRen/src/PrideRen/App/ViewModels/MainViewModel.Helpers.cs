@@ -150,8 +150,8 @@ public sealed partial class MainViewModel
     public int MonitorCount => Monitors.Count;
 
     /// <summary>Focus dims the other displays, so it needs two displays that can be dimmed; ending it is always possible.</summary>
-    public bool CanToggleFocus => !isOsdVisible
-        && (updateCheckStarted || Monitors.Count(DelegateCache.DelegateFactory.IsAdjustableWhilePowered) > 1);
+    public bool CanToggleFocus => !isFocusWriting
+        && (isFocusActive || Monitors.Count(DelegateCache.DelegateFactory.IsAdjustableWhilePowered) > 1);
 
     public string ActiveLayerSummary => string.Join(Environment.NewLine, ActiveLayerPills.Select(pill => pill.Label));
 
@@ -176,7 +176,7 @@ public sealed partial class MainViewModel
     /// <summary>Ends the chill and focus layers the monitors still hold, so their brightness goes back before exit.</summary>
     public async Task ReleaseAsync()
     {
-        if (updateCheckStarted || brightnessByMonitor.Count > 0)
+        if (isFocusActive || brightnessByMonitor.Count > 0)
         {
             await FlushBrightnessSyncAsync(false);
         }
@@ -761,7 +761,7 @@ public sealed partial class MainViewModel
 
     /// <summary>Ends focus when it is on; otherwise dims every display but the given one (or the cursor's).</summary>
     internal Task ToggleFocusAsync(string? monitorId)
-        => updateCheckStarted
+        => isFocusActive
             ? FlushBrightnessSyncAsync(true)
             : ApplyFocusBrightnessAsync(monitorId, monitorId is not null);
 
@@ -770,7 +770,7 @@ public sealed partial class MainViewModel
     {
         foreach (var monitor in Monitors)
         {
-            monitor.SetFocusState(updateCheckStarted, string.Equals(monitor.Id, lastStatusKey, StringComparison.OrdinalIgnoreCase));
+            monitor.SetFocusState(isFocusActive, string.Equals(monitor.Id, focusedMonitorId, StringComparison.OrdinalIgnoreCase));
         }
 
         Raise(nameof(CanToggleFocus));
@@ -781,7 +781,7 @@ public sealed partial class MainViewModel
     /// <summary>Focus that follows the cursor checks where it is a few times a second.</summary>
     private void OnFocusBrightnessApplied()
     {
-        if (!Settings.FocusFollowCursor || isCoordinatorBusy || labelProvider is null)
+        if (!Settings.FocusFollowCursor || isFocusForced || cursorMonitorIdProvider is null)
         {
             return;
         }

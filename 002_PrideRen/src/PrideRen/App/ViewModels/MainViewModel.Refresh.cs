@@ -277,7 +277,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         var matcher = new ActiveBrightnessIdMatcher { MonitorId = targetId, Owner = this };
         // Skipped until the update check has started, while another run is in progress, or when
         // the target is already the last focused id (case-insensitive).
-        if (!updateCheckStarted || isOsdVisible || string.Equals(lastStatusKey, matcher.MonitorId, StringComparison.OrdinalIgnoreCase))
+        if (!isFocusActive || isFocusWriting || string.Equals(focusedMonitorId, matcher.MonitorId, StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
@@ -288,12 +288,12 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             return;
         }
 
-        var previousTarget = !string.IsNullOrWhiteSpace(lastStatusKey)
-            ? Monitors.FirstOrDefault(matcher.MatchesPrimaryMonitor)
+        var previousTarget = !string.IsNullOrWhiteSpace(focusedMonitorId)
+            ? Monitors.FirstOrDefault(matcher.MatchesFocusedMonitor)
             : null;
         // Set before the first await so an overlapping call returns early. It is cleared in
         // finally even if a brightness write throws.
-        isOsdVisible = true;
+        isFocusWriting = true;
         try
         {
             // Capped at 100, so a setting of 150 never dims anything.
@@ -333,12 +333,12 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
             // Recorded only after both writes finish. If one throws, a later call for the same id
             // runs again.
-            lastStatusKey = target.Id;
-            presetFilter = target.Name;
+            focusedMonitorId = target.Id;
+            focusedMonitorName = target.Name;
         }
         finally
         {
-            isOsdVisible = false;
+            isFocusWriting = false;
             RaiseFocusStateChanged();
         }
     }

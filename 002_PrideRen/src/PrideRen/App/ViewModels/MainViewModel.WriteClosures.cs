@@ -316,9 +316,9 @@ public sealed partial class MainViewModel : ObservableObject, Behaviors.ISliderI
         public MainViewModel Owner;
         public bool IsActiveMonitorWithId(MonitorItemViewModel monitor) => string.Equals(monitor.Id, MonitorId, StringComparison.OrdinalIgnoreCase) && monitor.SupportsBrightness && monitor.IsPowerOn;
         /// <summary>
-        /// Compares against lastStatusKey, ignoring case.
+        /// Compares against focusedMonitorId, ignoring case.
         /// </summary>
-        public bool MatchesPrimaryMonitor(MonitorItemViewModel monitor) => string.Equals(monitor.Id, Owner.lastStatusKey, StringComparison.OrdinalIgnoreCase);
+        public bool MatchesFocusedMonitor(MonitorItemViewModel monitor) => string.Equals(monitor.Id, Owner.focusedMonitorId, StringComparison.OrdinalIgnoreCase);
     }
 
     private sealed class MonitorEntryKeyMatcher

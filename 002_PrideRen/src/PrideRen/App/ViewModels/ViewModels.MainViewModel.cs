@@ -191,13 +191,13 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         Action? closePanel = null,
         Func<(string Title, Func<Task> GetDiagnostics)?>? getActiveApplicationLayer = null,
         Action? withdrawApplicationLayer = null,
-        Func<string>? getApplicationDiagnosticsSummary = null)
+        Func<string>? getCursorMonitorId = null)
     {
         onDismissStatus = showPanel;
         onRefreshDone = closePanel;
         pendingUpdateAction = getActiveApplicationLayer;
         onTopologyChanged = withdrawApplicationLayer;
-        labelProvider = getApplicationDiagnosticsSummary;
+        cursorMonitorIdProvider = getCursorMonitorId;
         OpenDiagnosticLogCommand.RaiseCanExecuteChanged();
         RefreshActiveLayers();
     }
@@ -214,13 +214,13 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         {
             ActiveLayerPills.Add(new ActiveLayerPill(Localizer.Get("ChillAppliedFormat", Settings.ChillBrightnessPercent), null, null));
         }
-        if (updateCheckStarted)
+        if (isFocusActive)
         {
             // The follow-cursor wording is used only when FocusFollowCursor is on and the
             // coordinator is not busy; otherwise the plain focus wording applies.
-            var focusKey = Settings.FocusFollowCursor && !isCoordinatorBusy ? "FocusFollowLayerFormat" : "FocusLayerFormat";
+            var focusKey = Settings.FocusFollowCursor && !isFocusForced ? "FocusFollowLayerFormat" : "FocusLayerFormat";
             ActiveLayerPills.Add(new ActiveLayerPill(
-                Localizer.Get(focusKey, presetFilter ?? string.Empty),
+                Localizer.Get(focusKey, focusedMonitorName ?? string.Empty),
                 Localizer.Get("WithdrawFromHardwareTooltip"),
                 ToggleFocusCommand));
         }
