@@ -40,22 +40,22 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         }
 
         /// <summary>
-        /// The fallback runs when no dismiss callback is registered. FallbackAction must be set
-        /// whenever onDismissStatus can be null, because the chosen delegate is invoked directly.
+        /// The fallback runs when no automation settings hook is registered. FallbackAction must be set
+        /// whenever onOpenAutomationSettings can be null, because the chosen delegate is invoked directly.
         /// </summary>
-        internal void InvokeCompletion()
+        internal void OpenAutomationSettings()
         {
-            (Owner.onDismissStatus ?? FallbackAction)();
+            (Owner.onOpenAutomationSettings ?? FallbackAction)();
         }
 
-        internal void InvokeChangedHandler()
+        internal void ShowDiagnosticLog()
         {
-            Owner.onRefreshDone?.Invoke();
+            Owner.onShowDiagnosticLog?.Invoke();
         }
 
-        internal bool HasChangedHandler()
+        internal bool CanShowDiagnosticLog()
         {
-            return !(Owner.onRefreshDone == null);
+            return !(Owner.onShowDiagnosticLog == null);
         }
 
         /// <summary>
@@ -439,7 +439,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
         internal void RunStepAndRefresh()
         {
-            Owner.onTopologyChanged();
+            Owner.onWithdrawApplicationLayer();
             Owner.RefreshActiveLayers();
         }
 

@@ -73,10 +73,10 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
     /// </summary>
     private string statusText = "正在偵測螢幕…";
     private bool statusIsError;
-    private Action? onDismissStatus;
-    private Action? onRefreshDone;
-    private Func<(string Token, Func<Task> Retry)?>? pendingUpdateAction;
-    private Action? onTopologyChanged;
+    private Action? onOpenAutomationSettings;
+    private Action? onShowDiagnosticLog;
+    private Func<(string Token, Func<Task> Retry)?>? activeApplicationLayerProvider;
+    private Action? onWithdrawApplicationLayer;
     private Func<string?>? cursorMonitorIdProvider;
     private int overlayRevision;
     private string? lastPresetKey;

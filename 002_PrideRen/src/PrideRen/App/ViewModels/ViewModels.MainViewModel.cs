@@ -148,8 +148,8 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         // enabled.
         refreshRelayCommand = new AsyncRelayCommand(commands.RefreshAllAsync, null);
         settingsRelayCommand = new RelayCommand(commands.FallbackAction, null);
-        openPresetsSettingsRelayCommand = new RelayCommand(commands.InvokeCompletion, null);
-        openDiagnosticLogRelayCommand = new RelayCommand(commands.InvokeChangedHandler, commands.HasChangedHandler);
+        openPresetsSettingsRelayCommand = new RelayCommand(commands.OpenAutomationSettings, null);
+        openDiagnosticLogRelayCommand = new RelayCommand(commands.ShowDiagnosticLog, commands.CanShowDiagnosticLog);
         dismissStatusRelayCommand = new RelayCommand(commands.ResetStatus, null);
         toggleBrightnessSyncRelayCommand = new RelayCommand(ToggleBrightnessSync, commands.GetCanSynchronizeBrightness);
         toggleChillRelayCommand = new AsyncRelayCommand(ToggleChillAsync, commands.GetCanToggleChill);
@@ -187,16 +187,16 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
     /// and the pills are rebuilt because the new hooks may add or remove pills.
     /// </summary>
     internal void ConfigureActiveLayerHooks(
-        Action? showPanel = null,
-        Action? closePanel = null,
+        Action? openAutomationSettings = null,
+        Action? showDiagnosticLog = null,
         Func<(string Title, Func<Task> GetDiagnostics)?>? getActiveApplicationLayer = null,
         Action? withdrawApplicationLayer = null,
         Func<string>? getCursorMonitorId = null)
     {
-        onDismissStatus = showPanel;
-        onRefreshDone = closePanel;
-        pendingUpdateAction = getActiveApplicationLayer;
-        onTopologyChanged = withdrawApplicationLayer;
+        onOpenAutomationSettings = openAutomationSettings;
+        onShowDiagnosticLog = showDiagnosticLog;
+        activeApplicationLayerProvider = getActiveApplicationLayer;
+        onWithdrawApplicationLayer = withdrawApplicationLayer;
         cursorMonitorIdProvider = getCursorMonitorId;
         OpenDiagnosticLogCommand.RaiseCanExecuteChanged();
         RefreshActiveLayers();
@@ -226,7 +226,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         }
         // A null result from the hook, or no hook at all, means no application pill; otherwise the
         // tuple is stored on the closure so its withdraw command can use it later.
-        var application = pendingUpdateAction?.Invoke();
+        var application = activeApplicationLayerProvider?.Invoke();
         if (application is not null)
         {
             closure.Step = application.Value;
@@ -245,8 +245,8 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
             // command only when the withdrawal hook is set.
             ActiveLayerPills.Add(new ActiveLayerPill(
                 Localizer.Get("PreventSleepLayerLabel"),
-                onTopologyChanged is not null ? Localizer.Get("WithdrawFromHardwareTooltip") : null,
-                onTopologyChanged is not null ? new RelayCommand(closure.RunStepAndRefresh, null) : null));
+                onWithdrawApplicationLayer is not null ? Localizer.Get("WithdrawFromHardwareTooltip") : null,
+                onWithdrawApplicationLayer is not null ? new RelayCommand(closure.RunStepAndRefresh, null) : null));
         }
 
         // Bindings on the derived properties are not updated by changes to the collection, so they
