@@ -91,7 +91,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
     /// <summary>
     /// The update notice's dismiss: the version is skipped from now on.
     /// </summary>
-    private partial async Task CheckForUpdatesAsync()
+    private partial async Task DismissUpdateAsync()
     {
         if (availableUpdate is null)
         {

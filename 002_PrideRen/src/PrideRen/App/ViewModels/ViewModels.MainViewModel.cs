@@ -154,7 +154,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
         toggleBrightnessSyncRelayCommand = new RelayCommand(ToggleBrightnessSync, commands.GetCanSynchronizeBrightness);
         toggleChillRelayCommand = new AsyncRelayCommand(ToggleChillAsync, commands.GetCanToggleChill);
         ToggleFocusCommand = new AsyncRelayCommand(commands.ToggleFocusTask, commands.GetCanToggleFocus);
-        dismissUpdateRelayCommand = new AsyncRelayCommand(CheckForUpdatesAsync, commands.HasUpdateTarget);
+        dismissUpdateRelayCommand = new AsyncRelayCommand(DismissUpdateAsync, commands.HasUpdateTarget);
         updateActionRelayCommand = new AsyncRelayCommand(ApplyUpdateAsync, commands.HasUpdateInstallerReady);
 
         // Presets are added in ascending SortOrder; the order of the settings list itself is left
@@ -303,7 +303,7 @@ public sealed partial class MainViewModel : ObservableObject, ISliderInteraction
 
     private partial Task ApplyUpdateAsync();
 
-    private partial Task CheckForUpdatesAsync();
+    private partial Task DismissUpdateAsync();
 
     /// <summary>
     /// Each cached snapshot is copied with IsBuiltInDisplay forced to false before it is applied.
