@@ -21,7 +21,7 @@ public class VcpCodeLookupTests
         Assert.Equal("custom", VcpCodeLookup.GetCodeLabel(0xDC, "custom"));
         Assert.NotEqual("custom", VcpCodeLookup.GetCodeLabel(16, "custom"));
         Assert.NotEqual(VcpCodeLookup.GetCodeLabel(16, null), VcpCodeLookup.GetCodeLabel(18, null));
-        Assert.True(VcpCodeLookup.IsInputSelectCode(0x62));
-        Assert.False(VcpCodeLookup.IsInputSelectCode(null));
+        Assert.True(VcpCodeLookup.IsVolumeCode(0x62));
+        Assert.False(VcpCodeLookup.IsVolumeCode(null));
     }
 }

@@ -5,7 +5,7 @@ internal static class VcpCodeLookup
     public static bool IsSupportedCode(byte code)
         => Array.IndexOf(SupportedCodes, code) >= 0;
 
-    public static bool IsInputSelectCode(byte? code)
+    public static bool IsVolumeCode(byte? code)
         => code is 98;
 
     public static int GetCodeIndex(byte code)

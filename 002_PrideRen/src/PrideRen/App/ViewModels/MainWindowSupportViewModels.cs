@@ -77,7 +77,7 @@ public sealed class FeatureToggleViewModel : ObservableObject
 
     public bool IsBrightness => Code == VCPCodes.Brightness;
 
-    public bool IsVolume => VcpCodeLookup.IsInputSelectCode(Code);
+    public bool IsVolume => VcpCodeLookup.IsVolumeCode(Code);
 
     public bool IsRedChannel => ChannelCodes.IsRedChannel(Code);
 

@@ -133,7 +133,7 @@ public sealed class PresetSettingEditorViewModel : ObservableObject
         _ => null,
     };
 
-    public bool IsVolume => VcpCodeLookup.IsInputSelectCode(VcpCode);
+    public bool IsVolume => VcpCodeLookup.IsVolumeCode(VcpCode);
     public bool IsRedChannel => ChannelCodes.IsRedChannel(VcpCode);
     public bool IsGreenChannel => ChannelCodes.IsGreenChannel(VcpCode);
     public bool IsBlueChannel => ChannelCodes.IsBlueChannel(VcpCode);

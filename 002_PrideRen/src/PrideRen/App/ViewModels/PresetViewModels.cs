@@ -37,7 +37,7 @@ public sealed class PresetAddSettingOptionViewModel
     public string GroupName { get; }
     public PresetSettingKind Kind { get; }
     public byte? VcpCode { get; }
-    public bool IsVolume => VcpCodeLookup.IsInputSelectCode(VcpCode);
+    public bool IsVolume => VcpCodeLookup.IsVolumeCode(VcpCode);
     /// <summary>
     /// The channel flags are computed from VcpCode on each read, and their code sets do not
     /// overlap, so an option matches at most one colour.
