@@ -136,9 +136,9 @@ public partial class App : Application
                         Task releaseTask = await base.Dispatcher.InvokeAsync(mainViewModel.ReleaseAsync).Task;
                         await AwaitWithTimeoutAsync(releaseTask, UiStrings.MonitorReleaseLabel(), localLog, TimeSpan.FromSeconds(30.0));
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        localLog?.Error(UiStrings.ShutdownCategory(), UiStrings.MonitorReleaseFailedMessage(), ex2);
+                        localLog?.Error(UiStrings.ShutdownCategory(), UiStrings.MonitorReleaseFailedMessage(), ex);
                     }
                 }
                 try
@@ -148,18 +148,18 @@ public partial class App : Application
                     // on it.
                     ObserveTask(closeTask);
                 }
-                catch (Exception ex3)
+                catch (Exception ex)
                 {
-                    localLog?.Error(UiStrings.ShutdownCategory(), UiStrings.WindowCloseFailedMessage(), ex3);
+                    localLog?.Error(UiStrings.ShutdownCategory(), UiStrings.WindowCloseFailedMessage(), ex);
                 }
                 if (sequencedSettingsStore != null && appSettings != null)
                 {
                     await FlushSettingsWithTimeoutAsync(sequencedSettingsStore, appSettings, localLog);
                 }
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                localLog?.Error(UiStrings.ShutdownCategory(), UiStrings.ShutdownFailedMessage(), ex4);
+                localLog?.Error(UiStrings.ShutdownCategory(), UiStrings.ShutdownFailedMessage(), ex);
             }
         }
         finally
