@@ -9,5 +9,5 @@ internal static class Localizer
 
     public static string Format(string key, params object?[] args) => global::App.Desktop.Localizer.Format(key, args);
 
-    public static string A(string key) => global::App.Desktop.Localizer.A(key);
+    public static string Translate(string key) => global::App.Desktop.Localizer.Translate(key);
 }

@@ -25,8 +25,6 @@ internal static class Localizer
 
     public static string Translate(string key) => Adapters.Localizer.Translate(key);
 
-    public static string A(string key) => Adapters.Localizer.Translate(key);
-
     public static string Text(string key) => Adapters.Localizer.Translate(key);
 
     public static string Of(string key) => Adapters.Localizer.Translate(key);

@@ -25,17 +25,17 @@ internal static class VcpCodeLookup
         // Fallback applies only to codes without a case; null gets the shared label.
         var label = code switch
         {
-            16 => Localizer.A(Resources.UiStrings.bH()),
-            18 => Localizer.A(Resources.UiStrings.bh()),
-            22 => Localizer.A(Resources.UiStrings.bI()),
-            24 => Localizer.A(Resources.UiStrings.bi()),
-            26 => Localizer.A(Resources.UiStrings.bJ()),
-            98 => Localizer.A(Resources.UiStrings.bj()),
-            108 => Localizer.A(Resources.UiStrings.bK()),
-            110 => Localizer.A(Resources.UiStrings.bk()),
-            112 => Localizer.A(Resources.UiStrings.bL()),
-            135 => Localizer.A(Resources.UiStrings.bl()),
-            _ => fallback ?? Localizer.A(Resources.UiStrings.bM()),
+            16 => Localizer.Translate(Resources.UiStrings.bH()),
+            18 => Localizer.Translate(Resources.UiStrings.bh()),
+            22 => Localizer.Translate(Resources.UiStrings.bI()),
+            24 => Localizer.Translate(Resources.UiStrings.bi()),
+            26 => Localizer.Translate(Resources.UiStrings.bJ()),
+            98 => Localizer.Translate(Resources.UiStrings.bj()),
+            108 => Localizer.Translate(Resources.UiStrings.bK()),
+            110 => Localizer.Translate(Resources.UiStrings.bk()),
+            112 => Localizer.Translate(Resources.UiStrings.bL()),
+            135 => Localizer.Translate(Resources.UiStrings.bl()),
+            _ => fallback ?? Localizer.Translate(Resources.UiStrings.bM()),
         };
 
         return label;

@@ -89,7 +89,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
     public int EditRevision => changeCount;
 
     public string CaptureDefaultHint =>
-        AppLocalization.Localizer.A(HasAssignments ? Resources.UiStrings.FZ() : Resources.UiStrings.fB());
+        AppLocalization.Localizer.Translate(HasAssignments ? Resources.UiStrings.FZ() : Resources.UiStrings.fB());
 
     public ObservableCollection<PrimaryDisplayChoice> PrimaryChoices => primaryChoices;
 
@@ -191,7 +191,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
     }
 
     public string HomeVisibilityActionLabel =>
-        AppLocalization.Localizer.A(IsHiddenOnHome ? Resources.UiStrings.FK() : Resources.UiStrings.FJ());
+        AppLocalization.Localizer.Translate(IsHiddenOnHome ? Resources.UiStrings.FK() : Resources.UiStrings.FJ());
 
     public RelayCommand ToggleHomeVisibilityCommand => toggleHomeVisibilityCommand;
 
@@ -224,7 +224,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
 
         // The entry with a null id always comes first. Lookups that find no connected match fall
         // back to it.
-        var noPrimary = new PrimaryDisplayChoice(null, AppLocalization.Localizer.A(Resources.UiStrings.hL()));
+        var noPrimary = new PrimaryDisplayChoice(null, AppLocalization.Localizer.Translate(Resources.UiStrings.hL()));
         PrimaryChoices.Add(noPrimary);
 
         var monitorArray = monitors.ToArray();
@@ -329,7 +329,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
             {
                 // The synthetic entry is a 0 to 100 percent scale, so the percentage is used
                 // as-is.
-                groupCapableBrightness.Add(new MonitorFeature(0x10, AppLocalization.Localizer.A(Resources.UiStrings.Gf()), FeatureKind.Continuous, percent, 100));
+                groupCapableBrightness.Add(new MonitorFeature(0x10, AppLocalization.Localizer.Translate(Resources.UiStrings.Gf()), FeatureKind.Continuous, percent, 100));
             }
         }
 
@@ -381,7 +381,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
             ReorderAssignments(reusedAssignments);
 
             PrimaryChoices.Clear();
-            var noPrimary = new PrimaryDisplayChoice(null, AppLocalization.Localizer.A(Resources.UiStrings.hL()));
+            var noPrimary = new PrimaryDisplayChoice(null, AppLocalization.Localizer.Translate(Resources.UiStrings.hL()));
             PrimaryChoices.Add(noPrimary);
             foreach (var monitor in monitorEditors)
             {
