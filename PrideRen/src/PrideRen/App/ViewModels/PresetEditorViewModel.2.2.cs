@@ -62,15 +62,15 @@ public sealed partial class PresetEditorViewModel : ObservableObject
     {
         foreach (var target in Targets)
         {
-            var action = target.Settings.LastOrDefault(static setting => setting.CanEdit);
+            var action = target.Settings.LastOrDefault(static setting => setting.IsEditing);
             if (action is null)
             {
                 // A disconnected monitor keeps its pending state so editing can resume when it
-                // reconnects; a connected monitor with nothing editable drops it.
+                // reconnects; a connected monitor with nothing being edited drops it.
                 if (target.IsConnected) pendingStates.Remove(target.MonitorId);
                 continue;
             }
-            // The last editable setting wins when several are editable.
+            // The last setting in edit mode wins when several are.
             pendingStates[target.MonitorId] = new(action.Assignment, action.Kind);
         }
     }
