@@ -11,7 +11,7 @@ namespace PrideRen.Core.Services;
 
 /// <summary>
 /// HDR decorator. Probes pass straight through and are never journaled. Only an enable or disable
-/// that comes back Applied is recorded, keyed by the monitor's stable id.
+/// that comes back Success is recorded, keyed by the monitor's stable id.
 /// </summary>
 public sealed class RecordingHdrService : IHdrService
 {

@@ -1,5 +1,5 @@
 /*
- * Forwards a refresh-rate change to the inner service and, only after a Succeeded result, journals
+ * Forwards a refresh-rate change to the inner service and, only after a Success result, journals
  * the requested hertz under the target's stable id and the RefreshRate kind. The origin is read
  * before the call so that it matches the request.
  */
@@ -35,7 +35,7 @@ public sealed class RecordingDisplayRefreshRateService : IDisplayRefreshRateServ
             .SetRefreshRateAsync(target, hertz, cancellationToken)
             .ConfigureAwait(false);
 
-        if (result.Status == ControlStatus.Succeeded)
+        if (result.Status == MonitorOperationStatus.Success)
         {
             // Hertz is stored as the double passed in, with no rounding, so 59.94 and 60 are
             // recorded as different values.

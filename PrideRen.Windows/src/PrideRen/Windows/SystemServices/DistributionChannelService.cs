@@ -24,6 +24,7 @@ public static class DistributionChannelService
     {
         var (isLegacyMsixUpgrade, legacyInstallPath) = ReadLegacyMsixInstallerState();
         return DistributionChannelResolver.Resolve(
+            AppPackageInfo.IsPackaged,
             isLegacyMsixUpgrade,
             legacyInstallPath ?? ReadInnoSetupUninstallLocation(),
             AppContext.BaseDirectory);

@@ -35,7 +35,7 @@ public sealed partial class PresetEditorViewModel : ObservableObject
         // Ids are compared ignoring case, and a choice counts only when that screen is flagged as
         // the current primary.
         return Assignments.Any(a =>
-            a.IsCurrentPrimary && a.MonitorId.Equals(choice.Id, StringComparison.OrdinalIgnoreCase));
+            a.IsCurrentPrimary && a.MonitorId.Equals(choice.MonitorId, StringComparison.OrdinalIgnoreCase));
     }
 
     private bool AllFeaturesSupported(PresetAssignment assignment)
